@@ -1,0 +1,8 @@
+using Microsoft.EntityFrameworkCore.Migrations;
+
+namespace Models.Migrations
+{
+    public partial class ExtendTagValueSize150 : Migration
+    {
+    }
+}

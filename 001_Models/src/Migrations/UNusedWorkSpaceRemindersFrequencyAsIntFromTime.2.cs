@@ -1,0 +1,11 @@
+using Microsoft.EntityFrameworkCore.Migrations;
+
+#nullable disable
+
+namespace Models.Migrations
+{
+    /// <inheritdoc />
+    public partial class UNusedWorkSpaceRemindersFrequencyAsIntFromTime : Migration
+    {
+    }
+}

@@ -1,0 +1,7 @@
+namespace Models.Migrations {
+    #nullable disable
+
+    /// <inheritdoc />
+    public partial class addedworkspacecolconfigs : Microsoft.EntityFrameworkCore.Migrations.Migration {
+    }
+}

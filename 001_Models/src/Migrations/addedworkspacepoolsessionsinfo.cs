@@ -1,0 +1,12 @@
+using Microsoft.EntityFrameworkCore.Migrations;
+using Models.Context;
+
+#nullable disable
+
+namespace Models.Migrations
+{
+    /// <inheritdoc />
+    public partial class addedworkspacepoolsessionsinfo : Migration
+    {
+    }
+}

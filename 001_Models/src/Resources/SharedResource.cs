@@ -1,0 +1,6 @@
+namespace Models.Resources
+{
+    public class SharedResource
+    {
+    }
+}

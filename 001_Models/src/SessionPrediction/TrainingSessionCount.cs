@@ -1,0 +1,8 @@
+namespace Models.SessionPrediction
+{
+    public class TrainingSessionCount
+    {
+        public DateTime Date { get; set; }
+        public float Count { get; set; }
+    }
+}

@@ -1,0 +1,11 @@
+using WSM.Models;
+
+namespace WSM.ViewModels.Reports;
+
+/// <summary>
+/// The directories to report, held as full Directory entities.
+/// </summary>
+public class CostOptimizerIssuesViewModel
+{
+    public List<Models.Directory> InvalidCoDirectories { get; set; }
+}

@@ -1,0 +1,25 @@
+using Models.Context;
+
+namespace Services.AnomalyDetection.Aggregators;
+
+/// <summary>
+/// Stores sent traffic in MB for each instance. Delta stays null because previous windows are not
+/// consulted.
+/// </summary>
+public sealed class NetSentMetricAggregator : IMetricAggregator
+{
+    public string MetricName => "net_sent_mb";
+
+    public async Task AggregateAsync(WsmContext db, MetricAggregationContext ctx, CancellationToken cancellationToken = default)
+    {
+        foreach (var g in ctx.Stats.Where(x => !string.IsNullOrWhiteSpace(x.InstanceId)).GroupBy(x => x.InstanceId))
+        {
+            var values = g.Select(x => x.NetSentMb).ToList();
+            if (values.Count == 0)
+                continue;
+
+            await db.UpsertMetricAggregateAsync(g.Key, ctx.WindowStartUtc, MetricName, values, unit: "MB", delta: null,
+                extra: null, cancellationToken);
+        }
+    }
+}
