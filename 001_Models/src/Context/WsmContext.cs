@@ -306,7 +306,9 @@ namespace Models.Context
 
 
 
-            // Persisted computed geography column for IpLocationCache.GeoPoint
+            // Persisted computed geography column for IpLocationCache.GeoPoint (T-SQL, so SQL
+            // Server only)
+            if (Database.IsSqlServer())
             modelBuilder.Entity<IpLocationCache>()
                 .Property(x => x.GeoPoint)
                 .HasColumnType("geography")
@@ -346,6 +348,7 @@ namespace Models.Context
             // first, then longitude, in SRID 4326 (WGS 84). A missing coordinate gives NULL. A
             // latitude outside -90..90 makes SQL Server reject the insert or update. EF treats the
             // column as store-generated, so values set on GeoPoint in code are never written.
+            if (Database.IsSqlServer())
             modelBuilder.Entity<Region>()
                 .Property(x => x.GeoPoint)
                 .HasColumnType("geography")
@@ -385,6 +388,25 @@ namespace Models.Context
             // above.
             modelBuilder.ApplyConfiguration(new ApplicationUsageRunDayConfiguration());
             modelBuilder.ApplyConfiguration(new ApplicationUsageRunProcessConfiguration());
+
+            // Column types above are SQL Server's (nvarchar(max), tinyint, datetime2(3) …); on another
+            // database its provider chooses each property's type and collation, and the UTC clock
+            // default and the check constraints' [bracketed] names are put in PostgreSQL's words.
+            if (!Database.IsSqlServer())
+            {
+                foreach (var check in modelBuilder.Model.GetEntityTypes().SelectMany(x => x.GetCheckConstraints()).ToList())
+                {
+                    check.EntityType.RemoveCheckConstraint(check.ModelName);
+                    check.EntityType.AddCheckConstraint(check.ModelName, check.Sql.Replace('[', '"').Replace(']', '"'));
+                }
+                foreach (var property in modelBuilder.Model.GetEntityTypes().SelectMany(x => x.GetProperties()))
+                {
+                    property.SetColumnType(null);
+                    property.SetCollation(null);
+                    if (property.GetDefaultValueSql() == "SYSUTCDATETIME()")
+                        property.SetDefaultValueSql("(now() at time zone 'utc')");
+                }
+            }
         }
         #endregion
     }

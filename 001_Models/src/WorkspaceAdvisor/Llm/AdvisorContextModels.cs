@@ -6,7 +6,7 @@ namespace Models.WorkspaceAdvisor.Llm;
 /// JsonPropertyName fixes the wire names, so renaming a C# property leaves the JSON unchanged,
 /// while editing an attribute changes what the model receives.
 /// </summary>
-public sealed class SuspectedProcessContributor
+public sealed partial class SuspectedProcessContributor
 {
     [JsonPropertyName("processName")]
     public required string ProcessName { get; init; }

@@ -5,11 +5,9 @@ namespace Models.WorkspaceAdvisor.Llm;
 /// SpikeSampleCoveragePercent from the two counts, so whoever fills this class must keep them
 /// consistent.
 /// </summary>
-public sealed class SuspectedProcessContributor
+public sealed partial class SuspectedProcessContributor
 {
     public required string RelatedIssueCategory { get; init; }
-
-    public required string ProcessName { get; init; }
 
     public string? ProcessUsername { get; init; }
 
@@ -27,6 +25,4 @@ public sealed class SuspectedProcessContributor
     public double AverageMemoryMbDuringSpike { get; init; }
     public double MaxMemoryMbDuringSpike { get; init; }
 
-    public int MaxProcessCount { get; init; }
-    public double AverageProcessCount { get; init; }
 }

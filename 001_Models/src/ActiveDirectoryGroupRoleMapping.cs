@@ -1,0 +1,20 @@
+using System;
+using System.ComponentModel.DataAnnotations;
+using System.ComponentModel.DataAnnotations.Schema;
+
+namespace Models {
+    public class ActiveDirectoryGroupRoleMapping {
+        [Key]
+        public int Id { get; set; }
+
+        public int ActiveDirectoryGroupId { get; set; }
+
+        public Guid WsmRoleId { get; set; }
+
+        [ForeignKey("ActiveDirectoryGroupId")]
+        public virtual ActiveDirectoryGroup ActiveDirectoryGroup { get; set; }
+
+        [ForeignKey("WsmRoleId")]
+        public virtual WsmRole WsmRole { get; set; }
+    }
+}

@@ -1,0 +1,6 @@
+// Usings the project's files rely on without naming them.
+global using Models.Enums;
+global using Models.Helpers;
+global using Models.Tenancy;
+global using Models.Dto;
+global using Models.WorkspaceAdvisor;

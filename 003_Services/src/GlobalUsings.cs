@@ -1,0 +1,3 @@
+// Usings the project's files rely on without naming them.
+global using Models.Enums;
+global using Models.Helpers;
