@@ -11,5 +11,23 @@ namespace Models.Migrations
     [Migration("20251022143744_AllowWorkSpacesEc2")]
     public partial class AllowWorkSpacesEc2 : Migration
     {
+        /// <inheritdoc />
+        protected override void Up(MigrationBuilder migrationBuilder)
+        {
+            migrationBuilder.AddColumn<bool>(
+                name: "WorkspaceEc2",
+                table: "CustomSettings",
+                type: "bit",
+                nullable: false,
+                defaultValue: false);
+        }
+
+        /// <inheritdoc />
+        protected override void Down(MigrationBuilder migrationBuilder)
+        {
+            migrationBuilder.DropColumn(
+                name: "WorkspaceEc2",
+                table: "CustomSettings");
+        }
     }
 }

@@ -12,5 +12,16 @@ namespace Models.Migrations
     [Migration("20251017150031_ExtendInstanceFieldLengths")]
     public partial class ExtendInstanceFieldLengths : Migration
     {
+        /// <inheritdoc />
+        protected override void Up(MigrationBuilder migrationBuilder)
+        {
+            // The Ec2Instances text columns are nvarchar(max) from add-ec2-instance on, so no length is left to extend.
+        }
+
+        /// <inheritdoc />
+        protected override void Down(MigrationBuilder migrationBuilder)
+        {
+            // The Ec2Instances text columns are nvarchar(max) from add-ec2-instance on, so no length is left to extend.
+        }
     }
 }

@@ -7,7 +7,7 @@ using Models.Context;
 namespace Models.Migrations
 {
     /// <inheritdoc />
-    [DbContext(typeof(WelsatraContext))]
+    [DbContext(typeof(WsmContext))]
     [Migration("20260520152755_PBSync20260520")]
     public partial class PBSync20260520 : Migration
     {

@@ -15,6 +15,25 @@ namespace Models.Migrations
         /// them.
         /// </summary>
         public PostProvisioningTableRegion() { }
+
+        /// <inheritdoc />
+        protected override void Up(MigrationBuilder migrationBuilder)
+        {
+            migrationBuilder.AddColumn<string>(
+                name: "Region",
+                table: "PostProvisioningPackages",
+                type: "nvarchar(100)",
+                maxLength: 100,
+                nullable: true);
+        }
+
+        /// <inheritdoc />
+        protected override void Down(MigrationBuilder migrationBuilder)
+        {
+            migrationBuilder.DropColumn(
+                name: "Region",
+                table: "PostProvisioningPackages");
+        }
     }
 }
 

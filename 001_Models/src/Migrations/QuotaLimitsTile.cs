@@ -5,7 +5,7 @@ using Models.Context;
 namespace Models.Migrations
 {
     /// <inheritdoc />
-    [DbContext(typeof(WelsatraContext))]
+    [DbContext(typeof(WsmContext))]
     [Migration("20260325135358_QuotaLimitsTile")]
     public partial class QuotaLimitsTile : Migration
     {

@@ -14,4 +14,22 @@ namespace Models.Migrations;
 [Migration("20260130105816_StoreClarificationResponse")]
 public partial class StoreClarificationResponse : Migration
 {
+    /// <inheritdoc />
+    protected override void Up(MigrationBuilder migrationBuilder)
+    {
+        migrationBuilder.AddColumn<string>(
+            name: "QuestionResponse",
+            table: "ChatBotDialogues",
+            type: "nvarchar(max)",
+            maxLength: 5000,
+            nullable: true);
+    }
+
+    /// <inheritdoc />
+    protected override void Down(MigrationBuilder migrationBuilder)
+    {
+        migrationBuilder.DropColumn(
+            name: "QuestionResponse",
+            table: "ChatBotDialogues");
+    }
 }

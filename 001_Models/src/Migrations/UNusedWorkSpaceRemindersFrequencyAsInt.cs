@@ -12,5 +12,16 @@ namespace Models.Migrations
     [Migration("20251021141257_UNusedWorkSpaceRemindersFrequencyAsInt")]
     public partial class UNusedWorkSpaceRemindersFrequencyAsInt : Migration
     {
+        /// <inheritdoc />
+        protected override void Up(MigrationBuilder migrationBuilder)
+        {
+            // No schema change: UNusedWorkSpaceRemindersFrequencyAsIntFromTime replaces Frequency with FrequencyDays.
+        }
+
+        /// <inheritdoc />
+        protected override void Down(MigrationBuilder migrationBuilder)
+        {
+            // No schema change: UNusedWorkSpaceRemindersFrequencyAsIntFromTime replaces Frequency with FrequencyDays.
+        }
     }
 }

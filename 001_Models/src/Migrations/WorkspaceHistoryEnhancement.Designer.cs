@@ -15,5 +15,46 @@ namespace Models.Migrations
         public WorkspaceHistoryEnhancement()
         {
         }
+
+        /// <inheritdoc />
+        protected override void Up(MigrationBuilder migrationBuilder)
+        {
+            migrationBuilder.AlterColumn<string>(
+                name: "WorkspaceId",
+                table: "WorkspaceProvisionLogs",
+                type: "nvarchar(25)",
+                maxLength: 25,
+                nullable: true,
+                oldClrType: typeof(string),
+                oldType: "nvarchar(50)",
+                oldMaxLength: 50,
+                oldNullable: true);
+
+            migrationBuilder.AddColumn<int>(
+                name: "Action",
+                table: "WorkspaceProvisionLogs",
+                type: "int",
+                nullable: false,
+                defaultValue: 0);
+        }
+
+        /// <inheritdoc />
+        protected override void Down(MigrationBuilder migrationBuilder)
+        {
+            migrationBuilder.DropColumn(
+                name: "Action",
+                table: "WorkspaceProvisionLogs");
+
+            migrationBuilder.AlterColumn<string>(
+                name: "WorkspaceId",
+                table: "WorkspaceProvisionLogs",
+                type: "nvarchar(50)",
+                maxLength: 50,
+                nullable: true,
+                oldClrType: typeof(string),
+                oldType: "nvarchar(25)",
+                oldMaxLength: 25,
+                oldNullable: true);
+        }
     }
 }

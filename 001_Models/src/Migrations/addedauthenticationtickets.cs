@@ -9,6 +9,19 @@ using Models.Context;
 
 namespace Models.Migrations;
 
+[DbContext(typeof(WsmContext))]
+[Migration("20250623100000_added-authentication-tickets")]
 public partial class addedauthenticationtickets : Migration
 {
+    /// <inheritdoc />
+    protected override void Up(MigrationBuilder migrationBuilder)
+    {
+        // No authentication-ticket table stands in the snapshot, the model or any later migration, so this migration makes no schema change.
+    }
+
+    /// <inheritdoc />
+    protected override void Down(MigrationBuilder migrationBuilder)
+    {
+        // No authentication-ticket table stands in the snapshot, the model or any later migration, so this migration makes no schema change.
+    }
 }

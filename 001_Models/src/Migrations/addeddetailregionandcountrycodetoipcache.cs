@@ -18,5 +18,33 @@ namespace Models.Migrations {
         public addeddetailregionandcountrycodetoipcache() {
 
         }
+
+        /// <inheritdoc />
+        protected override void Up(MigrationBuilder migrationBuilder)
+        {
+            migrationBuilder.AddColumn<string>(
+                name: "City",
+                table: "LocationCaches",
+                type: "nvarchar(max)",
+                nullable: true);
+
+            migrationBuilder.AddColumn<string>(
+                name: "CountryCode",
+                table: "LocationCaches",
+                type: "nvarchar(max)",
+                nullable: true);
+        }
+
+        /// <inheritdoc />
+        protected override void Down(MigrationBuilder migrationBuilder)
+        {
+            migrationBuilder.DropColumn(
+                name: "CountryCode",
+                table: "LocationCaches");
+
+            migrationBuilder.DropColumn(
+                name: "City",
+                table: "LocationCaches");
+        }
     }
 }

@@ -15,5 +15,22 @@ namespace Models.Migrations
     [Migration("20260129090635_appstream-instance-id")]
     public partial class appstreaminstanceid : Migration
     {
+        /// <inheritdoc />
+        protected override void Up(MigrationBuilder migrationBuilder)
+        {
+            migrationBuilder.AddColumn<string>(
+                name: "InstanceId",
+                table: "AppStreamSessions",
+                type: "nvarchar(max)",
+                nullable: true);
+        }
+
+        /// <inheritdoc />
+        protected override void Down(MigrationBuilder migrationBuilder)
+        {
+            migrationBuilder.DropColumn(
+                name: "InstanceId",
+                table: "AppStreamSessions");
+        }
     }
 }

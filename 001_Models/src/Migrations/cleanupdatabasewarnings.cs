@@ -14,5 +14,23 @@ namespace Models.Migrations
         public cleanupdatabasewarnings()
         {
         }
+
+        /// <inheritdoc />
+        protected override void Up(MigrationBuilder migrationBuilder)
+        {
+            migrationBuilder.AddColumn<DateTime>(
+                name: "CompletedDateTime",
+                table: "PortalTasks",
+                type: "datetime2",
+                nullable: true);
+        }
+
+        /// <inheritdoc />
+        protected override void Down(MigrationBuilder migrationBuilder)
+        {
+            migrationBuilder.DropColumn(
+                name: "CompletedDateTime",
+                table: "PortalTasks");
+        }
     }
 } 
