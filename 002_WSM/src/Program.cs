@@ -25,14 +25,14 @@ builder.Services.AddDbContextFactory<WsmContext>(options =>
     if (usePostgreSql)
         options.UseNpgsql(databaseSettings.ConnectionString, x => x.UseNetTopologySuite());
     else
-        options.UseSqlServer(databaseSettings.ConnectionString);
+        options.UseSqlServer(databaseSettings.ConnectionString, x => x.UseNetTopologySuite());
 });
 builder.Services.AddDbContext<WsmContext>(options =>
 {
     if (usePostgreSql)
         options.UseNpgsql(databaseSettings.ConnectionString, x => x.UseNetTopologySuite());
     else
-        options.UseSqlServer(databaseSettings.ConnectionString);
+        options.UseSqlServer(databaseSettings.ConnectionString, x => x.UseNetTopologySuite());
 }, ServiceLifetime.Scoped, ServiceLifetime.Singleton);
 
 builder.Services.AddIdentity<WsmUser, WsmRole>()

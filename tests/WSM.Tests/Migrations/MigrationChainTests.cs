@@ -78,5 +78,18 @@ namespace WSM.Tests.Migrations
             var script = string.Join("\n", commands.Select(c => c.CommandText));
             Assert.Contains("CREATE TABLE [AspNetUsers]", script);
         }
+
+        [Fact]
+        public void Model_snapshot_matches_WsmContext_on_SqlServer()
+        {
+            // The snapshot is the newest target model; a model change without a migration shows
+            // here. No connection is opened.
+            var options = new DbContextOptionsBuilder<WsmContext>()
+                .UseSqlServer("Server=none", x => x.UseNetTopologySuite())
+                .Options;
+            using var context = new WsmContext(options);
+
+            Assert.False(context.Database.HasPendingModelChanges());
+        }
     }
 }
