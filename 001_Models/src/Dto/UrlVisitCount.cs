@@ -1,0 +1,5 @@
+namespace Models.Dto;
+
+public class UrlVisitCount
+{
+}

@@ -1,0 +1,9 @@
+namespace Models.Dto
+{
+    /// <summary>
+    /// The pool alerts for every pool, as built by GetWorkSpacePoolsAlerts.
+    /// </summary>
+    public class WorkSpacePoolsAlertContainer
+    {
+    }
+}

@@ -1,0 +1,23 @@
+namespace Models.Filtering
+{
+    public class AuditLogDataFilterRequest
+    {
+        /// <summary>
+        /// Whole days: only the dates of FromDate and ToDate are compared, both inclusive.
+        /// </summary>
+        public DateTime FromDate { get; set; }
+
+        public DateTime ToDate { get; set; }
+
+        public string Search { get; set; }
+
+        /// <summary>
+        /// Matched against the log's User.
+        /// </summary>
+        public string Username { get; set; }
+
+        public string Sort { get; set; }
+
+        public string SortDir { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace Models.Filtering
+{
+    public class CostOptimiserDataFilterRequest
+    {
+        public string Search { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace Models.Filtering
+{
+    public class LatencyReportFilterRequest
+    {
+        public int LatencySpeed { get; set; }
+    }
+}

@@ -1,0 +1,6 @@
+namespace Models.IntentEngine
+{
+    public class WorkspaceInsight
+    {
+    }
+}

@@ -1,0 +1,5 @@
+namespace Models.Workspace;
+
+public class UnusedWorkspace
+{
+}
