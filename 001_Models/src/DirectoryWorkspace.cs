@@ -157,6 +157,12 @@ namespace Models
 
         public DateTime? AgentTimestamp { get; set; }
 
+        /// <summary>When the desktop reported joining Entra ID (server local time).</summary>
+        public DateTime? EntraJoin { get; set; }
+
+        /// <summary>When the desktop reported enrolling in Intune (server local time).</summary>
+        public DateTime? IntuneEnrollment { get; set; }
+
         public bool NestedVirtualizationEnabled { get; set; }
 
 

@@ -53,8 +53,24 @@ namespace Models {
         public int MaxUserDurationInSeconds { get; set; }
 
         /// <summary>
+        /// The AppStream fleet whose primary program the pool serves; null when none.
+        /// </summary>
+        [StringLength(200)]
+        public string FleetName { get; set; }
+
+        /// <summary>
+        /// When the pool was taken out of service; null while it is in use.
+        /// </summary>
+        public DateTime? Decommissiontime { get; set; }
+
+        /// <summary>
         /// Inverse of WorkspacePoolSessionInfo.Pool.
         /// </summary>
         public virtual ICollection<WorkspacePoolSessionInfo> Sessions { get; set; }
+
+        /// <summary>
+        /// The pool's tags. Inverse of WorkSpacePoolTag.Pool.
+        /// </summary>
+        public virtual ICollection<WorkSpacePoolTag> Tag { get; set; }
     }
 }

@@ -17,6 +17,12 @@ namespace Models {
 
         public DateTime Date { get; set; }
 
+        /// <summary>
+        /// Date as "yyyy-MM-dd", the key history rows are grouped by per day. Computed in memory.
+        /// </summary>
+        [NotMapped]
+        public string DateString => Date.ToString("yyyy-MM-dd");
+
         [StringLength(50)]
         public string State { get; set; }
 

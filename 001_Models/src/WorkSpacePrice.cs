@@ -43,5 +43,28 @@ namespace Models {
         public decimal PricePerUnit { get; set; }
 
         public DateTime EffectiveDate { get; set; }
+
+        /// <summary>
+        /// The bundle ("wsb-…") a per-bundle fee such as "User Fee" or "Stopped Instance" applies
+        /// to; null for rows that are not per bundle.
+        /// </summary>
+        [StringLength(50)]
+        public string BundleId { get; set; }
+
+        /// <summary>
+        /// Year and Month of a monthly pool price row, with its hourly compute rate and its
+        /// storage rates (per 10 GB home drive, per 80 GB root volume).
+        /// </summary>
+        public int Year { get; set; }
+        public int Month { get; set; }
+
+        [Precision(14, 5)]
+        public decimal PricePerHour { get; set; }
+
+        [Precision(14, 5)]
+        public decimal PricePerHomeDrive10Gb { get; set; }
+
+        [Precision(14, 5)]
+        public decimal PricePerRootVolume80Gb { get; set; }
     }
 }

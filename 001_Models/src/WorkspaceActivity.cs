@@ -31,6 +31,17 @@ namespace Models {
 
         [StringLength(50)]
         public string InstanceId { get; set; }
+
+        /// <summary>
+        /// The login address of the user's WorkSpace, set after the insert by
+        /// ActivityPostProcessor; null until then.
+        /// </summary>
+        [StringLength(50)]
+        public string LoginIpAddress { get; set; }
+
+        /// <summary>Where LoginIpAddress is ("City, Region, Country"), from the IP location cache.</summary>
+        [StringLength(250)]
+        public string Location { get; set; }
         public string TenantId { get; set; }
     }
 }

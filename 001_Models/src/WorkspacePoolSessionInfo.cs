@@ -19,6 +19,11 @@ namespace Models {
         public int? WorkspacePriceId { get; set; }
         public string AwsPoolId { get; set; }
         public string InstanceId { get; set; }
+        /// <summary>
+        /// Name of the computer (instance) the session ran on.
+        /// </summary>
+        [StringLength(100)]
+        public string ComputerName { get; set; }
         public string UserId { get; set; }
         public DateTime CreationDate { get; set; }
         public DateTime StartTime { get; set; }

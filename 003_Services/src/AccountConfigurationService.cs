@@ -25,7 +25,7 @@ namespace Services
         /// <summary>
         /// Master accounts get null credentials, so callers must handle null before using them.
         /// </summary>
-        public async Task<(bool isMasterAccountFlag, AWSCredentials credentials)> GetAccountConfiguration(string accountId)
+        public async Task<(bool mcaEnabled, AWSCredentials awsCrededentials)> GetAccountConfiguration(string accountId)
         {
             using var db = _contextFactory.CreateDbContext();
             var account = await db.AWSAccounts

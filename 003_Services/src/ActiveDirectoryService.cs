@@ -8,7 +8,6 @@ using Models;
 using Models.AD;
 using Models.Context;
 using Models.Dto;
-using Models.Json;
 using Services.AmazonWsm;
 using System.DirectoryServices.ActiveDirectory;
 using System.DirectoryServices.Protocols;
@@ -78,7 +77,7 @@ public class ActiveDirectoryService : IActiveDirectoryService
             var users = new Dictionary<string, UserPrincipalDto>();
 
 
-            var domainName = portalConfig.ADHost;
+            var domainName = portalConfig.PreferredDomain;
             _amazonCoreService.WriteToFile($@"AS196 Fetching Users From AD at {domainName} " + DateTime.Now);
 
 
@@ -389,7 +388,7 @@ public class ActiveDirectoryService : IActiveDirectoryService
         return members;
     }
     /// <summary>
-    /// Builds a KMS client for the region with up to 5 legacy-mode retries, including throttled
+    /// Builds a KMS client for the region with up to 5 standard-mode retries (SDK v4 has no legacy mode), including throttled
     /// calls. The master account keeps the ambient credentials; other accounts swap in assumed-role
     /// credentials.
     /// </summary>
@@ -399,7 +398,7 @@ public class ActiveDirectoryService : IActiveDirectoryService
         var clientConfig = new AmazonKeyManagementServiceConfig()
         {
             MaxErrorRetry = 5,
-            RetryMode = Amazon.Runtime.RequestRetryMode.Legacy,
+            RetryMode = Amazon.Runtime.RequestRetryMode.Standard,
             RegionEndpoint = Amazon.RegionEndpoint.GetBySystemName(region),
             ThrottleRetries = true,
 

@@ -18,6 +18,7 @@ using System.Linq;
 using System.Security.Cryptography;
 using System.Threading.Tasks;
 using static System.Collections.Specialized.BitVector32;
+using Directory = Models.Directory;
 
 namespace Services;
 

@@ -9,14 +9,10 @@ using Amazon.WorkSpaces.Model;
 using Amazon.Runtime;
 using Microsoft.AspNetCore.Mvc.Rendering;
 using Models.Dto;
-using Models.Extensions;
-using Models.CloudFormationTemplates;
 using Directory = Models.Directory;
 using Tag = Amazon.WorkSpaces.Model.Tag;
-using WorkSpacesCreateFile = Models.Dto.WorkSpacesCreateFile;
 using Amazon.ServiceQuotas;
 using Amazon.ServiceQuotas.Model;
-using Models.Dto.ServiceQuota;
 using Models;
 
 namespace Services;

@@ -3,14 +3,10 @@ using Amazon.DirectoryService.Model;
 using Amazon.WorkSpaces;
 using Amazon.WorkSpaces.Model;
 using Models.Dto;
-using Models.Ec2DataModels;
-using Models.Extensions;
 using System.Text.Json;
-using MessagingTemplates = Models.Settings.Templates;
 using Amazon.Pricing;
 using Amazon.Pricing.Model;
 using Amazon.CostExplorer.Model;
-using AWSCostExplorerService = Services.AWSCostExplorer.AWSCostExplorerService;
 
 namespace Services;
 

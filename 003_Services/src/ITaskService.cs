@@ -1,4 +1,3 @@
-using Models.Extensions;
 using Models;
 
 namespace Services;

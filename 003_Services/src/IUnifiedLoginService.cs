@@ -1,10 +1,8 @@
 using Models;
-using Models.Configuration;
 using Microsoft.AspNetCore.Identity;
 using System.DirectoryServices;
 using System.DirectoryServices.Protocols;
 using Microsoft.Extensions.Options;
-using Plugins.Traffic;
 
 namespace Services;
 

@@ -6,10 +6,8 @@ using Models.Dto;
 using Models.Filtering;
 using Models.Pagination;
 using System.Threading;
-using Models.Ec2DataModels;
 using Models.Workspace;
 using Models.WorkspaceAdvisor;
-using Models.Extensions;
 using Tag = Amazon.WorkSpaces.Model.Tag;
 using Models;
 
@@ -126,7 +124,7 @@ public interface IWorkspacesService
     /// <summary>
     /// Paged. Pass the NextToken from one call into the next while HasMore is true.
     /// </summary>
-    Task<(List<WorkSpaceDetails> Workspaces, string? NextToken, bool HasMore)> GetWorkspaces(int limit, string? nextToken);
+    Task<(List<WorkspaceDetails> Workspaces, string? NextToken, bool HasMore)> GetWorkspaces(int limit, string? nextToken);
 
     Task<List<DirectoryWorkspace>> GetWorkspacesByEmail(string email);
 
@@ -148,7 +146,7 @@ public interface IWorkspacesService
     /// <summary>
     /// Pages the same way as GetWorkspaces, using NextToken and HasMore.
     /// </summary>
-    Task<(List<WorkSpaceDetails> Workspaces, string? NextToken, bool HasMore)> GetWorkspacesOnLitigationHold(int limit, string? nextToken);
+    Task<(List<WorkspaceDetails> Workspaces, string? NextToken, bool HasMore)> GetWorkspacesOnLitigationHold(int limit, string? nextToken);
 
     Task<List<WorkspaceNoEmail>> GetWorkspacesNoEmail();
 

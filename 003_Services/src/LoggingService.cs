@@ -372,9 +372,9 @@ public class LoggingService : ILoggingService
             // If db logging fails write to file
             var path = AppDomain.CurrentDomain.BaseDirectory + "\\Logs";
 
-            if (!Directory.Exists(path))
+            if (!System.IO.Directory.Exists(path))
             {
-                Directory.CreateDirectory(path);
+                System.IO.Directory.CreateDirectory(path);
             }
 
             string filepath = AppDomain.CurrentDomain.BaseDirectory + "\\Logs\\ServiceLog_" + DateTime.Now.Date.ToShortDateString().Replace('/', '_') + ".txt";
@@ -427,6 +427,22 @@ public class LoggingService : ILoggingService
         var hash = sha.ComputeHash(bytes);
 
         return Convert.ToHexString(hash);
+    }
+
+    /// <summary>
+    /// Every log row dated within the filter's days (both inclusive) and, when one is chosen, of
+    /// the filter's severity, newest first; for the log download.
+    /// </summary>
+    public List<WsmLog> FetchLogsForRange(LogDataRequest request)
+    {
+        using WsmContext context = _contextFactory.CreateDbContext();
+        var logs = context.WsmLogs.Where(x => x.LogDateTime.Date >= request.Filter.FromDate.Date && x.LogDateTime.Date <= request.Filter.ToDate.Date);
+        if (request.Filter.LogType != null)
+        {
+            logs = logs.Where(x => x.Severity == request.Filter.LogType);
+        }
+
+        return logs.OrderByDescending(x => x.LogDateTime).ToList();
     }
 
     public WsmPaginatedResponse<AuditLogDto> GetFilteredOrderedAuditList(WorkspaceDataRequest request)

@@ -37,7 +37,7 @@ public class PostProvisioningProfileService : IPostProvisioningProfileService
             .ToListAsync(ct);
     }
 
-    public async Task<IReadOnlyList<(Guid Id, string Display)>> GetPackagesForPickerAsync(
+    public async Task<IReadOnlyList<(Guid Id, string Name)>> GetPackagesForPickerAsync(
         string accountId,
         CancellationToken ct = default)
     {

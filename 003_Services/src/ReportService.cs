@@ -3,7 +3,6 @@ using Models;
 using Models.Context;
 using Models.Dto;
 using Models.Dto.AnomalyDetection;
-using Models.Dto.DirectoryValidator;
 using Models.Enums;
 using Models.Filtering;
 using Models.Pagination;
@@ -429,8 +428,8 @@ namespace Services
 
             // The stored procedure's whole result is loaded, and all filtering, sorting and paging
             // below run in memory over that list.
-            var rows = await context.WorkspaceLatencyReportRows
-                .FromSqlInterpolated($"EXEC GetLatencyReport")
+            var rows = await context.Database
+                .SqlQuery<WorkspaceLatencyReportRowDto>($"EXEC GetLatencyReport")
                 .AsNoTracking()
                 .ToListAsync();
 
@@ -443,7 +442,7 @@ namespace Services
 
                 query = query.Where(x =>
                     (!string.IsNullOrWhiteSpace(x.Directory) && x.Directory.Contains(keyword, StringComparison.OrdinalIgnoreCase)) ||
-                    (!string.IsNullOrWhiteSpace(x.UserName) && x.UserName.Contains(keyword, StringComparison.OrdinalIgnoreCase)) ||
+                    (!string.IsNullOrWhiteSpace(x.Username) && x.Username.Contains(keyword, StringComparison.OrdinalIgnoreCase)) ||
                     (!string.IsNullOrWhiteSpace(x.OutOfHoursChosenIdealRegion) && x.OutOfHoursChosenIdealRegion.Contains(keyword, StringComparison.OrdinalIgnoreCase)) ||
                     (!string.IsNullOrWhiteSpace(x.Error) && x.Error.Contains(keyword, StringComparison.OrdinalIgnoreCase)) ||
                     (!string.IsNullOrWhiteSpace(x.WorkspaceId) && x.WorkspaceId.Contains(keyword, StringComparison.OrdinalIgnoreCase)) ||
@@ -492,8 +491,10 @@ namespace Services
 
             return new WsmPaginatedResponse<WorkspaceLatencyReportRowDto>()
             {
-                Collection = pagedItems,
-                Pagination = new Pagination.WsmPaginationInfo(pagedItems.Count, total, currentPage, pageSize)
+                Result = pagedItems,
+                RecordsDisplayed = pageSize,
+                PageNumber = currentPage,
+                TotalRecords = total
             };
         }
 

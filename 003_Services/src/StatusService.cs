@@ -9,6 +9,7 @@ using Services.AmazonWsm;
 using System;
 using System.Collections.Generic;
 using System.DirectoryServices.Protocols;
+using DirectoryResponse = Models.Status.DirectoryResponse;
 using System.Linq;
 using System.Net;
 using System.Threading;

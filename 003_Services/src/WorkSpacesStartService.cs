@@ -424,7 +424,7 @@ namespace Services
             // desktop already has the longer timeout when it starts.
             await BatchUpdateAutoStopTimeout(schedule, eligibleWorkSpaces.ToList());
             //loop through eligible workspaces in batches for starting
-            foreach (var batch in eligibleWorkSpaces.Batch(25))
+            foreach (var batch in eligibleWorkSpaces.Chunk(25))
             {
                 try
                 {

@@ -8,13 +8,10 @@ using Models.Context;
 using Models.Dto;
 using Models.Filtering;
 using Models.Pagination;
-using Models.Timestream;
 using NodaTime;
-using Provisioner;
 using Services.AmazonWsm;
 using Amazon.RDS;
 
-using Tag = Models.Tag;
 using Amazon.Pricing;
 using Amazon.WorkSpaces;
 using Amazon.AppStream;
@@ -217,28 +214,42 @@ public partial class WorkspacesPooledService : IWorkspacesPooledService
 
         var results = new WsmPaginatedResponse<WorkspacePoolLogDto>();
 
-        var logs = await DataProvider.GetFilteredOrderedWorkspacePoolLogList(request);
+        var logs = await GetPoolSessionLogs(request);
 
-        results.Data = logs.ToList();
+        results.Result = logs.ToList();
 
-        // The page data comes from DataProvider, while the total count is queried separately with
+        // The page data comes from GetPoolSessionLogs, while the total count is queried separately with
         // the same request.
         var count = _GetWorkspacePoolLogCount(db, request);
 
-        results.TotalRecordsCount = await count;
+        results.TotalRecords = await count;
 
         results.PageNumber = request.PageNumber;
 
-        results.PageSize = request.PageSize;
+        results.RecordsDisplayed = request.RecordsDisplayed;
 
         return results;
+    }
+
+    /// <summary>
+    /// Counts the pool sessions GetPoolSessionLogs returns for the same request: the same pool and
+    /// DateFrom filters, applied only when set.
+    /// </summary>
+    private static Task<int> _GetWorkspacePoolLogCount(WsmContext db, WorkSpacesPoolLogRequest request)
+    {
+        IQueryable<WorkspacePoolSessionInfo> query = db.WorkspacesPoolSessions;
+        if (request.Filter?.PoolId is not null)
+            query = query.Where(x => x.PoolId == request.Filter.PoolId.Value);
+        if (request.Filter?.DateFrom is not null)
+            query = query.Where(x => x.StartTime >= request.Filter.DateFrom.Value);
+        return query.CountAsync();
     }
 
     public async Task<List<WorkspacePoolLogDto>> GetWorkspacePoolLogsForExport(WorkSpacesPoolLogRequest request)
     {
         using var db = _contextFactory.CreateDbContext();
 
-        var results = (await DataProvider.GetFilteredOrderedWorkspacePoolLogList(request)).ToList();
+        var results = (await GetPoolSessionLogs(request)).ToList();
 
         return results;
     }

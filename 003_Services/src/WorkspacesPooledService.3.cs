@@ -12,7 +12,7 @@ namespace Services
         public async Task<Models.Dto.WorkspacePoolDto?> GetSpecificWorkspacePoolFromWeb(int poolId, int year, int month)
         {
             using var context = _contextFactory.CreateDbContext();
-            // Only non-BYOL rows; the pool's bundle picks one below by Wsb, the first match
+            // Only non-BYOL rows; the pool's bundle picks one below by BundleId, the first match
             // winning.
             var rdsList = context.WorkSpacePricing.Where(x => !x.Byol && x.BundleName == "User Fee").ToList();
             var stoppedInstanceList = context.WorkSpacePricing.Where(x => !x.Byol && x.BundleName == "Stopped Instance").ToList();
@@ -41,8 +41,8 @@ namespace Services
 
             // Null when no pool has this Id; a bundle with no price row gets 0.
             if (result != null){
-                result.RdsPrice = rdsList.FirstOrDefault(x => x.Wsb == result.BundleId)?.PricePerUnit ?? 0;
-                result.StoppedInstancePrice = stoppedInstanceList.FirstOrDefault(x => x.Wsb == result.BundleId)?.PricePerUnit ?? 0;
+                result.RdsPrice = rdsList.FirstOrDefault(x => x.BundleId == result.BundleId)?.PricePerUnit ?? 0;
+                result.StoppedInstancePrice = stoppedInstanceList.FirstOrDefault(x => x.BundleId == result.BundleId)?.PricePerUnit ?? 0;
             }
 
             return result;

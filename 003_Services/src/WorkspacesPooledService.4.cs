@@ -5,8 +5,6 @@ using System.Threading.Tasks;
 using Models;
 using Models.Context;
 using Models.Dto;
-using Models.Request;
-using Models.Response;
 using Newtonsoft.Json;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
@@ -52,7 +50,7 @@ namespace Services
                         ComputerName = stat.ComputeTypeName,
                         InstanceId = stat.InstanceId,
                         Issue = $"Root volume availability ({rootUsed:F2}%) below threshold ({volumeThreshold}%)",
-                        AlertType = WorkSpacePoolAlertType.RootVolume
+                        AlertType = AlertType.RootVolume
                     });
                 }
 
@@ -66,7 +64,7 @@ namespace Services
                         ComputerName = stat.ComputeTypeName,
                         InstanceId = stat.InstanceId,
                         Issue = $"User volume availability ({userUsed:F2}%) below threshold ({volumeThreshold}%)",
-                        AlertType = WorkSpacePoolAlertType.UserVolume
+                        AlertType = AlertType.UserVolume
                     });
                 }
             }
@@ -78,14 +76,14 @@ namespace Services
 		/// <param name="month">Target month (1-12)</param>
 		public async Task<List<WorkSpacePoolUserSessionUsuage>> GetWorkspacePoolUserSessionUsages(int poolId, int year, int month)
 		{
-			using (WsmContext db = new WsmContext())
+			using (WsmContext db = _contextFactory.CreateDbContext())
 			{
-				var pool = await db.WorkSpacePools.FirstOrDefaultAsync(p => p.Id == poolId);
+				var pool = await db.WorkspacePools.FirstOrDefaultAsync(p => p.Id == poolId);
 				if (pool == null)
 				{
 					throw new Exception("Pool not found.");
 				}
-				var priceData = await db.WorkSpacePrices.FirstOrDefaultAsync(x => x.Year == year && x.Month == month);
+				var priceData = await db.WorkSpacePricing.FirstOrDefaultAsync(x => x.Year == year && x.Month == month);
 				if (priceData == null)
 				{
 					throw new Exception("Workspace price not found for the specified month and year.");
@@ -133,18 +131,18 @@ namespace Services
 							ComputerName = session.ComputerName,
 							InstanceId = session.InstanceId,
 							StartDateTime = session.StartTime,
-							EndDateTime = session.EndTime,
+							EndDateTime = session.SessionEndedTime,
 							WorkingType = "Pooled"
 						};
 
 						// Compute-hours
-						if (session.EndTime.HasValue)
+						if (session.SessionEndedTime.HasValue)
 						{
-							var durationHours = (session.EndTime.Value - session.StartTime).TotalHours;
+							var durationHours = (session.SessionEndedTime.Value - session.StartTime).TotalHours;
 							// Partial hours round up, so 1.2 hours bills as 2.
 							session_usage.ComputeHours = Convert.ToInt32(Math.Ceiling(durationHours));
 						}
-						else if (session.Status != null && session.Status.Equals("connected", StringComparison.OrdinalIgnoreCase))
+						else if (session.ConnectionState != null && session.ConnectionState.Equals("connected", StringComparison.OrdinalIgnoreCase))
 						{
 							// Sessions that are still connected are measured up to the current
 							// local time.

@@ -5,7 +5,6 @@ using Microsoft.EntityFrameworkCore.ChangeTracking;
 using Microsoft.EntityFrameworkCore.Internal;
 using Microsoft.Extensions.Logging;
 using Models;
-using Models.Cache;
 using Models.Dto;
 using Models.Pools;
 using Newtonsoft.Json;

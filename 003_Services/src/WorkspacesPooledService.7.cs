@@ -9,18 +9,13 @@ using Microsoft.EntityFrameworkCore.Diagnostics;
 using Microsoft.EntityFrameworkCore.Internal;
 using Microsoft.Extensions.Primitives;
 using Models;
-using Models.Authorization;
 using Models.Context;
-using Models.DataMask;
 using Models.Dto;
 using Models.Filtering;
-using Models.SearchDto;
-using Models.WorkSpaces;
 using NodaTime;
 using Org.BouncyCastle.Asn1.Ocsp;
 using Org.BouncyCastle.Tls.Crypto;
 using PreMailer.Net;
-using Services.Core;
 using System;
 using System.CodeDom.Compiler;
 using System.Collections.Generic;
@@ -28,10 +23,7 @@ using System.IO;
 using System.Linq;
 using System.Net.NetworkInformation;
 using System.Threading.Tasks;
-using static Models.Filtering.WorkSpaceStartupMetricFilterRequest;
 using static System.Net.Mime.MediaTypeNames;
-using BaseResponse = Models.BaseResponse;
-using ProfileScope = Models.StorageProfile.ProfileScope;
 
 namespace Services;
 public partial class WorkspacesPooledService : IWorkspacesPooledService
@@ -212,6 +204,125 @@ public partial class WorkspacesPooledService : IWorkspacesPooledService
         }
 
         return content;
+    }
+
+    /// <summary>
+    /// Pool figures of the last 24 hours: each pool's state and capacity, the sessions started in
+    /// the window, their users by category, and those that ended before their expiry.
+    /// </summary>
+    private async Task<WorkspacesPoolsLast24HoursMetricInfo> GetLast24HoursPoolsMetricInfoAsync()
+    {
+        await using var db = _contextFactory.CreateDbContext();
+        var from = DateTime.Now.AddHours(-24);
+        var pools = await db.WorkspacePools.AsNoTracking().OrderBy(x => x.PoolName).ToListAsync();
+        var sessions = await db.WorkspacesPoolSessions.AsNoTracking().Where(x => x.StartTime >= from).ToListAsync();
+        var userFunctions = await GetPoolUserFunctions(db);
+        var result = new WorkspacesPoolsLast24HoursMetricInfo();
+
+        foreach (var pool in pools)
+        {
+            result.EnvironmentMetricInfos.Add(new PoolEnvironmentMetricInfo
+            {
+                Title = pool.PoolName,
+                Items = new List<PoolMetricItem>
+                {
+                    new PoolMetricItem { Name = "State", Result = pool.State },
+                    new PoolMetricItem { Name = "Desired Sessions", Result = pool.DesiredUserSessions.ToString() },
+                    new PoolMetricItem { Name = "Actual Sessions", Result = pool.ActualUserSessions.ToString() },
+                    new PoolMetricItem { Name = "Active Sessions", Result = pool.ActiveUserSessions.ToString() },
+                    new PoolMetricItem { Name = "Available Sessions", Result = pool.AvailableUserSessions.ToString() },
+                    new PoolMetricItem { Name = "Sessions Started", Result = sessions.Count(x => x.PoolId == pool.Id).ToString() }
+                }
+            });
+        }
+
+        var userIds = sessions.Select(x => x.UserId).Distinct().ToList();
+        result.TodayPoolSessions.Add(new PoolSessionMetric { MetricName = "Sessions Started", Volume = sessions.Count });
+        result.TodayPoolSessions.Add(new PoolSessionMetric { MetricName = "Sessions Open", Volume = sessions.Count(x => !x.SessionEndedTime.HasValue) });
+        result.TodayPoolSessions.Add(new PoolSessionMetric { MetricName = "Sessions Ended", Volume = sessions.Count(x => x.SessionEndedTime.HasValue) });
+        result.TodayPoolSessions.Add(new PoolSessionMetric { MetricName = "Unique Users", Volume = userIds.Count });
+
+        // A user's category is their pool user Function, compared without case or spaces, so
+        // "Power Test" and "powertest" are the same category.
+        var categories = userIds.Select(id => PoolUserCategory(userFunctions, id).Replace(" ", "").ToUpperInvariant()).ToList();
+        result.PoolSessionTodayUsersCategory.Add(new PoolSessionUsersCategory
+        {
+            TotalUser = userIds.Count,
+            TotalCoreUsers = categories.Count(x => x == "CORE"),
+            TotalPowerTestUsers = categories.Count(x => x == "POWERTEST"),
+            TotalCoreTestUsers = categories.Count(x => x == "CORETEST")
+        });
+
+        // A session ended early when it ended before its expiry. DISCONNECTED is the state the
+        // user leaves it in; any other last state (EXPIRED …) was set by the service.
+        result.EarlySessionEnded = sessions
+            .Where(x => x.SessionEndedTime.HasValue && x.SessionEndedTime.Value < x.ExpirationTime)
+            .GroupBy(x => new
+            {
+                Type = x.ConnectionState == "DISCONNECTED" ? EarlySessionType.User : EarlySessionType.Amazon,
+                Status = x.ConnectionState
+            })
+            .Select(g => new EarlySessionEndedInfo
+            {
+                Type = g.Key.Type,
+                Status = g.Key.Status,
+                Count = g.Count(),
+                Hours = g.Average(x => x.DurationHours)
+            })
+            .ToList();
+
+        return result;
+    }
+
+    /// <summary>
+    /// Pool sessions of the last 30 days: the count started on each day, oldest first, and the
+    /// count per category (the pool user's Function).
+    /// </summary>
+    private async Task<WorkspacesPoolsLast30DaysMetricInfo> GetLast30DaysPoolsMetricInfoAsync()
+    {
+        await using var db = _contextFactory.CreateDbContext();
+        var from = DateTime.Today.AddDays(-30);
+        var sessions = await db.WorkspacesPoolSessions.AsNoTracking()
+                               .Where(x => x.StartTime >= from)
+                               .Select(x => new { x.StartTime, x.UserId })
+                               .ToListAsync();
+        var userFunctions = await GetPoolUserFunctions(db);
+
+        return new WorkspacesPoolsLast30DaysMetricInfo
+        {
+            Last30PoolSessions = sessions.GroupBy(x => x.StartTime.Date)
+                                         .OrderBy(g => g.Key)
+                                         .Select(g => new PoolSessionMetric { MetricName = g.Key.ToString("dd/MM/yyyy"), Volume = g.Count() })
+                                         .ToList(),
+            SessionCategories = sessions.GroupBy(x => PoolUserCategory(userFunctions, x.UserId))
+                                        .OrderByDescending(g => g.Count())
+                                        .Select(g => new PoolSessionCategory { Name = g.Key, Count = g.Count() })
+                                        .ToList()
+        };
+    }
+
+    /// <summary>
+    /// Pool users' Function by Username (the sessions' UserId); the first user wins when a name
+    /// repeats.
+    /// </summary>
+    private static async Task<Dictionary<string, string>> GetPoolUserFunctions(WsmContext db)
+    {
+        return (await db.WorkspacesPoolUser.AsNoTracking()
+                        .Where(x => x.Username != null)
+                        .Select(x => new { x.Username, x.Function })
+                        .ToListAsync())
+               .GroupBy(x => x.Username)
+               .ToDictionary(g => g.Key, g => g.First().Function);
+    }
+
+    /// <summary>
+    /// The user's Function, or "Uncategorised" for an unknown user or an empty Function.
+    /// </summary>
+    private static string PoolUserCategory(Dictionary<string, string> userFunctions, string userId)
+    {
+        return userId != null && userFunctions.TryGetValue(userId, out var function) && !string.IsNullOrWhiteSpace(function)
+                   ? function.Trim()
+                   : "Uncategorised";
     }
 
     public async Task<List<WorkspacePoolLogDto>> GetPoolSessionLogs(WorkSpacesPoolLogRequest request)

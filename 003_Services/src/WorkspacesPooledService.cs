@@ -196,6 +196,19 @@ public partial class WorkspacesPooledService : IWorkspacesPooledService
     }
 
     /// <summary>
+    /// The pool's history snapshots in the month that starts at date, oldest first, so a day's
+    /// latest snapshot comes last.
+    /// </summary>
+    private async Task<List<WorkSpacePoolHistory>> GetHistoryItemsForPool(int poolId, DateTime date)
+    {
+        await using var db = _contextFactory.CreateDbContext();
+        return await db.WorkspacePoolHistory.AsNoTracking()
+                       .Where(x => x.PoolId == poolId && x.Date >= date && x.Date < date.AddMonths(1))
+                       .OrderBy(x => x.Date)
+                       .ToListAsync();
+    }
+
+    /// <summary>
     /// Builds per-day totals for the month from history snapshots, along with the pools that had
     /// sessions.
     /// </summary>
@@ -266,11 +279,11 @@ public partial class WorkspacesPooledService : IWorkspacesPooledService
         await using var db = _contextFactory.CreateDbContext();
         var result = new List<WorkSpacePoolUserSessionUsuage>();
         foreach (var group in (await db.WorkspacesPoolSessions.AsNoTracking()
-                                       .Include(x => x.WorkspacePool)
+                                       .Include(x => x.Pool)
                                        .Where(x => x.StartTime.Year == year
                                                    && x.StartTime.Month == month
-                                                   && x.WorkspacePool != null
-                                                   && x.WorkspacePool.Id == poolId
+                                                   && x.Pool != null
+                                                   && x.Pool.Id == poolId
                                                    && x.SessionEndedTime.HasValue
                                                    && x.DurationHours > 0)
                                        .Select(x => new

@@ -32,6 +32,7 @@ namespace Models.Context
         public DbSet<AppStreamApp> AppStreamApps { get; set; }
         public DbSet<AppStreamPrice> AppStreamPricing { get; set; }
         public DbSet<AppStreamSession> AppStreamSessions { get; set; }
+        public DbSet<AppStreamFleetProgram> AppStreamFleetPrograms { get; set; }
         public DbSet<AutoProvision> AutoProvision { get; set; }
         public DbSet<AutoProvisionDirectory> AutoProvisionDirectories { get; set; }
         public DbSet<AutoProvisionTag> AutoProvisionTags { get; set; }
@@ -86,6 +87,7 @@ namespace Models.Context
         public DbSet<WorkspaceCharge> WorkspaceCharges { get; set; }
         public DbSet<WorkSpacePool> WorkspacePools { get; set; }
         public DbSet<WorkSpacePoolHistory> WorkspacePoolHistory { get; set; }
+        public DbSet<WorkSpacePoolTag> WorkspacePoolTags { get; set; }
         public DbSet<WorkSpaceProcess> WorkspaceProcesses { get; set; }
         public DbSet<WorkspacePoolSessionInfo> WorkspacesPoolSessions { get; set; }
         public DbSet<WorkspacePoolSessionPeak> WorkspacesPoolSessionPeakCount { get; set; }
@@ -133,6 +135,7 @@ namespace Models.Context
         public DbSet<ApplicationUsageRunDay> ApplicationUsageRunDays => Set<ApplicationUsageRunDay>();
         public DbSet<ApplicationUsageRunProcess> ApplicationUsageRunProcesses => Set<ApplicationUsageRunProcess>();
         public DbSet<ApplicationCrashRecord> ApplicationCrashes => Set<ApplicationCrashRecord>();
+        public DbSet<ApplicationSessionHealth> ApplicationSessionHealth => Set<ApplicationSessionHealth>();
 
         #endregion
         #region "Ondel model configure"

@@ -19,7 +19,7 @@ public class AppStreamFleetStack
     /// <summary>
     /// Fleet and Stack are the AppStream model types from the AWS SDK.
     /// </summary>
-    public Amazon.AppStream.Model.Fleet Fleet { get; set; }
+    public global::Amazon.AppStream.Model.Fleet Fleet { get; set; }
     public Stack Stack { get; set; }
 
     public string Account { get; set; }

@@ -2,7 +2,7 @@ using System;
 
 namespace Models.Dto;
 
-public class ClientOverviewDto
+public class WorkspaceClientVersionSummaryDto
 {
     public string Account { get; set; }
 

@@ -9,5 +9,11 @@ namespace Models.Dto
         public string ComputerName { get; set; }
         public string InstanceId { get; set; }
         public string Issue { get; set; }
+
+        /// <summary>
+        /// The value the threshold function returned for the user (AlertResult.Result).
+        /// </summary>
+        public int Result { get; set; }
+        public AlertType AlertType { get; set; }
     }
 }

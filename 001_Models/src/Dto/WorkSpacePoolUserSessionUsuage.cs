@@ -33,5 +33,6 @@ namespace Models.Dto
         public int UserStorageHours { get; set; }
         public int RootStorageHours { get; set; }
         public decimal StorageCost { get; set; }
+        public List<AppStreamBundle> Bundles { get; set; }
     }
 }

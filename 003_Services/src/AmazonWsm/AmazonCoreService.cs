@@ -389,9 +389,9 @@ public class AmazonCoreService : IAmazonCoreService
             foreach (var region in regions)
             {
                 var clientConfig = new AmazonWorkSpacesConfig();
-                // The SDK itself retries each request up to 5 times in legacy mode, on top of any
+                // The SDK itself retries each request up to 5 times in standard mode (SDK v4 has no legacy mode), on top of any
                 // retry logic in callers.
-                clientConfig.RetryMode = RequestRetryMode.Legacy;
+                clientConfig.RetryMode = RequestRetryMode.Standard;
                 clientConfig.MaxErrorRetry = 5;
                 clientConfig.RegionEndpoint = RegionEndpoint.GetBySystemName(region);
                 var client = new AmazonWorkSpacesClient(clientConfig);
@@ -1013,7 +1013,7 @@ public class AmazonCoreService : IAmazonCoreService
         try
         {
             var path = AppDomain.CurrentDomain.BaseDirectory + "\\Logs";
-            if (!Directory.Exists(path)) Directory.CreateDirectory(path);
+            if (!System.IO.Directory.Exists(path)) System.IO.Directory.CreateDirectory(path);
 
             var filepath = AppDomain.CurrentDomain.BaseDirectory + "\\Logs\\ServiceLog_" +
                            DateTime.Now.Date.ToShortDateString().Replace('/', '_') + ".txt";

@@ -247,7 +247,7 @@ namespace Services.AmazonWsm
 
                                 }
                                 catch (Exception ex) {
-                                    _loggingService.CreateErrorLog($"Error syncing EC2 instance {local.InstanceId}", "AmazonEC2Service", "SyncEc2Instances", Models.LoggingSeverity.Error, ex, Models.LogSource.Script);
+                                    _loggingService.CreateErrorLog($"Error syncing EC2 instance {local.InstanceId}", "AmazonEC2Service", "SyncEc2Instances", Models.Enums.LoggingSeverity.Error, ex, Models.Enums.LogSource.Script);
                                 }
                             }
                         }

@@ -46,7 +46,7 @@ public class AmazonWorkspaceCommunicationService(
                 var today = DateTime.Today.AddSeconds(-1);
                 // Rows are grouped by user and then ordered by time. Times are formatted as
                 // strings, so the sheet shows them as text.
-                var dt = (await db.Activities
+                var dt = DataProcessing.ToDataTable(await db.Activities
                     .Where(x => x.ActivityTime >= yesterday && x.ActivityTime <= today)
                     .OrderBy(x => x.Username).ThenBy(x => x.ActivityTime).Select(x =>
                         new ActivityDto
@@ -57,7 +57,7 @@ public class AmazonWorkspaceCommunicationService(
                             ActivityDescription = x.Activity,
                             ActivityTime = x.ActivityTime.ToString("yyyy-MM-dd HH:mm:ss")
                         })
-                    .ToListAsync()).ToDataTable();
+                    .ToListAsync());
                 var excelFileName = "Activity.xlsx";
 
                 var sb = new StringBuilder();

@@ -7,7 +7,6 @@ using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Query;
 using Models;
-using Models.Amazon;
 using Models.Context;
 using Models.Dto;
 using Amazon.DirectoryService.Model;
@@ -575,13 +574,13 @@ public class AmazonWorkspaceDetailsService : IAmazonWorkspaceDetailsService
         // The three windows overlap. An open alert detected in the last hour is also counted in
         // the 24-hour and seven-day figures.
         stats.AnomalyLast7Days = await db.AnomalyAlerts
-            .Where(x => x.Status == AlertStatus.Open && x.DetectedUtc >= last7Days)
+            .Where(x => x.Status == AnomalyAlertStatus.Open && x.DetectedUtc >= last7Days)
             .CountAsync();
         stats.AnomalyLast24Hours = await db.AnomalyAlerts
-            .Where(x => x.Status == AlertStatus.Open && x.DetectedUtc >= last24Hours)
+            .Where(x => x.Status == AnomalyAlertStatus.Open && x.DetectedUtc >= last24Hours)
             .CountAsync();
         stats.AnomalyLastHour = await db.AnomalyAlerts
-            .Where(x => x.Status == AlertStatus.Open && x.DetectedUtc >= lastHour)
+            .Where(x => x.Status == AnomalyAlertStatus.Open && x.DetectedUtc >= lastHour)
             .CountAsync();
 
         var quotaMetrics = await db.ServiceQuotaMetrics.AsNoTracking().ToListAsync();

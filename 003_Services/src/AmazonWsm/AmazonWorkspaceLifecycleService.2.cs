@@ -161,7 +161,7 @@ namespace Services.AmazonWsm
             if (response.FailedRequests.Count >= 1)
             {
                 errorMessage = response.FailedRequests.FirstOrDefault().ErrorMessage;
-                _loggingService.CreateErrorLog($"Create WorkSpace failed for user {samaccount}: " + errorMessage, "UsersController", "CreateWorkspaceFromBundle");
+                _loggingService.CreateErrorLog($"Create WorkSpace failed for user {samaccount}: " + errorMessage, "UsersController", "CreateWorkspaceFromBundle", LoggingSeverity.Error);
                 using (var _context = _contextFactory.CreateDbContext())
                 {
                     var ss = FindUserbyUsername(samaccount, directoryid);
@@ -641,7 +641,7 @@ namespace Services.AmazonWsm
                             }
                             catch (Exception logEx)
                             {
-                                _loggingService.CreateLog("Auto Reboot", logEx.Message, ws.WorkSpId, ws.Username, "System", 3, "AmazonWorkspaceLifecycleService", "RebootWorkSpace");
+                                _loggingService.CreateLog("Auto Reboot", logEx.Message, ws.WorkSpId, ws.Username, "System", (LoggingSeverity)3, "AmazonWorkspaceLifecycleService", "RebootWorkSpace");
                             }
                             return describe.HttpStatusCode.ToString();
                         }

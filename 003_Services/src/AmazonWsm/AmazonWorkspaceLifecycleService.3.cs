@@ -28,22 +28,8 @@ namespace Services.AmazonWsm;
 /// Most failures are caught and reported here rather than thrown. The string results are either
 /// HTTP status names such as "OK" or fixed messages, and callers compare them as text.
 /// </summary>
-public class AmazonWorkspaceLifecycleService : IAmazonWorkspaceLifecycleService
+public partial class AmazonWorkspaceLifecycleService : IAmazonWorkspaceLifecycleService
 {
-    /// <summary>
-    /// This value is shared by all instances and limits the attempts in StartWorkspaceForReboot.
-    /// </summary>
-    public static int MaxRetries;
-    private readonly IAmazonClientFactory _amazonClientFactory;
-    private readonly IAmazonCoreService _amazonCoreService;
-    private readonly ICommunicationService _communicationService;
-    private readonly IDbContextFactory<WsmContext> _contextFactory;
-    private readonly IHttpContextAccessor _httpContextAccessor;
-    private readonly ILoggingService _loggingService;
-    private readonly ReportService _reportService;
-    private readonly Services.Entra.IGraphGroupService _graphGroupService;
-    private readonly IAmazonValidationService _amazonValidationService;
-    private readonly Services.Entra.IIntuneDeviceService _intuneDeviceService;
         public async Task<string> RebuildWorkspace(int id)
         {
             // With no HTTP context, as in background jobs, actions are attributed to "System".

@@ -82,7 +82,7 @@ namespace Services.AmazonWsm
 
               // Requests go out in groups of at most 25, the most one RebootWorkspaces call
               // accepts.
-              foreach (var batch in rebuildList.Batch(25))
+              foreach (var batch in rebuildList.Chunk(25))
               {
                 List<RebootRequest> rlist = new List<RebootRequest>();
 
@@ -173,7 +173,7 @@ namespace Services.AmazonWsm
             {
               List<DirectoryWorkspace> rebuildList = rebootList.Where((x) => x.Account == account && x.Region == region).ToList();
 
-              foreach (var batch in rebuildList.Batch(25))
+              foreach (var batch in rebuildList.Chunk(25))
               {
                 List<RebootRequest> rlist = new List<RebootRequest>();
 

@@ -39,7 +39,7 @@ namespace Services.AmazonWsm
             }
 
             _loggingService.CreateErrorLog($"Send email failed {workspace.Email} for WorkSpace {workspace.WorkSpId}",
-                "AmazonWorkspaceLifecycleService", "ResendWelcomeEmail");
+                "AmazonWorkspaceLifecycleService", "ResendWelcomeEmail", LoggingSeverity.Error);
             return false;
         }
 
@@ -53,7 +53,7 @@ namespace Services.AmazonWsm
 
             // This log entry is written before SaveChangesAsync, so it remains even if the save
             // fails.
-            _loggingService.CreateLog("LogEntra Join", $"{workspace.WorkSpId} {workspace.Username}");
+            _loggingService.CreateLog("LogEntra Join", $"{workspace.WorkSpId} {workspace.Username}", workspace.WorkSpId, workspace.Username, "System", LoggingSeverity.Info);
 
             // DateTime.Now stores the server's local time, not UTC.
             workspace.EntraJoin = DateTime.Now;
@@ -66,7 +66,7 @@ namespace Services.AmazonWsm
             using var db = await _contextFactory.CreateDbContextAsync();
             // Throws on no match or duplicates, as LogEntraJoin does.
             var workspace = await db.DirectoryWorkspaces.SingleAsync(x => x.DirectoryWorkspaceId == workspaceid);
-            _loggingService.CreateLog("LogIntuneEnrollment", $"{workspace.WorkSpId} {workspace.Username}");
+            _loggingService.CreateLog("LogIntuneEnrollment", $"{workspace.WorkSpId} {workspace.Username}", workspace.WorkSpId, workspace.Username, "System", LoggingSeverity.Info);
             workspace.IntuneEnrollment = DateTime.Now;
             await db.SaveChangesAsync();
         }

@@ -8,8 +8,6 @@ using Hangfire;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Graph;
 using Models;
-using ModelsEnums;
-using Services.BuildSystemServices;
 using Tag = Amazon.WorkSpaces.Model.Tag;
 
 namespace Services.AmazonWsm
@@ -151,7 +149,7 @@ namespace Services.AmazonWsm
                                         }
                                         catch (Exception dbEx)
                                         {
-                                            _loggingService.CreateErrorLog(dbEx.Message, nameof(AmazonWorkspaceService), nameof(AutoDeleteWorkSpaces), LoggingSeverity.Critical, dbEx);
+                                            _loggingService.CreateErrorLog(dbEx.Message, nameof(AmazonWorkspaceLifecycleService), nameof(AutoDeleteWorkSpaces), LoggingSeverity.Critical, dbEx);
                                         }
 
                                         _amazonCoreService.WriteToFile("WorkSpace " + taskToDeleteWorkSpace.workspaceid + $" is tagged to prevent Auto delete  {System.DateTime.Now.ToString()}");
@@ -208,7 +206,7 @@ namespace Services.AmazonWsm
                                             catch (Exception dbEx)
                                             {
                                                 _loggingService.CreateErrorLog(dbEx.Message, nameof(AmazonWorkspaceLifecycleService), nameof(AutoDeleteWorkSpaces), LoggingSeverity.Error, dbEx);
-                                                _loggingService.CreateErrorLog(dbEx.Message, nameof(AmazonWorkspaceService), nameof(AutoDeleteWorkSpaces), LoggingSeverity.Critical, dbEx);
+                                                _loggingService.CreateErrorLog(dbEx.Message, nameof(AmazonWorkspaceLifecycleService), nameof(AutoDeleteWorkSpaces), LoggingSeverity.Critical, dbEx);
                                             }
 
                                             _amazonCoreService.WriteToFile("WorkSpace " + taskToDeleteWorkSpace.workspaceid + " Last connected to on " + workSpace.LastConnect.Value.ToLongDateString() + " was Terminated after Safety Period  " + System.DateTime.Now.ToString());
@@ -308,7 +306,7 @@ namespace Services.AmazonWsm
                                 _amazonCoreService.WriteToFile("Error SS635 Unable to terminate workspace " + taskToDeleteWorkSpace.workspaceid + " " + ex.Message + " " + System.DateTime.Now.ToString());
                                 _loggingService.CreateErrorLog(
                                     $"Error terminating WorkSpace ({taskToDeleteWorkSpace.workspaceid}) during AutoDelete: {ex.Message}",
-                                    nameof(AmazonWorkspaceService),
+                                    nameof(AmazonWorkspaceLifecycleService),
                                     nameof(AutoDeleteWorkSpaces),
                                     LoggingSeverity.Critical,
                                     ex);

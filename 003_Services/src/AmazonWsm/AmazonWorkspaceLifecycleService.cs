@@ -91,7 +91,7 @@ public partial class AmazonWorkspaceLifecycleService : IAmazonWorkspaceLifecycle
                     // An empty caller name is recorded as "System".
                     if (string.IsNullOrEmpty(username)) username = "System";
                     _loggingService.CreateLog("Bulk Process", "Change to AlwaysOn", ws.WorkSpId, ws.Username, username,
-                        Models.LoggingSeverity.Info,
+                        Models.Enums.LoggingSeverity.Info,
                         "AmazonWorkspaceLifecycleService", "AlwaysOn");
                 }
             }
@@ -100,78 +100,6 @@ public partial class AmazonWorkspaceLifecycleService : IAmazonWorkspaceLifecycle
         {
             _amazonCoreService.WriteToFile("Error Changing Mode to AllwaysOn " + id + " " + r.Message + " " +
                                            DateTime.Now);
-        }
-    }
-
-    /// <summary>
-    /// Terminates suspended WorkSpaces past their deletion age. Each WorkSpace is handled in its
-    /// own try, so one failure does not stop the rest.
-    /// </summary>
-    public async Task AutoDeleteWorkSpaces()
-    {
-        // Captured once, so every row is compared against the same UTC instant.
-        var today = DateTime.UtcNow;
-        try
-        {
-            await using (var db = await _contextFactory.CreateDbContextAsync())
-            {
-                // Selects SUSPENDED WorkSpaces whose suspension is at least DeleteDays old.
-                // DateDiffDay counts day boundaries crossed, not full 24-hour periods. A WorkSpace
-                // suspended at 23:00 and checked at 01:00 the next day counts as 1.
-                var workspaces = await db.DirectoryWorkspaces
-                    .Where(ws => ws.State == "SUSPENDED"
-                                 && ws.SuspendedDate != null
-                                 && EF.Functions.DateDiffDay(ws.SuspendedDate.Value, today) >= ws.DeleteDays)
-                    .ToListAsync();
-
-                foreach (var ws in workspaces)
-                {
-                    try
-                    {
-                        var wsClient = await _amazonClientFactory.CreateWorkSpacesClient(ws.Account, ws.Region);
-                        var request = new TerminateWorkspacesRequest
-                        {
-                            TerminateWorkspaceRequests = new List<TerminateWorkspaceRequest>
-                            {
-                                new() { WorkspaceId = ws.WorkSpId }
-                            }
-                        };
-                        var response = await wsClient.TerminateWorkspacesAsync(request);
-                        // Pauses between terminate calls to spread the requests out. A value of 1
-                        // ms or less skips the pause. Thread.Sleep blocks the worker thread for
-                        // the whole wait.
-                        var jitter = _amazonCoreService.GetJitterValue();
-                        if (jitter > 1) Thread.Sleep(jitter);
-                        if (response.HttpStatusCode == HttpStatusCode.OK)
-                        {
-                            _loggingService.CreateLog("AutoDelete", $"Delete WorkSpace {ws.WorkSpId}", ws.WorkSpId, ws.Username,
-                                "System", Models.LoggingSeverity.Info, "AmazonWorkSpaceLifecycleService", "AutoDeleteWorkSpaces");
-                            _reportService.LogCreation(ws.WorkSpId, ws.Username, Models.Enums.WorkspaceHistoryAction.Terminate);
-                        }
-                        else
-                        {
-                            _loggingService.CreateLog("AutoDelete", $"Error deleting WorkSpace {ws.WorkSpId}", ws.WorkSpId, ws.Username,
-                                "System", Models.LoggingSeverity.Warning, "AmazonWorkSpaceLifecycleService", "AutoDeleteWorkSpaces");
-                        }
-                    }
-                    catch (Amazon.WorkSpaces.Model.ValidationException)
-                    {
-                        //Do nothing if in wrong state
-                    }
-                    catch (Exception e)
-                    {
-                        _loggingService.CreateErrorLog($"Error deleting WorkSpace {ws.WorkSpId}: {e.Message}", "AmazonWorkspaceLifecycleService", "AutoDeleteWorkSpaces",
-                            Models.LoggingSeverity.Warning, e);
-                    }
-                }
-            }
-        }
-        catch (Exception e)
-        {
-            _loggingService.CreateErrorLog($"Error running AutoDeleteWorkSpaces: {e.Message}", "AmazonWorkspaceLifecycleService", "AutoDeleteWorkSpaces",
-                Models.LoggingSeverity.Error, e);
-            _amazonCoreService.WriteToFile(
-                "Error running AutoDeleteWorkSpaces " + e.Message + " " + DateTime.Now);
         }
     }
 
@@ -241,7 +169,7 @@ public partial class AmazonWorkspaceLifecycleService : IAmazonWorkspaceLifecycle
         catch (Exception e)
         {
             _loggingService.CreateErrorLog(e.Message, "AmazonWorkspaceLifecycleService", "AutoReboot",
-                Models.LoggingSeverity.Critical, e);
+                Models.Enums.LoggingSeverity.Critical, e);
             _amazonCoreService.WriteToFile("AS5066 AutoReboot failed to complete " + e.Message + DateTime.Now);
         }
     }
@@ -270,14 +198,14 @@ public partial class AmazonWorkspaceLifecycleService : IAmazonWorkspaceLifecycle
                         Models.Enums.WorkspaceHistoryAction.ModeChange);
                     if (string.IsNullOrEmpty(username)) username = "System";
                     _loggingService.CreateLog("Bulk Process", "Change to AutoStop", ws.WorkSpId, ws.Username, username,
-                        Models.LoggingSeverity.Info,
+                        Models.Enums.LoggingSeverity.Info,
                         "AmazonWorkspaceLifecycleService", "AutoStop");
                 }
             }
         }
         catch (Exception r)
         {
-            _loggingService.CreateErrorLog(r.Message,"AmazonWorkspaceLifecycleService","AutoStop",Models.LoggingSeverity.Critical,r);
+            _loggingService.CreateErrorLog(r.Message,"AmazonWorkspaceLifecycleService","AutoStop",Models.Enums.LoggingSeverity.Critical,r);
             _amazonCoreService.WriteToFile($"Error Changing Mode to AutoStop {id} {r.Message} {DateTime.Now}");
         }
     }
@@ -353,7 +281,7 @@ public partial class AmazonWorkspaceLifecycleService : IAmazonWorkspaceLifecycle
         }
         catch (Exception e)
         {
-            _loggingService.CreateErrorLog($"Boot Move failed for WorkSpace ({workspace.WorkSpId} - {workspace.Username}): {e.Message}","AmazonWorkspaceLifecycleService","BootMoveWorkspace",Models.LoggingSeverity.Error,e);
+            _loggingService.CreateErrorLog($"Boot Move failed for WorkSpace ({workspace.WorkSpId} - {workspace.Username}): {e.Message}","AmazonWorkspaceLifecycleService","BootMoveWorkspace",Models.Enums.LoggingSeverity.Error,e);
             return "Bad Request";
         }
     }
@@ -386,7 +314,7 @@ public partial class AmazonWorkspaceLifecycleService : IAmazonWorkspaceLifecycle
                     catch (Exception rex)
                     {
                         _loggingService.CreateErrorLog(rex.Message, "AmazonWorkspaceService", "ChangeAutoStopTime",
-                            Models.LoggingSeverity.Error, rex);
+                            Models.Enums.LoggingSeverity.Error, rex);
                     }
                 }
             }
@@ -395,7 +323,7 @@ public partial class AmazonWorkspaceLifecycleService : IAmazonWorkspaceLifecycle
         {
             var ws = await db.DirectoryWorkspaces.FindAsync(id);
             _loggingService.CreateErrorLog(exc.Message + " - " + ws.WorkSpId, "AmazonWorkspaceService",
-                "ChangeAutoStopTime", Models.LoggingSeverity.Error, exc);
+                "ChangeAutoStopTime", Models.Enums.LoggingSeverity.Error, exc);
         }
     }
 
@@ -450,7 +378,7 @@ public partial class AmazonWorkspaceLifecycleService : IAmazonWorkspaceLifecycle
                             else
                             {
                                 _loggingService.CreateErrorLog(aex.Message, "AmazonWorkspaceLifecycleService",
-                                    "ChangeToAlwaysOn", Models.LoggingSeverity.Critical, aex);
+                                    "ChangeToAlwaysOn", Models.Enums.LoggingSeverity.Critical, aex);
                                 _amazonCoreService.WriteToFile("AWS API Not accepting requests AmazonServices 4726 " +
                                                                aex.Message + " " + DateTime.Now);
                                 return;
@@ -462,7 +390,7 @@ public partial class AmazonWorkspaceLifecycleService : IAmazonWorkspaceLifecycle
         catch (Exception ex)
         {
             _loggingService.CreateErrorLog(ex.Message, "AmazonWorkspaceLifecycleService", "ChangeToAlwaysOn",
-                Models.LoggingSeverity.Critical, ex);
+                Models.Enums.LoggingSeverity.Critical, ex);
         }
     }
 
@@ -525,7 +453,7 @@ public partial class AmazonWorkspaceLifecycleService : IAmazonWorkspaceLifecycle
         catch (Exception r)
         {
             _loggingService.CreateErrorLog(r.Message, "AmazonWorkspaceService", "ChangeToAutoStop",
-                Models.LoggingSeverity.Error, r);
+                Models.Enums.LoggingSeverity.Error, r);
         }
     }
 
@@ -556,7 +484,7 @@ public partial class AmazonWorkspaceLifecycleService : IAmazonWorkspaceLifecycle
                 {
                     if (string.IsNullOrEmpty(username)) username = "System";
                     _loggingService.CreateLog("Bulk Process", "Change Protocol", ws.WorkSpId, ws.Username, username,
-                        Models.LoggingSeverity.Info,
+                        Models.Enums.LoggingSeverity.Info,
                         "AmazonWorkspaceLifecycleService", "ChangeWorkSpaceProtocol");
                 }
             }
@@ -564,7 +492,7 @@ public partial class AmazonWorkspaceLifecycleService : IAmazonWorkspaceLifecycle
         catch (Exception r)
         {
             _loggingService.CreateErrorLog($"Error changing protocol for WorkSpace ({id}): {r.Message}",
-                "AmazonWorkspaceLifecycleService", "ChangeWorkSpaceProtocol",Models.LoggingSeverity.Error,r);
+                "AmazonWorkspaceLifecycleService", "ChangeWorkSpaceProtocol",Models.Enums.LoggingSeverity.Error,r);
             _amazonCoreService.WriteToFile("Error Changing Porotocol " + id + " " + r.Message + " " + DateTime.Now);
         }
     }
@@ -593,7 +521,7 @@ public partial class AmazonWorkspaceLifecycleService : IAmazonWorkspaceLifecycle
             var workspace = response.Workspaces?.FirstOrDefault();
             if (workspace == null)
             {
-                _loggingService.CreateLog("Change Compute Type", $"WorkSpace {ws.WorkSpId} not found", ws.WorkSpId, ws.Username, username, Models.LoggingSeverity.Critical, "AmazonWorkspaceLifecycleService", "ChangeWorkSpaceType");
+                _loggingService.CreateLog("Change Compute Type", $"WorkSpace {ws.WorkSpId} not found", ws.WorkSpId, ws.Username, username, Models.Enums.LoggingSeverity.Critical, "AmazonWorkspaceLifecycleService", "ChangeWorkSpaceType");
                 return $"WorkSpace {ws.WorkSpId} not found";
             }
 
@@ -603,7 +531,7 @@ public partial class AmazonWorkspaceLifecycleService : IAmazonWorkspaceLifecycle
             if (!string.Equals(currentState, "AVAILABLE", StringComparison.OrdinalIgnoreCase)
                 && !string.Equals(currentState, "STOPPED", StringComparison.OrdinalIgnoreCase))
             {
-                _loggingService.CreateLog("Change Compute Type", $"WorkSpace {ws.WorkSpId} Not available or stopped (Current state: {currentState})", ws.WorkSpId, ws.Username, username, Models.LoggingSeverity.Warning, "AmazonWorkspaceLifecycleService", "ChangeWorkSpaceType");
+                _loggingService.CreateLog("Change Compute Type", $"WorkSpace {ws.WorkSpId} Not available or stopped (Current state: {currentState})", ws.WorkSpId, ws.Username, username, Models.Enums.LoggingSeverity.Warning, "AmazonWorkspaceLifecycleService", "ChangeWorkSpaceType");
                 return $"WorkSpace {ws.WorkSpId} Not available or stopped (Current state: {currentState})";
             }
 
@@ -618,7 +546,7 @@ public partial class AmazonWorkspaceLifecycleService : IAmazonWorkspaceLifecycle
                 {
                     var timeLeft = TimeSpan.FromHours(Hours) - timeSince;
                     _loggingService.CreateLog("Change Compute Type", $"Cannot change compute type yet because WorkSpace '{ws.WorkSpId}' was provisioned {timeSince.TotalHours:F1} hours ago. " + $"AWS requires 6 hours after creation before compute type can be changed. " + $"Try again in approximately {timeLeft.Hours}h {timeLeft.Minutes}m.", ws.WorkSpId, ws.Username, username,
-                        Models.LoggingSeverity.Warning, "AmazonWorkspaceLifecycleService", "ChangeWorkSpaceType");
+                        Models.Enums.LoggingSeverity.Warning, "AmazonWorkspaceLifecycleService", "ChangeWorkSpaceType");
                     return $"Cannot change compute type yet because WorkSpace '{ws.WorkSpId}' was provisioned {timeSince.TotalHours:F1} hours ago. " + $"AWS requires 6 hours after creation before compute type can be changed. " + $"Try again in approximately {timeLeft.Hours}h {timeLeft.Minutes}m.";
                 }
             }
@@ -649,13 +577,13 @@ public partial class AmazonWorkspaceLifecycleService : IAmazonWorkspaceLifecycle
                 _loggingService.CreateLog("Change Compute Type",
                     $"User changed WorkSpace ({ws.WorkSpId}) Compute Type from {oldComputeType} to {type}",
                     ws.WorkSpId, ws.Username, username,
-                    Models.LoggingSeverity.Info,
+                    Models.Enums.LoggingSeverity.Info,
                     "AmazonWorkspaceLifecycleService", "ChangeWorkSpaceType");
                 return "Success";
             }
                 
             // A non-OK response leaves the stored record unchanged.
-            _loggingService.CreateLog("Change Compute Type",$"Error changing compute type on WorkSpace ({ws.WorkSpId}) Compute Type from {oldComputeType} to {type}",ws.WorkSpId, ws.Username, username,Models.LoggingSeverity.Critical,"AmazonWorkspaceLifecycleService","ChangeWorkSpaceType");
+            _loggingService.CreateLog("Change Compute Type",$"Error changing compute type on WorkSpace ({ws.WorkSpId}) Compute Type from {oldComputeType} to {type}",ws.WorkSpId, ws.Username, username,Models.Enums.LoggingSeverity.Critical,"AmazonWorkspaceLifecycleService","ChangeWorkSpaceType");
 
             return $"Error changing compte type on WorkSpace ({ws.WorkSpId}) Compute Type from {oldComputeType} to {type}";
         }
@@ -669,7 +597,7 @@ public partial class AmazonWorkspaceLifecycleService : IAmazonWorkspaceLifecycle
                 ws.AutoChangePending = false;
                 db.SaveChanges();
                 
-                _loggingService.CreateErrorLog($"User changed WorkSpace ({workspaceid}) Compute Type from {ws.ComputeTypeName} to {type}","AmazonWorkspaceLifecycleService" ,"ChangeWorkSpaceType", Models.LoggingSeverity.Info, r, Models.LogSource.System);
+                _loggingService.CreateErrorLog($"User changed WorkSpace ({workspaceid}) Compute Type from {ws.ComputeTypeName} to {type}","AmazonWorkspaceLifecycleService" ,"ChangeWorkSpaceType", Models.Enums.LoggingSeverity.Info, r, Models.Enums.LogSource.System);
 
             return "Error changing WorkSpace type: " + r.Message;
         }

@@ -7,7 +7,6 @@ using Amazon.WorkSpaces.Model;
 using Microsoft.EntityFrameworkCore;
 using Models;
 using Models.Context;
-using Models.ViewModels;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -142,11 +142,11 @@ public class AmazonWorkspaceTaggingService : IAmazonWorkspaceTaggingService
 
         if (master == false)
         {
-            // Accounts that are not the master are reached through an assumed role, with legacy
+            // Accounts that are not the master are reached through an assumed role, with standard
             // retry mode and up to 5 retries. This replaces the factory client created above.
             AmazonWorkSpacesConfig clientConfig = new()
             {
-                RetryMode = RequestRetryMode.Legacy,
+                RetryMode = RequestRetryMode.Standard,
                 MaxErrorRetry = 5,
                 RegionEndpoint = RegionEndpoint.GetBySystemName(region)
             };

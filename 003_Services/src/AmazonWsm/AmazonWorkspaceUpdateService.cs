@@ -298,7 +298,7 @@ namespace Services.AmazonWsm
                     var portalConfig = ctx.PortalConfiguration.FirstOrDefault();
                     // Ids go out in groups of 25, which keeps each request within the per-request
                     // id limit of the WorkSpaces describe calls.
-                    foreach (var w in ws.Batch(25))
+                    foreach (var w in ws.Chunk(25))
                         await UpdateConnectionStatusForWorkspaces(master, w, awsAccount, region, ctx);
                 }
             }
@@ -345,7 +345,7 @@ namespace Services.AmazonWsm
 
                 // The outer catch has no body, so a failure creating the client skips the batch
                 // without any log entry.
-                foreach (var workSpaces in ws.Batch(25))
+                foreach (var workSpaces in ws.Chunk(25))
                     try
                     {
                         var client = await _amazonClientFactory.CreateWorkSpacesClient(account, region);
@@ -455,7 +455,7 @@ namespace Services.AmazonWsm
 
                         using (var db = _contextFactory.CreateDbContext())
                         {
-                            foreach (var batch in ws.Batch(25))
+                            foreach (var batch in ws.Chunk(25))
                             {
                                 var workspaceIds = batch.Select(x => x.WorkSpId).ToList();
 

@@ -5,7 +5,6 @@ using Microsoft.EntityFrameworkCore;
 using Models;
 using Models.Context;
 using Services.AmazonWsm.Facades;
-using Services.Logging;
 
 namespace Services.AmazonWsm
 {

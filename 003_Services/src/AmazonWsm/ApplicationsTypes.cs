@@ -1,4 +1,5 @@
 using Amazon.AppStream.Model;
+using Fleet = Amazon.AppStream.Model.Fleet;
 using Microsoft.EntityFrameworkCore;
 using Models;
 using Models.ApplicationCrashes;

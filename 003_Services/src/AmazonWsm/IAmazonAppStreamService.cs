@@ -9,6 +9,7 @@ using Models.Dto;
 using Models.Dto.AppStream;
 using Models.Filtering;
 using Models.Pagination;
+using Fleet = Amazon.AppStream.Model.Fleet;
 using Image = Amazon.AppStream.Model.Image;
 
 #endregion

@@ -5,7 +5,6 @@ using System.Threading.Tasks;
 using System.Collections.Generic;
 using Amazon.WorkSpaces.Model;
 using Amazon.WorkSpaces;
-using Models.Amazon;
 using Models;
 using Models.Context;
 using System;

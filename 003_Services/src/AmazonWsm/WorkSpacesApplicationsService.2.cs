@@ -71,6 +71,75 @@ namespace Services.AmazonWsm
         }
 
         /// <summary>
+        /// Recorded sessions of one fleet that overlap a local-time window, optionally on one
+        /// instance, and the instances among them that in the same window also host sessions of
+        /// another fleet, account or region.
+        /// </summary>
+        private sealed record FleetScope(List<AppStreamSession> Sessions, HashSet<string> Ambiguous);
+
+        private async Task<FleetScope> FleetSessionScope(string account, string region, string fleet,
+            DateTime from, DateTime until, string? instanceId, CancellationToken ct)
+        {
+            // Start and expiry are stored as UTC and the ended time as local time, so each is
+            // compared with the window on its own clock.
+            var fromUtc = from.ToUniversalTime();
+            var untilUtc = until.ToUniversalTime();
+            await using var db = await _factory.CreateDbContextAsync(ct);
+            var overlapping = db.AppStreamSessions.AsNoTracking()
+                .Where(s => s.InstanceId != null && s.StartTime <= untilUtc && s.ExpirationTime > fromUtc &&
+                    (s.SessionEndedTime == null || s.SessionEndedTime >= from));
+            if (!string.IsNullOrWhiteSpace(instanceId))
+                overlapping = overlapping.Where(s => s.InstanceId == instanceId);
+            var sessions = await overlapping
+                .Where(s => s.Account == account && s.Region == region && s.FleetName == fleet)
+                .OrderBy(s => s.StartTime).ThenBy(s => s.Id)
+                .Take(FleetSessionLimit + 1).ToListAsync(ct);
+            if (sessions.Count > FleetSessionLimit) throw new FleetVisualiserLimitException();
+            var instances = sessions.Select(s => s.InstanceId).Distinct().ToList();
+            var ambiguous = await overlapping
+                .Where(s => instances.Contains(s.InstanceId) &&
+                    (s.Account != account || s.Region != region || s.FleetName != fleet))
+                .Select(s => s.InstanceId).Distinct().ToListAsync(ct);
+            return new FleetScope(sessions, ambiguous.ToHashSet(StringComparer.OrdinalIgnoreCase));
+        }
+
+        /// <summary>
+        /// One node per instance of the fleet that held a session in the last <paramref name="minutes"/>
+        /// minutes, with its session users and its CPU and memory trend from the samples of those
+        /// sessions. An ambiguous instance gets no samples, as in <see cref="FleetNodeDetails"/>.
+        /// </summary>
+        public async Task<object> FleetNodes(string account, string region, string fleet, int minutes, CancellationToken ct)
+        {
+            var until = DateTime.Now;
+            var from = until.AddMinutes(-minutes);
+            var scope = await FleetSessionScope(account, region, fleet, from, until, null, ct);
+            var instances = scope.Sessions.Select(s => s.InstanceId).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
+            var clear = instances.Where(i => !scope.Ambiguous.Contains(i)).ToList();
+            List<FleetNodeSample> samples = [];
+            if (clear.Count > 0)
+            {
+                await using var db = await _factory.CreateDbContextAsync(ct);
+                samples = await db.Stats.AsNoTracking()
+                    .Where(s => clear.Contains(s.InstanceId) && s.Updatetime >= from && s.Updatetime <= until)
+                    .OrderByDescending(s => s.Updatetime).ThenByDescending(s => s.id)
+                    .Select(s => new FleetNodeSample { InstanceId = s.InstanceId, Username = s.Username, Time = s.Updatetime, Id = s.id,
+                        PhysicalMemory = s.PhysicalMemory, Cpu = s.ProcessorInUse, Memory = s.MemoryInUse })
+                    .Take(FleetSampleLimit + 1).ToListAsync(ct);
+                if (samples.Count > FleetSampleLimit) throw new FleetVisualiserLimitException();
+            }
+            var nodes = instances.OrderBy(i => i, StringComparer.OrdinalIgnoreCase).Select(i =>
+            {
+                var onInstance = scope.Sessions.Where(s => string.Equals(s.InstanceId, i, StringComparison.OrdinalIgnoreCase)).ToList();
+                var users = onInstance.Select(s => s.UserId).Where(u => !string.IsNullOrWhiteSpace(u))
+                    .Distinct(StringComparer.OrdinalIgnoreCase).Count();
+                var rows = samples.Where(s => string.Equals(s.InstanceId, i, StringComparison.OrdinalIgnoreCase) &&
+                    FleetSampleMatches(onInstance, s.Username, s.Time));
+                return FleetVisualiserAggregation.BuildNode(i, users, rows, from, until, scope.Ambiguous.Contains(i));
+            }).ToList();
+            return new { fromUtc = FleetVisualiserAggregation.Utc(from), toUtc = FleetVisualiserAggregation.Utc(until), nodes };
+        }
+
+        /// <summary>
         /// A sample counts only if its trimmed username matches a session user, ignoring case, and
         /// its time falls from the session start up to, but not including, its expiry. Blank
         /// usernames never match. Session start and expiry are stored as UTC and converted to local

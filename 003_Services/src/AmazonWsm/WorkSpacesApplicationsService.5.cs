@@ -23,7 +23,7 @@ public partial class WorkSpacesApplicationsService
     /// </summary>
     /// <param name="request">Pagination settings (page number, records per page).</param>
     /// <param name="ct">Cancellation token.</param>
-    public async Task<WsmPaginatedResponse<AppStreamPricingDto>> GetAppStreamSessionPricing(PaginatedRequest request,
+    public async Task<WsmPaginatedResponse<AppStreamPricingDto>> GetAppStreamSessionPricing(PricingRequest request,
         CancellationToken ct)
     {
         var filter = request.Filter ?? new PricingFilterRequest();

@@ -1,5 +1,6 @@
 using Amazon.AppStream;
 using Amazon.AppStream.Model;
+using Fleet = Amazon.AppStream.Model.Fleet;
 using Amazon.CloudWatch.Model;
 using Amazon.CloudWatchLogs;
 using Amazon.CloudWatchLogs.Model;
@@ -29,8 +30,7 @@ public partial class WorkSpacesApplicationsService
 
     /// <summary>Local time-zone id, converted to its Windows id where possible.</summary>
     private static string SessionTimeZone() =>
-        TimeZoneInfo.Local.Id is { } id &&
-        TimeZoneInfo.TryConvertIanaIdToWindowsId(id, out var win) ? win : id;
+        TimeZoneInfo.TryConvertIanaIdToWindowsId(TimeZoneInfo.Local.Id, out var win) ? win : TimeZoneInfo.Local.Id;
 
     private static IQueryable<AppStreamSession> HistoryQuery(WsmContext db,
         DateTime from, DateTime until,
@@ -64,98 +64,51 @@ public partial class WorkSpacesApplicationsService
         string? fleet = null, string? userId = null, CancellationToken ct = default)
     {
         days = Math.Clamp(days, 1, 90);
-        using var db = await _factory.CreateDbContextAsync(ct);
-        var (_, accounts) = await KnownAccounts(db, ct);
-        var result = new ApplicationsUsageSummary { Days = days };
-        foreach (var code in accounts)
-        {
-            try
-            {
-                // Only one-day summary rows are read. Empty filters are ignored inside the query,
-                // and each account contributes at most its top 500 applications.
-                var part = await db.ApplicationsUsageSummaries
-                    .Where(s => s.AccountCode == code && s.IntervalDays == 1)
-                    .Where(s => string.IsNullOrWhiteSpace(search) || s.Application.Contains(search))
-                    .Where(s => string.IsNullOrWhiteSpace(account) || s.AccountCode == account)
-                    .Where(s => string.IsNullOrWhiteSpace(region) || s.Region == region)
-                    .Where(s => string.IsNullOrWhiteSpace(fleet) || s.FleetName == fleet)
-                    .Where(s => string.IsNullOrWhiteSpace(userId) || s.UserId == userId)
-                    .GroupBy(s => s.Application)
-                    .Select(g => new
-                    {
-                        Event = $"Application.{g.Key}.StreamStarted",
-                        Count = g.Sum(x => x.Value),
-                        LastStarted = g.Max(x => x.RecordedAt)
-                    })
-                    .Where(x => x.Count > 0)
-                    .OrderByDescending(x => x.Count)
-                    .Take(500)
-                    .ToListAsync(ct);
-
-                // The total sums only the rows returned for this account, so it is limited by the
-                // per-account cap of 500.
-                result.TotalStarts += part.Sum(p => p.Count);
-                foreach (var item in part)
-                {
-                    // Events are merged across accounts by name: counts add up and the latest
-                    // start time is kept.
-                    var row = result.Items.FirstOrDefault(x => x.Event == item.Event);
-                    if (row is null)
-                    {
-                        result.Items.Add(new ApplicationUsageMetric
-                        {
-                            Event = item.Event,
-                            Count = item.Count,
-                            LastSeen = item.LastStarted
-                        });
-                        continue;
-                    }
-                    row.Count += item.Count;
-                    if (!row.LastSeen.HasValue || item.LastStarted > row.LastSeen)
-                        row.LastSeen = item.LastStarted;
-                }
-            }
-            catch (OperationCanceledException)
-            {
-                // Cancellation is rethrown so it is not turned into an account warning.
-                throw;
-            }
-            catch (Exception x)
-            {
-                _logger.LogWarning(x,
-                    "Unable to read pre-aggregated application usage for {Account}",
-                    code);
-                result.Warnings.Add($"Application analytics incomplete for account {code}.");
-            }
-        }
-
-        // The warning is added whenever more than 100 distinct events were merged across all
-        // accounts.
-        if (result.Items.Count > 100)
-            result.Warnings.Add("Only the first 100 distinct events are displayed.");
+        // The window is the one the session history uses: midnight (days - 1) days ago until now,
+        // and the same filters pick the sessions whose agent-reported usage is counted.
+        var until = DateTime.UtcNow;
+        var from = until.Date.AddDays(1 - days);
+        await using var db = await _factory.CreateDbContextAsync(ct);
+        var sessions = HistoryQuery(db, from, until, search, account, region, fleet, userId);
+        var result = await GetApplicationUsageAsync(UsageRows(db, sessions), 1, 10, ct);
+        result.Days = days;
+        result.WindowStartUtc = from;
         return result;
     }
 
-    public Task<ApplicationsUsageSummary> SessionApplicationUsage(AppStreamSession session,
-        int page = 1, CancellationToken ct = default) =>
-        SummariseUsage(HistoryQuery(session.Id, s => s.Agent.SessionId == session.SessionId),
-            page, 12, ct);
-
-    private static Task<ApplicationsUsageSummary> SummariseUsage(
-        IQueryable<UsageRow> rows, int page, int pageSize, CancellationToken ct)
+    public async Task<ApplicationsUsageSummary> SessionApplicationUsage(AppStreamSession session,
+        int page = 1, CancellationToken ct = default)
     {
-        // Only keys that are exactly "Application" or start with "Application." are counted.
-        var query = rows.Where(s =>
-            s.Easygid.Name == "Application" &&
-            (s.Key == "Application" || s.Key.StartsWith("Application.")));
-        return PageMetrics(
-            query.Select(s => new { s.Key, s.Value, s.Unit, s.SeriesName, s.RecordedAt }),
-            s => s.Key, s => s.Key,
-            s => (long)Math.Round(s.Value, MidpointRounding.AwayFromZero),
-            s => s.Unit, s => s.SeriesName, s => s.RecordedAt,
-            ApplicationsUsageMetric.Business.Key,
-            page, pageSize, orderByCount: false, ct);
+        await using var db = await _factory.CreateDbContextAsync(ct);
+        // Matched on the session's own values rather than its stored row, so a live session that
+        // is not stored yet is summarised as well.
+        var rows = db.ApplicationUsageRunProcesses.AsNoTracking()
+            .Where(p => p.RunDay.InstanceId == session.InstanceId && p.RunDay.Username == session.UserId &&
+                p.RunDay.AgentStartedUtc >= session.StartTime && p.RunDay.AgentStartedUtc < session.ExpirationTime)
+            .Select(p => new UsageRow
+            {
+                ProcessName = p.ProcessName, Username = p.RunDay.Username, FocusSeconds = p.FocusSeconds,
+                Account = session.Account, Region = session.Region, SessionId = session.SessionId,
+                ReceivedUtc = p.RunDay.ReceivedUtc, UsageDate = p.UsageDate
+            });
+        return await GetApplicationUsageAsync(rows, page, 12, ct);
     }
+
+    /// <summary>
+    /// Agent-reported focus time per process, joined to the sessions it was captured in: an agent
+    /// run belongs to the session of the same instance and user that was open when the run began.
+    /// </summary>
+    private static IQueryable<UsageRow> UsageRows(WsmContext db, IQueryable<AppStreamSession> sessions) =>
+        from p in db.ApplicationUsageRunProcesses.AsNoTracking()
+        join s in sessions on new { p.RunDay.InstanceId, User = p.RunDay.Username }
+            equals new { s.InstanceId, User = s.UserId }
+        where p.RunDay.AgentStartedUtc >= s.StartTime && p.RunDay.AgentStartedUtc < s.ExpirationTime
+        select new UsageRow
+        {
+            ProcessName = p.ProcessName, Username = p.RunDay.Username, FocusSeconds = p.FocusSeconds,
+            Account = s.Account, Region = s.Region, SessionId = s.SessionId,
+            ReceivedUtc = p.RunDay.ReceivedUtc, UsageDate = p.UsageDate
+        };
 
     public async Task<HashSet<int>> SessionsWithCrashes(IEnumerable<int> sessionIds,
         CancellationToken ct = default)
@@ -165,40 +118,11 @@ public partial class WorkSpacesApplicationsService
         var ids = sessionIds.Distinct().Take(500).ToArray();
         if (ids.Length == 0) return [];
         using var db = await _factory.CreateDbContextAsync(ct);
-        return (await db.ApplicationsCrashStatuses.Where(s => ids.Contains(s.AppStreamSession.Id))
-            .Select(s => s.AppStreamSession.Id).ToListAsync(ct)).ToHashSet();
-    }
-
-    public async Task<ApplicationsCrashes> SessionCrashes(AppStreamSession session,
-        int page = 1, CancellationToken ct = default)
-    {
-        var pageSize = 8;
-        using var db = await _factory.CreateDbContextAsync(ct);
-        // When no crash status has been recorded, the reported status falls back to the analytics
-        // service's default check status.
-        var latest = await db.ApplicationsCrashStatuses
-            .Where(s => s.AppStreamSession.Id == session.Id)
-            .OrderByDescending(s => s.ObservedAtUtc)
-            .FirstOrDefaultAsync(ct);
-        var query = HistoryQuery(session.Id, s => s.Agent.SessionId == session.SessionId);
-        var result = await PageMetrics(query
-                .Where(s => s.Easygid.Name == "Application" && s.Key.StartsWith("ApplicationCrash."))
-                .Select(s => new { s.Key, s.Value, s.Unit, s.SeriesName, s.RecordedAt }),
-            s => s.Key.Split('.').ElementAtOrDefault(2) ?? s.Key,
-            s => s.Key.Split('.').ElementAtOrDefault(1) ?? s.Key,
-            s => (long)Math.Round(s.Value, MidpointRounding.AwayFromZero),
-            s => s.Unit, s => s.SeriesName, s => s.RecordedAt,
-            null, page, pageSize,
-            orderByCount: true, ct);
-        return new ApplicationsCrashes
-        {
-            Status = latest?.Status ?? AppStreamSessionAnalyticsService.CrashCountCheckStatus,
-            Error = latest?.ErrorMessage,
-            CheckedUtc = latest?.ObservedAtUtc,
-            Total = result.Total,
-            Page = result.Page,
-            Items = result.Items
-        };
+        // A session has crashes when a crash of its instance and user began inside its window.
+        return (await db.AppStreamSessions.AsNoTracking().Where(s => ids.Contains(s.Id) &&
+                db.ApplicationCrashes.Any(c => c.InstanceId == s.InstanceId && c.Username == s.UserId &&
+                    c.FirstEventUtc >= s.StartTime && c.FirstEventUtc < s.ExpirationTime))
+            .Select(s => s.Id).ToListAsync(ct)).ToHashSet();
     }
 
     public WorkSpacesApplicationsService(IDbContextFactory<WsmContext> factory,
@@ -369,134 +293,11 @@ public partial class WorkSpacesApplicationsService
         }
     }
 
-    public async Task<ApplicationsHistory> History(int days, int page, string? search,
-        string? account, string? region, string? fleet, string? userId, CancellationToken ct)
-    {
-        days = Math.Clamp(days, 1, 31);
-        const int pageSize = 25;
-        var until = DateTime.UtcNow;
-        var from = until.AddDays(-days);
-        using var db = await _factory.CreateDbContextAsync(ct);
-        var query = HistoryQuery(db, from, until, search, account, region, fleet, userId);
-        // One extra row is read so the caller can tell that the window held more than
-        // FleetSessionLimit sessions without counting them all.
-        var bounded = await query.OrderByDescending(s => s.StartTime)
-            .Take(FleetSessionLimit + 1).ToListAsync(ct);
-        var clipped = bounded.Count > FleetSessionLimit;
-        IEnumerable<AppStreamSession> sessions = bounded.Take(FleetSessionLimit);
-        var list = sessions.ToList();
-        return new ApplicationsHistory
-        {
-            Total = list.Count,
-            Page = Math.Clamp(page, 1, Math.Max(1, (int)Math.Ceiling(list.Count / (double)pageSize))),
-            WindowStart = from,
-            WindowEnd = until,
-            Truncated = clipped,
-            Sessions = list
-                .Skip((Math.Clamp(page, 1, Math.Max(1,
-                    (int)Math.Ceiling(list.Count / (double)pageSize))) - 1) * pageSize)
-                .Take(pageSize).ToList()
-        };
-    }
-
     public async Task<AppStreamSession?> Session(int id, CancellationToken ct)
     {
         await using var db1 = await _factory.CreateDbContextAsync(ct);
         return await db1.AppStreamSessions.AsNoTracking()
             .FirstOrDefaultAsync(x => x.Id == id, ct);
-    }
-
-    public async Task<ApplicationsCosts> Costs(CancellationToken ct)
-    {
-        const string cacheKey = "WorkSpacesApplications.Costs";
-        if (_cache.TryGetValue(cacheKey, out ApplicationsCosts? cached)) return cached!;
-
-        var result = new ApplicationsCosts();
-        try
-        {
-            using var db = await _factory.CreateDbContextAsync(ct);
-            var (_, accounts) = await KnownAccounts(db, ct);
-            // Cost Explorer treats End as exclusive, so this interval covers only the single day
-            // held in today.
-            var (_, today) = Period(DateTime.UtcNow);
-
-            bool anyData = false;
-            foreach (var accountId in accounts)
-            {
-                ct.ThrowIfCancellationRequested();
-                try
-                {
-                    var client = await _clients.CreateCostClient(accountId);
-                    decimal total = 0;
-                    string? nextToken = null;
-                    do
-                    {
-                        var response = await client.GetCostAndUsageAsync(new Amazon.CostExplorer.Model.GetCostAndUsageRequest
-                        {
-                            TimePeriod = new Amazon.CostExplorer.Model.DateInterval
-                            {
-                                Start = today.ToString("yyyy-MM-dd"),
-                                End = today.AddDays(1).ToString("yyyy-MM-dd")
-                            },
-                            Granularity = Amazon.CostExplorer.Granularity.MONTHLY,
-                            Metrics = new List<string> { "UnblendedCost" },
-                            GroupBy = new List<Amazon.CostExplorer.Model.GroupDefinition>
-                            {
-                                new() { Type = Amazon.CostExplorer.GroupDefinitionType.DIMENSION, Key = "SERVICE" }
-                            },
-                            Filter = AppStreamRelevantServices,
-                            NextPageToken = nextToken
-                        }, ct);
-
-                        foreach (var item in response.ResultsByTime.SelectMany(r => r.Groups ?? []))
-                        {
-                            var service = item.Keys is { Count: > 0 } keys ? keys[0] : "Unknown";
-                            // Amounts are parsed with the invariant culture because the API
-                            // returns them as strings with a dot decimal separator. Amounts that
-                            // are missing or cannot be parsed count as 0 and are skipped.
-                            var amount = decimal.TryParse(
-                                item.Metrics?.GetValueOrDefault("UnblendedCost")?.Amount,
-                                System.Globalization.NumberStyles.Float,
-                                System.Globalization.CultureInfo.InvariantCulture, out var d) ? d : 0;
-                            if (amount == 0) continue;
-                            total += amount;
-                        }
-                        nextToken = response.NextPageToken;
-                    } while (nextToken is not null);
-
-                    // Accounts with no spend are left out of the list and do not count as data for
-                    // caching.
-                    if (total == 0) continue;
-                    anyData = true;
-
-                    result.Accounts.Add(new ApplicationsCosts.AccountCost(accountId));
-                    result.TotalSpend += total;
-                }
-                catch (OperationCanceledException) { throw; }
-                catch (Exception ex)
-                {
-                    // An account that is not a linked account is expected here and is logged only
-                    // at debug level, without a user-facing warning.
-                    if (AwsClientErrors.IsLinkedAccountMissing(ex))
-                        _logger.LogDebug("Actual cost: account {Account} is not a linked account", accountId);
-                    else
-                    {
-                        _logger.LogWarning(ex, "Actual cost unavailable for account {Account}", accountId);
-                        result.Warnings.Add($"Actual cost unavailable for account {accountId}.");
-                    }
-                }
-            }
-            // The result is cached only when at least one account reported spend. An all-zero or
-            // fully failed result is queried again on the next call rather than being held.
-            if (anyData) _cache.Set(cacheKey, result, TimeSpan.FromSeconds(CostCacheSeconds));
-        }
-        catch (OperationCanceledException) { throw; }
-        catch (Exception ex)
-        {
-            _logger.LogWarning(ex, "Actual cost calculation failed");
-            result.Warnings.Add("Actual cost calculation is temporarily unavailable.");
-        }
-        return result;
     }
 
     /// <summary>
@@ -635,99 +436,5 @@ public partial class WorkSpacesApplicationsService
             .Take(pageSize)
             .ToListAsync(ct);
         return result;
-    }
-
-    public async Task<ApplicationsUserCost> UserCost(Models.AppStreamSession? session,
-        int days, CancellationToken ct)
-    {
-        days = Math.Clamp(days, 1, 30);
-        // The checks run in order and the first one that matches gives the reason, so a missing
-        // session is reported before any field check.
-        string? reason;
-        if (session is null)
-            reason = "The session is no longer available.";
-        else if (string.IsNullOrWhiteSpace(session.InstanceId))
-            reason = "The session does not have an EC2 instance ID.";
-        else if (string.IsNullOrWhiteSpace(session.UserId))
-            reason = "The session does not have a user ID.";
-        else if (session.Account != ApplicationsCostCaptureService.AccountId ||
-            session.Region != ApplicationsCostCaptureService.Region || session.FleetName !=
-            ApplicationsCostCaptureService.FleetName)
-            reason = "The automatic forecast is configured only for the managed fleet.";
-        else if (session.EndTime <= session.StartTime)
-            reason = "The session has not ended.";
-        else if (Regex.IsMatch(session.UserId, "^cs4res\\d{7}(?:-\\d+)?$",
-            RegexOptions.IgnoreCase | RegexOptions.CultureInvariant))
-            reason = "Provisional or ambiguous CS4Res identity is not used for costing.";
-        else
-            reason = null;
-        if (reason is not null)
-        {
-            return new ApplicationsUserCost
-            {
-                Reason = $"{reason} This forecast uses this session, its product usage and settings — not an actual bill."
-            };
-        }
-        // session and its UserId are non-null here because every null or blank case set a reason
-        // above.
-        var mapping = await _accounting.MappingForAsync(session!.UserId!, DateTime.UtcNow, ct);
-        if (mapping.Status == CenterMappingStatus.Resolved)
-        {
-            try
-            {
-                var selected = await _accounting.ProjectAsync(session!.FleetName, session.UserId!,
-                    session!.StartTime, session.EndTime, days, ct);
-                var actual = await _billing.ActualAsync(session!.StartTime, session.EndTime,
-                    $"SelectedBillingScenario-{AppStreamAccountingService.MethodologyVersion}",
-                    $"SelectedPricingScenario-{AppStreamAccountingService.MethodologyVersion}",
-                    $"BusinessUnitActualBillingTotals-{BillingAllocationService.MethodologyVersion}",
-                    ct);
-                // Actual billing replaces only the per-second rate, and only when the actual
-                // source is ready, both scenario keys match ordinally, and this user's center has
-                // positive cost and units. For example, an actual cost of 360 over 7200 units
-                // gives a PerSecond of 0.05.
-                var effective = actual is { ReadyOrActualSource: true } &&
-                    string.Equals(actual.BillingScenarioKey, selected.BillingScenarioKey, StringComparison.Ordinal) &&
-                    string.Equals(actual.PricingScenarioKey, selected.PricingScenarioKey, StringComparison.Ordinal) &&
-                    actual.Centers.FirstOrDefault(x => x.CenterNumber == mapping.CenterNumber) is { ActualCost: > 0 and var actualTotal, BillableUnits: > 0 and var units } row
-                        ? selected with { Source = "Final" + (string.IsNullOrWhiteSpace(selected.Source) ? "" : " · " +
-                            selected.Source!.Replace(".final", "", StringComparison.OrdinalIgnoreCase)),
-                            PerSecond = actualTotal / units }
-                        : selected;
-                return new ApplicationsUserCost
-                {
-                    PerSecond = effective.PerSecond,
-                    DailyProjection = effective.DailyProjection,
-                    DailyActiveUsers = effective.DailyActiveUsers,
-                    AllRunningSelectedSize = effective.AllRunningSelectedSize,
-                    AllRunningStandardSize = effective.AllRunningStandardSize,
-                    AverageRunningSelectedSize = effective.AverageRunningSelectedSize,
-                    AverageRunningStandardSize = effective.AverageRunningStandardSize,
-                    Source = effective.Source
-                };
-            }
-            catch (OperationCanceledException) { throw; }
-            catch (Exception ex) { _logger.LogWarning(ex, "Console-equivalent AppStream forecast failed for {Session}", session.Id); }
-        }
-        // This path also serves users whose center mapping did not resolve.
-        var capture = await _costCapture.CaptureAsync(session.FleetName, session.UserId!,
-            session.StartTime, session.EndTime, days, ct);
-        return new ApplicationsUserCost
-        {
-            PerSecond = capture.PerSecond,
-            DailyProjection = capture.DailyProjection,
-            DailyActiveUsers = capture.DailyActiveUsers,
-            AllRunningSelectedSize = capture.AllRunningSelectedSize,
-            AllRunningStandardSize = capture.AllRunningStandardSize,
-            AverageRunningSelectedSize = capture.AverageRunningSelectedSize,
-            AverageRunningStandardSize = capture.AverageRunningStandardSize,
-            Source = capture.Source == "Automatic selected/published original AppStream prices" &&
-                     string.Equals(mapping.Status, CenterMappingStatus.Ambiguous, StringComparison.Ordinal)
-                ? "Ambiguous identity · automatic raw forecast (not actual bill)"
-                : "Not certified actual · configured selected rates on raw product usage",
-            Reason = capture.Source == "Current published original AppStream prices"
-                ? null : (capture.Passed ? $"No ready/actual billing scenario for {capture.Month}; estimated from product usage and settings, not actual bill."
-                    : capture.Failure ?? "Available outside AWS reconciliation tolerance.")
-        };
     }
 }

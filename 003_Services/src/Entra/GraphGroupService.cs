@@ -4,7 +4,6 @@ using Microsoft.Graph;
 using Microsoft.Graph.Groups.Item.Members;
 using Microsoft.Graph.Models;
 using Microsoft.Graph.Users;
-using Microsoft.Graph.Users.Item.RegisteredDevices.Ref;
 using Microsoft.Kiota.Abstractions;
 using Microsoft.Kiota.Abstractions.Authentication;
 using Models;

@@ -1,4 +1,5 @@
 using System.Reflection;
+using Services.AmazonWsm.Facades;
 
 namespace Services.RateException;
 

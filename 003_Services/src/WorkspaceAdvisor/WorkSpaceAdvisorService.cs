@@ -135,21 +135,21 @@ public sealed class WorkSpaceAdvisorService : IWorkSpaceAdvisorService
         if (hasCpuIssue && AdvisorRuleHelpers.TryGet(metrics, "CPUUsage", out var cpu))
         {
             windows.AddRange(_spikeWindowService.FindSpikeWindows(
-                metric: cpu,
+                series: cpu,
                 category: AdvisorIssueCategory.CpuLoad,
                 threshold: _options.CpuHighPercent,
-                pre: TimeSpan.FromMinutes(15),
-                post: TimeSpan.FromMinutes(10)));
+                mergeGap: TimeSpan.FromMinutes(15),
+                buffer: TimeSpan.FromMinutes(10)));
         }
 
         if (hasMemoryIssue && AdvisorRuleHelpers.TryGet(metrics, "MemoryUsage", out var memory))
         {
             windows.AddRange(_spikeWindowService.FindSpikeWindows(
-                metric: memory,
+                series: memory,
                 category: AdvisorIssueCategory.MemoryPressure,
                 threshold: _options.MemoryHighPercent,
-                pre: TimeSpan.FromMinutes(15),
-                post: TimeSpan.FromMinutes(10)));
+                mergeGap: TimeSpan.FromMinutes(15),
+                buffer: TimeSpan.FromMinutes(10)));
         }
 
         return windows;

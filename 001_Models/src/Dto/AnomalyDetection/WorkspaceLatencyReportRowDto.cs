@@ -34,5 +34,27 @@ namespace Models.Dto.AnomalyDetection
 		public string Account { get; set; }
 
 		public string Country { get; set; }
+
+		// Columns of the GetLatencyReport procedure that ReportService.GetLatencyReport filters
+		// and sorts on.
+		public string Directory { get; set; }
+
+		public string Error { get; set; }
+
+		public bool Enabled { get; set; }
+
+		public bool EnabledMode { get; set; }
+
+		/// <summary>Latency in the WorkSpace's own region (the "primary_latency" sort).</summary>
+		public double? InRegionLatency { get; set; }
+
+		/// <summary>The "latency_overhead" sort, also the default one.</summary>
+		public double? LatencyOverhead { get; set; }
+
+		public bool OutOfHoursEnabled { get; set; }
+
+		public string OutOfHoursChosenIdealRegion { get; set; }
+
+		public string OutOfHoursLastSwitchSource { get; set; }
 	}
 }

@@ -3,7 +3,6 @@ using System.Linq;
 using Amazon;
 using Amazon.Pricing;
 using Amazon.Pricing.Model;
-using Services.Database.Interfaces;
 
 namespace Services.AmazonWsm.Facades
 {

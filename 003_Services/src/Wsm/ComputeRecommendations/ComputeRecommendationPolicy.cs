@@ -79,20 +79,20 @@ public sealed class ComputeRecommendationPolicy : IComputeRecommendationPolicy
             return new RecommendationEvaluation(
                 state,
                 updatedAlertCount,
-                ShouldDispatch: false,
+                ThresholdReached: false,
                 CooldownHasElapsed(lastRecommendationTime, now),
-                ResetAlertCount: false);
+                ShouldRecommend: false);
         }
 
-        // A breach always requests dispatch and returns count zero, even inside the cooldown;
-        // ResetAlertCount is true only once the cooldown has elapsed.
+        // A breach always reports the threshold reached and returns count zero, even inside the
+        // cooldown; ShouldRecommend is true only once the cooldown has elapsed.
         var cooldownHasElapsed = CooldownHasElapsed(lastRecommendationTime, now);
         return new RecommendationEvaluation(
             state,
-            AlertCount: 0,
-            ShouldDispatch: true,
+            UpdatedAlertCount: 0,
+            ThresholdReached: true,
             cooldownHasElapsed,
-            ResetAlertCount: cooldownHasElapsed);
+            ShouldRecommend: cooldownHasElapsed);
     }
 
     /// <summary>
