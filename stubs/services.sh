@@ -22,6 +22,8 @@ if ! "$PG_BIN/pg_isready" -q -h 127.0.0.1 -p "$PG_PORT"; then
     -o "-p $PG_PORT -k /tmp -c listen_addresses=127.0.0.1" start >/dev/null
 fi
 export DatabaseProvider=PostgreSql
+# The SDK's EC2 instance metadata calls go to moto on this machine, never to the link-local address.
+export AWS_EC2_METADATA_SERVICE_ENDPOINT="http://127.0.0.1:$MOTO_PORT"
 export WSM_TEST_PG="Host=127.0.0.1;Port=$PG_PORT;Username=postgres;Database=wsm_test"
 export DatabaseSettings__ConnectionString="Host=127.0.0.1;Port=$PG_PORT;Username=postgres;Database=wsm"
 

@@ -15,10 +15,10 @@ namespace Services
     {
         /// <summary>
         /// Both log writers are synchronous. Log source defaults to BACKGROUNDPROCESS, and file and
-        /// function are optional.
+        /// function are optional. CreateLog's severity defaults to Info, the severity the audit list shows.
         /// </summary>
         void CreateErrorLog(string message, string file, string function, LoggingSeverity severity, Exception exception = null, LogSource logSource = LogSource.BACKGROUNDPROCESS);
-        void CreateLog(string eventName, string message, string affectedWorkSpace, string affectedUser, string initiatedBy, LoggingSeverity severity, string file = null, string function = null, LogSource logSource = LogSource.BACKGROUNDPROCESS);
+        void CreateLog(string eventName, string message, string affectedWorkSpace, string affectedUser, string initiatedBy, LoggingSeverity severity = LoggingSeverity.Info, string file = null, string function = null, LogSource logSource = LogSource.BACKGROUNDPROCESS);
         List<WsmLog> FetchLogsForRange(LogDataRequest request);
         WsmPaginatedResponse<AuditLogDto> GetFilteredOrderedAuditList(WorkspaceDataRequest request);
         /// <summary>

@@ -257,7 +257,7 @@ public class LoggingService : ILoggingService
         string? affectedWorkSpace, 
         string? affectedUser,
         string initiatedBy, 
-        LoggingSeverity severity,
+        LoggingSeverity severity = LoggingSeverity.Info,
         string? file = null,
         string? function = null,
         LogSource logSource = LogSource.Web

@@ -19,5 +19,14 @@ namespace Models.Dto
         public DateTime? LastConnect { get; set; }
         public int? UnusedDays { get; set; }
         public string Username { get; set; }
+
+        // Set from the portal's own record of the workspace (the home page's tiles).
+        public string Region { get; set; }
+        public double? AP { get; set; }
+        public double? AM { get; set; }
+        public bool AutoChangePending { get; set; }
+        public string ChangeTypeTo { get; set; }
+        public bool SecondaryWorkSpace { get; set; }
+        public int? RebootHour { get; set; }
     }
 }

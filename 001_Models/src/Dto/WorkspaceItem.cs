@@ -33,6 +33,8 @@ namespace Models.Dto
         public bool AutoProvisioned { get; set; }
         public bool RootVolumeEncryptionEnabled { get; set; }
         public bool UserVolumeEncryptionEnabled { get; set; }
+        /// <summary>True for the standby (secondary) desktop of a multi-region pair.</summary>
+        public bool Secondary { get; set; }
         public Dictionary<string, string> Tags { get; set; }
     }
 }

@@ -6,6 +6,17 @@ namespace Models.Workspace;
 /// </summary>
 public class WorkspaceLowDiskVolume
 {
+    public int DirectoryWorkspaceId { get; set; }
+
+    public string WorkSpId { get; set; }
+
+    public string ComputerName { get; set; }
+
+    public string Username { get; set; }
+
+    /// <summary>When the agent reported the volume sizes these percentages come from.</summary>
+    public DateTime Reported { get; set; }
+
     public double UserPercentageAvailable { get; set; }
 
     public double RootPercentageAvailable { get; set; }

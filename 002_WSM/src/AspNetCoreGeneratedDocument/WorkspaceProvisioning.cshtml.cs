@@ -35,7 +35,6 @@ using WSM.ViewModels;
 
 #nullable restore
 #line 3 "_ViewImports.cshtml"
-using Services.DTO;
 
 #line default
 #line hidden
@@ -51,7 +50,6 @@ using Microsoft.AspNetCore.Mvc.ViewFeatures;
 
 #nullable restore
 #line 5 "_ViewImports.cshtml"
-using ExportResult;
 
 #line default
 #line hidden
@@ -75,7 +73,6 @@ using WSM.ViewModels.Reports;
 
 #nullable restore
 #line 21 "_ViewImports.cshtml"
-using WSM.ViewModels.ReportsPower;
 
 #line default
 #line hidden
@@ -83,7 +80,6 @@ using WSM.ViewModels.ReportsPower;
 
 #nullable restore
 #line 29 "_ViewImports.cshtml"
-using Microsoft.PowerBI.Api;
 
 #line default
 #line hidden
@@ -91,7 +87,6 @@ using Microsoft.PowerBI.Api;
 
 #nullable restore
 #line 28 "_ViewImports.cshtml"
-using Microsoft.Rest;
 
 #line default
 #line hidden
@@ -107,7 +102,6 @@ using Models.Enums;
 
 #nullable restore
 #line 10 "_ViewImports.cshtml"
-using ArubaUnits;
 
 #line default
 #line hidden
@@ -115,7 +109,6 @@ using ArubaUnits;
 
 #nullable restore
 #line 11 "_ViewImports.cshtml"
-using Mapper;
 
 #line default
 #line hidden
@@ -123,7 +116,6 @@ using Mapper;
 
 #nullable restore
 #line 12 "_ViewImports.cshtml"
-using ExcelFrom;
 
 #line default
 #line hidden

@@ -13,9 +13,6 @@ namespace AspNetCoreGeneratedDocument
     using System.Linq;
     using System.Threading.Tasks;
     using System.Security.Claims;
-    using ExtensionScripts.Permissions;
-    using ExtensionScripts.PublicHolidays;
-    using ExtensionScripts.WSI;
     using Microsoft.AspNetCore.Mvc;
     using Microsoft.AspNetCore.Mvc.ViewFeatures;
 

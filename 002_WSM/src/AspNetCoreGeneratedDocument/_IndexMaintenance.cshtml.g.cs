@@ -36,42 +36,20 @@ using System.Security.Claims;
 #line hidden
     using Microsoft.AspNetCore.Mvc.RazorPages;
 #nullable restore
-using _WSM_Helper;
 
 #line default
 #line hidden
-    using WSM.Server;
-    using WSM.Server.Areas.Identity;
-    using WSM.Server.Areas.Identity.Pages;
-    using WSM.Server.Controllers;
-    using WSM.Server.Extensions;
-    using WSM.Server.Models;
-    using WSM.Server.Services;
-    using WSM.Server.Services.EquipmentImportExport;
-    using WSM.Server.ViewModels.AppUserViewModels;
-    using WSM.Server.ViewModels.DataTransferViewModels;
-    using WSM.Server.ViewModels.EnvironmentViewModels;
-    using WSM.Server.ViewModels.EquipmentViewModels;
-    using WSM.Server.ViewModels.OrgUnitViewModels;
-    using WSM.Server.ViewModels.ReportViewModels;
-    using WSM.Server.ViewModels.ShareViewModels;
-    using WSM.Server.ViewModels.SubnetViewModels;
-    using WSM.Server.ViewModels.WorkSpaceViewModels;
-    using WsmApiClient;
-    using WSM.Server.Helpers;
 #nullable restore
 using Microsoft.AspNetCore.Mvc.TagHelpers;
 
 #line default
 #line hidden
     using Microsoft.Extensions.Localization;
-    using WSM.Server.Services.Policies;
     #nullable restore
 using Models.Dto;
 
 #line default
 #line hidden
-    using WSM.Server.Infrastructure;
     #nullable restore
 using System.Threading.Tasks;
 

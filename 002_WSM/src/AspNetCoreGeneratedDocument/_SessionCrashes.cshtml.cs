@@ -137,7 +137,6 @@ using WSM;
 #nullable disable
 #nullable restore
 #line 18 "/Views/_ViewImports.cshtml"
-using WSM.Models;
 
 #line default
 #line hidden

@@ -25,7 +25,7 @@ using WSM
 #line hidden
     ;
 #line (3,2)-(3,41) "C:\DevSource\web-session-manager\WebSessionManager\Views\_ViewImports.cshtml"
-using WSM.Models
+using Models
 
 #line default
 #line hidden
@@ -48,12 +48,6 @@ using WSM.ViewModels.User
 #line default
 #line hidden
     ;
-#line (9,2)-(9,43) "C:\DevSource\web-session-manager\WebSessionManager\Views\_ViewImports.cshtml"
-using WSM.ViewModels.Vendor
-
-#line default
-#line hidden
-    ;
 #line (10,2)-(10,55) "C:\DevSource\web-session-manager\WebSessionManager\Views\_ViewImports.cshtml"
 using Microsoft.AspNetCore.Authentication
 
@@ -62,30 +56,6 @@ using Microsoft.AspNetCore.Authentication
     ;
 #line (11,2)-(11,55) "C:\DevSource\web-session-manager\WebSessionManager\Views\_ViewImports.cshtml"
 using Microsoft.AspNetCore.Identity
-
-#line default
-#line hidden
-    ;
-#line (12,2)-(12,39) "C:\DevSource\web-session-manager\WebSessionManager\Views\_ViewImports.cshtml"
-using WSM.ViewModels.Manage
-
-#line default
-#line hidden
-    ;
-#line (13,2)-(13,41) "C:\DevSource\web-session-manager\WebSessionManager\Views\_ViewImports.cshtml"
-using WSM.Extensions
-
-#line default
-#line hidden
-    ;
-#line (14,2)-(14,43) "C:\DevSource\web-session-manager\WebSessionManager\Views\_ViewImports.cshtml"
-using WSM.Services
-
-#line default
-#line hidden
-    ;
-#line (16,2)-(16,49) "C:\DevSource\web-session-manager\WebSessionManager\Views\_ViewImports.cshtml"
-using WSM.ViewModels.MSGraph
 
 #line default
 #line hidden

@@ -366,9 +366,9 @@ namespace Services.AmazonWsm
                                         var monthlyMapping = AmazonWorkSpacePricingLineResolver
                                             .Resolve(db, classification?.AlwaysOnMonthlyCode, directoryWorkspace?.Byol ?? false, listItem.DateFetched);
 
-                                        listItem.InitialCost = initialMapping?.PricingLine.PricePerUnit ?? 0;
-                                        listItem.HourlyCost = hourlyMapping?.PricingLine.PricePerUnit ?? 0;
-                                        listItem.MonthlyCost = monthlyMapping?.PricingLine.PricePerUnit ?? 0;
+                                        listItem.InitialCost = initialMapping?.PricingLine?.PricePerUnit ?? 0;
+                                        listItem.HourlyCost = hourlyMapping?.PricingLine?.PricePerUnit ?? 0;
+                                        listItem.MonthlyCost = monthlyMapping?.PricingLine?.PricePerUnit ?? 0;
 
                                         // Projects month-to-date hours to a full month: 40 hours
                                         // by day 10 of a 30-day month gives 40 / 10 * 30 = 120.

@@ -148,7 +148,7 @@ public class InformationController : ControllerBase
 
         var workspaceApiResponse = new WorkSpaceApiResponse
         {
-            WorkSpaces = response.WorkSpaces,
+            WorkSpaces = response.Workspaces,
             NextToken = response.NextToken,
             HasMore = response.HasMore
         };
@@ -185,7 +185,7 @@ public class InformationController : ControllerBase
 
         var workspaceApiResponse = new WorkSpaceApiResponse
         {
-            WorkSpaces = response.WorkSpaces,
+            WorkSpaces = response.Workspaces,
             NextToken = response.NextToken,
             HasMore = response.HasMore
         };

@@ -569,7 +569,7 @@ namespace WSM.Controllers
                         var monitoring = JobStorage.Current.GetMonitoringApi();
 
                         var total = Services.Helpers.HangfireHelper.GetTotalEnqueuedJobs(monitoring);
-                        var failedCount = Services.Helpers.HangfireHelper.GetFailedJobsInLast30Minutes(monitoring);
+                        var failedCount = Services.Helpers.HangfireHelper.GetFailedJobsInLast30Minutes(monitoring, null);
 
                         AdminTile = new AdminTile()
                         {

@@ -80,7 +80,7 @@ namespace WSM.Controllers
             var endDate = new DateTime(modelDate.Year, modelDate.Month,
                 DateTime.DaysInMonth(modelDate.Year, modelDate.Month), 23, 59, 59);
 
-            var configuration = await _configurationService.GetConfigurationProperties<PortalConfiguration>(p => new PortalConfiguration()
+            var configuration = await _configurationService.GetConfigurationProperties(p => new PortalConfiguration()
             {
                 DiscountPercent = p.DiscountPercent
             });
@@ -187,7 +187,7 @@ namespace WSM.Controllers
                     updateRequest.ImageArn = model.FleetImageArn;
                 }
                 await _amazonAppStreamService.UpdateFleet(updateRequest, model.Account, model.Region);
-                return Json(new au<bool>(true));
+                return Json(new AjaxResult<bool>(true));
             }
             model.InstanceTypeList = AppStreamHelper.GetInstanceTypes();
             model.ImageList = await _amazonAppStreamService.GetRegionImages(model.Account, model.Region);
@@ -198,7 +198,7 @@ namespace WSM.Controllers
         public async Task<ActionResult> ExpireSession(string id)
         {
             var result = await _amazonAppStreamService.ExpireSession(id, User.Identity.Name);
-            return Json(new au<bool>(result));
+            return Json(new AjaxResult<bool>(result));
         }
 
         public async Task<IActionResult> ViewAppStreamByInstance(string instanceId, string userId, string sessionId, DateTime? date = null, bool enableDateChange = false)

@@ -1762,7 +1762,7 @@ public class ConfigurationController : WsmController
         return smtpViewModel;
     }
 
-    private LicenseViewModel SetViewModelLicensing( PortalConfiguration configuration, LicenseInformation licenseInformation, SystemInformation systemInformation, int workspacesCount )
+    private LicenseViewModel SetViewModelLicensing( PortalConfiguration configuration, WorkspacesManagerLicense licenseInformation, SystemInformation systemInformation, int workspacesCount )
     {
         var licenseViewModel = new LicenseViewModel()
         {
@@ -1770,7 +1770,7 @@ public class ConfigurationController : WsmController
             UpgradeAvailable = AppInfo.UpgradeAvailable( systemInformation ),
             Version = AppInfo.Version,
             Expiry = configuration.ExpiryTime,
-            Purchased = licenseInformation.Purchased,
+            Purchased = licenseInformation.LicensePurchased,
             InUse = workspacesCount
         };
         return licenseViewModel;
@@ -1818,15 +1818,15 @@ public class ConfigurationController : WsmController
         return portalViewModel;
     }
 
-    private async Task UpdateLicensingConfiguration( PortalConfiguration configuration, LicenseInformation licenseInformation )
+    private async Task UpdateLicensingConfiguration( PortalConfiguration configuration, WorkspacesManagerLicense licenseInformation )
     {
-        configuration.LicenseCount = licenseInformation.Purchased;
-        if( licenseInformation.Valid )
+        configuration.LicenseCount = licenseInformation.LicensePurchased;
+        if( licenseInformation.IsValid )
         {
             configuration.isValid = true;
             configuration.ExpiryTime = DateTime.Now.AddMonths( 1 );
             configuration.HashDecrypted = configuration.ExpiryTime.DayOfYear.ToString();
-            configuration.SaltDecrypted = licenseInformation.Purchased.ToString();
+            configuration.SaltDecrypted = licenseInformation.LicensePurchased.ToString();
             configuration.UpdateTime = DateTime.Now;
         }
         else

@@ -7,7 +7,6 @@ using Services;
 using Services.Helpers;
 using Services.AmazonWsm;
 using WSM.ViewModels.Ec2;
-using WSM.ViewModels.Workspaces;
 
 namespace WSM.Controllers;
 

@@ -6,11 +6,10 @@ using Microsoft.AspNetCore.Localization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.Options;
 using Models;
-using Models.Ad;
 using Models.Amazon;
 using Models.Dto;
 using WSM.ViewModels.Ec2;
-using WSM.ViewModels.Home;
+using IndexViewModel = WSM.ViewModels.Home.IndexViewModel;
 using Services;
 using Services.AmazonWsm;
 
@@ -185,7 +184,7 @@ public class HomeController : WsmController
             var dto = await _amazonServiceFactory.AmazonWorkspaceDetailsService.GetWorkspaceDetails(ws.Account,ws.Region,ws.WorkSpId);
             if (dto != null)
             {
-                dto.AcccountId = ws.Account;
+                dto.Account = ws.Account;
                 dto.AP = ws.AP;
                 dto.AM = ws.AM;
                 dto.AutoChangePending = ws.AutoChangePending;

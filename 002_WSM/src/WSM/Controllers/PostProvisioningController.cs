@@ -48,7 +48,7 @@ namespace WSM.Controllers
         {
             var vm = new PostProvisioningPackageEditVm
             {
-                InstallerType = InstallerTypeVm.Exe,
+                InstallerType = InstallerTypeVm.EXE,
                 SilentArgs = "/S",
                 MsiArgs = "/norestart",
                 DetectMode = DetectModeVm.FilePath,

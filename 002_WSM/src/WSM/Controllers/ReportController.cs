@@ -892,10 +892,10 @@ public class ReportController : WsmController
 			workspaceEstate.Select(x => new
 			{
 				Date = x.Date.ToString("d", System.Globalization.CultureInfo.CurrentCulture),
-				AvailableSuggestions = x.AvailableSuggestions,
-				Available = x.Available,
-				Impaired = x.Impaired,
-				PendingAccept = x.PendingAccept
+				TotalWorkspaces = x.TotalWorkspaces,
+				StandByWorkspaces = x.StandByWorkspaces,
+				NotConnectedWorkspaces = x.NotConnectedWorkspaces,
+				UnusedWorkspaces = x.InactiveMorethanNdays
 			}));
 		
 		return View(model);

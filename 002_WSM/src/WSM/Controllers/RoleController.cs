@@ -44,7 +44,7 @@ public class RoleController : Controller
     public async Task<IActionResult> Create(CreateViewModel model)
     {
         await _roleManager.CreateAsync(model.Role);
-        _loggingService.CreateLog("Create Role", $"The {model.Role} role has been added", userName: User.Identity!.Name, eventAreaOverride: "RoleController");
+        _loggingService.CreateLog("Create Role", $"The {model.Role} role has been added", null, null, User.Identity!.Name, file: "RoleController");
         return RedirectToAction("Index");
     }
 
@@ -58,7 +58,7 @@ public class RoleController : Controller
         }
 
         await _roleManager.DeleteAsync(role!);
-        _loggingService.CreateLog("Remove Role", $"The {role!.Name} role has been removed", userName: User.Identity!.Name, eventAreaOverride: "RoleController" );
+        _loggingService.CreateLog("Remove Role", $"The {role!.Name} role has been removed", null, null, User.Identity!.Name, file: "RoleController");
         return RedirectToAction("Index");
     }
 

@@ -1,10 +1,9 @@
-using Common.Library.Extensions;
 using Hangfire;
 using Hangfire.Storage.Monitoring;
 using Models;
-using Models.Authorization;
 using Models.Dto;
 using Services;
+using Services.AmazonWsm;
 using WSM.ViewModels.Schedule;
 
 #pragma warning disable 1998
@@ -41,7 +40,7 @@ public class ScheduleController : WsmController
         {
             NumStarts = JobStorage.Current.GetMonitoringApi()
                 ?.ScheduledJobs(0, 2000)
-                .Count(x => x.Value.Job.Method.Name == nameof(WsmJob.ScheduleRebuildWorkspace)) ?? 0,
+                .Count(x => x.Value.Job.Method.Name == nameof(IAmazonWorkspaceLifecycleService.ScheduleRebuildWorkspace)) ?? 0,
             Bundles = await _resourcesService.GetBundles()
         };
         return View(model);
@@ -87,7 +86,7 @@ public class ScheduleController : WsmController
         {
             NumStarts = JobStorage.Current.GetMonitoringApi()
                 ?.ScheduledJobs(0, 2000)
-                .Count(x => x.Value.Job.Method.Name == nameof(WsmJob.ScheduleRebuildWorkspace)) ?? 0,
+                .Count(x => x.Value.Job.Method.Name == nameof(IAmazonWorkspaceLifecycleService.ScheduleRebuildWorkspace)) ?? 0,
             Bundles   = await _resourcesService.GetBundles(),
             StartDate = next30MinBlock
         };
@@ -117,7 +116,7 @@ public class ScheduleController : WsmController
         // The list is taken in full before any delete, so removing jobs does not alter the
         // sequence being iterated.
         List<KeyValuePair<string, ScheduledJobDto>> scheduledRebuilds = scheduledJobs
-            .Where(x => x.Value.Job.Method.Name == nameof(WsmJob.ScheduleRebuildWorkspace)).ToList();
+            .Where(x => x.Value.Job.Method.Name == nameof(IAmazonWorkspaceLifecycleService.ScheduleRebuildWorkspace)).ToList();
         try
         {
             // If a delete throws, the loop stops, jobs already deleted stay deleted and no log

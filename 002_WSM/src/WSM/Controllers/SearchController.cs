@@ -1,5 +1,4 @@
 using WSM.Data;
-using Common.Library.Security;
 using Models.Dto;
 using Models.Filtering;
 using Services;

@@ -11,13 +11,11 @@ using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using Models;
 using Models.AD;
-using Models.Avails;
 using Models.Context;
 using Models.Dto;
 using Services;
 using Services.AmazonWsm;
 using WSM.Filters;
-using WSM.ViewModels.Shared;
 using WSM.ViewModels.Users;
 
 namespace WSM.Controllers;
@@ -348,10 +346,10 @@ public class UsersController : WsmController
                                     {
                                         throw new Exception("User Created But WorkSpace Already Exists");
                                     }
-                                    return Json(new av<bool>(true));
+                                    return Json(new AjaxResult<bool>(true));
                                 }
                             }
-                            return Json(new av<bool>(true));
+                            return Json(new AjaxResult<bool>(true));
                         }
                         else
                         {
@@ -403,7 +401,7 @@ public class UsersController : WsmController
                                 var pending = workspaces.PendingRequests.FirstOrDefault();
                                 _loggingService.CreateLog("Create WorkSpace", "WorkSpace created for user (" + model.UserName + "): " + pending!.WorkspaceId,pending.WorkspaceId,model.UserName,User.Identity.Name, LoggingSeverity.Info, "UsersController", "AddUser");
                             }
-                            return Json(new av<bool>(true));
+                            return Json(new AjaxResult<bool>(true));
                         }
                     }
                     catch (Exception e)
@@ -557,7 +555,7 @@ public class UsersController : WsmController
             }
             
             BackgroundJob.Enqueue("aws-api", () =>  _amazonServiceFactory.AmazonWorkspaceLifecycleService.CreateWorkspaceFromBundle(model.UserName, User.Identity.Name, model.DirectoryId, model.BundleId, model.Mode, model.Email, model.EncryptRoot, model.EncryptUser, model.ProfileId));
-            return Json(new av<bool>(true));
+            return Json(new AjaxResult<bool>(true));
         }
         catch (Exception e)
         {
@@ -813,7 +811,7 @@ public class UsersController : WsmController
                     {
                     }
                     System.Threading.Thread.Sleep(5000);
-                    foreach (var gp in srcDetails.GetGroups())
+                    foreach (GroupPrincipal gp in srcDetails.GetGroups())
                     {
                         try
                         {
@@ -857,7 +855,7 @@ public class UsersController : WsmController
                         }
                     }
 
-                    return Json(new av<bool>(true));
+                    return Json(new AjaxResult<bool>(true));
                 }
                 ModelState.AddModelError(string.Empty, "Domain Not Integrated");
                 runningMode.Add(RunningMode.ALWAYS_ON);

@@ -38,7 +38,7 @@ public class WorkSpacesApplicationsController : WsmController
         return View(new ApplicationsDashboard
         {
             Inventory = await _applications.Inventory(ct),
-            Costs = await _applications.Costs(ct),
+            Costs = await _applications.GetCostsAsync(ct),
             ApplicationUsage = await _applications.PopularApplications(7, ct: ct),
         });
     }
@@ -47,7 +47,7 @@ public class WorkSpacesApplicationsController : WsmController
         string? search = null, string? account = null, string? region = null, string? fleet = null, string? userId = null,
         CancellationToken ct = default)
     {
-        var model = await _applications.History(days, page, search, account, region, fleet, userId, ct);
+        var model = await _applications.GetHistoryAsync(days, page, search, account, region, fleet, userId, ct);
         // Passes the values read back from the model, so the usage panel follows the same filters
         // as the history it sits beside.
         model.ApplicationUsage = await _applications.PopularApplications(model.Days, model.Search, model.Account,
@@ -133,7 +133,7 @@ public class WorkSpacesApplicationsController : WsmController
         if (string.IsNullOrWhiteSpace(userId)) { return BadRequest(); }
         // The history is scoped to this user only. Search and fleet filters are deliberately
         // passed as null.
-        var history = await _applications.History(days, page, null, account, region, null, userId, ct);
+        var history = await _applications.GetHistoryAsync(days, page, null, account, region, null, userId, ct);
         // An explicit id or live session id is resolved directly. Otherwise the first session on
         // the history page is used, which is null when the history is empty.
         var selected = id is not null || !string.IsNullOrEmpty(liveSessionId)
@@ -205,7 +205,7 @@ public class WorkSpacesApplicationsController : WsmController
         if (!string.IsNullOrEmpty(account) && session.Account != account ||
             !string.IsNullOrEmpty(region) && session.Region != region) { return NotFound(); }
         ViewData["CrashRoute"] = new { id, liveSessionId, account = session.Account, region = session.Region };
-        return PartialView("_SessionCrashes", await _applications.SessionCrashes(session, page, ct));
+        return PartialView("_SessionCrashes", await _applications.GetCrashesAsync(session, page, ct));
     }
 
     public async Task<IActionResult> Costing(int? id, string? liveSessionId, string? account, string? region,
@@ -213,7 +213,7 @@ public class WorkSpacesApplicationsController : WsmController
     {
         var session = await _applications.ResolveSession(id, liveSessionId, account, region, ct);
         if (session is null) { return NotFound(); }
-        var cost = await _applications.UserCost(session, days, ct);
+        var cost = await _applications.GetUserCostAsync(session, days, ct);
         return PartialView("_SessionCosting", cost);
     }
 
@@ -233,7 +233,7 @@ public class WorkSpacesApplicationsController : WsmController
         {
             return BadRequest("Start date must precede end date.");
         }
-        return Ok(await _applications.Pricing(request, ct));
+        return Ok(await _applications.GetAppStreamSessionPricing(request, ct));
     }
 
     public async Task<IActionResult> SessionUsage(
@@ -259,7 +259,7 @@ public class WorkSpacesApplicationsController : WsmController
         // The month window runs from day 1 at 00:00 to one tick before the next month. Any day in
         // a 30-day month maps to day 1 00:00 through day 30 23:59:59.9999999.
         var start = new DateTime(requestedDate.Year, requestedDate.Month, 1);
-        var config = await _configuration.GetConfigurationProperties<PortalConfiguration>(cfg =>
+        var config = await _configuration.GetConfigurationProperties(cfg =>
             new PortalConfiguration
             {
                 DiscountPercent = cfg.DiscountPercent

@@ -9,7 +9,6 @@ using ScottPlot;
 using ScottPlot.TickGenerators;
 using Services;
 using Services.AmazonWsm;
-using Services.Constants;
 using Services.Helpers;
 using Services.Interfaces;
 using Services.Validators;
@@ -27,6 +26,7 @@ using WSM.ViewModels.Workspaces;
 using Utilities;
 using System.Security.Claims;
 using System.Net;
+using Version = System.Version;
 
 namespace WSM.Controllers;
 

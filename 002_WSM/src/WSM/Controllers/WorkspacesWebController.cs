@@ -8,11 +8,8 @@ using Models.Dto;
 using Models.Filtering;
 using Services;
 using WSM.Filters;
-using WSM.Extensions;
 using X.PagedList.Extensions;
-using Models.Onboarding;
 using WSM.ViewModels.WorkspaceWeb;
-using Models.Sorting;
 
 namespace WSM.Controllers
 {

@@ -326,15 +326,15 @@ namespace WSM.Controllers
         }
 
         /// <summary>
-        /// This makes two requests and catches no exceptions. Purchased, Valid and Connected are
+        /// This makes two requests and catches no exceptions. LicensePurchased, IsValid and Connected are
         /// set only when the first request succeeds.
         /// </summary>
-        public async Task<LicenseInformation> GetLicense(string id, int inUse, string version)
+        public async Task<WorkspacesManagerLicense> GetLicense(string id, int inUse, string version)
         {
             PortalConfiguration setup = await _configurationService.GetConfiguration();
             string baseUrl = AppInfo.LicensingUrl + "/api/license/";
 
-            LicenseInformation licenseInformation = new LicenseInformation() { Id = id, InUse = inUse };
+            WorkspacesManagerLicense licenseInformation = new WorkspacesManagerLicense() { Id = id, LicenseInUse = inUse };
 
             HttpClientHandler clientHandler = new HttpClientHandler()
             {
@@ -360,14 +360,14 @@ namespace WSM.Controllers
                     // Applications
                     string licenseResponse = getLicenseResponse.Content.ReadAsStringAsync().Result;
                     int purchased = JsonConvert.DeserializeObject<int>(licenseResponse);
-                    licenseInformation.Purchased = purchased;
+                    licenseInformation.LicensePurchased = purchased;
 
                     // Validation
                     string uriResponse = licenseValidResponse.Content.ReadAsStringAsync().Result;
                     string valid = JsonConvert.DeserializeObject<string>(uriResponse);
                     // The body must be a JSON string holding "true" or "false". bool.Parse throws
                     // on anything else.
-                    licenseInformation.Valid = bool.Parse(valid);
+                    licenseInformation.IsValid = bool.Parse(valid);
                     licenseInformation.Connected = true;
                 }
                 else
@@ -404,9 +404,9 @@ namespace WSM.Controllers
                 string logDirectory = (AppDomain.CurrentDomain.BaseDirectory) + @"\Diagnostics\" + file + @"\" + method + @"\" + logStart.ToString("yyyy-MM-dd");
                 string logFile = logDirectory + @"\" + logStart.ToString("HH-mm-ss") + "_" + requestId + @".txt";
 
-                if (!Directory.Exists(logDirectory))
+                if (!System.IO.Directory.Exists(logDirectory))
                 {
-                    Directory.CreateDirectory(logDirectory);
+                    System.IO.Directory.CreateDirectory(logDirectory);
                 }
 
                 if (!System.IO.File.Exists(logFile))

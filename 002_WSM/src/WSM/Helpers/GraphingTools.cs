@@ -1,5 +1,3 @@
-using WSM.Models;
-using WSM.Models.Dto;
 
 namespace WSM.Helpers
 {

@@ -1,8 +1,7 @@
+using Services.AmazonWsm;
 using System.DirectoryServices;
 using Amazon.WorkSpaces;
 using Amazon.WorkSpaces.Model;
-using WSM.Services;
-using WSM.Services.AmazonWsm;
 using Models;
 using Models.Dto;
 using WSM.ViewModels.Workspaces;
@@ -181,11 +180,11 @@ public class WorkspaceDetailsViewModelService
         {
             model.DisplayName = workspace.Username;
             _loggingService.CreateErrorLog(
-                Message: "Error connecting to AD: " + ex.Message,
-                Class: nameof(WorkspaceDetailsViewModelService),
-                Method: nameof(ApplyActiveDirectoryDetailsAsync),
-                Severity: LoggingSeverity.Error,
-                Exception: ex);
+                message: "Error connecting to AD: " + ex.Message,
+                file: nameof(WorkspaceDetailsViewModelService),
+                function: nameof(ApplyActiveDirectoryDetailsAsync),
+                severity: LoggingSeverity.Error,
+                exception: ex);
         }
     }
 
@@ -298,11 +297,11 @@ public class WorkspaceDetailsViewModelService
         catch (Exception ex)
         {
             _loggingService.CreateErrorLog(
-                Message: "Error fetching stats: " + ex.Message,
-                Class: nameof(WorkspaceDetailsViewModelService),
-                Method: nameof(ApplyStatsAsync),
-                Severity: LoggingSeverity.Error,
-                Exception: ex);
+                message: "Error fetching stats: " + ex.Message,
+                file: nameof(WorkspaceDetailsViewModelService),
+                function: nameof(ApplyStatsAsync),
+                severity: LoggingSeverity.Error,
+                exception: ex);
         }
     }
 

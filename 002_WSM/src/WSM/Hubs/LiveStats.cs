@@ -136,8 +136,8 @@ public class LiveStats : Hub
                     "AppStream process registration",
                     $"{reason} Connection: {Context.ConnectionId}",
                     "", "", "WSMAgent",
-                    Models.LoggingSeverity.Error, nameof(LiveStats), nameof(RegisterProcessAgent),
-                    Models.LogSource.Web);
+                    Models.Enums.LoggingSeverity.Error, nameof(LiveStats), nameof(RegisterProcessAgent),
+                    Models.Enums.LogSource.Web);
             }
             catch (Exception)
             {

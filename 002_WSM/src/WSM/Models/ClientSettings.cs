@@ -1,4 +1,4 @@
-namespace WSM.Models
+namespace Models
 {
     /// <summary>
     /// Every flag defaults to false, so a new instance has all of them off until each is set

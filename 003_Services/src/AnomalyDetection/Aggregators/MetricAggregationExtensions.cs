@@ -45,14 +45,14 @@ public static class MetricAggregationExtensions
         if (valid.Count == 0)
             return;
 
-        var p50 = Percentile(values, 0.50);
-        var p90 = Percentile(values, 0.90);
-        var p95 = Percentile(values, 0.95);
-        var p99 = Percentile(values, 0.99);
-        var min = values.Min();
-        var max = values.Max();
-        var sum = values.Sum();
-        var count = values.Count;
+        var p50 = Percentile(valid, 0.50);
+        var p90 = Percentile(valid, 0.90);
+        var p95 = Percentile(valid, 0.95);
+        var p99 = Percentile(valid, 0.99);
+        var min = valid.Min();
+        var max = valid.Max();
+        var sum = valid.Sum();
+        var count = valid.Count;
 
         // This query reads the database, not rows added but not yet saved in this context, so
         // upsert each key at most once before each save.

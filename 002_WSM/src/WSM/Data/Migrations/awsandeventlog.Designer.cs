@@ -1,8 +1,8 @@
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Migrations;
+using Models.Context;
 using Microsoft.EntityFrameworkCore.Storage.ValueConversion;
-using WSM.Models.Context;
 
 #nullable disable
 

@@ -1,4 +1,3 @@
-using WSM.Models;
 
 namespace WSM.ViewModels.Reports;
 

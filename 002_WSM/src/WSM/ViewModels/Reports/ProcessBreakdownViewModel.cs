@@ -1,4 +1,3 @@
-using WSM.Models.Dto;
 
 namespace WSM.ViewModels.Reports;
 

@@ -1,5 +1,3 @@
-using WSM.Models.Dto;
-using WSM.Models;
 
 namespace WSM.ViewModels.Resource;
 

@@ -1,9 +1,7 @@
-using WSM.Models;
 
 namespace WSM.ViewModels.Resource;
 
 using System.ComponentModel.DataAnnotations;
-using WSM.Models;
 
 public class EmailTemplatesViewModel
 {

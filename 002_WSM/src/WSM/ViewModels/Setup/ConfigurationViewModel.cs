@@ -1,4 +1,4 @@
-using WSM.Models.Setup;
+using Models.Setup;
 
 namespace WSM.ViewModels.Setup;
 

@@ -1,4 +1,4 @@
-using WSM.Models.Status;
+using Models.Status;
 
 namespace WSM.ViewModels.Status;
 

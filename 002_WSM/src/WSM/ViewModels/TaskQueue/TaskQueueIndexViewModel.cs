@@ -1,6 +1,4 @@
 using Hangfire.States;
-using WSM.Models;
-using WSM.Models.Dto;
 
 namespace WSM.ViewModels.TaskQueue;
 

@@ -1,6 +1,5 @@
 using System.ComponentModel.DataAnnotations;
 using System.ComponentModel.DataAnnotations.Schema;
-using WSM.Models;
 using Amazon.WorkSpaces;
 
 namespace WSM.ViewModels.Users;

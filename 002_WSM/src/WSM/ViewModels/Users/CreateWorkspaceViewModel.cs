@@ -1,6 +1,5 @@
 using System.ComponentModel.DataAnnotations;
 using Amazon.WorkSpaces;
-using WSM.Models;
 
 namespace WSM.ViewModels.Users;
 

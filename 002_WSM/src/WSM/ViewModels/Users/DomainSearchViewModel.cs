@@ -1,4 +1,4 @@
-using WSM.Models.AD;
+using Models.AD;
 
 namespace WSM.ViewModels.Users;
 

@@ -1,4 +1,3 @@
-using WSM.Models;
 using Amazon.WorkSpaces;
 
 namespace WSM.ViewModels.Users;

@@ -1,5 +1,4 @@
 using System.ComponentModel.DataAnnotations;
-using WSM.Models;
 
 namespace WSM.ViewModels.SelfService.Manage;
 

@@ -1,0 +1,216 @@
+using Amazon;
+using Amazon.WorkSpaces;
+using Amazon.WorkSpaces.Model;
+using AwsStandIn;
+using Microsoft.AspNetCore.Http;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Configuration;
+using Models;
+using Models.Context;
+using Models.WorkspaceAdvisor;
+using Services;
+using Services.AmazonWsm;
+using Services.AmazonWsm.Facades;
+using Services.AmazonWsm.Strategies;
+using Services.RateException;
+using WSM.Tests.Database;
+
+namespace WSM.Tests.Aws;
+
+/// <summary>
+/// The program's own AmazonClientFactory and services over PostgreSQL (one master account, so the
+/// clients resolve credentials themselves) and the in-memory AWS stand-in. Dependencies a path does
+/// not reach (Graph, AD, Intune, mail, validation) are left null.
+/// </summary>
+public sealed class AwsStandInFixture : IDbContextFactory<WsmContext>
+{
+    public const string Account = "210987654321";
+    public const string Region = "eu-west-2";
+
+    public AwsStandInFixture()
+    {
+        AWSConfigs.InitializeCollections = true;
+        using (var db = CreateDbContext())
+        {
+            db.Database.EnsureDeleted();
+            db.Database.EnsureCreated();
+            db.AWSAccounts.Add(new AWSAccount { AccountId = Account, Account = "Test", MasterAccount = true, DefaultRegion = Region });
+            db.PortalConfiguration.Add(new PortalConfiguration
+            {
+                Id = Guid.NewGuid(), ADUser = "svc", ADPwd = "x", FQDN = "corp.test", NetBiosName = "CORP", Region = Region,
+                APIRetry = 2, APIDelay = 0, DisableDeleteComputerObject = true
+            });
+            db.CustomSettings.Add(new CustomSettings { PasswordExpiryDays = 14 });
+            db.SaveChanges();
+        }
+
+        Logging = new LoggingService(this);
+        Core = new AmazonCoreService(this, new ConfigurationBuilder().Build(), Logging);
+        Clients = new AmazonClientFactory(new AccountConfigurationService(this, Core), Logging, Core, new RateExceededLogService(this));
+        Lifecycle = new AmazonWorkspaceLifecycleService(new HttpContextAccessor(), this, Core, Clients, null, null, Logging, null,
+            new ReportService(this, Logging), null, null, null, null, null);
+    }
+
+    public LoggingService Logging { get; }
+    public AmazonCoreService Core { get; }
+    public AmazonClientFactory Clients { get; }
+    public AmazonWorkspaceLifecycleService Lifecycle { get; }
+
+    public WsmContext CreateDbContext() => WsmContextPostgresTests.CreateContext("wsm_test_aws");
+}
+
+[CollectionDefinition("AWS stand-in")]
+public class AwsStandInCollection : ICollectionFixture<AwsStandInFixture> { }
+
+[Collection("AWS stand-in")]
+public class AwsStandInTests(AwsStandInFixture f)
+{
+    private const string Account = AwsStandInFixture.Account;
+    private const string Region = AwsStandInFixture.Region;
+    private const string Dir = "d-9c67000001";
+
+    private static void Reset(string workspaces = "", string metrics = "")
+    {
+        StandInState.Reset($$"""
+            { "DefaultAccount": "{{Account}}", "Accounts": { "{{Account}}": { "Regions": { "{{Region}}": {
+              "WorkspaceDirectories": [ { "DirectoryId": "{{Dir}}", "State": "REGISTERED", "SubnetIds": [ "subnet-0a" ] } ],
+              "WorkspaceBundles": [ { "BundleId": "wsb-std00001", "Name": "Standard", "Owner": "AMAZON", "ComputeType": { "Name": "STANDARD" },
+                                      "RootStorage": { "Capacity": "80" }, "UserStorage": { "Capacity": "50" } } ],
+              "Workspaces": [ {{workspaces}} ], "Metrics": [ {{metrics}} ] } } } } }
+            """);
+        StandInState.TransitionDelay = TimeSpan.Zero;
+    }
+
+    private static string Ws(string id, string state, string mode = "ALWAYS_ON", string dir = Dir) =>
+        $$"""{ "WorkspaceId": "{{id}}", "DirectoryId": "{{dir}}", "UserName": "{{id}}-user", "BundleId": "wsb-std00001", "State": "{{state}}", "WorkspaceProperties": { "RunningMode": "{{mode}}" } }""";
+
+    private async Task<WorkspaceState> StateOf(string id)
+    {
+        var client = await f.Clients.CreateWorkSpacesClient(Account, Region);
+        var found = await client.DescribeWorkspacesAsync(new DescribeWorkspacesRequest { WorkspaceIds = new() { id } });
+        return found.Workspaces.SingleOrDefault()?.State;
+    }
+
+    private int AddRow(string id)
+    {
+        using var db = f.CreateDbContext();
+        var row = new DirectoryWorkspace { WorkSpId = id, Account = Account, Region = Region, DirectoryId = Dir, Username = id + "-user", Uptime = 12 };
+        db.DirectoryWorkspaces.Add(row);
+        db.SaveChanges();
+        return row.DirectoryWorkspaceId;
+    }
+
+    private DirectoryWorkspace Row(int id)
+    {
+        using var db = f.CreateDbContext();
+        return db.DirectoryWorkspaces.AsNoTracking().SingleOrDefault(x => x.DirectoryWorkspaceId == id);
+    }
+
+    [Fact]
+    public async Task Workspace_IsCreatedListedRebootedAndTerminatedThroughTheProgramsClients()
+    {
+        Reset();
+        var client = await f.Clients.CreateWorkSpacesClient(Account, Region);
+
+        var created = await client.CreateWorkspacesAsync(new CreateWorkspacesRequest
+        {
+            Workspaces = new() { new WorkspaceRequest { DirectoryId = Dir, BundleId = "wsb-std00001", UserName = "alice" } }
+        });
+        Assert.Empty(created.FailedRequests);
+        var id = Assert.Single(created.PendingRequests).WorkspaceId;
+        Assert.Equal(WorkspaceState.PENDING, created.PendingRequests[0].State);
+
+        var listed = await new AmazonWorkspacesFacade(client, new AmazonRetryStrategy(1, f.Core, Account, Region)).GetAllWorkspacesAsync(Dir);
+        Assert.Equal((id, "alice", "STANDARD"), (listed.Single().WorkspaceId, listed.Single().UserName, listed.Single().WorkspaceProperties.ComputeTypeName?.Value));
+        Assert.Equal(WorkspaceState.AVAILABLE, listed.Single().State);
+
+        var row = AddRow(id);
+        StandInState.TransitionDelay = TimeSpan.FromMinutes(5);
+        Assert.Equal("OK", await f.Lifecycle.RebootBatch(Account, Region, new() { new RebootRequest { WorkspaceId = id } }));
+        Assert.Equal(WorkspaceState.REBOOTING, await StateOf(id));
+        Assert.Equal(0, Row(row).Uptime);
+        Assert.NotNull(Row(row).LastReboot);
+
+        StandInState.TransitionDelay = TimeSpan.Zero;
+        Assert.Equal("OK", await f.Lifecycle.TerminateWorkspace(row, "tester"));
+        Assert.Null(await StateOf(id));
+        Assert.Null(Row(row));
+    }
+
+    [Fact]
+    public async Task ListingADirectory_FollowsNextTokenAcrossPagesAndKeepsToTheDirectory()
+    {
+        var mine = Enumerable.Range(1, 27).Select(i => Ws($"ws-page{i:0000}", "AVAILABLE"));
+        var other = Enumerable.Range(1, 3).Select(i => Ws($"ws-othr{i:0000}", "AVAILABLE", dir: "d-9c67000002"));
+        Reset(string.Join(",", mine.Concat(other)));
+        var client = await f.Clients.CreateWorkSpacesClient(Account, Region);
+
+        var listed = await new AmazonWorkspacesFacade(client, new AmazonRetryStrategy(1, f.Core, Account, Region))
+            .GetAllWorkspacesAsync(Dir).WaitAsync(TimeSpan.FromSeconds(30));
+
+        Assert.Equal(27, listed.Select(x => x.WorkspaceId).Distinct().Count());
+        Assert.All(listed, x => Assert.StartsWith("ws-page", x.WorkspaceId));
+    }
+
+    [Fact]
+    public async Task RebootAndStop_ChangeOnlyWorkspacesInAStateThatAllowsIt()
+    {
+        Reset(string.Join(",", Ws("ws-avail0001", "AVAILABLE"), Ws("ws-stopd0001", "STOPPED", "AUTO_STOP"),
+            Ws("ws-autos0001", "AVAILABLE", "AUTO_STOP"), Ws("ws-alwon0001", "AVAILABLE")));
+        StandInState.TransitionDelay = TimeSpan.FromMinutes(5);
+        var available = AddRow("ws-avail0001");
+        var stopped = AddRow("ws-stopd0001");
+
+        await f.Lifecycle.RebootBatch(Account, Region, new() { new RebootRequest { WorkspaceId = "ws-avail0001" }, new RebootRequest { WorkspaceId = "ws-stopd0001" } });
+        await f.Lifecycle.StopWorkspace(AddRow("ws-autos0001"));
+        await f.Lifecycle.StopWorkspace(AddRow("ws-alwon0001"));
+
+        Assert.Equal(WorkspaceState.REBOOTING, await StateOf("ws-avail0001"));
+        Assert.NotNull(Row(available).LastReboot);
+        Assert.Equal(WorkspaceState.STOPPED, await StateOf("ws-stopd0001"));
+        Assert.Null(Row(stopped).LastReboot);
+        Assert.Equal(WorkspaceState.STOPPING, await StateOf("ws-autos0001"));
+        Assert.Equal(WorkspaceState.AVAILABLE, await StateOf("ws-alwon0001"));
+    }
+
+    [Fact]
+    public async Task UnknownWorkspace_GivesTheAwsNotFoundError()
+    {
+        Reset(Ws("ws-known0001", "AVAILABLE"));
+        var client = await f.Clients.CreateWorkSpacesClient(Account, Region);
+
+        var batch = await client.RebootWorkspacesAsync(new RebootWorkspacesRequest { RebootWorkspaceRequests = new() { new RebootRequest { WorkspaceId = "ws-gone00001" } } });
+        Assert.Equal(("ws-gone00001", "ResourceNotFound.Workspace"), (batch.FailedRequests.Single().WorkspaceId, batch.FailedRequests.Single().ErrorCode));
+
+        var error = await Assert.ThrowsAsync<ResourceNotFoundException>(() => f.Lifecycle.ModifyWorkspaceProperties(
+            new ModifyWorkspacePropertiesRequest { WorkspaceId = "ws-gone00001", WorkspaceProperties = new WorkspaceProperties { RunningMode = RunningMode.AUTO_STOP } },
+            Account, Region));
+        Assert.Equal("ResourceNotFoundException", error.ErrorCode);
+        Assert.Equal(WorkspaceState.AVAILABLE, await StateOf("ws-known0001"));
+    }
+
+    [Fact]
+    public async Task AdvisorMetrics_AreStatisticsComputedFromTheDataPointsHeld()
+    {
+        var now = DateTime.UtcNow;
+        var hour = new DateTime(now.Year, now.Month, now.Day, now.Hour, 0, 0, DateTimeKind.Utc).AddHours(-2);
+        string Metric(string name, string ws, params (DateTime At, double Value)[] points) =>
+            $$"""{ "Namespace": "AWS/WorkSpaces", "MetricName": "{{name}}", "Dimensions": [ { "Name": "WorkspaceId", "Value": "{{ws}}" } ], "Points": [ {{string.Join(",", points.Select(p => $$"""{ "Timestamp": "{{p.At:O}}", "Value": {{p.Value}} }"""))}} ] }""";
+        Reset(metrics: string.Join(",",
+            Metric("CPUUsage", "ws-advis0001", (hour.AddMinutes(10), 20), (hour.AddMinutes(40), 40), (hour.AddDays(-3), 90)),
+            Metric("CPUUsage", "ws-other0001", (hour.AddMinutes(10), 99)),
+            Metric("ConnectionFailure", "ws-advis0001", (hour.AddMinutes(5), 1), (hour.AddMinutes(50), 2)),
+            Metric("Unhealthy", "ws-advis0001", (hour.AddMinutes(5), 0), (hour.AddMinutes(15), 1), (hour.AddMinutes(25), 0))));
+        var service = new AmazonCloudWatchService(f, f.Core, f.Logging, f.Clients);
+
+        var metrics = await service.GetMetricsAsync(
+            new WorkSpaceAdvisorRequest { WorkspaceId = "ws-advis0001", LookbackPeriod = TimeSpan.FromDays(1), MetricPeriod = TimeSpan.FromHours(1) },
+            Account, Region);
+
+        (DateTimeOffset, double) Only(string name) => (metrics[name].Points.Single().TimestampUtc, metrics[name].Points.Single().Value);
+        Assert.Equal((new DateTimeOffset(hour), 30d), Only("CPUUsage"));
+        Assert.Equal((new DateTimeOffset(hour), 3d), Only("ConnectionFailure"));
+        Assert.Equal((new DateTimeOffset(hour), 1d), Only("Unhealthy"));
+        Assert.Empty(metrics["MemoryUsage"].Points);
+    }
+}
