@@ -22,8 +22,10 @@ if ! "$PG_BIN/pg_isready" -q -h 127.0.0.1 -p "$PG_PORT"; then
     -o "-p $PG_PORT -k /tmp -c listen_addresses=127.0.0.1" start >/dev/null
 fi
 export DatabaseProvider=PostgreSql
-# The SDK's EC2 instance metadata calls go to moto on this machine, never to the link-local address.
+# The SDK's EC2 instance metadata calls go to moto on this machine, never to the link-local address;
+# the AWS clients get placeholder credentials and a region.
 export AWS_EC2_METADATA_SERVICE_ENDPOINT="http://127.0.0.1:$MOTO_PORT"
+export AWS_ACCESS_KEY_ID=placeholder AWS_SECRET_ACCESS_KEY=placeholder AWS_REGION=eu-west-2
 export WSM_TEST_PG="Host=127.0.0.1;Port=$PG_PORT;Username=postgres;Database=wsm_test"
 export DatabaseSettings__ConnectionString="Host=127.0.0.1;Port=$PG_PORT;Username=postgres;Database=wsm"
 
@@ -36,7 +38,6 @@ if [ "${1:-pg}" = "all" ]; then
   fi
   for i in $(seq 1 50); do (exec 3<>/dev/tcp/127.0.0.1/$MOTO_PORT) 2>/dev/null && break; sleep 0.2; done
   export AWS_ENDPOINT_URL="http://127.0.0.1:$MOTO_PORT"
-  export AWS_ACCESS_KEY_ID=placeholder AWS_SECRET_ACCESS_KEY=placeholder AWS_REGION=eu-west-2
   export AWS_STANDIN_STATE="${AWS_STANDIN_STATE:-$ROOT/stubs/Aws/aws-state.example.json}"
   export AppInfo__LicensingUrl="http://127.0.0.1:$LICENCE_PORT"
 fi
