@@ -1,6 +1,10 @@
 using System.Reflection;
 using Microsoft.AspNetCore.Mvc;
+using Hangfire;
+using Hangfire.Storage;
 using Microsoft.Extensions.DependencyInjection;
+using Models;
+using WSM.Tests.Database;
 
 namespace WSM.Tests.Web;
 
@@ -29,5 +33,30 @@ public class StartupTests : IClassFixture<WsmFactory>
         }
 
         Assert.True(failures.Count == 0, string.Join("\n", failures));
+    }
+
+    [Fact]
+    public async Task RecurringJobsAreRegisteredAtStartOnceThePortalIsConfigured()
+    {
+        await using (var db = WsmContextPostgresTests.CreateContext("wsm_test_jobs"))
+        {
+            await db.Database.EnsureDeletedAsync();
+            await db.Database.EnsureCreatedAsync();
+            db.PortalConfiguration.Add(new PortalConfiguration { Id = Guid.NewGuid(), ServiceUpdateFrequency = 15, ADPwd = "", ADUser = "", FQDN = "corp.example", NetBiosName = "CORP", Region = "eu-west-2" });
+            await db.SaveChangesAsync();
+        }
+
+        await using var factory = new JobsFactory();
+        using var connection = factory.Services.GetRequiredService<JobStorage>().GetConnection();
+        var jobs = connection.GetRecurringJobs().Select(x => x.Id).ToList();
+
+        Assert.Contains("system-tasks", jobs);
+        Assert.Contains("log-cleanup", jobs);
+        Assert.Contains("check-tasks", jobs);
+    }
+
+    private sealed class JobsFactory : WsmFactory
+    {
+        protected override string Database => "wsm_test_jobs";
     }
 }
