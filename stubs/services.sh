@@ -19,7 +19,7 @@ if ! "$PG_BIN/pg_isready" -q -h 127.0.0.1 -p "$PG_PORT"; then
     runuser -u postgres -- "$PG_BIN/initdb" -D "$PGDATA_DIR" -U postgres -A trust >/dev/null
   fi
   runuser -u postgres -- "$PG_BIN/pg_ctl" -D "$PGDATA_DIR" -l "$PGDATA_DIR.log" -w \
-    -o "-p $PG_PORT -k /tmp -c listen_addresses=127.0.0.1" start >/dev/null
+    -o "-p $PG_PORT -k /tmp -c listen_addresses=127.0.0.1 -c max_connections=1000" start >/dev/null
 fi
 export DatabaseProvider=PostgreSql
 # The SDK's EC2 instance metadata calls go to moto on this machine, never to the link-local address;

@@ -19,10 +19,12 @@ public sealed class ProvisioningDashboardService : IProvisioningDashboardService
 
     public ProvisioningDashboardService(
         IDbContextFactory<WsmContext> contextFactory,
-        IGraphAuthProvider graphAuthProvider)
+        IGraphAuthProvider graphAuthProvider,
+        ILoggingService loggingService)
     {
         _contextFactory = contextFactory;
         _graphAuthProvider = graphAuthProvider;
+        _loggingService = loggingService;
     }
 
     public async Task<ProvisioningDashboardVm> GetDashboardAsync(CancellationToken cancellationToken = default)

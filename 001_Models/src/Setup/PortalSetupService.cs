@@ -67,7 +67,7 @@ namespace Models.Setup
             // The built-in vendor account does not count, so only a customer-created SuperAdmin
             // makes this true. NormalizedEmail is upper-case, and the comparison ignores case
             // anyway.
-            return users.Any(u => !string.Equals(u.NormalizedEmail, "SUPERADMIN@PORTAL-VENDOR.EXAMPLE", StringComparison.OrdinalIgnoreCase));
+            return users.Any(u => !string.Equals(u.NormalizedEmail, "SUPERADMIN@PORTAL.EXAMPLE", StringComparison.OrdinalIgnoreCase));
         }
 
         private static readonly string[] LicenseFields = { nameof(SetupConfiguration.Id), nameof(SetupConfiguration.UseSystemProxy), nameof(SetupConfiguration.ProxyAddress) };
@@ -177,7 +177,7 @@ namespace Models.Setup
             ModelState = new SetupResult();
             Validate(model);
             // Trimmed and compared case-insensitively, so " SuperAdmin@..." is also refused.
-            if (string.Equals(model.Email?.Trim(), "superadmin@portal-vendor.example", StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(model.Email?.Trim(), "superadmin@portal.example", StringComparison.OrdinalIgnoreCase))
                 ModelState.AddModelError("Email", "Use your own email address for the customer administrator.");
             if (!ModelState.IsValid)
                 return ModelState;

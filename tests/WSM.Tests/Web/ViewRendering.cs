@@ -27,6 +27,7 @@ public static class ViewRendering
             User = new ClaimsPrincipal(new ClaimsIdentity(claims, "Test")),
         };
         http.Response.Body = new MemoryStream();
+        http.SetEndpoint(new Endpoint(_ => Task.CompletedTask, EndpointMetadataCollection.Empty, "test"));
         var name = typeof(TController).Name[..^"Controller".Length];
         var route = new RouteData();
         route.Values["controller"] = name;
@@ -35,7 +36,7 @@ public static class ViewRendering
         var actionContext = new ActionContext(http, route, descriptor);
         var controller = ActivatorUtilities.CreateInstance<TController>(scope.ServiceProvider);
         controller.ControllerContext = new ControllerContext(actionContext);
-        controller.Url = new Microsoft.AspNetCore.Mvc.Routing.UrlHelper(actionContext);
+        controller.Url = scope.ServiceProvider.GetRequiredService<Microsoft.AspNetCore.Mvc.Routing.IUrlHelperFactory>().GetUrlHelper(controller.ControllerContext);
         controller.TempData = scope.ServiceProvider.GetRequiredService<Microsoft.AspNetCore.Mvc.ViewFeatures.ITempDataDictionaryFactory>().GetTempData(http);
 
         var result = await action(controller);

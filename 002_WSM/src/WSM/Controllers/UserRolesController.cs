@@ -64,7 +64,7 @@ public class UserRolesController : Controller
         }
         ViewBag.UserName = user.UserName;
         List<ManageUserRolesViewModel>? model = new();
-        foreach (WsmRole? role in _roleManager.Roles)
+        foreach (WsmRole? role in _roleManager.Roles.ToList())
         {
             ManageUserRolesViewModel userRolesViewModel = new()
             {
