@@ -338,7 +338,7 @@ WriteAttributeValue("", 3176, Url.Action(@"DeleteReminder", "Resource", new { id
                 // becomes '{{Name}}'. The lazy (.*?) stops at the first closing span tag.
                 WriteLiteral(@"false
             }).done(function (data) {
-                if (data.valid) {
+                if (data.success) {
                     toastr.success('Email Template Saved ');
                     location.reload();
                 }

@@ -336,7 +336,7 @@ public class HomeController : WsmController
         catch (Exception ex)
         {
             _loggingService.CreateErrorLog(ex.Message, "HomeController", "StopWorkspace", LoggingSeverity.Error, ex, LogSource.Aws);
-            return RedirectToAction("WsmError");
+            return RedirectToAction("Error");
         }
         
     }
@@ -362,7 +362,7 @@ public class HomeController : WsmController
         catch (Exception ex)
         {
             _loggingService.CreateErrorLog(ex.Message, "HomeController", "RebootWorkspace", LoggingSeverity.Error, ex, LogSource.Aws);
-            return RedirectToAction("WsmError");
+            return RedirectToAction("Error");
         }
     }
 
@@ -387,7 +387,7 @@ public class HomeController : WsmController
         catch (Exception ex)
         {
             _loggingService.CreateErrorLog(ex.Message, "HomeController", "RestoreWorkspace", LoggingSeverity.Error, ex, LogSource.Aws);
-            return RedirectToAction("WsmError");
+            return RedirectToAction("Error");
         }
     }
 
@@ -412,7 +412,7 @@ public class HomeController : WsmController
         catch (Exception ex)
         {
             _loggingService.CreateErrorLog(ex.Message, "HomeController", "RebuildWorkspace", LoggingSeverity.Error, ex, LogSource.Aws);
-            return RedirectToAction("WsmError");
+            return RedirectToAction("Error");
         }
     }
 

@@ -86,7 +86,7 @@ public class ScheduleController : WsmController
         {
             NumStarts = JobStorage.Current.GetMonitoringApi()
                 ?.ScheduledJobs(0, 2000)
-                .Count(x => x.Value.Job.Method.Name == nameof(IAmazonWorkspaceLifecycleService.ScheduleRebuildWorkspace)) ?? 0,
+                .Count(x => x.Value.Job.Method.Name == nameof(IAmazonWorkspaceLifecycleService.StartWorkspace)) ?? 0,
             Bundles   = await _resourcesService.GetBundles(),
             StartDate = next30MinBlock
         };

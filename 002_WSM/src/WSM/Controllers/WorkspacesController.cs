@@ -522,7 +522,7 @@ public class WorkspacesController : WsmController
                 {
                     _reportService.LogCreation(ws.WorkSpId, ws.Username, WorkspaceHistoryAction.ToggledVirtualization);
 
-                    _loggingService.CreateLog("Change Virtualization", $"WorkSpace ({ws.WorkSpId}) has been modified from {ws.NestedVirtualizationEnabled} to {!ws.NestedVirtualizationEnabled}", ws.WorkSpId, ws.Username, User.Identity.Name, LoggingSeverity.Info, "WorkspacesController", "ChangeVolume");
+                    _loggingService.CreateLog("Change Virtualization", $"WorkSpace ({ws.WorkSpId}) has been modified from {ws.NestedVirtualizationEnabled} to {!ws.NestedVirtualizationEnabled}", ws.WorkSpId, ws.Username, User.Identity.Name, LoggingSeverity.Info, "WorkspacesController", "ChangeVirtualization");
                     ws.NestedVirtualizationEnabled = !ws.NestedVirtualizationEnabled;
 
                     if (ws.NestedVirtualizationEnabled == false)
