@@ -59,7 +59,9 @@ public sealed class AwsStandInFixture : IDbContextFactory<WsmContext>
     public WsmContext CreateDbContext() => WsmContextPostgresTests.CreateContext("wsm_test_aws");
 }
 
-[CollectionDefinition("AWS stand-in")]
+// Runs alone: the stand-in is process-wide, and the lifecycle service's retry count is static, so a
+// test host building the service elsewhere would change it mid-test.
+[CollectionDefinition("AWS stand-in", DisableParallelization = true)]
 public class AwsStandInCollection : ICollectionFixture<AwsStandInFixture> { }
 
 [Collection("AWS stand-in")]
