@@ -752,6 +752,9 @@ namespace Services.AmazonWsm
                 {
                     foreach (var region in regions)
                     {
+                        // Each region's fleets are paired with that region's stacks only.
+                        fleets.Clear();
+                        stacks.Clear();
                         try
                         {
                             IAmazonAppStream appStreamClient = await _clientFactory.CreateAppStreamClient(account, region);
