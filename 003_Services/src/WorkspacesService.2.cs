@@ -658,7 +658,7 @@ public partial class WorkspacesService
         var rows = new List<WorkspaceClientVersionSummaryDto>();
         try
         {
-            var cloudWatch = CreateCloudWatchServiceForClientOverview();
+            var cloudWatch = _amazonCloudWatchService;
             foreach (var logGroup in await GetClientAccessLogGroups(null))
             {
                 rows.AddRange(await cloudWatch.GetWorkspaceClientVersions(logGroup.Account, logGroup.Region, logGroup.LogGroup));
@@ -695,7 +695,7 @@ public partial class WorkspacesService
         var rows = new List<WorkspaceClientDetailRow>();
         try
         {
-            var cloudWatch = CreateCloudWatchServiceForClientOverview();
+            var cloudWatch = _amazonCloudWatchService;
             foreach (var logGroup in await GetClientAccessLogGroups(accountId))
             {
                 rows.AddRange(await cloudWatch.GetClientDetailsForVersionAsync(logGroup.Account, logGroup.Region, logGroup.LogGroup, clientProduct, platform, clientVersion));
@@ -717,7 +717,7 @@ public partial class WorkspacesService
         var rows = new List<WorkspaceClientDetailRow>();
         try
         {
-            var cloudWatch = CreateCloudWatchServiceForClientOverview();
+            var cloudWatch = _amazonCloudWatchService;
             foreach (var logGroup in await GetClientAccessLogGroups(null))
             {
                 rows.AddRange(await cloudWatch.GetClientDetailsForAllAsync(logGroup.Account, logGroup.Region, logGroup.LogGroup));
@@ -730,13 +730,6 @@ public partial class WorkspacesService
 
         return rows.OrderByDescending(x => x.LastSeen).ToList();
     }
-
-    /// <summary>
-    /// The client overview runs the access-log queries AmazonCloudWatchService already holds; it
-    /// is built over this service's own dependencies, which are all it takes.
-    /// </summary>
-    private AmazonCloudWatchService CreateCloudWatchServiceForClientOverview() =>
-        new(_contextFactory, _amazonCoreService, _loggingService, _amazonClientFactory);
 
     /// <summary>
     /// The access log group of every account that names one (or of accountId alone), once for each

@@ -25,21 +25,21 @@ public partial class WorkspacesService : IWorkspacesService
 {
     private readonly IDbContextFactory<WsmContext> _contextFactory;
     private readonly ILoggingService _loggingService;
-    private readonly IAmazonClientFactory _amazonClientFactory;
     private readonly IAmazonCoreService _amazonCoreService;
-    private readonly IConfigurationService _configurationService;
     private readonly IBackgroundJobClient _backgroundJobClient;
+    private readonly ReportService _reportService;
+    private readonly IAmazonCloudWatchService _amazonCloudWatchService;
 
     public WorkspacesService(IDbContextFactory<WsmContext> contextFactory, ILoggingService loggingService,
-        IAmazonClientFactory amazonClientFactory, IAmazonCoreService amazonCoreService,
-        IConfigurationService configurationService, IBackgroundJobClient backgroundJobClient)
+        IAmazonCoreService amazonCoreService, IBackgroundJobClient backgroundJobClient,
+        ReportService reportService, IAmazonCloudWatchService amazonCloudWatchService)
     {
         _contextFactory = contextFactory;
         _loggingService = loggingService;
-        _amazonClientFactory = amazonClientFactory;
         _amazonCoreService = amazonCoreService;
-        _configurationService = configurationService;
         _backgroundJobClient = backgroundJobClient;
+        _reportService = reportService;
+        _amazonCloudWatchService = amazonCloudWatchService;
     }
 
     /// <summary>
@@ -862,11 +862,11 @@ public partial class WorkspacesService : IWorkspacesService
     }
 
     /// <summary>
-    /// The provisioning log of the calendar month of the date given, newest first (the same query
-    /// as ReportService's).
+    /// The provisioning log of the calendar month of the date given, newest first, as ReportService
+    /// reads it.
     /// </summary>
     public async Task<List<WorkspaceProvisionLog>> GetWorkspaceProvisionLogs(DateTime request) =>
-        await new ReportService(_contextFactory, _loggingService).GetWorkspaceProvisionLogs(request);
+        await _reportService.GetWorkspaceProvisionLogs(request);
 
     /// <summary>
     /// The creation, deletion and other provisioning history of one WorkSpace, newest first.

@@ -54,7 +54,8 @@ public class WorkspacesService2Tests
         var core = new AmazonCoreService(factory, new ConfigurationBuilder().Build(), logging);
         var clients = new AmazonClientFactory(new AccountConfigurationService(factory, core), logging, core, new RateExceededLogService(factory));
         var jobs = new RecordingJobClient();
-        return (new WorkspacesService(factory, logging, clients, core, new ConfigurationService(factory, core), jobs), factory, jobs);
+        return (new WorkspacesService(factory, logging, core, jobs,
+            new ReportService(factory, logging), new AmazonCloudWatchService(factory, core, logging, clients)), factory, jobs);
     }
 
     [Fact]

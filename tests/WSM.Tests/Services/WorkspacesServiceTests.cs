@@ -30,7 +30,8 @@ public class WorkspacesServiceTests
             await db.Database.EnsureCreatedAsync();
         }
 
-        var service = new WorkspacesService(factory, new LoggingService(factory), null, null, null, null);
+        var logging = new LoggingService(factory);
+        var service = new WorkspacesService(factory, logging, null, null, new ReportService(factory, logging), null);
         return (service, factory);
     }
 

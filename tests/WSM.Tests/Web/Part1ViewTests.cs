@@ -77,18 +77,12 @@ public class Part1ViewTests : IClassFixture<Part1ViewFactory>
         "\"BundleId\":\"wsb-std\",\"IpAddress\":\"10.0.0.5\",\"WorkspaceProperties\":{\"RunningMode\":\"AUTO_STOP\",\"ComputeTypeName\":\"STANDARD\"}}]}}}}}";
 
     /// <summary>
-    /// Gives the rendering an endpoint, so the views' tag helpers and the controller's Url build
-    /// links through endpoint routing (ViewRendering's RouteData has no router); with a user id,
-    /// signs in a user with that id (the pages that read the user's roles or tiles need one).
+    /// Signs in a user with the id given (the pages that read the user's roles or tiles need one).
     /// </summary>
-    private static T Routed<T>(T controller, Guid? userId = null) where T : Controller
+    private static T SignedIn<T>(T controller, Guid userId) where T : Controller
     {
-        var http = controller.ControllerContext.HttpContext;
-        http.SetEndpoint(new Endpoint(_ => Task.CompletedTask, EndpointMetadataCollection.Empty, "test"));
-        controller.Url = http.RequestServices.GetRequiredService<IUrlHelperFactory>().GetUrlHelper(controller.ControllerContext);
-        if (userId != null)
-            http.User = new ClaimsPrincipal(new ClaimsIdentity(
-                [new Claim(ClaimTypes.Name, "tester@portal.example"), new Claim(ClaimTypes.NameIdentifier, userId.ToString()!)], "Test"));
+        controller.ControllerContext.HttpContext.User = new ClaimsPrincipal(new ClaimsIdentity(
+            [new Claim(ClaimTypes.Name, "tester@portal.example"), new Claim(ClaimTypes.NameIdentifier, userId.ToString())], "Test"));
         return controller;
     }
 
@@ -102,28 +96,28 @@ public class Part1ViewTests : IClassFixture<Part1ViewFactory>
         }
         var services = _factory.Services;
 
-        var index = await ViewRendering.RenderAsync<SetupController>(services, "Index", c => Task.FromResult(Routed(c).Index()));
+        var index = await ViewRendering.RenderAsync<SetupController>(services, "Index", c => Task.FromResult(c.Index()));
         Assert.Contains("data-url=\"/Setup/Database\"", index);
         Assert.Contains("data-url=\"/Setup/CheckConfiguration\"", index);
 
-        var database = await ViewRendering.RenderAsync<SetupController>(services, "Database", c => Routed(c).Database());
+        var database = await ViewRendering.RenderAsync<SetupController>(services, "Database", c => c.Database());
         Assert.Contains("<td class=\"database-status\">Complete</td>", database);
         Assert.DoesNotContain("<html", database);
-        Assert.Contains("alert-success", await ViewRendering.RenderAsync<SetupController>(services, "ValidateDatabase", c => Routed(c).ValidateDatabase()));
+        Assert.Contains("alert-success", await ViewRendering.RenderAsync<SetupController>(services, "ValidateDatabase", c => c.ValidateDatabase()));
 
-        var configuration = await ViewRendering.RenderAsync<SetupController>(services, "Configuration", c => Routed(c).Configuration());
+        var configuration = await ViewRendering.RenderAsync<SetupController>(services, "Configuration", c => c.Configuration());
         Assert.Contains("action=\"/Setup/CreateConfiguration\"", configuration);
         Assert.Contains("name=\"Region\" type=\"text\" value=\"eu-west-1\"", configuration);
         Assert.Contains("formaction=\"/Setup/ValidateLicense\"", configuration);
         Assert.Contains("__RequestVerificationToken", configuration);
-        Assert.Contains("not configured", await ViewRendering.RenderAsync<SetupController>(services, "CheckConfiguration", c => Routed(c).CheckConfiguration()));
+        Assert.Contains("not configured", await ViewRendering.RenderAsync<SetupController>(services, "CheckConfiguration", c => c.CheckConfiguration()));
 
         // The program's built-in SuperAdmin does not count: the step asks for the customer's own.
-        Assert.Contains("action=\"/Setup/CreateAdminAccount\"", await ViewRendering.RenderAsync<SetupController>(services, "Authentication", c => Routed(c).Authentication()));
+        Assert.Contains("action=\"/Setup/CreateAdminAccount\"", await ViewRendering.RenderAsync<SetupController>(services, "Authentication", c => c.Authentication()));
 
         await EnsureConfigured();
-        Assert.Contains("The portal is configured.", await ViewRendering.RenderAsync<SetupController>(services, "CheckConfiguration", c => Routed(c).CheckConfiguration()));
-        Assert.Contains("configuration has been created", await ViewRendering.RenderAsync<SetupController>(services, "Configuration", c => Routed(c).Configuration()));
+        Assert.Contains("The portal is configured.", await ViewRendering.RenderAsync<SetupController>(services, "CheckConfiguration", c => c.CheckConfiguration()));
+        Assert.Contains("configuration has been created", await ViewRendering.RenderAsync<SetupController>(services, "Configuration", c => c.Configuration()));
     }
 
     [Fact]
@@ -141,7 +135,7 @@ public class Part1ViewTests : IClassFixture<Part1ViewFactory>
         }
         _factory.Services.GetRequiredService<IMemoryCache>().Remove("WSMLicense");
 
-        var html = await ViewRendering.RenderAsync<LicenseController>(_factory.Services, "Invalid", c => Routed(c).Invalid());
+        var html = await ViewRendering.RenderAsync<LicenseController>(_factory.Services, "Invalid", c => c.Invalid());
         Assert.Contains("Licence Invalid", html);
         Assert.Contains("href=\"/Status\"", html);
         Assert.Contains("href=\"/DatabaseHealth\"", html);
@@ -167,7 +161,7 @@ public class Part1ViewTests : IClassFixture<Part1ViewFactory>
         var services = _factory.Services;
         var user = Guid.NewGuid();
 
-        var index = await ViewRendering.RenderAsync<HomeController>(services, "Index", c => Routed(c, user).Index());
+        var index = await ViewRendering.RenderAsync<HomeController>(services, "Index", c => SignedIn(c, user).Index());
         Assert.Contains("ws-home0001", index);
         Assert.Contains("HOME-PC1", index);
         Assert.Contains("10.0.0.5", index);
@@ -183,10 +177,10 @@ public class Part1ViewTests : IClassFixture<Part1ViewFactory>
         await using (var db = await Db())
             Assert.Equal(5, (await db.DirectoryWorkspaces.SingleAsync(x => x.WorkSpId == "ws-home0001")).Reboothour);
 
-        Assert.Contains("Self Service Disabled", await ViewRendering.RenderAsync<HomeController>(services, "SelfServiceDisabled", c => Task.FromResult(Routed(c).SelfServiceDisabled())));
-        Assert.Contains("<h3>Privacy</h3>", await ViewRendering.RenderAsync<HomeController>(services, "Privacy", c => Task.FromResult(Routed(c).Privacy())));
-        Assert.Contains("sso-broke-123", await ViewRendering.RenderAsync<HomeController>(services, "SsoError", c => Task.FromResult(Routed(c).SsoError("sso-broke-123"))));
-        Assert.Contains("boom-456", await ViewRendering.RenderAsync<HomeController>(services, "Error", c => Task.FromResult(Routed(c).Error("boom-456"))));
+        Assert.Contains("Self Service Disabled", await ViewRendering.RenderAsync<HomeController>(services, "SelfServiceDisabled", c => Task.FromResult(c.SelfServiceDisabled())));
+        Assert.Contains("<h3>Privacy</h3>", await ViewRendering.RenderAsync<HomeController>(services, "Privacy", c => Task.FromResult(c.Privacy())));
+        Assert.Contains("sso-broke-123", await ViewRendering.RenderAsync<HomeController>(services, "SsoError", c => Task.FromResult(c.SsoError("sso-broke-123"))));
+        Assert.Contains("boom-456", await ViewRendering.RenderAsync<HomeController>(services, "Error", c => Task.FromResult(c.Error("boom-456"))));
     }
 
     [Fact]
@@ -202,20 +196,20 @@ public class Part1ViewTests : IClassFixture<Part1ViewFactory>
         }
         var services = _factory.Services;
 
-        var index = await ViewRendering.RenderAsync<StatusController>(services, "Index", c => Routed(c).Index());
+        var index = await ViewRendering.RenderAsync<StatusController>(services, "Index", c => c.Index());
         Assert.Contains("corp.home", index);
         Assert.Contains("data-url=\"/Status/AccountRegionStatus?account=123456789012&amp;region=eu-west-1\"", index);
         Assert.Contains("directoryId=d-home", index);
 
-        var account = await ViewRendering.RenderAsync<StatusController>(services, "AccountRegionStatus", c => Routed(c).AccountRegionStatus(Account, Region));
+        var account = await ViewRendering.RenderAsync<StatusController>(services, "AccountRegionStatus", c => c.AccountRegionStatus(Account, Region));
         Assert.Contains("<td>WorkSpaces</td>", account);
         Assert.Contains("<td>CloudWatch</td>", account);
 
-        var directory = await ViewRendering.RenderAsync<StatusController>(services, "DirectoryRegionStatus", c => Routed(c).DirectoryRegionStatus(Account, Region, "d-home", "corp.home"));
+        var directory = await ViewRendering.RenderAsync<StatusController>(services, "DirectoryRegionStatus", c => c.DirectoryRegionStatus(Account, Region, "d-home", "corp.home"));
         Assert.Contains("Active Directory sync disabled", directory);
 
         var queue = services.GetServices<IQueueMonitor>().First().GetSnapshot().Name;
-        Assert.Contains($"<td>{queue}</td>", await ViewRendering.RenderAsync<StatusController>(services, "ApiQueues", c => Task.FromResult(Routed(c).ApiQueues())));
+        Assert.Contains($"<td>{queue}</td>", await ViewRendering.RenderAsync<StatusController>(services, "ApiQueues", c => Task.FromResult(c.ApiQueues())));
     }
 
     [Fact]
@@ -231,17 +225,17 @@ public class Part1ViewTests : IClassFixture<Part1ViewFactory>
         }
         var services = _factory.Services;
 
-        var health = await ViewRendering.RenderAsync<DatabaseHealthController>(services, "Index", c => Routed(c).Index(default), roles: "SuperAdmin");
+        var health = await ViewRendering.RenderAsync<DatabaseHealthController>(services, "Index", c => c.Index(default), roles: "SuperAdmin");
         Assert.Contains("wsm_test_views8", health);
         Assert.Contains("id=\"database-diagnostics\"", health);
 
-        var admin = await ViewRendering.RenderAsync<AdminController>(services, "Index", c => Routed(c, user).Index(new WSM.ViewModels.Admin.IndexViewModel()));
+        var admin = await ViewRendering.RenderAsync<AdminController>(services, "Index", c => SignedIn(c, user).Index(new WSM.ViewModels.Admin.IndexViewModel()));
         Assert.Contains("data-url=\"/Admin/FetchTile?tile=Orphaned\"", admin);
         Assert.Contains("data-url=\"/Admin/FetchTile?tile=Disconnects\"", admin);
         Assert.DoesNotContain("tile=Healthy", admin);
         Assert.Matches("admin-error-count\">[1-9]", admin);
 
-        var tile = await ViewRendering.RenderAsync<AdminController>(services, "FetchTile", c => Routed(c).FetchTile("Orphaned"));
+        var tile = await ViewRendering.RenderAsync<AdminController>(services, "FetchTile", c => c.FetchTile("Orphaned"));
         Assert.Contains("Orphaned", tile);
         Assert.DoesNotContain("<html", tile);
     }

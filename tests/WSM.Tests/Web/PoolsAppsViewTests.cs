@@ -59,18 +59,8 @@ public class PoolsAppsViewTests : IClassFixture<PoolsAppsViewFactory>
         return item;
     }
 
-    /// <summary>
-    /// Renders the action's view; the rendering gets an endpoint first, so the views' tag helpers build
-    /// links through endpoint routing (ViewRendering's RouteData has no router).
-    /// </summary>
     private Task<string> Render<TController>(string action, Func<TController, Task<IActionResult>> call) where TController : Controller =>
-        ViewRendering.RenderAsync<TController>(_factory.Services, action, c =>
-        {
-            var http = c.ControllerContext.HttpContext;
-            http.SetEndpoint(new Endpoint(_ => Task.CompletedTask, EndpointMetadataCollection.Empty, "test"));
-            c.Url = http.RequestServices.GetRequiredService<IUrlHelperFactory>().GetUrlHelper(c.ControllerContext);
-            return call(c);
-        });
+        ViewRendering.RenderAsync<TController>(_factory.Services, action, call);
 
     [Fact]
     public async Task PoolUsersListAndEditRenderAndThePostReachesTheTable()

@@ -45,16 +45,8 @@ public class ReportViewTests : IClassFixture<ReportViewFactory>
     private async Task<WsmContext> Db() =>
         await _factory.Services.GetRequiredService<IDbContextFactory<WsmContext>>().CreateDbContextAsync();
 
-    // The rendering gets an endpoint first, so the views' tag helpers build links through endpoint
-    // routing (ViewRendering's RouteData has no router).
     private Task<string> Render(string action, Func<ReportController, Task<IActionResult>> call) =>
-        ViewRendering.RenderAsync<ReportController>(_factory.Services, action, c =>
-        {
-            var http = c.ControllerContext.HttpContext;
-            http.SetEndpoint(new Endpoint(_ => Task.CompletedTask, EndpointMetadataCollection.Empty, "test"));
-            c.Url = http.RequestServices.GetRequiredService<IUrlHelperFactory>().GetUrlHelper(c.ControllerContext);
-            return call(c);
-        }, Admin, "SuperAdmin");
+        ViewRendering.RenderAsync<ReportController>(_factory.Services, action, call, Admin, "SuperAdmin");
 
     private async Task<string> Export(Func<ReportController, Task<IActionResult>> call)
     {

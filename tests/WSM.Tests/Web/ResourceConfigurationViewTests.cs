@@ -71,15 +71,6 @@ public class ResourceConfigurationViewTests : IClassFixture<ResourceConfiguratio
         await db.SaveChangesAsync();
     }
 
-    /// <summary>Gives the rendering an endpoint, so tag helpers and Url build links through endpoint routing.</summary>
-    private static T Routed<T>(T controller) where T : Controller
-    {
-        var http = controller.ControllerContext.HttpContext;
-        http.SetEndpoint(new Endpoint(_ => Task.CompletedTask, EndpointMetadataCollection.Empty, "test"));
-        controller.Url = http.RequestServices.GetRequiredService<IUrlHelperFactory>().GetUrlHelper(controller.ControllerContext);
-        return controller;
-    }
-
     /// <summary>A controller from the program's container, as the signed-in user, for the posts.</summary>
     private static T Controller<T>(IServiceScope scope) where T : Controller
     {
@@ -94,10 +85,10 @@ public class ResourceConfigurationViewTests : IClassFixture<ResourceConfiguratio
     }
 
     private Task<string> Resource(string action, Func<ResourceController, Task<IActionResult>> call) =>
-        ViewRendering.RenderAsync<ResourceController>(_factory.Services, action, c => call(Routed(c)));
+        ViewRendering.RenderAsync<ResourceController>(_factory.Services, action, c => call(c));
 
     private Task<string> Configuration(string action, Func<ConfigurationController, Task<IActionResult>> call) =>
-        ViewRendering.RenderAsync<ConfigurationController>(_factory.Services, action, c => call(Routed(c)));
+        ViewRendering.RenderAsync<ConfigurationController>(_factory.Services, action, c => call(c));
 
     [Fact]
     public async Task ResourcePagesRenderTheirRows()

@@ -66,15 +66,8 @@ public class UsersRolesViewTests : IClassFixture<UsersRolesViewFactory>
         return controller;
     }
 
-    /// <summary>Renders the action's view, with an endpoint so that tag helpers build links through endpoint routing.</summary>
     private Task<string> Render<T>(string action, Func<T, Task<IActionResult>> call) where T : Controller =>
-        ViewRendering.RenderAsync<T>(_factory.Services, action, c =>
-        {
-            var http = c.ControllerContext.HttpContext;
-            http.SetEndpoint(new Endpoint(_ => Task.CompletedTask, EndpointMetadataCollection.Empty, "test"));
-            c.Url = http.RequestServices.GetRequiredService<IUrlHelperFactory>().GetUrlHelper(c.ControllerContext);
-            return call(c);
-        });
+        ViewRendering.RenderAsync<T>(_factory.Services, action, call);
 
     private async Task<(WsmUser User, WsmRole Role)> UserAndRole(string name)
     {
