@@ -29,6 +29,10 @@ export AWS_ACCESS_KEY_ID=placeholder AWS_SECRET_ACCESS_KEY=placeholder AWS_REGIO
 export WSM_TEST_PG="Host=127.0.0.1;Port=$PG_PORT;Username=postgres;Database=wsm_test"
 export DatabaseSettings__ConnectionString="Host=127.0.0.1;Port=$PG_PORT;Username=postgres;Database=wsm"
 
+# The other hosts' replacements (mail, directory, Graph, EIM): each stubs/*/host.sh starts its host
+# when it isn't answering and exports the settings that point the program at it.
+for HOST_SH in "$ROOT"/stubs/*/host.sh; do [ -f "$HOST_SH" ] && source "$HOST_SH"; done
+
 if [ "${1:-pg}" = "all" ]; then
   if ! (exec 3<>/dev/tcp/127.0.0.1/$MOTO_PORT) 2>/dev/null; then
     nohup python3 -m moto.server -H 127.0.0.1 -p "$MOTO_PORT" >"$RUN/moto.log" 2>&1 &

@@ -296,11 +296,14 @@ namespace WSM.Data
             try
             {
                 using var http = new System.Net.Http.HttpClient { Timeout = TimeSpan.FromSeconds(2) };
+                // The address is the SDK's own instance metadata setting when given, else the
+                // link-local address.
+                var imds = (Environment.GetEnvironmentVariable("AWS_EC2_METADATA_SERVICE_ENDPOINT") ?? "http://169.254.169.254").TrimEnd('/');
 
                 // IMDSv2: obtain a session token first
                 var tokenReq = new System.Net.Http.HttpRequestMessage(
                     System.Net.Http.HttpMethod.Put,
-                    "http://169.254.169.254/latest/api/token");
+                    imds + "/latest/api/token");
                 // 21600 seconds is 6 hours, and the token is used for one request here.
                 tokenReq.Headers.Add("X-aws-ec2-metadata-token-ttl-seconds", "21600");
                 var tokenResp = await http.SendAsync(tokenReq);
@@ -310,7 +313,7 @@ namespace WSM.Data
                 // Fetch availability zone, e.g. "eu-west-2a" – strip the AZ suffix
                 var azReq = new System.Net.Http.HttpRequestMessage(
                     System.Net.Http.HttpMethod.Get,
-                    "http://169.254.169.254/latest/meta-data/placement/availability-zone");
+                    imds + "/latest/meta-data/placement/availability-zone");
                 azReq.Headers.Add("X-aws-ec2-metadata-token", token);
                 var azResp = await http.SendAsync(azReq);
                 if (!azResp.IsSuccessStatusCode) return null;
