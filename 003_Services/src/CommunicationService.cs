@@ -223,7 +223,7 @@ public class CommunicationService : ICommunicationService
     private async Task<string> WsmTemplate()
     {
         var exePath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
-        var templatePath = Path.Combine(exePath, $"EmailTemplates\\WsmTemplate.html");
+        var templatePath = Path.Combine(exePath, "EmailTemplates", "WsmTemplate.html");
         var doc1 = await File.ReadAllTextAsync(templatePath);
 
         return doc1;
