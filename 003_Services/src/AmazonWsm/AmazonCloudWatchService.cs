@@ -1421,9 +1421,9 @@ namespace Services.AmazonWsm
         }
       
       /// <summary>
-      /// Same metric list as GetWorkspaceMetricsAsync, but read from AWS/AppStream for one
-      /// streaming session. A datapoint must carry all three dimensions, FleetName, InstanceId and
-      /// SessionId, to match.
+      /// The session metrics that the AppStream session graphs page charts, read from
+      /// AWS/AppStream for one streaming session. A datapoint must carry all three dimensions,
+      /// FleetName, InstanceId and SessionId, to match.
       /// </summary>
       public async Task<List<GraphSeries>> GetSessionMetricsAsync(string account, string region, string fleetName, string instanceId, string sessionId, System.DateTime date)
         {
@@ -1438,10 +1438,10 @@ namespace Services.AmazonWsm
                 // List of metrics to fetch
                 var metricNames = new[] 
                 { 
-                    "InSessionLatency", "SessionLaunchTime", "Bandwidth", "BandwidthInbound", "ConnectionAttempt", 
-                    "ConnectionFailure", "ConnectionSuccess", "CPUQueueLength", "CPUUsage", "MemoryPageHardFaults", 
-                    "MemoryUsage", "RootVolumeDiskIOQueueLength", "RootVolumeDiskUsage", "SessionDisconnect", 
-                    "TCPRetransmissionRate", "UserVolumeDiskIOQueueLength", "UserVolumeDiskUsage", "UpTime"
+                    "InSessionLatency", "UDPPacketLossRate", "ConnectionDuration", "FramesPerSecond", "Bandwidth", 
+                    "BandwidthInbound", "CPUQueueLength", "CpuUtilizationInstance", "MemoryPageHardFaults", 
+                    "MemoryUtilizationInstance", "DiskUtilizationInstance", "DiskIoQueueLength", "DiskReadOperations", 
+                    "DiskWriteOperations"
                 };
 
                 // Build queries for all metrics

@@ -78,7 +78,10 @@ public class AwsPagesViewTests : IClassFixture<AwsPagesViewFactory>
                                    "StartTime": "{{Day}}T08:00:00Z", "MaxExpirationTime": "{{Day}}T23:00:00Z" } ],
           "Metrics": [ { "Namespace": "AWS/AppStream", "MetricName": "InSessionLatency", "Unit": "Milliseconds",
                          "Dimensions": [ { "Name": "FleetName", "Value": "fleet-v10d" }, { "Name": "InstanceId", "Value": "i-0v10dstream" }, { "Name": "SessionId", "Value": "as-sess-v10d" } ],
-                         "Points": [ { "Timestamp": "{{Day}}T08:00:00Z", "Value": 45 }, { "Timestamp": "{{Day}}T08:05:00Z", "Value": 61 } ] } ],
+                         "Points": [ { "Timestamp": "{{Day}}T08:00:00Z", "Value": 45 }, { "Timestamp": "{{Day}}T08:05:00Z", "Value": 61 } ] },
+                       { "Namespace": "AWS/AppStream", "MetricName": "UDPPacketLossRate", "Unit": "Percent",
+                         "Dimensions": [ { "Name": "FleetName", "Value": "fleet-v10d" }, { "Name": "InstanceId", "Value": "i-0v10dstream" }, { "Name": "SessionId", "Value": "as-sess-v10d" } ],
+                         "Points": [ { "Timestamp": "{{Day}}T08:00:00Z", "Value": 2 } ] } ],
           "WorkspacesPools": [ { "PoolId": "wspool-v10d", "PoolName": "PoolV10d", "State": "RUNNING", "BundleId": "wsb-x", "DirectoryId": "wsd-x" } ],
           "WorkspacesPoolSessions": [ { "PoolId": "wspool-v10d", "SessionId": "pool-sess-v10d", "UserId": "pooler-v10d", "InstanceId": "i-0v10dpool",
                                         "AuthenticationType": "SAML", "ConnectionState": "CONNECTED", "StartTime": "{{Day}}T08:00:00Z", "ExpirationTime": "{{Day}}T20:00:00Z" } ]
@@ -145,6 +148,7 @@ public class AwsPagesViewTests : IClassFixture<AwsPagesViewFactory>
             c => c.GetSessionGraphs(Account, Region, "fleet-v10d", "i-0v10dstream", "as-sess-v10d", DateTime.Parse(Day)));
         Assert.Contains("data:image/png;base64,", graphs);
         Assert.Contains("alt=\"Session Latency\"", graphs);
+        Assert.Contains("alt=\"Session Packet Loss\"", graphs);
     }
 
     [Fact]
