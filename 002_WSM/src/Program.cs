@@ -159,10 +159,11 @@ using (var scope = app.Services.CreateScope())
 {
     await WSM.Data.ContextSeed.SeedRolesAsync(scope.ServiceProvider.GetRequiredService<UserManager<WsmUser>>(), scope.ServiceProvider.GetRequiredService<RoleManager<WsmRole>>());
     await WSM.Data.ContextSeed.SeedSuperAdminAsync(scope.ServiceProvider.GetRequiredService<UserManager<WsmUser>>(), scope.ServiceProvider.GetRequiredService<RoleManager<WsmRole>>());
-    await WSM.Data.ContextSeed.SeedTenant(scope.ServiceProvider.GetRequiredService<IDbContextFactory<WsmContext>>());
-    await WSM.Data.ContextSeed.SeedBundleFilters(scope.ServiceProvider.GetRequiredService<IDbContextFactory<WsmContext>>());
-    await WSM.Data.ContextSeed.SeedEmailTemplates(scope.ServiceProvider.GetRequiredService<IDbContextFactory<WsmContext>>());
-    await WSM.Data.ContextSeed.SeedRegions(scope.ServiceProvider.GetRequiredService<IDbContextFactory<WsmContext>>());
+    var contextFactory = scope.ServiceProvider.GetRequiredService<IDbContextFactory<WsmContext>>();
+    await WSM.Data.ContextSeed.SeedTenant(contextFactory);
+    await WSM.Data.ContextSeed.SeedBundleFilters(contextFactory);
+    await WSM.Data.ContextSeed.SeedEmailTemplates(contextFactory);
+    await WSM.Data.ContextSeed.SeedRegions(contextFactory);
     // The recurring jobs follow the stored configuration once the portal has been set up.
     var configuration = await scope.ServiceProvider.GetRequiredService<IConfigurationService>().GetConfiguration();
     if (configuration != null)

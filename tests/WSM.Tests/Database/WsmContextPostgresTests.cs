@@ -5,6 +5,14 @@ using Models.Context;
 namespace WSM.Tests.Database;
 
 /// <summary>
+/// The services' context factory over one test database on PostgreSQL.
+/// </summary>
+public sealed class PostgresFactory(string database) : IDbContextFactory<WsmContext>
+{
+    public WsmContext CreateDbContext() => WsmContextPostgresTests.CreateContext(database);
+}
+
+/// <summary>
 /// Builds WsmContext's model on PostgreSQL (stubs/services.sh starts it and sets WSM_TEST_PG) and
 /// round-trips rows through it.
 /// </summary>

@@ -26,11 +26,6 @@ public class EimTests
     private static readonly string Region = Environment.GetEnvironmentVariable("AWS_REGION") ?? "us-east-1";
     private static string Env(string name) => Environment.GetEnvironmentVariable(name) ?? throw new InvalidOperationException(name + " is not set: run the tests through stubs/test.sh.");
 
-    private sealed class PostgresFactory(string database) : IDbContextFactory<WsmContext>
-    {
-        public WsmContext CreateDbContext() => WsmContextPostgresTests.CreateContext(database);
-    }
-
     /// <summary>Terminates the desktop of a new auto-provisioned user with the EIM secret given; returns the
     /// job's answer, the user, the EIM step's log messages and whether the desktop's row is still there.</summary>
     private static async Task<(string Result, string User, List<string> Logged, bool RowLeft)> Terminate(string name, string clientSecret, string tokenUrl, string accessUrl)

@@ -25,11 +25,6 @@ namespace WSM.Tests.Hosts;
 /// </summary>
 public class GraphTests
 {
-    private sealed class PostgresFactory(string database) : IDbContextFactory<WsmContext>
-    {
-        public WsmContext CreateDbContext() => WsmContextPostgresTests.CreateContext(database);
-    }
-
     private static readonly string Run = Guid.NewGuid().ToString("N")[..8];
 
     /// <summary>

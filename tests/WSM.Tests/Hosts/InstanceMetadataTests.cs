@@ -15,17 +15,12 @@ namespace WSM.Tests.Hosts;
 [Collection("AWS stand-in")]
 public class InstanceMetadataTests
 {
-    private sealed class PostgresFactory : IDbContextFactory<WsmContext>
-    {
-        public WsmContext CreateDbContext() => WsmContextPostgresTests.CreateContext("wsm_test_imds");
-    }
-
     [Fact]
     public async Task HomeRegionComesFromTheMetadataZoneAndFallsBackWhenMetadataDoesNotAnswer()
     {
         var names = new[] { "WSMCORE_REGION", "AWS_REGION", "AWS_DEFAULT_REGION", "AWS_EC2_METADATA_SERVICE_ENDPOINT" };
         var saved = names.ToDictionary(n => n, Environment.GetEnvironmentVariable);
-        var factory = new PostgresFactory();
+        var factory = new PostgresFactory("wsm_test_imds");
         var probe = new TcpListener(IPAddress.Loopback, 0);
         probe.Start();
         var port = ((IPEndPoint)probe.LocalEndpoint).Port;

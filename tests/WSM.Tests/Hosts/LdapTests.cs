@@ -19,11 +19,6 @@ public class LdapTests
     private static string Env(string name) => Environment.GetEnvironmentVariable(name) ?? throw new InvalidOperationException(name + " is not set: run the tests through stubs/test.sh.");
     private static readonly string Server = Env("WSM_LDAP_SERVER"), Base = Env("WSM_LDAP_BASE"), BindDn = Env("WSM_LDAP_BIND_DN"), Password = Env("WSM_LDAP_PASSWORD");
 
-    private sealed class PostgresFactory(string database) : IDbContextFactory<WsmContext>
-    {
-        public WsmContext CreateDbContext() => WsmContextPostgresTests.CreateContext(database);
-    }
-
     /// <summary>A database whose portal configuration points at the directory server given, with the
     /// service account as the forest account.</summary>
     private static async Task<PostgresFactory> Database(string name, string server = null)

@@ -18,16 +18,9 @@ public class AnomalyDetectionTests
     private const string Pc = "WSAMZN-ANOM1";
     private const double Gb = 1024d * 1024d * 1024d;
 
-    private sealed class Factory : IDbContextFactory<WsmContext>
+    private static async Task<(PostgresFactory, AnomalyDetectionService)> CreateServiceAsync(string database)
     {
-        private readonly string _database;
-        public Factory(string database) => _database = database;
-        public WsmContext CreateDbContext() => WsmContextPostgresTests.CreateContext(_database);
-    }
-
-    private static async Task<(Factory, AnomalyDetectionService)> CreateServiceAsync(string database)
-    {
-        var factory = new Factory(database);
+        var factory = new PostgresFactory(database);
         await using (var db = factory.CreateDbContext())
         {
             await db.Database.EnsureDeletedAsync();

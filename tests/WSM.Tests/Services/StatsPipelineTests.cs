@@ -17,11 +17,6 @@ namespace WSM.Tests.Services;
 /// </summary>
 public class StatsPipelineTests
 {
-    private sealed class PostgresFactory : IDbContextFactory<WsmContext>
-    {
-        public WsmContext CreateDbContext() => WsmContextPostgresTests.CreateContext("wsm_test_stats");
-    }
-
     /// <summary>
     /// Runs a worker's loop with its stopping token already cancelled: it skips the wait and writes
     /// everything queued through its shutdown drain, in batches, as the host's stop would.
@@ -33,7 +28,7 @@ public class StatsPipelineTests
     [Fact]
     public async Task HotStreakPastThresholdRecommendsOneSizeUpUnlessInCooldown()
     {
-        var factory = new PostgresFactory();
+        var factory = new PostgresFactory("wsm_test_stats");
         var now = DateTime.Now;
         await using (var db = factory.CreateDbContext())
         {

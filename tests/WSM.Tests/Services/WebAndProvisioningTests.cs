@@ -21,11 +21,6 @@ namespace WSM.Tests.Services;
 [Collection("AWS stand-in")]
 public class WebAndProvisioningTests
 {
-    private sealed class PostgresFactory(string database) : IDbContextFactory<WsmContext>
-    {
-        public WsmContext CreateDbContext() => WsmContextPostgresTests.CreateContext(database);
-    }
-
     private static async Task<PostgresFactory> Database(string name)
     {
         var factory = new PostgresFactory("wsm_test_webprov_" + name);

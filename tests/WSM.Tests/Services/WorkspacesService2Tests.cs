@@ -22,11 +22,6 @@ namespace WSM.Tests.Services;
 /// </summary>
 public class WorkspacesService2Tests
 {
-    private sealed class PostgresFactory(string database) : IDbContextFactory<WsmContext>
-    {
-        public WsmContext CreateDbContext() => WsmContextPostgresTests.CreateContext(database);
-    }
-
     /// <summary>Keeps the jobs the service creates instead of storing them.</summary>
     private sealed class RecordingJobClient : IBackgroundJobClient
     {

@@ -14,16 +14,9 @@ namespace WSM.Tests.Services;
 /// </summary>
 public class WorkspacesServiceTests
 {
-    private sealed class TestContextFactory : IDbContextFactory<WsmContext>
+    private static async Task<(WorkspacesService Service, PostgresFactory Factory)> CreateService(string database)
     {
-        private readonly string _database;
-        public TestContextFactory(string database) => _database = database;
-        public WsmContext CreateDbContext() => WsmContextPostgresTests.CreateContext(_database);
-    }
-
-    private static async Task<(WorkspacesService Service, TestContextFactory Factory)> CreateService(string database)
-    {
-        var factory = new TestContextFactory("wsm_test_svcwsa_" + database);
+        var factory = new PostgresFactory("wsm_test_svcwsa_" + database);
         await using (var db = factory.CreateDbContext())
         {
             await db.Database.EnsureDeletedAsync();
