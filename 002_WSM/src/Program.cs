@@ -143,7 +143,8 @@ builder.Services.AddHangfire(configuration =>
     else
         configuration.UseSqlServerStorage(databaseSettings.ConnectionString);
 });
-builder.Services.AddHangfireServer();
+// One server reads every queue the code uses: the AWS jobs' "aws-api" and Hangfire's "default".
+builder.Services.AddHangfireServer(options => options.Queues = new[] { "aws-api", "default" });
 
 var app = builder.Build();
 

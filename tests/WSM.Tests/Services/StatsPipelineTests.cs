@@ -1,8 +1,10 @@
 using System.Reflection;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Models;
 using Models.Context;
+using Services;
 using Services.Api;
 using Services.Api.QueueWorkers;
 using Services.Api.UpdateQueues;
@@ -59,7 +61,8 @@ public class StatsPipelineTests
 
         await Drain(new StatsQueueWorker(statsQueue, factory, postProcessingQueue));
         Assert.Equal(2, postProcessingQueue.Count);
-        await Drain(new StatsPostProcessingQueueWorker(postProcessingQueue, factory, new ComputeRecommendationPolicy()));
+        var statService = new ServiceCollection().AddScoped<IStatService>(_ => new StatService(factory)).BuildServiceProvider();
+        await Drain(new StatsPostProcessingQueueWorker(postProcessingQueue, factory, new ComputeRecommendationPolicy(), statService.GetRequiredService<IServiceScopeFactory>()));
 
         await using var read = factory.CreateDbContext();
         Assert.Equal(6, await read.Stats.CountAsync());

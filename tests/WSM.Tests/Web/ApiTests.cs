@@ -77,24 +77,27 @@ public class ApiTests : IClassFixture<ApiFactory>
     }
 
     [Fact]
-    public async Task PostedStatReachesTheStatsTableThroughItsQueueWorker()
+    public async Task PostedStatReachesTheStatsTableAndItsUptimeTheWorkspaceThroughTheQueueWorkers()
     {
         var response = await _client.PostAsJsonAsync("/api/Stats/Post",
-            new { ComputeTypeName = "WSAMZN-STAT1", Username = "statuser", ProcessorCount = 2, ProcessorInUse = 42, MemoryInUse = 61, InstanceId = "ws-stat0001" });
+            new { ComputeTypeName = "WSAMZN-API1", Username = "statuser", ProcessorCount = 2, ProcessorInUse = 42, MemoryInUse = 61, InstanceId = "ws-api00001", Uptime = 36.5, OsVersion = "10.0.20348" });
         Assert.Equal(HttpStatusCode.OK, response.StatusCode);
 
-        // The Stats worker (a hosted service of the program) flushes its batch within its interval.
-        var deadline = DateTime.UtcNow.AddSeconds(60);
-        Stat stat = null;
-        while (stat == null && DateTime.UtcNow < deadline)
+        // The Stats worker (a hosted service of the program) flushes its batch within its interval,
+        // then hands the computer name to the post-processing worker, which copies the uptime.
+        var deadline = DateTime.UtcNow.AddSeconds(90);
+        DirectoryWorkspace workspace = null;
+        while (workspace?.Uptime == null && DateTime.UtcNow < deadline)
         {
             await Task.Delay(500);
             await using var db = await _factory.Db();
-            stat = await db.Stats.AsNoTracking().FirstOrDefaultAsync(x => x.ComputeTypeName == "WSAMZN-STAT1");
+            workspace = await db.DirectoryWorkspaces.AsNoTracking().SingleAsync(x => x.WorkSpId == "ws-api00001");
         }
 
-        Assert.NotNull(stat);
+        await using var read = await _factory.Db();
+        var stat = await read.Stats.AsNoTracking().SingleAsync(x => x.ComputeTypeName == "WSAMZN-API1");
         Assert.Equal((42, 61L, "statuser"), (stat.ProcessorInUse, stat.MemoryInUse, stat.Username));
+        Assert.Equal((36.5, "10.0.20348"), (workspace.Uptime, workspace.OsVersion));
     }
 
     [Fact]

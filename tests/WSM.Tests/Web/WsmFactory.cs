@@ -13,6 +13,9 @@ public class WsmFactory : WebApplicationFactory<Program>
 {
     protected virtual string Database => "wsm_test_web";
 
+    /// <summary>Whether the program's Hangfire server runs the jobs it is given.</summary>
+    protected virtual bool RunsJobs => false;
+
     protected override void ConfigureWebHost(IWebHostBuilder builder)
     {
         var connection = (Environment.GetEnvironmentVariable("WSM_TEST_PG") ?? "").Replace("Database=wsm_test", "Database=" + Database);
@@ -24,7 +27,7 @@ public class WsmFactory : WebApplicationFactory<Program>
         // that the tests share, in the middle of other tests.
         builder.ConfigureServices(services =>
         {
-            foreach (var server in services.Where(d => d.ServiceType == typeof(IHostedService)
+            foreach (var server in services.Where(d => !RunsJobs && d.ServiceType == typeof(IHostedService)
                          && (d.ImplementationFactory?.Method.DeclaringType?.Namespace ?? d.ImplementationType?.Namespace ?? "").StartsWith("Hangfire")).ToList())
             {
                 services.Remove(server);

@@ -1,4 +1,5 @@
 using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
 using Models;
 using Models.Context;
 using Services.Api.UpdateQueues;
@@ -8,8 +9,9 @@ using Wsm.ComputeRecommendations;
 namespace Services.Api.QueueWorkers
 {
     /// <summary>
-    /// Evaluates the compute type of each WorkSpace whose computer name StatsQueueWorker handed on:
-    /// the recent stats average becomes the WorkSpace's AP and AM, the policy moves the alert
+    /// Handles each WorkSpace whose computer name StatsQueueWorker handed on: its newest stat's
+    /// uptime and OS version go to the WorkSpace (IStatService.UpdateWorkspaceStats), then its
+    /// compute type is evaluated: the recent stats average becomes the WorkSpace's AP and AM, the policy moves the alert
     /// streak in AlertCount, a threshold breach is kept as a ComputeAlert, and a recommendation
     /// (outside the cooldown) sets AutoChangeAlertTime, ChangeTypeTo and AutoChangePending. The
     /// thresholds come from the portal configuration.
@@ -18,17 +20,20 @@ namespace Services.Api.QueueWorkers
     {
         private readonly IDbContextFactory<WsmContext> _contextFactory;
         private readonly IComputeRecommendationPolicy _policy;
+        private readonly IServiceScopeFactory _scopeFactory;
 
         public override string Name => "StatsPostProcessing";
 
         public StatsPostProcessingQueueWorker(
             StatsPostProcessingQueue queue,
             IDbContextFactory<WsmContext> contextFactory,
-            IComputeRecommendationPolicy policy)
+            IComputeRecommendationPolicy policy,
+            IServiceScopeFactory scopeFactory)
             : base(queue)
         {
             _contextFactory = contextFactory;
             _policy = policy;
+            _scopeFactory = scopeFactory;
         }
 
         protected override async Task FlushBatchAsync(
@@ -40,6 +45,8 @@ namespace Services.Api.QueueWorkers
             var config = await db.PortalConfiguration.FirstOrDefaultAsync(cancellationToken);
             var thresholds = new UtilisationThresholds(config.HMU, config.HPU, config.LMU, config.LPU);
             var now = DateTime.Now;
+            using var scope = _scopeFactory.CreateScope();
+            var statService = scope.ServiceProvider.GetRequiredService<IStatService>();
 
             var computerNames = batch.Distinct().ToList();
             var workspaces = await db.DirectoryWorkspaces
@@ -48,6 +55,13 @@ namespace Services.Api.QueueWorkers
 
             foreach (var ws in workspaces)
             {
+                var newest = await db.Stats.AsNoTracking()
+                    .Where(x => x.ComputeTypeName == ws.ComputerName)
+                    .OrderByDescending(x => x.Updatetime)
+                    .FirstOrDefaultAsync(cancellationToken);
+                if (newest != null)
+                    await statService.UpdateWorkspaceStats(newest);
+
                 // The newest samples only; the policy keeps those inside its window.
                 var samples = await db.Stats
                     .Where(x => x.ComputeTypeName == ws.ComputerName)
