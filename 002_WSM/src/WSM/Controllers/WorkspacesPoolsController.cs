@@ -138,7 +138,10 @@ public class WorkspacesPoolsController : WsmController
             Region = region,
             PoolId = id,
             WorkSpacePool = workSpacePool,
-            Sessions = sessions
+            Sessions = sessions,
+            HistoricSessionCounts = await _workspacesPooledService.GetSessionPeaks(id, 7),
+            PeakSessionUsuageLastYear = await _workspacesPooledService.GetSessionPeaks(id, 365),
+            PredictedSessionCounts = await _workspacesPooledService.GetPredictedSessionCounts(id, 7)
         };
         return View(model);
     }

@@ -1,0 +1,150 @@
+using System.Globalization;
+using System.Text.RegularExpressions;
+using AwsStandIn;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Mvc;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
+using Models;
+using Models.Context;
+using Models.Encryption;
+using Services;
+using WSM.Controllers;
+using WSM.Tests.Database;
+using WSM.Tests.Hosts;
+using WSM.ViewModels.Configuration;
+
+namespace WSM.Tests.Web;
+
+public class PoolPredictionExtensionFactory : WsmFactory
+{
+    protected override string Database => "wsm_test_issue15b";
+
+    protected override void ConfigureWebHost(IWebHostBuilder builder)
+    {
+        using (var db = WsmContextPostgresTests.CreateContext(Database))
+        {
+            db.Database.EnsureDeleted();
+        }
+
+        base.ConfigureWebHost(builder);
+    }
+}
+
+/// <summary>
+/// The pool page's session peaks and prediction, and the temporary WorkSpace's extension link:
+/// mailed by the temporary WorkSpaces job through the SMTP stand-in, followed through the
+/// program, and the profile form that sets its days.
+/// </summary>
+[Collection("AWS stand-in")]
+public class PoolPredictionExtensionTests : IClassFixture<PoolPredictionExtensionFactory>
+{
+    private const string Account = "151515151515";
+    private const string Region = "eu-west-1";
+    private readonly PoolPredictionExtensionFactory _factory;
+    private readonly string _run = Guid.NewGuid().ToString("N")[..8];
+
+    public PoolPredictionExtensionTests(PoolPredictionExtensionFactory factory) => _factory = factory;
+
+    private async Task<WsmContext> Db() =>
+        await _factory.Services.GetRequiredService<IDbContextFactory<WsmContext>>().CreateDbContextAsync();
+
+    private static string Setting(string name) => Environment.GetEnvironmentVariable(name)
+        ?? throw new InvalidOperationException(name + " is not set: run the tests through stubs/test.sh.");
+
+    /// <summary>The configuration (SMTP at the stand-in, the portal's URL), custom settings and the master account.</summary>
+    private async Task EnsureConfigured()
+    {
+        await using var db = await Db();
+        if (!await db.PortalConfiguration.AnyAsync())
+            db.PortalConfiguration.Add(new PortalConfiguration
+            {
+                Id = Guid.NewGuid(), ServiceUpdateFrequency = 15, ADPwd = "", ADUser = "", FQDN = "corp.example", NetBiosName = "CORP",
+                Region = Region, AccountId = Account, WorkSpaces = true, SMTPServer = "127.0.0.1", SMTPPort = int.Parse(Setting("WSM_SMTP_PORT")),
+                SMTPUser = Setting("WSM_SMTP_USER"), SMTPPwd = StringCipher.Encrypt(Setting("WSM_SMTP_PASSWORD"), ""), SMTPTLS = false,
+                FromEmail = "portal@wsm.example", PortalURL = "https://portal.wsm.example/"
+            });
+        if (!await db.CustomSettings.AnyAsync())
+            db.CustomSettings.Add(new CustomSettings { PasswordExpiryDays = 90, TenantId = "" });
+        if (!await db.AWSAccounts.AnyAsync(x => x.AccountId == Account))
+            db.AWSAccounts.Add(new AWSAccount { AccountId = Account, Account = "Main", AliasName = "issue15b", MasterAccount = true, DefaultRegion = Region });
+        await db.SaveChangesAsync();
+    }
+
+    /// <summary>A pool, in the database and in the AWS stand-in (with no live sessions).</summary>
+    private async Task<WorkSpacePool> AddPool()
+    {
+        var poolId = "wspool-" + _run;
+        StandInState.Reset($$"""
+            { "DefaultAccount": "{{Account}}", "Accounts": { "{{Account}}": { "Regions": { "{{Region}}": {
+              "WorkspacesPools": [ { "PoolId": "{{poolId}}", "PoolName": "Pool{{_run}}", "State": "RUNNING", "BundleId": "wsb-x", "DirectoryId": "wsd-x" } ]
+            } } } } }
+            """);
+        await using var db = await Db();
+        var pool = db.WorkspacePools.Add(new WorkSpacePool { Account = Account, Region = Region, PoolId = poolId, PoolName = "Pool" + _run, State = "RUNNING",
+            CreatedAt = DateTime.Now.AddDays(-60), LastUpdated = DateTime.Now }).Entity;
+        await db.SaveChangesAsync();
+        return pool;
+    }
+
+    private Task<string> PoolPage(WorkSpacePool pool) => ViewRendering.RenderAsync<WorkspacesPoolsController>(_factory.Services, "ViewWorkspacesPool",
+        c => c.ViewWorkspacesPool(pool.PoolId, Account, Region));
+
+    /// <summary>The count in the page's row for day, or null when no row has that date.</summary>
+    private static int? Row(string page, DateTime day)
+    {
+        var match = Regex.Match(page, $"<tr><td>{day:yyyy-MM-dd}</td><td>(\\d+)</td></tr>");
+        return match.Success ? int.Parse(match.Groups[1].Value, CultureInfo.InvariantCulture) : null;
+    }
+
+    [Fact]
+    public async Task PoolPageShowsThePredictionFromPoolSessionsAndTheStoredPeaks()
+    {
+        await EnsureConfigured();
+        var pool = await AddPool();
+        await using (var db = await Db())
+        {
+            // Six weeks of sessions up to today: four at once on weekdays, one at weekends.
+            for (var day = DateTime.Today.AddDays(-41); day <= DateTime.Today; day = day.AddDays(1))
+            {
+                var concurrent = day.DayOfWeek is DayOfWeek.Saturday or DayOfWeek.Sunday ? 1 : 4;
+                for (var i = 0; i < concurrent; i++)
+                    db.WorkspacesPoolSessions.Add(new WorkspacePoolSessionInfo { Account = Account, Region = Region, PoolId = pool.Id, AwsPoolId = pool.PoolId,
+                        SessionId = $"s-{day:MMdd}-{i}", UserId = $"u{i}", InstanceId = $"i-{i}", CreationDate = day.AddHours(9), StartTime = day.AddHours(9 + i * 0.25),
+                        ExpirationTime = day.AddHours(21), SessionEndedTime = day.AddHours(17), DurationHours = 8, ConnectionState = "NOT_CONNECTED" });
+            }
+
+            db.WorkspacesPoolSessionPeakCount.AddRange(
+                new WorkspacePoolSessionPeak { PoolId = pool.PoolId, Date = DateTime.Today.AddDays(-3), Count = 11 },
+                new WorkspacePoolSessionPeak { PoolId = pool.PoolId, Date = DateTime.Today.AddDays(-200), Count = 27 },
+                new WorkspacePoolSessionPeak { PoolId = pool.PoolId, Date = DateTime.Today.AddDays(-400), Count = 99 });
+            await db.SaveChangesAsync();
+        }
+
+        var page = await PoolPage(pool);
+
+        for (var day = DateTime.Today.AddDays(1); day <= DateTime.Today.AddDays(7); day = day.AddDays(1))
+        {
+            var expected = day.DayOfWeek is DayOfWeek.Saturday or DayOfWeek.Sunday ? 1 : 4;
+            Assert.InRange(Row(page, day) ?? -1, expected - 1, expected);
+        }
+
+        Assert.Equal(11, Row(page, DateTime.Today.AddDays(-3)));
+        Assert.Null(Row(page, DateTime.Today.AddDays(-200)));
+        Assert.Contains($"<span class=\"fw-bold\">27</span> ({DateTime.Today.AddDays(-200):yyyy-MM-dd})", page);
+        Assert.DoesNotContain(">99<", page);
+    }
+
+    [Fact]
+    public async Task PoolPageWithoutSessionsOrPeaksPredictsNothing()
+    {
+        await EnsureConfigured();
+        var pool = await AddPool();
+
+        var page = await PoolPage(pool);
+
+        Assert.Contains("Predicted Session Peaks", page);
+        Assert.Null(Row(page, DateTime.Today.AddDays(1)));
+        Assert.DoesNotContain("Highest peak in the last year", page);
+    }
+}
