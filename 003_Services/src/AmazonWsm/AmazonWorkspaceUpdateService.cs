@@ -2114,7 +2114,7 @@ namespace Services.AmazonWsm
                     var workspaces = await db.DirectoryWorkspaces
                         .Where(x => x.ApProfileId == profile.Id &&
                                     x.TemporaryExpiration.Value.Date == notificationDate).ToListAsync();
-                    foreach (var workspace in workspaces) await SendTemporaryWorkSpaceCommunication(workspace.WorkSpId);
+                    foreach (var workspace in workspaces) await SendTemporaryWorkSpaceCommunication(workspace.WorkSpId, profile.ExtensionDays);
 
                     // Desktops are terminated once their expiration date is today or earlier. With
                     // EmailNotificationDays set to 0, the mail and the termination happen in the
@@ -2139,7 +2139,12 @@ namespace Services.AmazonWsm
             return parts.Length > 0 ? parts[^1] : fullUsername;
         }
         
-        private async Task SendTemporaryWorkSpaceCommunication(string workspaceId)
+        /// <summary>
+        /// With extension days on the profile, the mail carries a link to ExtendProvision whose
+        /// protected token names the WorkSpace and its expiry moved on by those days, under the
+        /// configuration's portal URL.
+        /// </summary>
+        private async Task SendTemporaryWorkSpaceCommunication(string workspaceId, int? extensionDays)
         {
             await using var db = _contextFactory.CreateDbContext();
             var workspace = db.DirectoryWorkspaces.FirstOrDefault(x => x.WorkSpId == workspaceId);
@@ -2151,13 +2156,24 @@ namespace Services.AmazonWsm
 
                 var altEmail = _amazonCoreService.AlternateEmail(workspace.Email);
 
+                var extensionLink = "";
+                if (extensionDays > 0)
+                {
+                    var extensionDate = expiryDate.AddDays(extensionDays.Value);
+                    var token = _workspaceIdProtection.Protect($"{workspace.WorkSpId}|{extensionDate:o}");
+                    var portalUrl = db.PortalConfiguration.FirstOrDefault()?.PortalURL?.TrimEnd('/');
+                    extensionLink =
+                        $"<p>To keep the WorkSpace until {extensionDate.ToLongDateString()}, <a href=\"{portalUrl}/Workspaces/ExtendProvision?token={Uri.EscapeDataString(token)}\">extend it here</a>.</p>";
+                }
+
                 var request = new TemplatedCommunicationRequest
                 {
                     TemplateName = "DeleteTempScheduled",
                     ToAddress = workspace.Email,
                     TemplateValues = new Dictionary<string, string>
                     {
-                        { "terminationDate", expiryDate.ToLongDateString() }
+                        { "terminationDate", expiryDate.ToLongDateString() },
+                        { "extensionLink", extensionLink }
                     }
                 };
                 

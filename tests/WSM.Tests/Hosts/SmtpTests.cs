@@ -69,7 +69,7 @@ public sealed class SmtpTests(SmtpTests.Host host) : IClassFixture<SmtpTests.Hos
     }
 
     /// <summary>The messages the stand-in holds for recipient, headers and bodies decoded.</summary>
-    private static List<string> Mail(string recipient) => System.IO.Directory.GetFiles(Setting("WSM_SMTP_DIR"), "*.eml")
+    internal static List<string> Mail(string recipient) => System.IO.Directory.GetFiles(Setting("WSM_SMTP_DIR"), "*.eml")
         .Select(File.ReadAllText).Where(m => m.Split("\r\n")[1].Contains($"<{recipient}>")).Select(Decode).ToList();
 
     private static string Decode(string message)

@@ -147,4 +147,73 @@ public class PoolPredictionExtensionTests : IClassFixture<PoolPredictionExtensio
         Assert.Null(Row(page, DateTime.Today.AddDays(1)));
         Assert.DoesNotContain("Highest peak in the last year", page);
     }
+
+    /// <summary>A profile with the given extension days and one of its temporary WorkSpaces, due to be mailed today.</summary>
+    private async Task<(string To, DirectoryWorkspace Workspace)> AddTemporaryWorkspace(int? extensionDays)
+    {
+        var to = $"u{_run}@mail.example";
+        await using var db = await Db();
+        var profile = db.AutoProvision.Add(new AutoProvision { GroupName = "Temp-" + _run, AccountId = Account, Region = Region, DirectoryId = "d-" + _run, BundleId = "wsb-" + _run,
+            Mode = "AUTO_STOP", EnableProfile = true, TemporaryDays = 30, EmailNotificationDays = 5, ExtensionDays = extensionDays }).Entity;
+        await db.SaveChangesAsync();
+        var workspace = db.DirectoryWorkspaces.Add(new DirectoryWorkspace { WorkSpId = "ws-" + _run, Account = Account, Region = Region, DirectoryId = "d-" + _run,
+            Username = "CORP\\temp" + _run, Email = to, ApProfileId = profile.Id, TemporaryExpiration = DateTime.Today.AddDays(5).AddHours(10), Updatetime = DateTime.Now }).Entity;
+        await db.SaveChangesAsync();
+        return (to, workspace);
+    }
+
+    [Fact]
+    public async Task TemporaryWorkSpaceMailCarriesALinkThatExtendsTheWorkSpace()
+    {
+        await EnsureConfigured();
+        var (to, workspace) = await AddTemporaryWorkspace(14);
+
+        using (var scope = _factory.Services.CreateScope())
+            await scope.ServiceProvider.GetRequiredService<ISchedulerService>().ProcessTemporaryWorkspaces();
+
+        var mail = Assert.Single(SmtpTests.Mail(to));
+        Assert.Contains("Subject: Amazon Temporary WorkSpace - Termination Scheduled", mail);
+        var link = Regex.Match(mail, "href=\"(https://portal\\.wsm\\.example/Workspaces/ExtendProvision\\?token=[^\"]+)\"").Groups[1].Value;
+        Assert.NotEmpty(link);
+
+        var response = await _factory.CreateClient().GetAsync(new Uri(link).PathAndQuery);
+
+        Assert.Contains("WorkSpace Extended", await response.Content.ReadAsStringAsync());
+        await using var db = await Db();
+        var extended = await db.DirectoryWorkspaces.SingleAsync(x => x.WorkSpId == workspace.WorkSpId);
+        Assert.Equal(DateTime.Today.AddDays(5 + 14), extended.TemporaryExpiration);
+    }
+
+    [Fact]
+    public async Task TemporaryWorkSpaceMailWithoutExtensionDaysHasNoLink()
+    {
+        await EnsureConfigured();
+        var (to, _) = await AddTemporaryWorkspace(null);
+
+        using (var scope = _factory.Services.CreateScope())
+            await scope.ServiceProvider.GetRequiredService<ISchedulerService>().ProcessTemporaryWorkspaces();
+
+        var mail = Assert.Single(SmtpTests.Mail(to));
+        Assert.Contains("ask for an extension", mail);
+        Assert.DoesNotContain("ExtendProvision", mail);
+        Assert.DoesNotContain("{{extensionLink}}", mail);
+    }
+
+    [Fact]
+    public async Task ProfileFormEditsTheExtensionDays()
+    {
+        await EnsureConfigured();
+        var (_, workspace) = await AddTemporaryWorkspace(null);
+        AutoProvision profile;
+        await using (var db = await Db())
+            profile = await db.AutoProvision.AsNoTracking().SingleAsync(x => x.Id == workspace.ApProfileId);
+        profile.ExtensionDays = 21;
+
+        var saved = await ViewRendering.RenderAsync<ConfigurationController>(_factory.Services, "SaveProfile",
+            c => c.SaveProfile(new EditProfileViewModel { Profile = profile }));
+
+        Assert.Contains("\"success\":true", saved);
+        var form = await ViewRendering.RenderAsync<ConfigurationController>(_factory.Services, "EditProfile", c => c.EditProfile(profile.Id));
+        Assert.Matches("<input class=\"form-control\" type=\"number\"[^>]*name=\"Profile.ExtensionDays\" value=\"21\"", form);
+    }
 }

@@ -1450,6 +1450,7 @@ public class ConfigurationController : WsmController
                 profile.UseEntra = model.Profile.UseEntra;
                 profile.TemporaryDays = model.Profile.TemporaryDays;
                 profile.EmailNotificationDays = model.Profile.EmailNotificationDays;
+                profile.ExtensionDays = model.Profile.ExtensionDays;
                 profile.UpdateTime = DateTime.Now;
                 profile.TerminateOnGroupRemoval = model.Profile.TerminateOnGroupRemoval;
                 profile.UseMultipleDirectories = model.Profile.UseMultipleDirectories;

@@ -182,6 +182,7 @@ namespace WSM.Data
 					        <p>Hello, this is an automated message sent from the WorkSpace Management Portal</p>
 					        <p>The temporary WorkSpace ({{workspaceId}}) assigned to your account has been scheduled for termination.</p>
 					        <p>If you still require access to the WorkSpace please contact the IT department and ask for an extension.</p>
+					        {{extensionLink}}
 					        <p>If you take no action the WorkSpace will be terminated on {{terminationDate}}</p>"
                 };
                 db.EmailTemplates.Add(DeleteScheduledTemp);
