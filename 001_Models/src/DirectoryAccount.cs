@@ -57,7 +57,7 @@ namespace Models
             {
                 if (Password != null)
                 {
-                    return StringCipher.Decrypt(Password, "");
+                    return StringCipher.Decrypt(Password, "YOUR_PASSPHRASE_HERE");
                 }
                 return null;
             }

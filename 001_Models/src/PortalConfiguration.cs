@@ -30,7 +30,7 @@ namespace Models
             {
                 if(ADPwd != null)
                 {
-                    return Encryption.StringCipher.Decrypt(ADPwd, "");
+                    return Encryption.StringCipher.Decrypt(ADPwd, "ENCRYPTION_PASSPHRASE_PLACEHOLDER");
                 }
                 else 
                 {
@@ -228,7 +228,7 @@ namespace Models
             {
                 if(ForestPassword != null)
                 {
-                    return Encryption.StringCipher.Decrypt(ForestPassword, "");
+                    return Encryption.StringCipher.Decrypt(ForestPassword, "ENCRYPTION_PASSPHRASE_PLACEHOLDER");
                 }
                 else 
                 {
@@ -270,7 +270,7 @@ namespace Models
             {
                 if(Hash != null)
                 {
-                    return Encryption.StringCipher.Decrypt(Hash, "");
+                    return Encryption.StringCipher.Decrypt(Hash, "ENCRYPTION_PASSPHRASE_PLACEHOLDER");
                 }
                 else 
                 {
@@ -349,7 +349,7 @@ namespace Models
             {
                 if(NumecentPassword != null)
                 {
-                    return Encryption.StringCipher.Decrypt(NumecentPassword, "");
+                    return Encryption.StringCipher.Decrypt(NumecentPassword, "ENCRYPTION_PASSPHRASE_PLACEHOLDER");
                 }
                 else 
                 {
@@ -415,7 +415,7 @@ namespace Models
             {
                 if(RemotePwd != null)
                 {
-                    return Encryption.StringCipher.Decrypt(RemotePwd, "");
+                    return Encryption.StringCipher.Decrypt(RemotePwd, "ENCRYPTION_PASSPHRASE_PLACEHOLDER");
                 }
                 else 
                 {
@@ -451,7 +451,7 @@ namespace Models
             {
                 if(Salt != null)
                 {
-                    return Encryption.StringCipher.Decrypt(Salt, "");
+                    return Encryption.StringCipher.Decrypt(Salt, "ENCRYPTION_PASSPHRASE_PLACEHOLDER");
                 }
                 else 
                 {
@@ -494,7 +494,7 @@ namespace Models
             {
                 if(SMTPPwd != null)
                 {
-                    return Encryption.StringCipher.Decrypt(SMTPPwd, "");
+                    return Encryption.StringCipher.Decrypt(SMTPPwd, "ENCRYPTION_PASSPHRASE_PLACEHOLDER");
                 }
                 else 
                 {

@@ -395,7 +395,7 @@ namespace Models.Setup
         {
             get
             {
-                return ForestPassword is not null ? StringCipher.Decrypt(ForestPassword, ""):null;
+                return ForestPassword is not null ? StringCipher.Decrypt(ForestPassword, "ENCRYPTION_KEY_PLACEHOLDER"):null;
             }
             set
             {
@@ -409,7 +409,7 @@ namespace Models.Setup
         {
             get
             {
-                return ADPwd is not null ? StringCipher.Decrypt(ADPwd, ""):null;
+                return ADPwd is not null ? StringCipher.Decrypt(ADPwd, "ENCRYPTION_KEY_PLACEHOLDER"):null;
             }
             set
             {
@@ -423,7 +423,7 @@ namespace Models.Setup
         {
             get
             {
-                return SMTPPwd is not null ? StringCipher.Decrypt(SMTPPwd, ""):null;
+                return SMTPPwd is not null ? StringCipher.Decrypt(SMTPPwd, "ENCRYPTION_KEY_PLACEHOLDER"):null;
             }
             set
             {
@@ -437,7 +437,7 @@ namespace Models.Setup
         {
             get
             {
-                return RemotePwd is not null ? StringCipher.Decrypt(RemotePwd, ""):null;
+                return RemotePwd is not null ? StringCipher.Decrypt(RemotePwd, "ENCRYPTION_KEY_PLACEHOLDER"):null;
             }
             set
             {
@@ -451,7 +451,7 @@ namespace Models.Setup
         {
             get
             {
-                return NumecentPassword is not null ? StringCipher.Decrypt(NumecentPassword, "") : null;
+                return NumecentPassword is not null ? StringCipher.Decrypt(NumecentPassword, "ENCRYPTION_KEY_PLACEHOLDER") : null;
             }
             set
             {

@@ -31,7 +31,7 @@ public class LdapTests
         {
             Id = Guid.NewGuid(), ADUser = BindDn, ADPwd = "x", FQDN = Server, NetBiosName = "LOCALHOST", Region = "eu-west-2", PreferredDomain = server ?? Server,
             DefaultUserOU = "OU=Users," + Base, ForestGroupOu = "OU=Groups," + Base, ForestAccount = BindDn,
-            ForestPassword = global::Models.Encryption.StringCipher.Encrypt(Password, "")
+            ForestPasswordDecrypted = Password
         });
         await db.SaveChangesAsync();
         return factory;
@@ -89,7 +89,7 @@ public class LdapTests
         await using (var db = factory.CreateDbContext())
         {
             foreach (var (id, password) in new[] { ("d-good", Password), ("d-bad", "Wrong-Passw0rd!") })
-                db.DirectoryAccounts.Add(new DirectoryAccount { DirectoryId = id, Domain = Server, Account = BindDn, NetBios = "LOCALHOST", Password = DirectoryAccount.StringCipher.Encrypt(password, "") });
+                db.DirectoryAccounts.Add(new DirectoryAccount { DirectoryId = id, Domain = Server, Account = BindDn, NetBios = "LOCALHOST", PasswordDecrypted = password });
             await db.SaveChangesAsync();
         }
         var status = new StatusService(null, factory, new LoggingService(factory));

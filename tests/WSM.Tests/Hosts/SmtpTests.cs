@@ -8,7 +8,6 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Models;
 using Models.Context;
-using Models.Encryption;
 using Models.Requests;
 using Models.Setup;
 using Services;
@@ -22,8 +21,7 @@ namespace WSM.Tests.Hosts;
 /// <summary>
 /// The portal's e-mail jobs, through the services as Program.cs joins them, against the SMTP
 /// stand-in (stubs/smtp) that stubs/test.sh starts: each sent message is read back from the
-/// stand-in's folder. The stored SMTP password is written the way the configuration's read path
-/// decrypts it (its write path uses another passphrase, so a value set through it can't be read).
+/// stand-in's folder. The stored SMTP password is written through the configuration's setter.
 /// </summary>
 public sealed class SmtpTests(SmtpTests.Host host) : IClassFixture<SmtpTests.Host>, IDisposable
 {
@@ -60,7 +58,7 @@ public sealed class SmtpTests(SmtpTests.Host host) : IClassFixture<SmtpTests.Hos
         config.SMTPServer = "127.0.0.1";
         config.SMTPPort = Port;
         config.SMTPUser = Setting("WSM_SMTP_USER");
-        config.SMTPPwd = StringCipher.Encrypt(password ?? Setting("WSM_SMTP_PASSWORD"), "");
+        config.SMTPPwdDecrypted = password ?? Setting("WSM_SMTP_PASSWORD");
         config.SMTPTLS = false;
         config.FromEmail = "portal@wsm.example";
         change?.Invoke(config);
@@ -92,7 +90,7 @@ public sealed class SmtpTests(SmtpTests.Host host) : IClassFixture<SmtpTests.Hos
     private static SetupConfiguration SetupSmtp(string to, int port, string password = null) => new()
     {
         SMTPServer = "127.0.0.1", SMTPPort = port, SMTPUser = password == null ? null : Setting("WSM_SMTP_USER"),
-        SMTPPwd = password == null ? null : StringCipher.Encrypt(password, ""), FromEmail = "setup@wsm.example", SmtpTestRecipient = to
+        SMTPPwdDecrypted = password, FromEmail = "setup@wsm.example", SmtpTestRecipient = to
     };
 
     [Fact]

@@ -197,8 +197,7 @@ public class ResourceConfigurationViewTests : IClassFixture<ResourceConfiguratio
             policy = new CustomPassword { Domain = "views.example", Subject = "Password expiry nine", EmailText = "Change it", PasswordText = "Rules" };
             schedule = new Ec2ScheduleType { ScheduleName = "Office Nine", WeekdayStart = new TimeSpan(8, 30, 0), WeekdayStop = new TimeSpan(18, 0, 0) };
             instance = new Ec2InstanceType { FriendlyName = "Builder Nine", InstanceType = "t3.large", Region = Region, AwsAccountId = Account, Enabled = true, VolumeSizeGB = 60 };
-            // Stored as the getter decrypts it (empty passphrase): the setter encrypts with another passphrase, which the getter cannot read back.
-            domain = new DirectoryAccount { Password = DirectoryAccount.StringCipher.Encrypt("Pass-nine1", ""),  DirectoryId = "d-cfg9c", Domain = "cfg.views", NetBios = "CFGVIEWS", Account = "svc-views", DefaultOu = "OU=Views,DC=cfg" };
+            domain = new DirectoryAccount { PasswordDecrypted = "Pass-nine1", DirectoryId = "d-cfg9c", Domain = "cfg.views", NetBios = "CFGVIEWS", Account = "svc-views", DefaultOu = "OU=Views,DC=cfg" };
             db.AddRange(profile, policy, schedule, instance, domain);
             await db.SaveChangesAsync();
             db.AutoProvisionTags.Add(new AutoProvisionTag { ProfileId = profile.Id, TagName = "CostCentreNine", TagValue = "CC-9001" });
