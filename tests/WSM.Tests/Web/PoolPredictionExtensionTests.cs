@@ -7,7 +7,6 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Models;
 using Models.Context;
-using Models.Encryption;
 using Services;
 using WSM.Controllers;
 using WSM.Tests.Database;
@@ -61,7 +60,7 @@ public class PoolPredictionExtensionTests : IClassFixture<PoolPredictionExtensio
             {
                 Id = Guid.NewGuid(), ServiceUpdateFrequency = 15, ADPwd = "", ADUser = "", FQDN = "corp.example", NetBiosName = "CORP",
                 Region = Region, AccountId = Account, WorkSpaces = true, SMTPServer = "127.0.0.1", SMTPPort = int.Parse(Setting("WSM_SMTP_PORT")),
-                SMTPUser = Setting("WSM_SMTP_USER"), SMTPPwd = StringCipher.Encrypt(Setting("WSM_SMTP_PASSWORD"), ""), SMTPTLS = false,
+                SMTPUser = Setting("WSM_SMTP_USER"), SMTPPwdDecrypted = Setting("WSM_SMTP_PASSWORD"), SMTPTLS = false,
                 FromEmail = "portal@wsm.example", PortalURL = "https://portal.wsm.example/"
             });
         if (!await db.CustomSettings.AnyAsync())
