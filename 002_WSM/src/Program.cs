@@ -171,6 +171,8 @@ using (var scope = app.Services.CreateScope())
 }
 
 app.UseStaticFiles();
+// The pages' libraries, restored from the npm registry by the build (package.json), under /lib.
+app.UseStaticFiles(new StaticFileOptions { FileProvider = new Microsoft.Extensions.FileProviders.PhysicalFileProvider(Path.Combine(app.Environment.ContentRootPath, "node_modules")), RequestPath = "/lib" });
 app.UseRouting();
 app.UseRequestLocalization();
 app.UseAuthentication();

@@ -1,4 +1,5 @@
 using System.Reflection;
+using System.Text.RegularExpressions;
 using Microsoft.AspNetCore.Mvc;
 using Hangfire;
 using Hangfire.Storage;
@@ -33,6 +34,23 @@ public class StartupTests : IClassFixture<WsmFactory>
         }
 
         Assert.True(failures.Count == 0, string.Join("\n", failures));
+    }
+
+    [Fact]
+    public async Task ThePagesLibrariesAndSiteScriptThatTheLayoutLoadsAreServed()
+    {
+        using var client = _factory.CreateClient();
+        var page = await client.GetStringAsync("/Setup");
+        var files = Regex.Matches(page, "(?:src|href)=\"(/(?:lib|js)/[^\"?]+)").Select(m => m.Groups[1].Value).ToList();
+
+        Assert.Contains("/lib/jquery/dist/jquery.min.js", files);
+        Assert.Contains("/lib/@microsoft/signalr/dist/browser/signalr.min.js", files);
+        Assert.Contains("/js/site.js", files);
+        foreach (var file in files)
+        {
+            var response = await client.GetAsync(file);
+            Assert.True(response.IsSuccessStatusCode && (await response.Content.ReadAsByteArrayAsync()).Length > 0, file);
+        }
     }
 
     [Fact]
