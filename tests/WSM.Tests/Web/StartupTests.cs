@@ -54,7 +54,7 @@ public class StartupTests : IClassFixture<WsmFactory>
     }
 
     [Fact]
-    public async Task RecurringJobsAreRegisteredAtStartOnceThePortalIsConfigured()
+    public async Task RecurringJobsAreRegisteredAtStartOnceThePortalIsConfiguredAndTheServerRunsThoseOnAwsApi()
     {
         await using (var db = WsmContextPostgresTests.CreateContext("wsm_test_jobs"))
         {
@@ -71,20 +71,7 @@ public class StartupTests : IClassFixture<WsmFactory>
         Assert.Contains("system-tasks", jobs);
         Assert.Contains("log-cleanup", jobs);
         Assert.Contains("check-tasks", jobs);
-    }
 
-    [Fact]
-    public async Task TheProgramsServerRunsARecurringJobOnTheAwsApiQueue()
-    {
-        await using (var db = WsmContextPostgresTests.CreateContext("wsm_test_awsapi"))
-        {
-            await db.Database.EnsureDeletedAsync();
-            await db.Database.EnsureCreatedAsync();
-            db.PortalConfiguration.Add(new PortalConfiguration { Id = Guid.NewGuid(), ServiceUpdateFrequency = 15, ADPwd = "", ADUser = "", FQDN = "corp.example", NetBiosName = "CORP", Region = "eu-west-2" });
-            await db.SaveChangesAsync();
-        }
-
-        await using var factory = new RunningJobsFactory();
         var jobId = factory.Services.GetRequiredService<IRecurringJobManagerV2>().TriggerJob("process-temp-workspaces");
         var monitoring = factory.Services.GetRequiredService<JobStorage>().GetMonitoringApi();
         var deadline = DateTime.UtcNow.AddSeconds(60);
@@ -101,11 +88,6 @@ public class StartupTests : IClassFixture<WsmFactory>
     private sealed class JobsFactory : WsmFactory
     {
         protected override string Database => "wsm_test_jobs";
-    }
-
-    private sealed class RunningJobsFactory : WsmFactory
-    {
-        protected override string Database => "wsm_test_awsapi";
 
         protected override bool RunsJobs => true;
     }
