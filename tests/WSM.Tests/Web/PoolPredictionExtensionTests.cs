@@ -214,5 +214,14 @@ public class PoolPredictionExtensionTests : IClassFixture<PoolPredictionExtensio
         Assert.Contains("\"success\":true", saved);
         var form = await ViewRendering.RenderAsync<ConfigurationController>(_factory.Services, "EditProfile", c => c.EditProfile(profile.Id));
         Assert.Matches("<input class=\"form-control\" type=\"number\"[^>]*name=\"Profile.ExtensionDays\" value=\"21\"", form);
+
+        // A new profile from the same form keeps its temporary, notification and extension days.
+        var added = new AutoProvision { GroupName = "wsm-new-" + _run, AccountId = profile.AccountId, BundleId = profile.BundleId, Region = profile.Region,
+            Mode = profile.Mode, DirectoryId = profile.DirectoryId, TemporaryDays = 5, EmailNotificationDays = 2, ExtensionDays = 9 };
+        Assert.Contains("\"success\":true", await ViewRendering.RenderAsync<ConfigurationController>(_factory.Services, "SaveProfile",
+            c => c.SaveProfile(new EditProfileViewModel { Profile = added })));
+        await using var read = await Db();
+        var stored = await read.AutoProvision.AsNoTracking().SingleAsync(x => x.GroupName == added.GroupName);
+        Assert.Equal((5, 2, 9), (stored.TemporaryDays, stored.EmailNotificationDays, stored.ExtensionDays));
     }
 }
