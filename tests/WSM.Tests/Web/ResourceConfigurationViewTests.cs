@@ -1,4 +1,5 @@
 using System.Security.Claims;
+using AwsStandIn;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Identity;
@@ -37,6 +38,7 @@ public class ResourceConfigurationViewFactory : WsmFactory
 /// types, branding, log file, AD validation), rendered from their actions over rows the tests put in,
 /// and the posts that change data reaching their tables.
 /// </summary>
+[Collection("AWS stand-in")]
 public class ResourceConfigurationViewTests : IClassFixture<ResourceConfigurationViewFactory>
 {
     private const string Account = "444455556666";
@@ -299,6 +301,55 @@ public class ResourceConfigurationViewTests : IClassFixture<ResourceConfiguratio
             var savedTemplate = await db.EmailTemplates.SingleAsync(x => x.Id == template.Id);
             Assert.Equal(("After", "<p>After</p>", true), (savedTemplate.Subject, savedTemplate.Email, savedTemplate.DisableEmail));
         }
+    }
+
+    [Fact]
+    public async Task CopyImageCopiesTheStoredImageFromItsRegion()
+    {
+        await EnsureBasics();
+        await using (var db = await Db())
+        {
+            db.Images.Add(new Image { ImageId = "wsi-copy19", Name = "Copy Source", Account = Account, Region = Region, State = "AVAILABLE" });
+            await db.SaveChangesAsync();
+        }
+        StandInState.Reset($$"""
+            { "DefaultAccount": "{{Account}}", "Accounts": { "{{Account}}": { "Regions": { "{{Region}}": {
+              "WorkspaceImages": [ { "ImageId": "wsi-copy19", "Name": "Copy Source", "State": "AVAILABLE", "OperatingSystem": { "Type": "WINDOWS" } } ] } } } } }
+            """);
+
+        // The form posts the image id, the new name and description, not the region.
+        var copy = await Resource("CopyImage", c => c.CopyImage(new CopyImageViewModel { CopyImage = new Image { ImageId = "wsi-copy19", Name = "CopyNineteen" }, DestinationRegion = "eu-west-1" }));
+
+        Assert.DoesNotContain("alert-danger", copy);
+        Assert.Contains("\"CopyNineteen\"", StandInState.Export());
+    }
+
+    [Fact]
+    public async Task AutoProvisionListKeepsAMultiDirectoryProfile()
+    {
+        await EnsureBasics();
+        await using (var db = await Db())
+        {
+            db.AutoProvision.Add(new AutoProvision { GroupName = "WS-Multi-Nineteen", AccountId = Account, Region = Region, Mode = "AUTO_STOP", UseMultipleDirectories = true });
+            await db.SaveChangesAsync();
+        }
+
+        var page = await Configuration("AutoProvision", c => c.AutoProvision());
+        Assert.Contains("WS-Multi-Nineteen", page);
+        Assert.DoesNotContain("DELETED", page);
+    }
+
+    [Fact]
+    public async Task AddInstanceTypeStoresTheVolumeEncryptionAndRole()
+    {
+        await EnsureBasics();
+        using (var scope = _factory.Services.CreateScope())
+            await Controller<ConfigurationController>(scope).AddInstanceType(new EditInstanceTypeViewModel
+                { FriendlyName = "Added Nineteen", InstanceType = "t3.medium", Region = Region, AwsAccountId = Account, VolumeSizeGB = 120, Encrypted = true, Ec2Role = "role-nineteen" });
+
+        await using var db = await Db();
+        var added = await db.Ec2InstanceTypes.SingleAsync(x => x.FriendlyName == "Added Nineteen");
+        Assert.Equal((120, true, "role-nineteen"), (added.VolumeSizeGB, added.Encrypted, added.Ec2Role));
     }
 
     private static string Json(IActionResult result) => System.Text.Json.JsonSerializer.Serialize(Assert.IsType<JsonResult>(result).Value);

@@ -254,8 +254,9 @@ public class ConfigurationController : WsmController
                 profile.DirectoryId = directory.DirectoryAlias;
             }
 
-            // If directory is null, it doesnt exist in any account
-            if( directory == null )
+            // If directory is null, it doesnt exist in any account (a profile that uses several
+            // directories has no DirectoryId of its own)
+            if( directory == null && profile.DirectoryId != null )
             {
                 errors.Add( $"The Directory {profile.DirectoryId} is not available.  Please select an alternate WorkSpaces Directory or delete this AP Profile" );
                 profile.DirectoryId = "DELETED";
@@ -2096,6 +2097,9 @@ public class ConfigurationController : WsmController
             AmiId = model.AmiId,
             Region = model.Region,
             Enabled = model.Enabled,
+            VolumeSizeGB = model.VolumeSizeGB,
+            Encrypted = model.Encrypted,
+            Ec2Role = model.Ec2Role,
             FqdnToJoin = model.FqdnToJoin,
             DomainJoin = model.DomainJoin,
             TargetOu = model.TargetOu,

@@ -358,6 +358,7 @@ namespace WSM.Controllers
 
             //get source image
             var image = await _resourcesService.GetImage(model.CopyImage.ImageId);
+            model.CopyImage.Region = image.Region;
 
             //copy the image
             var result = await _amazonServiceFactory.AmazonWorkspaceImageService.CopyWorkspaceImage(image.Account, model.DestinationRegion, model.CopyImage);
