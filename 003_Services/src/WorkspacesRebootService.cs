@@ -158,10 +158,10 @@ namespace Services
                 ws.Rule ??= new ScheduleRule();
                 var baseRule = ds?.Rule;
 
-                // A default Type or a zero TimeOfDay counts as not supplied and falls back to the
-                // directory rule, then to Daily at 03:00. A requested 00:00 therefore also falls
+                // The posted Type is kept as sent. A zero TimeOfDay counts as not supplied and falls
+                // back to the directory rule, then to 03:00. A requested 00:00 therefore also falls
                 // back.
-                ws.Rule.Type = vm.Type != default ? vm.Type : baseRule?.Type ?? ScheduleType.Daily;
+                ws.Rule.Type = vm.Type;
                 ws.Rule.TimeOfDay = vm.TimeOfDay != default ? vm.TimeOfDay : baseRule?.TimeOfDay ?? new TimeSpan(3, 0, 0);
                 ws.Rule.DayOfWeek = vm.DayOfWeek ?? baseRule?.DayOfWeek;
                 ws.Rule.DayOfMonth = vm.DayOfMonth ?? baseRule?.DayOfMonth;

@@ -222,4 +222,31 @@ public class WorkspacesViewTests : IClassFixture<WorkspacesViewFactory>
             Assert.Equal(("07:45", 15, 3), (row.StartTime, row.DayOfMonth, row.AutoStopTimeoutHours));
         }
     }
+
+    [Fact]
+    public async Task ScheduledRebuildAndStartFormsSendTheBundleIdTheServiceFiltersOn()
+    {
+        await Seed();
+        Assert.Contains($"<option value=\"wsb-{_run}\">Bundle-{_run} (wsb-{_run})</option>", await Render<ScheduleController>("Rebuild", c => c.Rebuild()));
+        Assert.Contains($"<option value=\"wsb-{_run}\">Bundle-{_run} (wsb-{_run})</option>", await Render<ScheduleController>("Start", c => c.Start()));
+
+        await Render<ScheduleController>("Rebuild", c => c.Rebuild(new ScheduleRebuildViewModel { BundleName = "wsb-" + _run }));
+        await using var db = await Db.CreateDbContextAsync();
+        Assert.Contains(db.WsmLogs, x => x.Message.StartsWith($"1 WorkSpace rebuild(s) scheduled for bundle wsb-{_run}"));
+    }
+
+    [Fact]
+    public async Task AWorkspaceOverrideKeepsAPostedDailyRule()
+    {
+        var ws = await Seed();
+        await Render<ScheduleController>("UpsertDirectory", c => c.UpsertDirectory(new DirectoryScheduleDto
+            { AccountId = Account, DirectoryId = ws.DirectoryId, Region = Region, Type = ScheduleType.Weekly, TimeOfDay = new TimeSpan(3, 0, 0), DayOfWeek = DayOfWeek.Sunday }, null));
+        await Render<ScheduleController>("UpsertWorkspace", c => c.UpsertWorkspace(new WorkspaceScheduleDto
+            { AccountId = Account, DirectoryId = ws.DirectoryId, Region = Region, WorkspaceId = ws.WorkSpId, OverrideEnabled = true, Type = ScheduleType.Daily, TimeOfDay = new TimeSpan(22, 15, 0) }, null));
+
+        await using var db = await Db.CreateDbContextAsync();
+        var row = db.WorkspaceSchedules.Include(x => x.Rule).Single(x => x.WorkspaceId == ws.WorkSpId);
+        Assert.Equal(ScheduleType.Daily, row.Rule.Type);
+        Assert.True(row.NextRunUtc < DateTime.UtcNow.AddDays(1));
+    }
 }
