@@ -66,6 +66,8 @@ public interface IWorkspacesPooledService
     /// </summary>
     Task<List<WorkSpacePoolUserSessionUsuage>> GetPoolSessionUsage(int year, int month, int poolId);
 
+    Task<List<WorkSpacePoolUserSessionUsuage>> GetDetailedPoolUsageAsync(int poolId, int year, int month);
+
     Task<List<Models.SessionPrediction.SessionCount>> GetPredictedSessionCounts(string poolId, int numberOfDays);
 
     Task<List<WorkspacePoolSessionPeak>> GetPreviousSessionCounts(string poolId, int numberOfDays);

@@ -76,7 +76,7 @@ public partial class WorkSpacesApplicationsService
                 from app in matching.DefaultIfEmpty()
                 select new
                 {
-                    GroupValue = app == null ? "Unassigned" : app.application_name,
+                    GroupValue = app.application_name ?? "Unassigned",
                     session.InstanceType,
                     Hours = session.DurationHours,
                     Cost = (decimal)session.DurationHours * session.Price!.PricePerUnitUsd

@@ -6,6 +6,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Models;
 using Models.Context;
 using Models.AnomalyDetection;
+using Models.Filtering;
 using WSM.Controllers;
 
 namespace WSM.Tests.Web;
@@ -121,13 +122,30 @@ public class PoolsAppsViewTests : IClassFixture<PoolsAppsViewFactory>
         await AddAsync(new WorkspacesWebLog { Timestamp = DateTime.Now.AddHours(-1), EventType = "Visit", Title = "Intranet", Url = "https://intranet.v10b.example/",
             UserName = "webuser-v10b", PortalArn = portal.Arn, PortalId = portal.Id, PortalUserId = user.Id });
 
-        Assert.Contains("PortalV10b", await Render<WorkspacesWebController>("Portals", c => c.Portals()));
+        Assert.Contains("<td>arn:portal/v10b</td>", await Render<WorkspacesWebController>("Portals", c => c.Portals()));
         Assert.Contains("webuser-v10b", await Render<WorkspacesWebController>("Users", c => c.Users()));
         Assert.Contains("value=\"Hopper\"", await Render<WorkspacesWebController>("EditUser", c => c.EditUser(user.Id)));
         Assert.Contains("intranet.v10b.example", await Render<WorkspacesWebController>("LogReport", c => c.LogReport(new WSM.ViewModels.WorkspaceWeb.DashboardViewModel())));
         var index = await Render<WorkspacesWebController>("Index", c => c.Index(new WSM.ViewModels.WorkspaceWeb.DashboardViewModel()));
         Assert.Contains("PortalV10b", index);
         Assert.Contains("intranet.v10b.example", index);
+    }
+
+    [Fact]
+    public async Task PoolSessionUsageListsEachUsersHoursAndPrice()
+    {
+        await ClearAsync(typeof(WorkspacePoolSessionInfo), typeof(WorkSpacePoolHistory), typeof(WorkSpacePool), typeof(CustomSettings));
+        await AddAsync(new CustomSettings { PasswordExpiryDays = 90, TenantId = "" });
+        await ConfigureAsync();
+        var month = new DateTime(2025, 3, 1);
+        var pool = await AddAsync(new WorkSpacePool { Account = "111122223333", Region = "eu-west-1", PoolId = "wspool-u19", PoolName = "PoolU19", State = "RUNNING", CreatedAt = month, LastUpdated = month });
+        var price = await AddAsync(new WorkSpacePrice { Region = "eu-west-1", BundleName = "PoolU19", PricePerUnit = 0.40m, EffectiveDate = month });
+        foreach (var hours in new[] { 1.5, 1.0 })
+            await AddAsync(new WorkspacePoolSessionInfo { Account = pool.Account, Region = pool.Region, PoolId = pool.Id, AwsPoolId = pool.PoolId, SessionId = "sess-u19-" + hours,
+                UserId = "pooler-u19", CreationDate = month.AddDays(9), StartTime = month.AddDays(9), ExpirationTime = month.AddDays(10), DurationHours = hours, WorkspacePriceId = price.Id });
+
+        // 2.5 hours at 0.40 for the one user; no "User Fee" row, so no RDS price.
+        Assert.Contains("<td>pooler-u19</td><td>2.50</td><td>1.00</td><td>0.00</td>", await Render<WorkspacesPoolsController>("SessionUsage", c => c.SessionUsage(pool.Id, month)));
     }
 
     [Fact]
@@ -187,5 +205,22 @@ public class PoolsAppsViewTests : IClassFixture<PoolsAppsViewFactory>
         Assert.Contains("AliasV10b", await Render<WorkSpacesApplicationsController>("Pricing", c => c.Pricing(new WSM.ViewModels.AppStream.PricingViewModel())));
         Assert.Contains("events", await Render<WorkSpacesApplicationsController>("Activity", c => c.Activity(session.Id, null, null, null)));
         Assert.Contains("applications", await Render<WorkSpacesApplicationsController>("ApplicationUsage", c => c.ApplicationUsage(session.Id, null, null, null)));
+    }
+
+    [Fact]
+    public async Task ApplicationsPricingGroupsPricedSessionsByApplication()
+    {
+        await ClearAsync(typeof(AppStreamApp), typeof(AppStreamSession));
+        var price = await AddAsync(new AppStreamPrice { Sku = "SKUU19", RateCode = "RC", Region = "eu-west-1", Description = "d", InstanceType = "stream.standard.small", UsageType = "u",
+            Unit = "Hrs", Operation = "o", LicenseModel = "l", FleetType = "ON_DEMAND", PreInstalledApps = "p", TermType = "OnDemand", PricePerUnitUsd = 2m });
+        foreach (var id in new[] { "as-app-u19", "as-none-u19" })
+            await AddAsync(new AppStreamSession { Account = "444455556666", Region = "eu-west-1", SessionId = id, FleetName = "FleetU19", StackName = "StackU19", InstanceType = "stream.standard.small",
+                UserId = "appuser-u19", StartTime = DateTime.UtcNow, ExpirationTime = DateTime.UtcNow, CreationDate = DateTime.UtcNow, DurationHours = 1.5, PriceId = price.Id });
+        await AddAsync(new AppStreamApp { user_session_id = "as-app-u19", application_name = "ExcelU19" });
+
+        var json = await Render<WorkSpacesApplicationsController>("PricingJson", c => c.PricingJson(new PricingRequest
+            { Filter = new PricingFilterRequest { GroupBy = PricingGroupBy.Apps }, PageNumber = 1, RecordsDisplayed = 20 }, default));
+        Assert.Contains("\"groupBy\":\"ExcelU19\"", json);
+        Assert.Contains("\"groupBy\":\"Unassigned\"", json);
     }
 }

@@ -108,7 +108,7 @@ public class WorkspacesPoolsController : WsmController
         var calculation = new StoppedInstanceCalculation();
         var hours = calculation.CalculateStoppedInstanceHoursPerDay(history);
         
-        var poolUsage = await _workspacesPooledService.GetPoolSessionUsage(year, month, id);
+        var poolUsage = await _workspacesPooledService.GetDetailedPoolUsageAsync(id, year, month);
         var poolHistory = await _workspacesPooledService.GetLatestMonthPoolHistory(id, year, month);
         
         var model = new SessionUsageViewModel
