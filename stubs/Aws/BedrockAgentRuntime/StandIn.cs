@@ -1,23 +1,21 @@
-// AWS stand-in for Bedrock agents — NOT a language model (none can be had here): InvokeAgent answers, in the streamed shape its caller reads, with a reply built from the request (agent, session, turn and the text it got).
+// AWS stand-in for Bedrock agents — NOT a language model (none can be had here): InvokeAgent answers, in the streamed shape its caller reads, with the first of the agent's answers (held in the state) whose keywords the input text holds.
 using System.Text;
 using Amazon.BedrockAgentRuntime.Model;
 using Amazon.Runtime.EventStreams;
 
 namespace AwsStandIn
 {
-    /// <summary>An agent the stand-in answers for, with its alias ids.</summary>
+    /// <summary>An agent the stand-in answers for, with its alias ids and the answers it gives.</summary>
     public class StandInAgent
     {
         public string AgentId { get; set; }
         public List<string> AliasIds { get; set; } = new();
+        public List<StandInAnswer> Answers { get; set; } = new();
     }
 
     public partial class RegionState
     {
         public List<StandInAgent> BedrockAgents { get; set; } = new();
-
-        [System.Text.Json.Serialization.JsonIgnore]
-        public Dictionary<string, int> AgentSessionTurns { get; } = new();
     }
 }
 
@@ -33,8 +31,9 @@ namespace Amazon.BedrockAgentRuntime
     /// <summary>
     /// InvokeAgent: the agent and alias must be listed in the region's BedrockAgents
     /// (ResourceNotFoundException otherwise); AgentId, AgentAliasId and SessionId are required and
-    /// InputText too unless EndSession. The reply says it comes from the stand-in and repeats the
-    /// question; it arrives as several PayloadPart chunks, plus one TracePart when EnableTrace.
+    /// InputText too unless EndSession. The reply is the first of the agent's answers whose keywords
+    /// the input holds (ValidationException when none fits); it arrives as several PayloadPart
+    /// chunks, plus one TracePart when EnableTrace.
     /// </summary>
     public partial class AmazonBedrockAgentRuntimeClient
     {
@@ -49,17 +48,10 @@ namespace Amazon.BedrockAgentRuntime
                 if (agent == null || !(agent.AliasIds ?? new List<string>()).Contains(request.AgentAliasId))
                     throw StandInErrors.Make<ResourceNotFoundException>($"Failed to retrieve resource because it doesn't exist: agent {request.AgentId}, alias {request.AgentAliasId}.", "ResourceNotFoundException", System.Net.HttpStatusCode.NotFound);
 
-                var key = request.AgentId + "/" + request.SessionId;
-                r.AgentSessionTurns.TryGetValue(key, out var turn);
-                turn++;
-                if (request.EndSession == true) r.AgentSessionTurns.Remove(key);
-                else r.AgentSessionTurns[key] = turn;
-
                 var reply = request.EndSession == true && string.IsNullOrEmpty(request.InputText)
-                    ? "Session ended."
-                    : $"[AWS stand-in: no language model is available here] Agent {request.AgentId} (alias {request.AgentAliasId}), " +
-                      $"session {request.SessionId}, turn {turn}. You asked: \"{request.InputText}\" ({request.InputText.Length} characters, " +
-                      $"{request.InputText.Split((char[])null, StringSplitOptions.RemoveEmptyEntries).Length} words).";
+                    ? ""
+                    : StandInAnswer.Pick(agent.Answers, request.InputText)
+                      ?? throw StandInErrors.Make<ValidationException>($"The AWS stand-in's agent {request.AgentId} holds no answer for this input.", "ValidationException");
                 var events = new List<IEventStreamEvent>();
                 if (request.EnableTrace == true)
                     events.Add(new TracePart { AgentId = request.AgentId, AgentAliasId = request.AgentAliasId, SessionId = request.SessionId, Trace = new Trace { Note = "stand-in: no orchestration steps were run" } });

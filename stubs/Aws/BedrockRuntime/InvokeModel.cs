@@ -1,13 +1,29 @@
 // Replacement for AWSSDK.BedrockRuntime (not served here): InvokeModel, its request/response/exception types, and
-// its rule on the AWS stand-in — NOT a language model (none can be had here): a chat-completions body
-// ("messages") is answered in the chat-completions shape with a reply that says it comes from the stand-in and
-// repeats the last user message; token counts are the text's length in characters / 4, rounded up.
+// its rule on the AWS stand-in — NOT a language model (none can be had here): the model must be one the region's
+// BedrockModels holds, and a chat-completions body ("messages") is answered in the chat-completions shape with the
+// first of that model's answers whose keywords the last user message holds; token counts are the text's length in
+// characters / 4, rounded up.
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Amazon.BedrockRuntime.Model;
 using Amazon.Runtime;
 using AwsStandIn;
+
+namespace AwsStandIn
+{
+    /// <summary>A foundation model the region offers, with the answers it gives.</summary>
+    public class StandInModel
+    {
+        public string ModelId { get; set; }
+        public List<StandInAnswer> Answers { get; set; } = new();
+    }
+
+    public partial class RegionState
+    {
+        public List<StandInModel> BedrockModels { get; set; } = new();
+    }
+}
 
 namespace Amazon.BedrockRuntime
 {
@@ -23,6 +39,8 @@ namespace Amazon.BedrockRuntime
             {
                 if (string.IsNullOrEmpty(request.ModelId) || request.Body == null)
                     throw StandInErrors.Make<ValidationException>("ModelId and Body are required.", "ValidationException");
+                var model = r.BedrockModels.FirstOrDefault(m => m.ModelId == request.ModelId)
+                    ?? throw StandInErrors.Make<ValidationException>("The provided model identifier is invalid.", "ValidationException");
 
                 JsonNode body;
                 try
@@ -46,7 +64,8 @@ namespace Amazon.BedrockRuntime
 
                 var prompt = string.Join("\n", messages.Select(Text));
                 var question = Text(messages.LastOrDefault(m => m?["role"]?.GetValue<string>() == "user"));
-                var reply = $"CLARIFY: [AWS stand-in: no language model is available here] Model {request.ModelId} received: {question}";
+                var reply = StandInAnswer.Pick(model.Answers, question)
+                    ?? throw StandInErrors.Make<ValidationException>($"The AWS stand-in's model {request.ModelId} holds no answer for this input.", "ValidationException");
                 int Tokens(string s) => (s.Length + 3) / 4;
 
                 var answer = new JsonObject
