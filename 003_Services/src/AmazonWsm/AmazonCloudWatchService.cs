@@ -1681,8 +1681,8 @@ namespace Services.AmazonWsm
                                     | sort workspaceCount desc
                                     """;
 
-                var startTime = DateTimeOffset.UtcNow.AddDays(-30).ToUnixTimeMilliseconds();
-                var endTime = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+                var startTime = DateTimeOffset.UtcNow.AddDays(-30).ToUnixTimeSeconds();
+                var endTime = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
 
                 // Rows beyond 10,000 are not returned.
                 var request = new StartQueryRequest
@@ -1784,8 +1784,8 @@ namespace Services.AmazonWsm
                             | sort lastSeen desc
                             ";
 
-                var startTime = DateTimeOffset.UtcNow.AddDays(-30).ToUnixTimeMilliseconds();
-                var endTime = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+                var startTime = DateTimeOffset.UtcNow.AddDays(-30).ToUnixTimeSeconds();
+                var endTime = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
 
                 var request = new StartQueryRequest
                 {
@@ -1883,8 +1883,8 @@ namespace Services.AmazonWsm
                                            | sort lastSeen desc
                                            """;
 
-                var startTime = DateTimeOffset.UtcNow.AddDays(-30).ToUnixTimeMilliseconds();
-                var endTime = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+                var startTime = DateTimeOffset.UtcNow.AddDays(-30).ToUnixTimeSeconds();
+                var endTime = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
 
                 var request = new StartQueryRequest
                 {
