@@ -22,7 +22,7 @@ public class BedrockAnomalyExplanationService(IDbContextFactory<WsmContext> cont
     {
         await using var db = await contextFactory.CreateDbContextAsync();
         var account = await db.AWSAccounts.FirstAsync(x => x.MasterAccount);
-        var client = await amazonClientFactory.CreateBedrockClient(account.Account, account.DefaultRegion);
+        var client = await amazonClientFactory.CreateBedrockClient(account.AccountId, account.DefaultRegion);
 
         var body = new JsonObject
         {

@@ -113,4 +113,18 @@ public class ChatAndClientOverviewTests : IClassFixture<ChatAndClientOverviewFac
         Assert.DoesNotContain("5.20.0", page);
         Assert.DoesNotContain("5.10.0", page);
     }
+
+    [Fact]
+    public async Task AnomalyChatWithTheBedrockEngineAnswersFromTheMasterAccountsModel()
+    {
+        await EnsureConfigured();
+        ResetAws();
+
+        var response = await _factory.CreateClient().PostAsJsonAsync("/api/anomaly-chat",
+            new AnomalyChatRequest { Question = "Why is WSAMZN-20A00001 slow?", ComputerName = "WSAMZN-20A00001", Engine = "bedrock" });
+
+        Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+        var answer = await response.Content.ReadFromJsonAsync<AnomalyChatResponse>();
+        Assert.Equal("The processor was saturated for most of the hour.", answer.Answer);
+    }
 }
