@@ -43,6 +43,8 @@ if [ "${1:-pg}" = "all" ]; then
   for i in $(seq 1 50); do (exec 3<>/dev/tcp/127.0.0.1/$MOTO_PORT) 2>/dev/null && break; sleep 0.2; done
   export AWS_ENDPOINT_URL="http://127.0.0.1:$MOTO_PORT"
   export AWS_STANDIN_STATE="${AWS_STANDIN_STATE:-$ROOT/stubs/Aws/aws-state.example.json}"
+  # The chat bot's Bedrock agent: the one the example state holds.
+  export Bedrock__AgentId="${Bedrock__AgentId:-AGENT00001}" Bedrock__AgentAliasId="${Bedrock__AgentAliasId:-ALIAS00001}"
   export AppInfo__LicensingUrl="http://127.0.0.1:$LICENCE_PORT"
 fi
 set +e

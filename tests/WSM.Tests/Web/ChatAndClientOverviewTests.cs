@@ -127,4 +127,26 @@ public class ChatAndClientOverviewTests : IClassFixture<ChatAndClientOverviewFac
         var answer = await response.Content.ReadFromJsonAsync<AnomalyChatResponse>();
         Assert.Equal("The processor was saturated for most of the hour.", answer.Answer);
     }
+
+    [Fact]
+    public async Task ChatBotAsksTheConfiguredAgentAndModelInTheMasterAccountAndPortalRegion()
+    {
+        await EnsureConfigured();
+        ResetAws();
+        using var scope = _factory.Services.CreateScope();
+        var controller = ActivatorUtilities.CreateInstance<ChatBotController>(scope.ServiceProvider);
+        controller.ControllerContext = new ControllerContext
+        {
+            HttpContext = new DefaultHttpContext
+            {
+                RequestServices = scope.ServiceProvider,
+                User = new ClaimsPrincipal(new ClaimsIdentity(new[] { new Claim(ClaimTypes.Name, "chat.user") }, "Test"))
+            }
+        };
+
+        Assert.Equal("Reboot it from the WorkSpaces page.", await controller.Respond(new ChatRequest { Prompt = "How do I reboot?" }));
+        Assert.Equal("SELECT COUNT(*) FROM DirectoryWorkspaces", await controller.RespondSql(new ChatRequest { Prompt = "How many WorkSpaces are there?" }));
+        await using var db = await Db();
+        Assert.Equal(Model, (await db.ChatBotDialogues.SingleAsync(d => d.Username == "chat.user")).AiModel);
+    }
 }

@@ -10,12 +10,16 @@ namespace WSM.Controllers
         private readonly Services.Interfaces.IAmazonBedrockService _amazonBedrockService;
         private readonly Services.IWorkspacesService _workspacesService;
         private readonly Services.IConfigurationService _configurationService;
-        private readonly Services.WorkspaceHealth.IWorkspaceHealthSummaryService _workspaceHealthSummaryService;    public ChatBotController(
+        private readonly Services.WorkspaceHealth.IWorkspaceHealthSummaryService _workspaceHealthSummaryService;
+        private readonly Services.IAccountConfigurationService _accountConfigurationService;
+        private readonly IConfiguration _configuration;    public ChatBotController(
         Services.AmazonWsm.IAmazonServiceFactory amazonServiceFactory,
         Services.Interfaces.IAmazonBedrockService amazonBedrockService,
         Services.IWorkspacesService workspacesService,
         Services.IConfigurationService configurationService,
-        Services.WorkspaceHealth.IWorkspaceHealthSummaryService workspaceHealthSummaryService)
+        Services.WorkspaceHealth.IWorkspaceHealthSummaryService workspaceHealthSummaryService,
+        Services.IAccountConfigurationService accountConfigurationService,
+        IConfiguration configuration)
         {
 
             _amazonClientFactory = amazonServiceFactory.AmazonClientFactory;
@@ -23,6 +27,8 @@ namespace WSM.Controllers
             _workspacesService = workspacesService;
             _configurationService = configurationService;
             _workspaceHealthSummaryService = workspaceHealthSummaryService;
+            _accountConfigurationService = accountConfigurationService;
+            _configuration = configuration;
         }
 
         [HttpPost]
@@ -31,15 +37,17 @@ namespace WSM.Controllers
             if (req == null || string.IsNullOrWhiteSpace(req.Prompt))
                 return "Please provide a question.";
 
-            var client = await _amazonClientFactory!.CreateBedrockAgentClient("YOUR_AWS_ACCOUNT_ID", "eu-west-1");
+            var account = await _accountConfigurationService.GetAwsMasterAccountAsync();
+            var config = await _configurationService.GetConfiguration();
+            var client = await _amazonClientFactory!.CreateBedrockAgentClient(account.AccountId, config.Region);
             // A new session id per request means the agent keeps no context between questions.
             var sessionId = Guid.NewGuid().ToString();
             var prompt = await PersonalisePrompt(req.Prompt);
 
             var request = new Amazon.BedrockAgentRuntime.Model.InvokeAgentRequest()
             {
-                AgentId = "YOUR_AGENT_ID",           // Replace with your Agent ID
-                AgentAliasId = "YOUR_AGENT_ALIAS_ID", // Replace with your Alias ID
+                AgentId = _configuration["Bedrock:AgentId"],
+                AgentAliasId = _configuration["Bedrock:AgentAliasId"],
                 SessionId = sessionId,
                 InputText = prompt
             };
@@ -113,7 +121,9 @@ namespace WSM.Controllers
                     return noQuestion.ClarifyQuestion;
                 }
 
-                var response = await _amazonBedrockService.QueryBedrockTextToSql(req.Prompt, "YOUR_AWS_ACCOUNT_ID", "eu-west-1", "openai.gpt-oss-120b-1:0", User.Identity!.Name!);
+                var account = await _accountConfigurationService.GetAwsMasterAccountAsync();
+                var config = await _configurationService.GetConfiguration();
+                var response = await _amazonBedrockService.QueryBedrockTextToSql(req.Prompt, account.AccountId, config.Region, "openai.gpt-oss-120b-1:0", User.Identity!.Name!);
 
                 var dialogue = new Models.AnomalyDetection.ChatBotDialogue()
                 {
