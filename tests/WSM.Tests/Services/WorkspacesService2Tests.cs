@@ -20,7 +20,8 @@ namespace WSM.Tests.Services;
 /// <summary>
 /// WorkspacesService's second half (WorkspacesService.2.cs) through the real service on PostgreSQL.
 /// </summary>
-public class WorkspacesService2Tests
+[Collection("Licence stand-in")]
+public class WorkspacesService2Tests(WSM.Tests.Web.LicenceRefusingFactory _licence)
 {
     /// <summary>Keeps the jobs the service creates instead of storing them.</summary>
     private sealed class RecordingJobClient : IBackgroundJobClient
@@ -97,36 +98,18 @@ public class WorkspacesService2Tests
             db.DirectoryWorkspaces.AddRange(
                 new DirectoryWorkspace { ComputerName = "a", LoginIpAddress = "203.0.113.7", Updatetime = DateTime.Now },
                 new DirectoryWorkspace { ComputerName = "b", LoginIpAddress = "198.51.100.9", Updatetime = DateTime.Now },
-                new DirectoryWorkspace { ComputerName = "c", LoginIpAddress = "", Updatetime = DateTime.Now });
+                new DirectoryWorkspace { ComputerName = "c", LoginIpAddress = "", Updatetime = DateTime.Now },
+                new DirectoryWorkspace { ComputerName = "d", LoginIpAddress = "10.9.8.7", Updatetime = DateTime.Now });
             db.LocationCaches.Add(new IpLocationCache { IpAddress = "198.51.100.9", City = "Leeds", UpdatedDate = DateTime.Now });
             await db.SaveChangesAsync();
         }
 
-        // The lookup (AmazonCoreService.GetCountryFromIPAsync) asks the licensing server; a
-        // listener here answers it.
-        var asked = new List<string>();
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        using var listener = new HttpListener();
-        listener.Prefixes.Add($"http://127.0.0.1:{port}/");
-        listener.Start();
-        var answering = Task.Run(async () =>
-        {
-            while (listener.IsListening)
-            {
-                var context = await listener.GetContextAsync();
-                var ip = context.Request.QueryString["ip"];
-                asked.Add(ip);
-                var body = Encoding.UTF8.GetBytes("{\"cityName\":\"Dublin\",\"regionName\":\"Leinster\",\"countryName\":\"Ireland\",\"countryCode\":\"IE\",\"latitude\":53.35,\"longitude\":-6.26}");
-                await context.Response.OutputStream.WriteAsync(body);
-                context.Response.Close();
-            }
-        });
-
+        // The lookup (AmazonCoreService.GetCountryFromIPAsync) asks the licensing server: the stand-in
+        // places addresses from its table (stubs/licence/vendor-data.json) and records each call.
         var licensingUrl = AppInfo.LicensingUrl;
-        AppInfo.LicensingUrl = $"http://127.0.0.1:{port}";
+        AppInfo.LicensingUrl = _licence.LicensingUrl;
+        var record = $"/tmp/wsm-licence-{new Uri(_licence.LicensingUrl).Port}.jsonl";
+        var recorded = File.Exists(record) ? File.ReadAllLines(record).Length : 0;
         try
         {
             await service.PopulateLocationData();
@@ -134,10 +117,11 @@ public class WorkspacesService2Tests
         finally
         {
             AppInfo.LicensingUrl = licensingUrl;
-            listener.Stop();
         }
 
-        Assert.Equal(new[] { "203.0.113.7" }, asked);
+        var asked = File.ReadAllLines(record).Skip(recorded).Select(x => System.Text.Json.JsonDocument.Parse(x).RootElement)
+            .Where(x => x.GetProperty("path").GetString() == "/api/iplookup/").Select(x => x.GetProperty("query").GetProperty("ip").GetString());
+        Assert.Equal(new[] { "10.9.8.7", "203.0.113.7" }, asked.Order());
         await using (var db = factory.CreateDbContext())
         {
             var cached = await db.LocationCaches.OrderBy(x => x.IpAddress).Select(x => new { x.IpAddress, x.City }).ToListAsync();

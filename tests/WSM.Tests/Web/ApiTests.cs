@@ -206,17 +206,7 @@ public class LicenceRedirectTests(LicenceRefusingFactory factory)
         var client = factory.CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false });
         Assert.Equal(factory.LicensingUrl, global::Models.Helpers.AppInfo.LicensingUrl);
 
-        // The Identity cookie for the seeded administrator, issued by the program's own sign-in.
-        string cookie;
-        using (var scope = factory.Services.CreateScope())
-        {
-            var http = new DefaultHttpContext { RequestServices = scope.ServiceProvider };
-            var signIn = scope.ServiceProvider.GetRequiredService<SignInManager<WsmUser>>();
-            signIn.Context = http;
-            var user = await signIn.UserManager.FindByEmailAsync("superadmin@portal.example");
-            await signIn.SignInAsync(user, isPersistent: false);
-            cookie = string.Join("; ", http.Response.Headers.SetCookie.Select(c => c!.Split(';')[0]));
-        }
+        var cookie = await SuperAdminCookie();
 
         var request = new HttpRequestMessage(HttpMethod.Get, "/Home/Index");
         request.Headers.Add("Cookie", cookie);
@@ -228,5 +218,48 @@ public class LicenceRedirectTests(LicenceRefusingFactory factory)
         // Without the cookie the same page asks for a sign-in instead.
         var anonymous = await client.GetAsync("/Home/Index");
         Assert.Contains("/Identity/Account/Login", anonymous.Headers.Location?.OriginalString);
+    }
+
+    /// <summary>The Identity cookie for the seeded administrator, issued by the program's own sign-in.</summary>
+    private async Task<string> SuperAdminCookie()
+    {
+        using var scope = factory.Services.CreateScope();
+        var http = new DefaultHttpContext { RequestServices = scope.ServiceProvider };
+        var signIn = scope.ServiceProvider.GetRequiredService<SignInManager<WsmUser>>();
+        signIn.Context = http;
+        var user = await signIn.UserManager.FindByEmailAsync("superadmin@portal.example");
+        await signIn.SignInAsync(user, isPersistent: false);
+        return string.Join("; ", http.Response.Headers.SetCookie.Select(c => c!.Split(';')[0]));
+    }
+
+    [Fact]
+    public async Task TheDatabaseMaintenanceScriptDownloadsForTheSuperAdmin()
+    {
+        var request = new HttpRequestMessage(HttpMethod.Get, "/DatabaseHealth/MaintenanceScript");
+        request.Headers.Add("Cookie", await SuperAdminCookie());
+        var response = await factory.CreateClient().SendAsync(request);
+
+        Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+        var script = await response.Content.ReadAsStringAsync();
+        Assert.Contains("DECLARE @ExpectedDatabase sysname = N'PortalCore';", script);
+        Assert.Contains("ALTER INDEX", script);
+    }
+
+    [Fact]
+    public async Task TheChargeJobStoresTheVendorServersChargesAndUpdatesThemInPlace()
+    {
+        factory.CreateClient();
+        using var scope = factory.Services.CreateScope();
+        var costs = scope.ServiceProvider.GetRequiredService<global::Services.AmazonWsm.IAmazonCostOptimizerService>();
+        await using var db = await scope.ServiceProvider.GetRequiredService<IDbContextFactory<WsmContext>>().CreateDbContextAsync();
+        db.WorkspaceCharges.RemoveRange(db.WorkspaceCharges);
+        db.WorkspaceCharges.Add(new WorkspaceCharge { Region = "eu-west-2", Bundle = "STANDARD", Root = "80", User = "50", Monthly = 1, TenantId = "" });
+        await db.SaveChangesAsync();
+
+        await costs.GetChargeData(db);
+
+        var charges = await db.WorkspaceCharges.AsNoTracking().Where(x => x.Bundle == "STANDARD" && x.Region == "eu-west-2").ToListAsync();
+        Assert.Equal(35m, Assert.Single(charges).Monthly);
+        Assert.Equal(3, await db.WorkspaceCharges.CountAsync());
     }
 }
