@@ -1,3 +1,5 @@
+using Models.Attributes;
+
 namespace Models.Dto;
 
 /// <summary>
@@ -6,22 +8,22 @@ namespace Models.Dto;
 /// </summary>
 public class WorkspaceClientDetailRow
 {
-    public string WorkspaceId { get; set; }
+    [CsvHeader("WorkSpace ID")] public string WorkspaceId { get; set; }
 
-    public string ComputerName { get; set; }
+    [CsvHeader("Computer Name")] public string ComputerName { get; set; }
 
-    public string UserName { get; set; }
+    [CsvHeader("Username")] public string UserName { get; set; }
 
-    public string ClientProduct { get; set; }
+    [CsvHeader("Client Product")] public string ClientProduct { get; set; }
 
-    public string Platform { get; set; }
+    [CsvHeader("Platform")] public string Platform { get; set; }
 
-    public string ClientVersion { get; set; }
+    [CsvHeader("Client Version")] public string ClientVersion { get; set; }
 
     /// <summary>
     /// UTC time of the latest log event.
     /// </summary>
-    public DateTime? LastSeen { get; set; }
+    [CsvHeader("Last Seen")] public DateTime? LastSeen { get; set; }
 
-    public DateTime? LastLoginTime { get; set; }
+    [CsvHeader("Last Login Time")] public DateTime? LastLoginTime { get; set; }
 }

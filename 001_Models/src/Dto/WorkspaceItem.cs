@@ -1,40 +1,43 @@
+using Models.Attributes;
+
 namespace Models.Dto
 {
     /// <summary>
-    /// One row of the workspace list and its export. The export picks properties by the names in
-    /// UserWorkspaceColumnConfiguration; Tags holds the workspace's tags by name.
+    /// One row of the workspace list and its export. The selected export picks properties by the
+    /// names in UserWorkspaceColumnConfiguration, the full export every CsvHeader one; Tags holds
+    /// the workspace's tags by name.
     /// </summary>
     public class WorkspaceItem
     {
-        public string Account { get; set; }
-        public string Region { get; set; }
-        public string ComputerName { get; set; }
-        public string WorkSpId { get; set; }
-        public string MmrDescription { get; set; }
-        public string RegCode { get; set; }
-        public string Username { get; set; }
-        public string Name { get; set; }
-        public string IpAddress { get; set; }
-        public string ComputeTypeName { get; set; }
-        public string RunningMode { get; set; }
-        public string BundleId { get; set; }
-        public string State { get; set; }
-        public DateTime? LastActivity { get; set; }
-        public string DirectoryId { get; set; }
-        public DateTime Updated { get; set; }
-        public string Protocol { get; set; }
-        public DateTime? Agent { get; set; }
-        public DateTime? CreatedDate { get; set; }
-        public int? UnusedDays { get; set; }
-        public TimeSpan? RebootTime { get; set; }
-        public int? RootVolume { get; set; }
-        public int? UserVolume { get; set; }
-        public string Email { get; set; }
-        public bool AutoProvisioned { get; set; }
-        public bool RootVolumeEncryptionEnabled { get; set; }
-        public bool UserVolumeEncryptionEnabled { get; set; }
+        [CsvHeader("Account")] public string Account { get; set; }
+        [CsvHeader("Region")] public string Region { get; set; }
+        [CsvHeader("Computer Name")] public string ComputerName { get; set; }
+        [CsvHeader("WorkSpace ID")] public string WorkSpId { get; set; }
+        [CsvHeader("WorkSpace Type")] public string MmrDescription { get; set; }
+        [CsvHeader("Registration Code")] public string RegCode { get; set; }
+        [CsvHeader("Username")] public string Username { get; set; }
+        [CsvHeader("Name")] public string Name { get; set; }
+        [CsvHeader("IP Address")] public string IpAddress { get; set; }
+        [CsvHeader("Compute Type")] public string ComputeTypeName { get; set; }
+        [CsvHeader("Running Mode")] public string RunningMode { get; set; }
+        [CsvHeader("Bundle ID")] public string BundleId { get; set; }
+        [CsvHeader("State")] public string State { get; set; }
+        [CsvHeader("Last Activity")] public DateTime? LastActivity { get; set; }
+        [CsvHeader("Directory ID")] public string DirectoryId { get; set; }
+        [CsvHeader("Updated")] public DateTime Updated { get; set; }
+        [CsvHeader("Protocol")] public string Protocol { get; set; }
+        [CsvHeader("Agent")] public DateTime? Agent { get; set; }
+        [CsvHeader("Created Date")] public DateTime? CreatedDate { get; set; }
+        [CsvHeader("Unused Days")] public int? UnusedDays { get; set; }
+        [CsvHeader("Reboot Time")] public TimeSpan? RebootTime { get; set; }
+        [CsvHeader("Root Volume")] public int? RootVolume { get; set; }
+        [CsvHeader("User Volume")] public int? UserVolume { get; set; }
+        [CsvHeader("Email")] public string Email { get; set; }
+        [CsvHeader("Auto Provisioned")] public bool AutoProvisioned { get; set; }
+        [CsvHeader("Root Volume Encrypted")] public bool RootVolumeEncryptionEnabled { get; set; }
+        [CsvHeader("User Volume Encrypted")] public bool UserVolumeEncryptionEnabled { get; set; }
         /// <summary>True for the standby (secondary) desktop of a multi-region pair.</summary>
-        public bool Secondary { get; set; }
+        [CsvHeader("Secondary")] public bool Secondary { get; set; }
         public Dictionary<string, string> Tags { get; set; }
     }
 }

@@ -1,3 +1,5 @@
+using Models.Attributes;
+
 namespace Models.Dto
 {
     /// <summary>
@@ -6,13 +8,13 @@ namespace Models.Dto
     /// </summary>
     public class WorkspacePoolLogDto
     {
-        public string SessionId { get; set; }
-        public string InstanceId { get; set; }
-        public string UserId { get; set; }
-        public string SessionStart { get; set; }
-        public string SessionExpiry { get; set; }
-        public string SessionEnd { get; set; }
-        public string ConnectionState { get; set; }
-        public string Duration { get; set; }
+        [CsvHeader("Session ID")] public string SessionId { get; set; }
+        [CsvHeader("Instance ID")] public string InstanceId { get; set; }
+        [CsvHeader("User ID")] public string UserId { get; set; }
+        [CsvHeader("Session Start")] public string SessionStart { get; set; }
+        [CsvHeader("Session Expiry")] public string SessionExpiry { get; set; }
+        [CsvHeader("Session End")] public string SessionEnd { get; set; }
+        [CsvHeader("Connection State")] public string ConnectionState { get; set; }
+        [CsvHeader("Duration")] public string Duration { get; set; }
     }
 }

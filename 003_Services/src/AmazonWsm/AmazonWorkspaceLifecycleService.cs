@@ -265,7 +265,7 @@ public partial class AmazonWorkspaceLifecycleService : IAmazonWorkspaceLifecycle
                 await ChangeToAutoStop(id);
                 BackgroundJob.Schedule(() => StopWorkspace(id),
                     TimeSpan.FromMinutes(3));
-                BackgroundJob.Schedule(() => StartWorkspace(id, db), TimeSpan.FromMinutes(8));
+                BackgroundJob.Schedule(() => StartWorkspace(id), TimeSpan.FromMinutes(8));
                 BackgroundJob.Schedule(() => ChangeToAlwaysOn(id), TimeSpan.FromMinutes(15));
             }
             else

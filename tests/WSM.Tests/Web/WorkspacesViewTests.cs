@@ -1,12 +1,18 @@
+using System.Globalization;
 using System.Security.Claims;
 using AwsStandIn;
+using Hangfire;
+using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
+using Microsoft.AspNetCore.Mvc.ModelBinding;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Models;
 using Models.Context;
 using Models.Dto;
 using Models.Enums;
+using Models.Filtering;
+using Services.AmazonWsm;
 using Services.Validators;
 using WSM.Controllers;
 using WSM.ViewModels.Schedule;
@@ -75,7 +81,8 @@ public class WorkspacesViewTests : IClassFixture<WorkspacesViewFactory>
         StandInState.Reset($$"""
         { "Accounts": { "{{Account}}": { "Regions": { "{{Region}}": {
             "Workspaces": [ { "WorkspaceId": "ws-{{_run}}", "DirectoryId": "d-{{_run}}", "UserName": "user{{_run}}", "State": "AVAILABLE",
-                              "BundleId": "wsb-{{_run}}", "ComputerName": "PC-{{_run}}" } ],
+                              "BundleId": "wsb-{{_run}}", "ComputerName": "PC-{{_run}}",
+                              "WorkspaceProperties": { "RunningMode": "AUTO_STOP", "ComputeTypeName": "STANDARD", "Protocols": [ "PCOIP" ] } } ],
             "WorkspaceBundles": [ { "BundleId": "wsb-{{_run}}", "Name": "Bundle-{{_run}}", "Owner": "AMAZON", "ComputeType": { "Name": "POWERPRO" }, "State": "AVAILABLE" } ],
             "Tags": { "ws-{{_run}}": [ { "Key": "CostCentre", "Value": "cc-{{_run}}" } ] }
         } } } } }
@@ -178,6 +185,76 @@ public class WorkspacesViewTests : IClassFixture<WorkspacesViewFactory>
         Assert.Contains(ws.WorkSpId, extended);
         Assert.Contains(until.ToLongDateString(), extended);
         Assert.Contains("Extension Failed", await Render<WorkspacesController>("ExtendProvision", c => c.ExtendProvision("not-a-token")));
+    }
+
+    [Fact]
+    public async Task ChangeModePostedFromTheFormReachesTheWorkSpaceInAws()
+    {
+        var ws = await Seed();
+        var form = new FormCollection(new() { ["DirectoryWorkspaceId"] = ws.DirectoryWorkspaceId.ToString(), ["RunningMode"] = "ALWAYS_ON" });
+
+        var answer = await Render<WorkspacesController>("ChangeMode", async c =>
+        {
+            var model = new ChangeModeViewModel();
+            await c.TryUpdateModelAsync(model, "", new FormValueProvider(BindingSource.Form, form, CultureInfo.InvariantCulture));
+            return await c.ChangeMode(model);
+        });
+
+        Assert.Contains("\"success\":true", answer);
+        var aws = await _factory.Services.GetRequiredService<IAmazonServiceFactory>().AmazonSupportService.GetWorkSpace(Account, Region, ws.WorkSpId);
+        Assert.Equal("ALWAYS_ON", aws.WorkspaceProperties.RunningMode.Value);
+    }
+
+    [Fact]
+    public async Task BootMoveOfAnAlwaysOnWorkSpaceSchedulesItsJobsAndMarksIt()
+    {
+        var ws = await Seed();
+        await using (var db = await Db.CreateDbContextAsync())
+        {
+            (await db.DirectoryWorkspaces.FindAsync(ws.DirectoryWorkspaceId))!.RunningMode = "ALWAYS_ON";
+            await db.SaveChangesAsync();
+        }
+        // Hangfire's storage is set up when first resolved; the test host runs no job server.
+        _factory.Services.GetRequiredService<JobStorage>();
+
+        var answer = await Render<WorkspacesController>("ModifyWorkspace",
+            c => c.ModifyWorkspace(new ModifyWorkspaceViewModel { Id = ws.WorkSpId, Action = "BOOTMOVE", SamAccount = ws.Username }));
+
+        Assert.Contains("\"success\":true", answer);
+        await using (var db = await Db.CreateDbContextAsync())
+            Assert.Equal("BootMove", (await db.DirectoryWorkspaces.FindAsync(ws.DirectoryWorkspaceId))!.ConnectionState);
+    }
+
+    [Fact]
+    public async Task DetailsPageCreateImageLinkCarriesTheWorkSpaceToTheAction()
+    {
+        var ws = await Seed();
+
+        var details = await Render<WorkspacesController>("ViewWorkspaceDetails", c => c.ViewWorkspaceDetails(ws.DirectoryWorkspaceId), "SuperAdmin");
+
+        Assert.Contains("/Workspaces/CreateWorkSpaceImage?workspaceId=" + ws.DirectoryWorkspaceId + "'", details);
+    }
+
+    [Fact]
+    public async Task RdpDamewareAndMsraFilesHoldOnlyTheirText()
+    {
+        await Seed();
+
+        Assert.Equal("auto connect:i:1\nfull address:s:PC-1\n", await Render<WorkspacesController>("Rdp", c => Task.FromResult(c.Rdp("PC-1"))));
+        Assert.Equal("C:\\Windows\\System32\\msra.exe /offerRA PC-1\n", await Render<WorkspacesController>("MSRA", c => Task.FromResult(c.MSRA("PC-1"))));
+        Assert.EndsWith("-m:PC-1 -d:CORP -u: -p:\n", await Render<WorkspacesController>("Dameware", c => c.Dameware("PC-1")));
+    }
+
+    [Fact]
+    public async Task WorkSpacesExportHasTheWorkSpaceColumns()
+    {
+        var ws = await Seed();
+
+        var csv = await ViewRendering.RenderAsync<WorkspacesController>(_factory.Services, "GenerateWorkspaceExport",
+            c => c.GenerateWorkspaceExport(new WorkspaceDataRequest()), "superadmin@portal.example");
+
+        Assert.StartsWith("Account,Region,Computer Name,WorkSpace ID,", csv);
+        Assert.Contains($"{Account},{Region},PC-{_run},ws-{_run},", csv);
     }
 
     [Fact]

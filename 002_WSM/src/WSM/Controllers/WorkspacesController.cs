@@ -575,7 +575,7 @@ public class WorkspacesController : WsmController
         streamWriter.Flush();
         streamWriter.Close();
 
-        return File(fileStream.GetBuffer(), "text/plain", "dameware.bat");
+        return File(fileStream.ToArray(), "text/plain", "dameware.bat");
     }
 
     public async Task ExtendWorkspace(int directoryWorkspaceId, int extendDays)
@@ -902,7 +902,7 @@ public class WorkspacesController : WsmController
         streamWriter.Flush();
         streamWriter.Close();
 
-        return File(fileStream.GetBuffer(), "text/plain", "workspace.rdp");
+        return File(fileStream.ToArray(), "text/plain", "workspace.rdp");
     }
 
     public IActionResult MSRA(string computername)
@@ -915,7 +915,7 @@ public class WorkspacesController : WsmController
         streamWriter.Flush();
         streamWriter.Close();
 
-        return File(fileStream.GetBuffer(), "text/plain", "MSRA.bat");
+        return File(fileStream.ToArray(), "text/plain", "MSRA.bat");
     }
 
     private static string SanitizeHostName(string value)

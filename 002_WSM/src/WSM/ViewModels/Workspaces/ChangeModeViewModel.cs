@@ -10,7 +10,7 @@ public class ChangeModeViewModel
 
     public List<RunningMode> RunningModes { get; set; }
 
-    public RunningMode RunningMode { get; set; }
+    public string RunningMode { get; set; }
 
     /// <summary>
     /// Hours before an AUTO_STOP workspace stops; the post caps it at 16 and defaults it to 1.
