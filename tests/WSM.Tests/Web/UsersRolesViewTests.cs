@@ -1,9 +1,11 @@
+using System.Globalization;
 using System.Security.Claims;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Identity;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.Controllers;
+using Microsoft.AspNetCore.Mvc.ModelBinding;
 using Microsoft.AspNetCore.Mvc.Routing;
 using Microsoft.AspNetCore.Mvc.ViewFeatures;
 using Microsoft.AspNetCore.Routing;
@@ -129,6 +131,27 @@ public class UsersRolesViewTests : IClassFixture<UsersRolesViewFactory>
         var copy = await Render<UsersController>("CopyWorkSpace", c => Task.FromResult<IActionResult>(c.CopyWorkSpace(@"CORP\carol.views9b", "wsb-9b0001", "d-9b0001", Account)));
         Assert.Contains(@"CORP\carol.views9b", System.Net.WebUtility.HtmlDecode(copy));
         Assert.Contains("wsb-9b0001", copy);
+    }
+
+    [Fact]
+    public async Task CopyWorkSpaceFormWithoutAPasswordPassesValidation()
+    {
+        var form = new FormCollection(new()
+        {
+            ["OriginalSamAccount"] = @"CORP\carol.views9b", ["UserName"] = "dave.views9b", ["FirstName"] = "Dave", ["LastName"] = "Views9b", ["Email"] = "dave@corp.views9b.example",
+            ["Telephone"] = "0100", ["AccountId"] = Account, ["DirectoryId"] = "d-9b0001", ["BundleId"] = "wsb-9b0001", ["Mode"] = "AUTO_STOP",
+        });
+
+        var page = await Render<UsersController>("CopyWorkSpace", async c =>
+        {
+            var model = new AddUserViewModel();
+            await c.TryUpdateModelAsync(model, "", new FormValueProvider(BindingSource.Form, form, CultureInfo.InvariantCulture));
+            return await c.CopyWorkSpace(model);
+        });
+
+        // Past validation the copy goes to the directory through AccountManagement, which is Windows-only.
+        Assert.DoesNotContain("The Password field is required.", page);
+        Assert.Contains("AccountManagement is not supported on this platform", page);
     }
 
     [Fact]

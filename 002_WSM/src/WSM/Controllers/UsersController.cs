@@ -638,6 +638,7 @@ public class UsersController : WsmController
         var runningMode = new List<RunningMode>();
         var dirId = -1;
         var thistask = -1;
+        ModelState.Remove(nameof(model.Password));
         if (ModelState.IsValid)
         {
             try
