@@ -498,7 +498,14 @@ public partial class WorkspacesService
                 Protocol = x.Protocol,
                 LastConnect = x.LastConnect,
                 UnusedDays = x.UnusedDays,
-                Username = x.Username
+                Username = x.Username,
+                Region = x.Region,
+                AP = x.AP,
+                AM = x.AM,
+                AutoChangePending = x.AutoChangePending,
+                ChangeTypeTo = x.ChangeTypeTo,
+                SecondaryWorkSpace = x.SecondaryWorkSpace,
+                RebootHour = x.Reboothour
             }).ToList(), token, hasMore);
         }
         catch (Exception ex)

@@ -20,7 +20,7 @@ namespace Models.Dto
         public int? UnusedDays { get; set; }
         public string Username { get; set; }
 
-        // Set from the portal's own record of the workspace (the home page's tiles).
+        // Set from the portal's own record of the workspace (the home page's tiles, the API's lists).
         public string Region { get; set; }
         public double? AP { get; set; }
         public double? AM { get; set; }

@@ -121,6 +121,24 @@ public class ApiTests : IClassFixture<ApiFactory>
     }
 
     [Fact]
+    public async Task LitigationHoldListCarriesThePortalsOwnFieldsOfTheWorkSpace()
+    {
+        await using (var db = await _factory.Db())
+        {
+            db.DirectoryWorkspaces.Add(new DirectoryWorkspace
+            {
+                WorkSpId = "ws-api18007", Region = "eu-west-2", AP = 12.5, AM = 40, AutoChangePending = true, ChangeTypeTo = "POWER",
+                SecondaryWorkSpace = true, Reboothour = 4, LitigationHold = true,
+            });
+            await db.SaveChangesAsync();
+        }
+
+        var list = await _client.GetStringAsync($"/api/Information/GetWorkSpacesOnLitigationHold?apiKey={_factory.ApiKey}");
+
+        Assert.Contains("\"region\":\"eu-west-2\",\"ap\":12.5,\"am\":40,\"autoChangePending\":true,\"changeTypeTo\":\"POWER\",\"secondaryWorkSpace\":true,\"rebootHour\":4", list);
+    }
+
+    [Fact]
     public async Task SnowTerminateChecksTheApiKeyThenTheWorkspace()
     {
         async Task<string> Terminate(string key) => await (await _client.PostAsJsonAsync("/api/Snow/TerminateWorkSpace",
