@@ -643,6 +643,9 @@ namespace Services.AmazonWsm
 
             using var db = _contextFactory.CreateDbContext();
             var query = db.Ec2Instances.Include(x => x.Ec2Tags).Where(x => x.State.ToLower() != "terminated");
+            if (!string.IsNullOrWhiteSpace(username))
+                query = query.Where(x => x.Ec2Tags.Any(t => (t.Key.ToLower() == "username" || t.Key.ToLower() == "assigned_user")
+                                                           && t.Value.ToLower() == username.Trim().ToLower()));
 
             var totalCount = await query.CountAsync();
 

@@ -197,4 +197,21 @@ public class AwsPagesViewTests : IClassFixture<AwsPagesViewFactory>
         Assert.Contains("i-0v10dnoec2", tags);
         Assert.Contains("name=\"NewKey\"", tags);
     }
+
+    [Fact]
+    public async Task Ec2ListSearchKeepsToTheInstancesOfTheUserNamed()
+    {
+        await EnsureConfigured();
+        await using (var db = await Db())
+        {
+            db.Ec2Instances.Add(new Ec2Instance { InstanceId = "i-0v18alice", State = "running", Ec2Tags = [new Ec2InstanceTag { Key = "Username", Value = "alice18" }] });
+            db.Ec2Instances.Add(new Ec2Instance { InstanceId = "i-0v18bob", State = "running", Ec2Tags = [new Ec2InstanceTag { Key = "assigned_user", Value = "bob18" }] });
+            await db.SaveChangesAsync();
+        }
+
+        var page = await Render<Ec2Controller>("Index", c => c.Index(1, 25, " Alice18"));
+
+        Assert.Contains("i-0v18alice", page);
+        Assert.DoesNotContain("i-0v18bob", page);
+    }
 }
