@@ -241,6 +241,48 @@ public class Part1ViewTests : IClassFixture<Part1ViewFactory>
     }
 
     [Fact]
+    public async Task HomeOffersTheWeekdayStopTimeOnlyForAnInstanceWithASchedule()
+    {
+        StandInState.Reset(AwsState());
+        await EnsureConfigured();
+        await using (var db = await Db())
+        {
+            var custom = await db.CustomSettings.FirstOrDefaultAsync() ?? db.CustomSettings.Add(new CustomSettings { PasswordExpiryDays = 7 }).Entity;
+            custom.WorkspaceEc2 = true;
+            var schedule = new Ec2Schedule { InstanceId = "i-0home18sched", TimeZoneId = "Europe/London", WeekdayStop = new TimeSpan(18, 30, 0) };
+            db.Ec2Instances.Add(new Ec2Instance { InstanceId = "i-0home18sched", ComputerName = "EC2-18S", State = "running", Ec2Schedule = schedule,
+                Ec2Tags = [new Ec2InstanceTag { Key = "username", Value = "tester@portal.example" }] });
+            db.Ec2Instances.Add(new Ec2Instance { InstanceId = "i-0home18none", ComputerName = "EC2-18N", State = "running",
+                Ec2Tags = [new Ec2InstanceTag { Key = "username", Value = "tester@portal.example" }] });
+            await db.SaveChangesAsync();
+        }
+
+        var index = await ViewRendering.RenderAsync<HomeController>(_factory.Services, "Index", c => SignedIn(c, Guid.NewGuid()).Index());
+
+        Assert.Contains("i-0home18none", index);
+        Assert.Single(Regex.Matches(index, "action=\"/Home/UpdateWeekdayStopTime\""));
+        Assert.Matches("name=\"instanceId\" value=\"i-0home18sched\" />\\s*<input type=\"time\" name=\"weekdayStop\" value=\"18:30\"", index);
+    }
+
+    [Fact]
+    public async Task AdminLicensesTileShowsTheConfigurationsLicenceFigures()
+    {
+        await EnsureConfigured();
+        var user = Guid.NewGuid();
+        await using (var db = await Db())
+        {
+            db.UserTileConfigurations.Add(new UserTileConfiguration { UserId = user.ToString(), Licenses = true });
+            (await db.PortalConfiguration.SingleAsync()).LicenseCount = 18250;
+            await db.SaveChangesAsync();
+        }
+
+        var admin = await ViewRendering.RenderAsync<AdminController>(_factory.Services, "Index", c => SignedIn(c, user).Index(new WSM.ViewModels.Admin.IndexViewModel()));
+
+        Assert.DoesNotContain("tile=Licenses", admin);
+        Assert.Contains(">18250<", admin);
+    }
+
+    [Fact]
     public async Task LoginPageSignsInThroughTheUnifiedLoginServiceWithTheRightPasswordOnly()
     {
         await EnsureConfigured();
