@@ -226,14 +226,14 @@ public partial class AmazonWorkspaceLifecycleService : IAmazonWorkspaceLifecycle
             if (ws.RunningMode == "ALWAYS_ON")
             {
                 await ChangeToAutoStop(id);
-                BackgroundJob.Schedule(() => StopWorkspace(id, db), TimeSpan.FromMinutes(3));
-                BackgroundJob.Schedule(() => StartWorkspace(id, db), TimeSpan.FromMinutes(8));
+                BackgroundJob.Schedule(() => StopWorkspace(id), TimeSpan.FromMinutes(3));
+                BackgroundJob.Schedule(() => StartWorkspace(id), TimeSpan.FromMinutes(8));
                 BackgroundJob.Schedule(() => ChangeToAlwaysOn(id), TimeSpan.FromMinutes(15));
             }
             else
             {
                 await StopWorkspace(id, db);
-                BackgroundJob.Schedule(() => StartWorkspace(id, db), TimeSpan.FromMinutes(5));
+                BackgroundJob.Schedule(() => StartWorkspace(id), TimeSpan.FromMinutes(5));
             }
 
             // The state is written only after every job is queued. If anything throws first, the

@@ -222,7 +222,17 @@ public class WorkspacesViewTests : IClassFixture<WorkspacesViewFactory>
 
         Assert.Contains("\"success\":true", answer);
         await using (var db = await Db.CreateDbContextAsync())
-            Assert.Equal("BootMove", (await db.DirectoryWorkspaces.FindAsync(ws.DirectoryWorkspaceId))!.ConnectionState);
+        {
+            var row = (await db.DirectoryWorkspaces.FindAsync(ws.DirectoryWorkspaceId))!;
+            Assert.Equal("BootMove", row.ConnectionState);
+
+            // The monitoring job's boot move, on the job's own context, schedules the same jobs.
+            row.RunningMode = "ALWAYS_ON";
+            await db.SaveChangesAsync();
+            using var scope = _factory.Services.CreateScope();
+            var lifecycle = scope.ServiceProvider.GetRequiredService<IAmazonWorkspaceLifecycleService>();
+            Assert.Equal("OK", await lifecycle.BootMove(ws.DirectoryWorkspaceId, db));
+        }
     }
 
     [Fact]
