@@ -1,6 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
-using System.Text;
 using Hangfire;
 using Hangfire.Common;
 using Hangfire.States;
