@@ -621,7 +621,7 @@ namespace Services
             return discovered;
         }
 
-        public async Task RecomputeNextRunUtcAsync(WorkspaceSchedule ws, CancellationToken cancellationToken)
+        public async Task RecomputeNextRunUtcAsync(WorkspaceSchedule ws, CancellationToken cancellationToken, DateTime? fromUtc = null)
         {
             try
             {
@@ -647,7 +647,7 @@ namespace Services
                 tz ??= AwsRegionTimeZones.GetIanaTz(ws.Region);
                 // Only the passed entity is changed. The context opened above is used just to read
                 // the directory rule, so the caller's own context must save the result.
-                var next = ComputeNextRunUtc(rule, tz, DateTime.UtcNow);
+                var next = ComputeNextRunUtc(rule, tz, fromUtc ?? DateTime.UtcNow);
                 ws.NextRunUtc = next;
             }
             catch (Exception ex)
@@ -668,9 +668,10 @@ namespace Services
                 .Where(x => x.AccountId == accountId && workspaceIds.Contains(x.WorkspaceId))
                 .ToListAsync(cancellationToken);
 
+            // A row still ahead of now moves to the occurrence after the one it was due at.
             foreach (var ws in rows)
             {
-                await RecomputeNextRunUtcAsync(ws, cancellationToken);
+                await RecomputeNextRunUtcAsync(ws, cancellationToken, ws.NextRunUtc > DateTime.UtcNow ? ws.NextRunUtc : null);
             }
 
             await db.SaveChangesAsync(cancellationToken);

@@ -7,6 +7,7 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 using Models;
 using Models.Context;
+using Models.Enums;
 using Models.WorkspaceAdvisor;
 using Services;
 using Services.AmazonWsm;
@@ -214,5 +215,52 @@ public class AwsStandInTests(AwsStandInFixture f)
         Assert.Equal((new DateTimeOffset(hour), 3d), Only("ConnectionFailure"));
         Assert.Equal((new DateTimeOffset(hour), 1d), Only("Unhealthy"));
         Assert.Empty(metrics["MemoryUsage"].Points);
+    }
+
+    [Fact]
+    public async Task RebootScan_RebootsADueOverrideOnceAndMovesItToTheNextDay()
+    {
+        Reset(Ws("ws-sched0001", "AVAILABLE", "AUTO_STOP"));
+        var now = DateTime.UtcNow;
+        var due = new DateTime(now.Year, now.Month, now.Day, now.Hour, now.Minute, 0).AddMinutes(3);
+        var desktop = new DirectoryWorkspace
+        {
+            WorkSpId = "ws-sched0001", Account = Account, Region = Region, DirectoryId = Dir, ConnectionState = "DISCONNECTED", RunningMode = "AUTO_STOP"
+        };
+        await using (var db = f.CreateDbContext())
+        {
+            // SQL Server reads the scan's unquoted UPDATE whatever its case; this view lets PostgreSQL do the same.
+            await db.Database.ExecuteSqlRawAsync("""
+                CREATE OR REPLACE VIEW directoryschedules AS SELECT "AccountId" AS accountid, "DirectoryId" AS directoryid,
+                "LastWorkspaceSyncUtc" AS lastworkspacesyncutc FROM "DirectorySchedules"
+                """);
+            db.DirectorySchedules.RemoveRange(db.DirectorySchedules);
+            db.WorkspaceSchedules.RemoveRange(db.WorkspaceSchedules);
+            db.DirectorySchedules.Add(new DirectorySchedule
+            {
+                AccountId = Account, DirectoryId = Dir, Region = Region, IanaTimeZone = "UTC", LastWorkspaceSyncUtc = now,
+                Rule = new ScheduleRule { Type = ScheduleType.Weekly, TimeOfDay = new TimeSpan(1, 0, 0), DayOfWeek = DayOfWeek.Sunday }
+            });
+            db.WorkspaceSchedules.Add(new WorkspaceSchedule
+            {
+                AccountId = Account, Region = Region, DirectoryId = Dir, WorkspaceId = "ws-sched0001", Username = "ws-sched0001-user",
+                OverrideEnabled = true, IanaTimeZone = "UTC", NextRunUtc = due,
+                Rule = new ScheduleRule { Type = ScheduleType.Daily, TimeOfDay = due.TimeOfDay }
+            });
+            db.DirectoryWorkspaces.Add(desktop);
+            await db.SaveChangesAsync();
+        }
+        var row = desktop.DirectoryWorkspaceId;
+        var service = new WorkspacesRebootService(f, f.Core, null, null, f.Lifecycle, f.Logging, f.Clients, null);
+
+        await service.ScanAndEnqueueDirectoryAsync(Account, Dir);
+        Assert.NotNull(Row(row).LastReboot);
+        await using (var db = f.CreateDbContext())
+            await db.DirectoryWorkspaces.Where(x => x.DirectoryWorkspaceId == row).ExecuteUpdateAsync(x => x.SetProperty(w => w.LastReboot, (DateTime?)null));
+        await service.ScanAndEnqueueDirectoryAsync(Account, Dir);
+
+        Assert.Null(Row(row).LastReboot);
+        await using var check = f.CreateDbContext();
+        Assert.Equal(due.AddDays(1), check.WorkspaceSchedules.Single().NextRunUtc);
     }
 }
