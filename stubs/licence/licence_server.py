@@ -45,7 +45,7 @@ class Handler(BaseHTTPRequestHandler):
         url = urlparse(self.path)
         path = url.path.rstrip("/").lower()
         query = {k: v[0] for k, v in parse_qs(url.query).items()}
-        body = self.rfile.read(int(self.headers.get("Content-Length") or 0)).decode("utf-8", "replace")
+        body = self.read_body().decode("utf-8", "replace")
         with LOCK, open(RECORD, "a", encoding="utf-8") as f:
             f.write(json.dumps({"at": time.strftime("%Y-%m-%dT%H:%M:%S"), "method": self.command,
                                 "path": url.path, "query": query, "body": body}) + "\n")
@@ -80,6 +80,18 @@ class Handler(BaseHTTPRequestHandler):
         self.wfile.write(data)
 
     do_POST = do_GET
+
+    def read_body(self):
+        """The request body, sent with a Content-Length or in chunks (as .NET's PostAsJsonAsync sends it)."""
+        if self.headers.get("Transfer-Encoding", "").lower() != "chunked":
+            return self.rfile.read(int(self.headers.get("Content-Length") or 0))
+        body = b""
+        while size := int(self.rfile.readline().split(b";")[0], 16):
+            body += self.rfile.read(size)
+            self.rfile.readline()
+        while self.rfile.readline().strip():
+            pass
+        return body
 
     def log_message(self, *args):
         pass

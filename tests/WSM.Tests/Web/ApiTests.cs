@@ -280,4 +280,21 @@ public class LicenceRedirectTests(LicenceRefusingFactory factory)
         Assert.Equal(35m, Assert.Single(charges).Monthly);
         Assert.Equal(3, await db.WorkspaceCharges.CountAsync());
     }
+
+    [Fact]
+    public async Task TheDiagnosticsJobUploadIsTakenAndRecordedWithItsBody()
+    {
+        factory.CreateClient();
+        using var scope = factory.Services.CreateScope();
+        var record = $"/tmp/wsm-licence-{new Uri(factory.LicensingUrl).Port}.jsonl";
+        var before = File.Exists(record) ? File.ReadAllLines(record).Length : 0;
+
+        await scope.ServiceProvider.GetRequiredService<global::Services.ISchedulerService>().SendDiagnostics();
+
+        var upload = File.ReadAllLines(record).Skip(before).Select(l => System.Text.Json.JsonDocument.Parse(l).RootElement)
+            .Single(x => x.GetProperty("path").GetString() == "/api/diagnostic/CustomerDiagnostic");
+        Assert.Contains("\"licenseId\"", upload.GetProperty("body").GetString());
+        await using var db = await scope.ServiceProvider.GetRequiredService<IDbContextFactory<WsmContext>>().CreateDbContextAsync();
+        Assert.False(await db.WsmLogs.AnyAsync(x => x.EventName == "Error sending diagnostic"));
+    }
 }

@@ -191,9 +191,17 @@ public class PoolsAppsViewTests : IClassFixture<PoolsAppsViewFactory>
             CreationDate = now.AddHours(-1), DurationHours = 1, ConnectionState = "CONNECTED" });
         var block = new DateTime(now.Year, now.Month, now.Day, 8, 0, 0);
         await AddAsync(new FleetUsage { AccountId = "444455556666", Region = "eu-west-1", FleetName = "FleetV10b", Image = "ImageV10b", Date = block, Desired = 2, Running = 2, InUse = 1 });
+        await AddAsync(new FleetUsage { AccountId = "444455556666", Region = "eu-west-1", FleetName = "FleetV10b", Image = "ImageV10b", Date = block.AddMinutes(30), Desired = 4, Running = 3, InUse = 2, Available = 1 });
 
         Assert.Contains("FleetV10b", await Render<AppStreamController>("SessionUsage", c => c.SessionUsage("FleetV10b", "444455556666", "eu-west-1", null)));
-        Assert.Contains("ImageV10b", await Render<AppStreamController>("ViewUsageBlock", c => c.ViewUsageBlock(block, "FleetV10b")));
+        // The session usage page's script draws elementBlock with options once the partial is in its dialog.
+        var usageBlock = await Render<AppStreamController>("ViewUsageBlock", c => c.ViewUsageBlock(block, "FleetV10b"));
+        Assert.Contains("ImageV10b", usageBlock);
+        Assert.Contains("var elementBlock = document.getElementById('kt_apexcharts_block')", usageBlock);
+        Assert.Contains("<div id=\"kt_apexcharts_block\"", usageBlock);
+        foreach (var series in new[] { "{ name: \"In Use\", data: [1,2] }", "{ name: \"Available\", data: [0,1] }", "{ name: \"Running\", data: [2,3] }",
+                     "{ name: \"Desired\", data: [2,4] }", "categories: [\"08:00\",\"08:30\"]" })
+            Assert.Contains(series, usageBlock);
         Assert.Contains("AliasV10b", await Render<AppStreamController>("Sessions", c => c.Sessions(new WSM.ViewModels.AppStream.UsersConnectedViewModel())));
         Assert.Contains("AliasV10b", await Render<AppStreamController>("Pricing", c => c.Pricing(new WSM.ViewModels.AppStream.PricingViewModel())));
 
