@@ -223,4 +223,32 @@ public class SettingsPageTests : IClassFixture<SettingsPageFactory>
         Assert.Equal(HttpStatusCode.OK, edit.StatusCode);
         Assert.Contains("value=\"CORP16\"", await edit.Content.ReadAsStringAsync());
     }
+
+    [Fact]
+    public async Task SettingsPageLinksEachDomainAndAccountToItsEditPageAndItsRemoveDeletesTheDomain()
+    {
+        using var client = await SignedIn();
+        var domains = new[] { "one25", "two25" }.Select(n => new DirectoryAccount
+        {
+            DirectoryId = "d-" + n, Domain = n + ".example", Account = "svc-" + n, Password = "x", NetBios = n.ToUpperInvariant(), TenantId = ""
+        }).ToList();
+        var accounts = new[] { "252525252525", "252525252526" }.Select(id => new AWSAccount { AccountId = id, AliasName = "alias-" + id, DefaultRegion = "eu-west-1" }).ToList();
+        await using (var db = await Db())
+        {
+            db.DirectoryAccounts.AddRange(domains);
+            db.AWSAccounts.AddRange(accounts);
+            await db.SaveChangesAsync();
+        }
+
+        var page = await client.GetStringAsync("/Configuration/Settings");
+        foreach (var domain in domains)
+            Assert.Contains($"data-modal=\"/Configuration/EditDomain/{domain.Id}\"", page);
+        foreach (var account in accounts)
+            Assert.Contains($"data-modal=\"/Configuration/EditAccount/{account.Id}\"", page);
+
+        var remove = Regex.Match(page, $"removeSettingsItem\\(this, '(/Configuration/RemoveDomain/{domains[0].Id})'\\)").Groups[1].Value;
+        Assert.Equal(HttpStatusCode.OK, (await client.PostAsync(remove, null)).StatusCode);
+        await using var check = await Db();
+        Assert.Equal(["two25.example"], await check.DirectoryAccounts.Where(x => x.Domain.EndsWith("25.example")).Select(x => x.Domain).ToListAsync());
+    }
 }
