@@ -37,7 +37,7 @@ public interface IWorkspacesRebootService
     /// <param name="onlyNonOverrides"></param>
     /// <param name="cancellationToken"></param>
     /// <returns></returns>
-    Task RecomputeNextRunsForDirectoryAsync(string accountId, string directoryId, bool onlyNonOverrides = true, CancellationToken cancellationToken = default);
+    Task RecomputeNextRunsForDirectoryAsync(string accountId, string directoryId, bool onlyNonOverrides = true, CancellationToken cancellationToken = default, bool keepRunsAhead = false);
 
     /// <summary>
     /// ianaTz takes an IANA time zone name, for example "America/New_York".

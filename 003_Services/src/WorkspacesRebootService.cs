@@ -269,7 +269,8 @@ namespace Services
             string accountId,
             string directoryId,
             bool onlyNonOverrides = true,
-            CancellationToken cancellationToken = default)
+            CancellationToken cancellationToken = default,
+            bool keepRunsAhead = false)
         {
             using var db = _contextFactory.CreateDbContext();
 
@@ -282,7 +283,8 @@ namespace Services
 
             var rows = await query.ToListAsync(cancellationToken);
 
-            foreach (var ws in rows)
+            // With keepRunsAhead a row whose next run is still ahead keeps it.
+            foreach (var ws in rows.Where(x => !keepRunsAhead || x.NextRunUtc <= DateTime.UtcNow))
                 await RecomputeNextRunUtcAsync(ws, cancellationToken);
 
             await db.SaveChangesAsync(cancellationToken);
@@ -391,7 +393,8 @@ namespace Services
                     accountId,
                     directoryId,
                     onlyNonOverrides: true,
-                    cancellationToken);
+                    cancellationToken,
+                    keepRunsAhead: true);
             }
 
             bool force = directory.ForceIfConnected;

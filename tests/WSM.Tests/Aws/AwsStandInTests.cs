@@ -218,15 +218,23 @@ public class AwsStandInTests(AwsStandInFixture f)
     }
 
     [Fact]
-    public async Task RebootScan_RebootsADueOverrideOnceAndMovesItToTheNextDay()
+    public async Task RebootScan_RebootsDueRowsOnceAndKeepsThemOnTheNextDayThroughTheHourlyResync()
     {
-        Reset(Ws("ws-sched0001", "AVAILABLE", "AUTO_STOP"));
+        // A directory of its own, so the resync finds no other test's desktops.
+        const string dir = "d-9c67000029";
+        Reset(string.Join(",", Ws("ws-sched0001", "AVAILABLE", "AUTO_STOP", dir), Ws("ws-sched0002", "AVAILABLE", "AUTO_STOP", dir)));
         var now = DateTime.UtcNow;
         var due = new DateTime(now.Year, now.Month, now.Day, now.Hour, now.Minute, 0).AddMinutes(3);
-        var desktop = new DirectoryWorkspace
+        DirectoryWorkspace Desktop(string id, string mode) => new()
         {
-            WorkSpId = "ws-sched0001", Account = Account, Region = Region, DirectoryId = Dir, ConnectionState = "DISCONNECTED", RunningMode = "AUTO_STOP"
+            WorkSpId = id, Account = Account, Region = Region, DirectoryId = dir, ConnectionState = "DISCONNECTED", RunningMode = mode
         };
+        WorkspaceSchedule Schedule(string id, ScheduleRule? rule) => new()
+        {
+            AccountId = Account, Region = Region, DirectoryId = dir, WorkspaceId = id, Username = id + "-user",
+            OverrideEnabled = rule != null, IanaTimeZone = "UTC", NextRunUtc = due, Rule = rule
+        };
+        var desktops = new[] { Desktop("ws-sched0001", "AUTO_STOP"), Desktop("ws-sched0002", "AUTO_STOP") };
         await using (var db = f.CreateDbContext())
         {
             // SQL Server reads the scan's unquoted UPDATE whatever its case; this view lets PostgreSQL do the same.
@@ -238,29 +246,31 @@ public class AwsStandInTests(AwsStandInFixture f)
             db.WorkspaceSchedules.RemoveRange(db.WorkspaceSchedules);
             db.DirectorySchedules.Add(new DirectorySchedule
             {
-                AccountId = Account, DirectoryId = Dir, Region = Region, IanaTimeZone = "UTC", LastWorkspaceSyncUtc = now,
-                Rule = new ScheduleRule { Type = ScheduleType.Weekly, TimeOfDay = new TimeSpan(1, 0, 0), DayOfWeek = DayOfWeek.Sunday }
-            });
-            db.WorkspaceSchedules.Add(new WorkspaceSchedule
-            {
-                AccountId = Account, Region = Region, DirectoryId = Dir, WorkspaceId = "ws-sched0001", Username = "ws-sched0001-user",
-                OverrideEnabled = true, IanaTimeZone = "UTC", NextRunUtc = due,
+                AccountId = Account, DirectoryId = dir, Region = Region, IanaTimeZone = "UTC", LastWorkspaceSyncUtc = now,
                 Rule = new ScheduleRule { Type = ScheduleType.Daily, TimeOfDay = due.TimeOfDay }
             });
-            db.DirectoryWorkspaces.Add(desktop);
+            // An override with its own daily rule, and a member that follows the directory's.
+            db.WorkspaceSchedules.Add(Schedule("ws-sched0001", new ScheduleRule { Type = ScheduleType.Daily, TimeOfDay = due.TimeOfDay }));
+            db.WorkspaceSchedules.Add(Schedule("ws-sched0002", null));
+            db.DirectoryWorkspaces.AddRange(desktops);
             await db.SaveChangesAsync();
         }
-        var row = desktop.DirectoryWorkspaceId;
         var service = new WorkspacesRebootService(f, f.Core, null, null, f.Lifecycle, f.Logging, f.Clients, null);
 
-        await service.ScanAndEnqueueDirectoryAsync(Account, Dir);
-        Assert.NotNull(Row(row).LastReboot);
+        await service.ScanAndEnqueueDirectoryAsync(Account, dir);
+        Assert.All(desktops, d => Assert.NotNull(Row(d.DirectoryWorkspaceId).LastReboot));
         await using (var db = f.CreateDbContext())
-            await db.DirectoryWorkspaces.Where(x => x.DirectoryWorkspaceId == row).ExecuteUpdateAsync(x => x.SetProperty(w => w.LastReboot, (DateTime?)null));
-        await service.ScanAndEnqueueDirectoryAsync(Account, Dir);
+        {
+            await db.DirectoryWorkspaces.Where(x => x.DirectoryId == dir).ExecuteUpdateAsync(x => x.SetProperty(w => w.LastReboot, (DateTime?)null));
+            // The next scan claims the hourly resync.
+            await db.DirectorySchedules.ExecuteUpdateAsync(x => x.SetProperty(d => d.LastWorkspaceSyncUtc, now.AddHours(-2)));
+        }
+        await service.ScanAndEnqueueDirectoryAsync(Account, dir);
 
-        Assert.Null(Row(row).LastReboot);
+        Assert.All(desktops, d => Assert.Null(Row(d.DirectoryWorkspaceId).LastReboot));
         await using var check = f.CreateDbContext();
-        Assert.Equal(due.AddDays(1), check.WorkspaceSchedules.Single().NextRunUtc);
+        Assert.True(check.DirectorySchedules.Single().LastWorkspaceSyncUtc > now.AddHours(-1));
+        Assert.All(check.WorkspaceSchedules, ws => Assert.Equal(due.AddDays(1), ws.NextRunUtc));
+        Assert.Equal(2, check.WorkspaceSchedules.Count());
     }
 }

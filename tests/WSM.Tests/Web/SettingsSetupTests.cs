@@ -251,4 +251,21 @@ public class SettingsPageTests : IClassFixture<SettingsPageFactory>
         await using var check = await Db();
         Assert.Equal(["two25.example"], await check.DirectoryAccounts.Where(x => x.Domain.EndsWith("25.example")).Select(x => x.Domain).ToListAsync());
     }
+
+    [Fact]
+    public async Task DomainPasswordPolicyNewLinkOnAnOpenedPolicyOpensABlankForm()
+    {
+        using var client = await SignedIn();
+        var policy = new CustomPassword { Domain = "opened29.example", Subject = "s", EmailText = "e", PasswordText = "p" };
+        await using (var db = await Db())
+        {
+            db.CustomPasswords.Add(policy);
+            await db.SaveChangesAsync();
+        }
+
+        var page = await client.GetStringAsync($"/Configuration/DomainPasswordPolicy/{policy.Id}");
+        var link = Regex.Match(page, "href=\"([^\"]*newEntry=true)\"").Groups[1].Value;
+        Assert.Equal("/Configuration/DomainPasswordPolicy?newEntry=true", link);
+        Assert.DoesNotContain("value=\"opened29.example\"", await client.GetStringAsync(link));
+    }
 }
