@@ -7,8 +7,6 @@ using Models.Context;
 namespace Models.Migrations
 {
     /// <inheritdoc />
-    [DbContext(typeof(WsmContext))]
-    [Migration("20250329132339_add-litigation-hold-to-workspace")]
     public partial class addlitigationholdtoworkspace : Migration
     {
         /// <inheritdoc />
