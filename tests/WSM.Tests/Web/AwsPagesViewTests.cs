@@ -1,6 +1,8 @@
+using System.Net;
 using AwsStandIn;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc;
+using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Models;
@@ -127,6 +129,11 @@ public class AwsPagesViewTests : IClassFixture<AwsPagesViewFactory>
         Assert.Contains("stack-v10d", index);
         Assert.Contains("stream.standard.large", index);
         Assert.Contains("2.50", index);
+        // Start and Stop post a form with its token; a GET, as a link or an image sends, reaches neither.
+        Assert.Matches("<form method=\"post\" class=\"d-inline\" action=\"/AppStream/StopFleet\\?fleetName=fleet-v10d[^>]*><button[^>]*>Stop</button><input name=\"__RequestVerificationToken\"", index);
+        var client = _factory.CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false });
+        foreach (var action in new[] { "StartFleet", "StopFleet" })
+            Assert.Equal(HttpStatusCode.MethodNotAllowed, (await client.GetAsync($"/AppStream/{action}?fleetName=fleet-v10d&account={Account}&region={Region}")).StatusCode);
 
         var sessions = await Render<AppStreamController>("ViewFleetSessions", c => c.ViewFleetSessions("fleet-v10d", Account, Region));
         Assert.Contains("streamer-v10d", sessions);

@@ -115,7 +115,8 @@ namespace WSM.Controllers
             };
             return PartialView(model);
         }
-        [HttpGet]
+        [HttpPost]
+        [ValidateAntiForgeryToken]
         public async Task<IActionResult> StartFleet(string fleetName, string account, string region)
         {
             await _amazonAppStreamService.StartFleet(account, region, fleetName);
@@ -123,7 +124,8 @@ namespace WSM.Controllers
             TempData["SuccessMessage"] = $"Start requested for fleet {fleetName}.";
             return RedirectToAction(nameof(Index));
         }
-        [HttpGet]
+        [HttpPost]
+        [ValidateAntiForgeryToken]
         public async Task<IActionResult> StopFleet(string fleetName, string account, string region)
         {
             await _amazonAppStreamService.StopFleet(account, region, fleetName);
