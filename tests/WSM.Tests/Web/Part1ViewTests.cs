@@ -165,7 +165,11 @@ public class Part1ViewTests : IClassFixture<Part1ViewFactory>
         Assert.Contains("ws-home0001", index);
         Assert.Contains("HOME-PC1", index);
         Assert.Contains("10.0.0.5", index);
-        Assert.Contains("href=\"/Home/RestoreWorkspace/ws-home0001\"", index);
+        // The WorkSpace's actions post a form with its token; a GET, as a link or an image sends, reaches none.
+        Assert.Matches("<form method=\"post\" class=\"d-inline\" action=\"/Home/RestoreWorkspace/ws-home0001\"><button[^>]*>Restore</button><input name=\"__RequestVerificationToken\"", index);
+        var client = _factory.CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false });
+        foreach (var action in new[] { "StopWorkspace", "RebootWorkspace", "RestoreWorkspace", "RebuildWorkspace" })
+            Assert.Equal(HttpStatusCode.MethodNotAllowed, (await client.GetAsync($"/Home/{action}/ws-home0001")).StatusCode);
         Assert.Contains("action=\"/Home/ChangeRebootHour\"", index);
 
         using (var scope = services.CreateScope())

@@ -1,10 +1,12 @@
 using System.Globalization;
+using System.Net;
 using System.Security.Claims;
 using AwsStandIn;
 using Hangfire;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.ModelBinding;
+using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Models;
@@ -219,6 +221,9 @@ public class WorkspacesViewTests : IClassFixture<WorkspacesViewFactory>
 
         var answer = await Render<WorkspacesController>("ModifyWorkspace",
             c => c.ModifyWorkspace(new ModifyWorkspaceViewModel { Id = ws.WorkSpId, Action = "BOOTMOVE", SamAccount = ws.Username }));
+        // A GET, as a link or an image sends, does not reach it.
+        var client = _factory.CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false });
+        Assert.Equal(HttpStatusCode.MethodNotAllowed, (await client.GetAsync($"/Workspaces/ModifyWorkspace?id={ws.WorkSpId}&action=STOP")).StatusCode);
 
         Assert.Contains("\"success\":true", answer);
         await using (var db = await Db.CreateDbContextAsync())

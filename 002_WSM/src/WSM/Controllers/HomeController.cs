@@ -316,6 +316,8 @@ public class HomeController : WsmController
         ViewBag.Message = message;
         return View();
     }
+    [HttpPost]
+    [ValidateAntiForgeryToken]
     public async Task<IActionResult> StopWorkspace(string id)
     {
         try
@@ -341,6 +343,8 @@ public class HomeController : WsmController
         
     }
 
+    [HttpPost]
+    [ValidateAntiForgeryToken]
     public IActionResult RebootWorkspace(string id)
     {
         try
@@ -366,6 +370,8 @@ public class HomeController : WsmController
         }
     }
 
+    [HttpPost]
+    [ValidateAntiForgeryToken]
     public IActionResult RestoreWorkspace(string id)
     {
         try
@@ -391,6 +397,8 @@ public class HomeController : WsmController
         }
     }
 
+    [HttpPost]
+    [ValidateAntiForgeryToken]
     public IActionResult RebuildWorkspace(string id)
     {
         try

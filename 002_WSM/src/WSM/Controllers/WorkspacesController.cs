@@ -808,6 +808,8 @@ public class WorkspacesController : WsmController
         }
     }
 
+    [HttpPost]
+    [ValidateAntiForgeryToken]
     public async Task<IActionResult> ModifyWorkspace(ModifyWorkspaceViewModel model)
     {
         var workspace = _workspaceService.GetWorkspaceByWorkSpId(model.Id);

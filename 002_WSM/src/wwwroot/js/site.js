@@ -42,7 +42,7 @@ function ViewWorkSpace(id) {
 // STOP, START, REBOOT, RESTORE or REBUILD for a WorkSpace (id: its WorkSpaces id). The callers also
 // pass its directory and account, which the action does not read.
 function WorkSpaceAction(id, samAccount, action) {
-    $.post('/Workspaces/ModifyWorkspace', { id: id, samAccount: samAccount, action: action })
+    $.post('/Workspaces/ModifyWorkspace', { id: id, samAccount: samAccount, action: action, __RequestVerificationToken: $('input[name="__RequestVerificationToken"]').val() })
         .done(function (data) {
             if (data.success) {
                 toastr.success(action + ' requested for ' + id);
