@@ -19,7 +19,7 @@ namespace Services;
 
 /// <summary>
 /// The portal's workspace queries and changes over the DirectoryWorkspaces table and its
-/// neighbours; its members stand in this file and in WorkspacesService.2.cs.
+/// neighbours; its members stand in this file and in WorkspacesService.ExportReportsAndSchedules.cs.
 /// </summary>
 public partial class WorkspacesService : IWorkspacesService
 {

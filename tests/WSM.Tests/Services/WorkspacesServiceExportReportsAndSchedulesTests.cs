@@ -15,10 +15,10 @@ using WSM.Tests.Database;
 namespace WSM.Tests.Services;
 
 /// <summary>
-/// WorkspacesService's second half (WorkspacesService.2.cs) through the real service on PostgreSQL.
+/// WorkspacesService's export, reports, paging, location data and schedules (WorkspacesService.ExportReportsAndSchedules.cs) through the real service on PostgreSQL.
 /// </summary>
 [Collection("Licence stand-in")]
-public class WorkspacesService2Tests(WSM.Tests.Web.LicenceRefusingFactory _licence)
+public class WorkspacesServiceExportReportsAndSchedulesTests(WSM.Tests.Web.LicenceRefusingFactory _licence)
 {
     /// <summary>Keeps the jobs the service creates instead of storing them.</summary>
     private sealed class RecordingJobClient : IBackgroundJobClient

@@ -14,7 +14,7 @@ using Services.Facades;
 namespace Services;
 
 /// <summary>
-/// The second half of WorkspacesService: the export, reports, paging API, location data,
+/// WorkspacesService's export, reports, paging API, location data,
 /// scheduled rebuilds and starts, and the process evidence the advisor asks for.
 /// </summary>
 public partial class WorkspacesService
