@@ -665,10 +665,9 @@ public partial class WorkspacesService
         var rows = new List<WorkspaceClientVersionSummaryDto>();
         try
         {
-            var cloudWatch = _amazonCloudWatchService;
             foreach (var logGroup in await GetClientAccessLogGroups(null))
             {
-                rows.AddRange(await cloudWatch.GetWorkspaceClientVersions(logGroup.Account, logGroup.Region, logGroup.LogGroup));
+                rows.AddRange(await _amazonCloudWatchService.GetWorkspaceClientVersions(logGroup.Account, logGroup.Region, logGroup.LogGroup));
             }
         }
         catch (Exception ex)
@@ -702,10 +701,9 @@ public partial class WorkspacesService
         var rows = new List<WorkspaceClientDetailRow>();
         try
         {
-            var cloudWatch = _amazonCloudWatchService;
             foreach (var logGroup in await GetClientAccessLogGroups(accountId))
             {
-                rows.AddRange(await cloudWatch.GetClientDetailsForVersionAsync(logGroup.Account, logGroup.Region, logGroup.LogGroup, clientProduct, platform, clientVersion));
+                rows.AddRange(await _amazonCloudWatchService.GetClientDetailsForVersionAsync(logGroup.Account, logGroup.Region, logGroup.LogGroup, clientProduct, platform, clientVersion));
             }
         }
         catch (Exception ex)
@@ -724,10 +722,9 @@ public partial class WorkspacesService
         var rows = new List<WorkspaceClientDetailRow>();
         try
         {
-            var cloudWatch = _amazonCloudWatchService;
             foreach (var logGroup in await GetClientAccessLogGroups(null))
             {
-                rows.AddRange(await cloudWatch.GetClientDetailsForAllAsync(logGroup.Account, logGroup.Region, logGroup.LogGroup));
+                rows.AddRange(await _amazonCloudWatchService.GetClientDetailsForAllAsync(logGroup.Account, logGroup.Region, logGroup.LogGroup));
             }
         }
         catch (Exception ex)

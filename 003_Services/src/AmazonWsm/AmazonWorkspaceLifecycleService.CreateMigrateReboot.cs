@@ -641,7 +641,7 @@ namespace Services.AmazonWsm
                             }
                             catch (Exception logEx)
                             {
-                                _loggingService.CreateLog("Auto Reboot", logEx.Message, ws.WorkSpId, ws.Username, "System", (LoggingSeverity)3, "AmazonWorkspaceLifecycleService", "RebootWorkSpace");
+                                _loggingService.CreateLog("Auto Reboot", logEx.Message, ws.WorkSpId, ws.Username, "System", LoggingSeverity.Information, "AmazonWorkspaceLifecycleService", "RebootWorkSpace");
                             }
                             return describe.HttpStatusCode.ToString();
                         }

@@ -6,6 +6,7 @@ using Microsoft.EntityFrameworkCore;
 using Models;
 using Models.Context;
 using Models.Dto;
+using Models.Enums;
 
 #endregion
 
@@ -174,7 +175,7 @@ public class AmazonWorkspaceProvisioningService(
             db.PortalTasks.Add(new PortalTask
             {
                 UpdateTime = DateTime.Now,
-                Step = 4,
+                Step = (int)TaskStep.WorkSpaceRequested,
                 UserName = samaccount,
                 DirectoryId = directory.DirectoryId,
                 RunningMode = mode,

@@ -189,8 +189,7 @@ namespace AwsStandIn
         public static T Make<T>(string message, string errorCode, System.Net.HttpStatusCode status = System.Net.HttpStatusCode.BadRequest)
             where T : AmazonServiceException
         {
-            var e = (T)Activator.CreateInstance(typeof(T), message, ErrorType.Sender, errorCode, Guid.NewGuid().ToString(), status);
-            return e;
+            return (T)Activator.CreateInstance(typeof(T), message, ErrorType.Sender, errorCode, Guid.NewGuid().ToString(), status);
         }
     }
 }

@@ -37,7 +37,7 @@ public class AnomalyDetectionTests
     public async Task CpuSpikePastBaselineIsDetectedThenSuppressed()
     {
         var (factory, service) = await CreateServiceAsync("wsm_test_anomaly_job");
-        var lastWindow = AnomalyMetricProfile.WindowStart(DateTime.UtcNow).AddMinutes(-15);
+        var lastWindow = AnomalyMetricProfile.WindowStart(DateTime.UtcNow) - AnomalyMetricProfile.WindowLength;
 
         await using (var db = factory.CreateDbContext())
         {
@@ -117,7 +117,7 @@ public class AnomalyDetectionTests
 
     private static AnomalyDetectionContext Context(string metric, decimal p50, decimal min, decimal center, decimal dispersion)
     {
-        var window = AnomalyMetricProfile.WindowStart(DateTime.UtcNow).AddMinutes(-15);
+        var window = AnomalyMetricProfile.WindowStart(DateTime.UtcNow) - AnomalyMetricProfile.WindowLength;
         var ctx = new AnomalyDetectionContext { NowUtc = DateTime.UtcNow };
         ctx.LatestAggregates.Add(new AnomalyMetricAggregated { InstanceId = Pc, MetricName = metric, WindowStartUtc = window, P50 = p50, Min = min });
         ctx.Baselines[(Pc, metric)] = new WorkspaceBaseline { InstanceId = Pc, Metric = metric, Center = center, Dispersion = dispersion };

@@ -5,6 +5,7 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 using Models;
 using Models.Context;
+using Models.Enums;
 using Models.Filtering;
 using Services;
 using Services.AmazonWsm;
@@ -145,7 +146,7 @@ public class WebAndProvisioningTests
             var stored = await db.DirectoryWorkspaces.SingleAsync();
             Assert.Equal((profileId, "CORP\\jdoe", "jdoe@corp.example", "PENDING"), (stored.ApProfileId.Value, stored.Username, stored.Email, stored.State));
             Assert.Equal(DateTime.Today.AddDays(30), stored.TemporaryExpiration?.Date);
-            Assert.Equal(1, await db.PortalTasks.CountAsync(x => x.workspaceid == stored.WorkSpId && x.Step == 4));
+            Assert.Equal(1, await db.PortalTasks.CountAsync(x => x.workspaceid == stored.WorkSpId && x.Step == (int)TaskStep.WorkSpaceRequested));
 
             var aws = await clients.CreateWorkSpacesClient("123456789012", "eu-west-1");
             var created = (await aws.DescribeWorkspacesAsync(new DescribeWorkspacesRequest { WorkspaceIds = new List<string> { stored.WorkSpId } })).Workspaces.Single();
