@@ -22,7 +22,7 @@ public class ApiFactory : WsmFactory
 {
     public Guid ApiKey { get; } = Guid.NewGuid();
 
-    protected override string Database => "wsm_test_api10c";
+    protected override string Database => "wsm_test_api";
 
     protected override void ConfigureWebHost(IWebHostBuilder builder)
     {
@@ -127,7 +127,7 @@ public class ApiTests : IClassFixture<ApiFactory>
         {
             db.DirectoryWorkspaces.Add(new DirectoryWorkspace
             {
-                WorkSpId = "ws-api18007", Region = "eu-west-2", AP = 12.5, AM = 40, AutoChangePending = true, ChangeTypeTo = "POWER",
+                WorkSpId = "ws-api00002", Region = "eu-west-2", AP = 12.5, AM = 40, AutoChangePending = true, ChangeTypeTo = "POWER",
                 SecondaryWorkSpace = true, Reboothour = 4, LitigationHold = true,
             });
             await db.SaveChangesAsync();
@@ -192,7 +192,7 @@ public sealed class LicenceRefusingFactory : ApiFactory
 
     public string LicensingUrl { get; }
 
-    protected override string Database => "wsm_test_licence10c";
+    protected override string Database => "wsm_test_licence";
 
     protected override void ConfigureWebHost(IWebHostBuilder builder)
     {

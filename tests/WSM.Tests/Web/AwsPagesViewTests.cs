@@ -14,7 +14,7 @@ namespace WSM.Tests.Web;
 
 public class AwsPagesViewFactory : WsmFactory
 {
-    protected override string Database => "wsm_test_views10d";
+    protected override string Database => "wsm_test_views_aws_pages";
 
     protected override void ConfigureWebHost(IWebHostBuilder builder)
     {

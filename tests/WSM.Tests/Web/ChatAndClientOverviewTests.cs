@@ -20,7 +20,7 @@ public class ChatAndClientOverviewFactory : WsmFactory
     public const string AgentId = "AGENT20A";
     public const string AliasId = "ALIAS20A";
 
-    protected override string Database => "wsm_test_issue20a";
+    protected override string Database => "wsm_test_client_overview";
 
     protected override void ConfigureWebHost(IWebHostBuilder builder)
     {

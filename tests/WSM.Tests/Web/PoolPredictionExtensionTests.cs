@@ -17,7 +17,7 @@ namespace WSM.Tests.Web;
 
 public class PoolPredictionExtensionFactory : WsmFactory
 {
-    protected override string Database => "wsm_test_issue15b";
+    protected override string Database => "wsm_test_pool_prediction";
 
     protected override void ConfigureWebHost(IWebHostBuilder builder)
     {
@@ -66,7 +66,7 @@ public class PoolPredictionExtensionTests : IClassFixture<PoolPredictionExtensio
         if (!await db.CustomSettings.AnyAsync())
             db.CustomSettings.Add(new CustomSettings { PasswordExpiryDays = 90, TenantId = "" });
         if (!await db.AWSAccounts.AnyAsync(x => x.AccountId == Account))
-            db.AWSAccounts.Add(new AWSAccount { AccountId = Account, Account = "Main", AliasName = "issue15b", MasterAccount = true, DefaultRegion = Region });
+            db.AWSAccounts.Add(new AWSAccount { AccountId = Account, Account = "Main", AliasName = "poolprediction", MasterAccount = true, DefaultRegion = Region });
         await db.SaveChangesAsync();
     }
 

@@ -13,7 +13,7 @@ namespace WSM.Tests.Web;
 
 public class PoolsAppsViewFactory : WsmFactory
 {
-    protected override string Database => "wsm_test_views10b";
+    protected override string Database => "wsm_test_views_pools_apps";
 }
 
 /// <summary>

@@ -16,7 +16,7 @@ namespace WSM.Tests.Web;
 
 public class ProvisioningViewFactory : WsmFactory
 {
-    protected override string Database => "wsm_test_views10c";
+    protected override string Database => "wsm_test_views_provisioning";
 
     protected override void ConfigureWebHost(IWebHostBuilder builder)
     {

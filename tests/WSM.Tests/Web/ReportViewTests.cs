@@ -15,7 +15,7 @@ namespace WSM.Tests.Web;
 
 public class ReportViewFactory : WsmFactory
 {
-    protected override string Database => "wsm_test_views10a";
+    protected override string Database => "wsm_test_views_reports";
 
     protected override void ConfigureWebHost(IWebHostBuilder builder)
     {

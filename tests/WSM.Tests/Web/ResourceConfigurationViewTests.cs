@@ -19,7 +19,7 @@ namespace WSM.Tests.Web;
 
 public class ResourceConfigurationViewFactory : WsmFactory
 {
-    protected override string Database => "wsm_test_views9c";
+    protected override string Database => "wsm_test_views_resources";
 
     protected override void ConfigureWebHost(IWebHostBuilder builder)
     {

@@ -18,7 +18,7 @@ public class SetupWizardFactory : WsmFactory
 {
     public string LicensingUrl { get; set; }
 
-    protected override string Database => "wsm_test_setup16";
+    protected override string Database => "wsm_test_setup";
 
     protected override void ConfigureWebHost(IWebHostBuilder builder)
     {
@@ -90,14 +90,14 @@ public class SetupWizardTests : IClassFixture<SetupWizardFactory>
         Assert.False(refused.GetProperty("success").GetBoolean());
         Assert.Contains("Unable to validate license key", refused.GetProperty("errors").GetProperty("Id").ToString());
 
-        await using var db = WsmContextPostgresTests.CreateContext("wsm_test_setup16");
+        await using var db = WsmContextPostgresTests.CreateContext("wsm_test_setup");
         Assert.False(await db.PortalConfiguration.AnyAsync());
     }
 }
 
 public class SettingsPageFactory : SetupWizardFactory
 {
-    protected override string Database => "wsm_test_settings16";
+    protected override string Database => "wsm_test_settings";
 }
 
 /// <summary>

@@ -25,7 +25,7 @@ namespace WSM.Tests.Web;
 
 public class UsersRolesViewFactory : WsmFactory
 {
-    protected override string Database => "wsm_test_views9b";
+    protected override string Database => "wsm_test_views_users_roles";
 
     protected override void ConfigureWebHost(IWebHostBuilder builder)
     {

@@ -24,7 +24,7 @@ namespace WSM.Tests.Web;
 
 public class WorkspacesViewFactory : WsmFactory
 {
-    protected override string Database => "wsm_test_views9a";
+    protected override string Database => "wsm_test_views_workspaces";
 }
 
 /// <summary>

@@ -20,9 +20,9 @@ using WSM.Tests.Database;
 
 namespace WSM.Tests.Web;
 
-public class Part1ViewFactory : WsmFactory
+public class PortalPagesViewFactory : WsmFactory
 {
-    protected override string Database => "wsm_test_views8";
+    protected override string Database => "wsm_test_views_portal";
 
     protected override void ConfigureWebHost(IWebHostBuilder builder)
     {
@@ -40,13 +40,13 @@ public class Part1ViewFactory : WsmFactory
 /// rendered from their actions (or requested through the program) over data the tests put in.
 /// </summary>
 [Collection("AWS stand-in")]
-public class Part1ViewTests : IClassFixture<Part1ViewFactory>
+public class PortalPagesViewTests : IClassFixture<PortalPagesViewFactory>
 {
     private const string Account = "123456789012";
     private const string Region = "eu-west-1";
-    private readonly Part1ViewFactory _factory;
+    private readonly PortalPagesViewFactory _factory;
 
-    public Part1ViewTests(Part1ViewFactory factory) => _factory = factory;
+    public PortalPagesViewTests(PortalPagesViewFactory factory) => _factory = factory;
 
     private async Task<WsmContext> Db() =>
         await _factory.Services.GetRequiredService<IDbContextFactory<WsmContext>>().CreateDbContextAsync();
@@ -230,7 +230,7 @@ public class Part1ViewTests : IClassFixture<Part1ViewFactory>
         var services = _factory.Services;
 
         var health = await ViewRendering.RenderAsync<DatabaseHealthController>(services, "Index", c => c.Index(default), roles: "SuperAdmin");
-        Assert.Contains("wsm_test_views8", health);
+        Assert.Contains("wsm_test_views_portal", health);
         Assert.Contains("id=\"database-diagnostics\"", health);
 
         var admin = await ViewRendering.RenderAsync<AdminController>(services, "Index", c => SignedIn(c, user).Index(new WSM.ViewModels.Admin.IndexViewModel()));
