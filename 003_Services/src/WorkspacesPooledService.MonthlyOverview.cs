@@ -1,5 +1,5 @@
 using Amazon.EC2.Model;
-using Amazon.WorkspacesWeb.Model;
+using Amazon.WorkSpacesWeb.Model;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.ChangeTracking;
 using Microsoft.EntityFrameworkCore.Internal;

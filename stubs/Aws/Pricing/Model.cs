@@ -91,19 +91,3 @@ namespace Amazon.Pricing.Model
             : base(message, errorType, errorCode, requestId, statusCode) { }
     }
 }
-
-namespace Amazon.PricingService
-{
-    // One file of the code imports Amazon.PricingService and Amazon.PricingService.Model and uses nothing
-    // from them (its cost calls name Amazon.CostExplorer in full); these types only keep the namespaces present.
-    internal static class NamespaceAnchor
-    {
-    }
-}
-
-namespace Amazon.PricingService.Model
-{
-    internal static class NamespaceAnchor
-    {
-    }
-}
