@@ -829,9 +829,9 @@ public class ActiveDirectoryService : IActiveDirectoryService
             var shortUserName = username.Contains("\\") ? username[(username.LastIndexOf("\\") + 1)..] : username;
             // This is true when DisableLDAPs is false, and then selects port 636 with SSL. A true
             // or null DisableLDAPs, or null settings, gives port 389 with Secure only.
-            var disableLDAPs = settings?.DisableLDAPs == false;
-            var ldapPosrt = disableLDAPs ? 636 : 389;
-            var ldapScheme = disableLDAPs ? AuthenticationTypes.Secure | AuthenticationTypes.SecureSocketsLayer : AuthenticationTypes.Secure;
+            var useLdaps = settings?.DisableLDAPs == false;
+            var ldapPosrt = useLdaps ? 636 : 389;
+            var ldapScheme = useLdaps ? AuthenticationTypes.Secure | AuthenticationTypes.SecureSocketsLayer : AuthenticationTypes.Secure;
 
             using var entry = new DirectoryEntry($"LDAP://{directoryAccount.Domain}:{ldapPosrt}/{directoryAccount.DefaultOu}", directoryAccount.Account, directoryAccount.PasswordDecrypted, ldapScheme);
             using var searcher = new DirectorySearcher(entry);
@@ -886,9 +886,9 @@ public class ActiveDirectoryService : IActiveDirectoryService
             // parts[0] becomes the LDAP host. Without a backslash, the whole username is used as
             // the host.
             var parts = username.Split('\\');
-            var disableLDAPs = settings?.DisableLDAPs == false;
-            var ldapPort = disableLDAPs ? 636 : 389;
-            var ldapScheme = disableLDAPs ? AuthenticationTypes.Secure | AuthenticationTypes.SecureSocketsLayer : AuthenticationTypes.Secure;
+            var useLdaps = settings?.DisableLDAPs == false;
+            var ldapPort = useLdaps ? 636 : 389;
+            var ldapScheme = useLdaps ? AuthenticationTypes.Secure | AuthenticationTypes.SecureSocketsLayer : AuthenticationTypes.Secure;
             using var root = new DirectoryEntry($"LDAP://{parts[0]}:{ldapPort}/{settings.DefaultUserOU}", settings.ForestAccount, settings.ForestPasswordDecrypted, ldapScheme);
             using var searcher = new DirectorySearcher(root);
             var shortUserName = username.Contains("\\") ? username[(username.LastIndexOf("\\") + 1)..] : username;
@@ -1019,14 +1019,14 @@ public class ActiveDirectoryService : IActiveDirectoryService
                     var directoryAccount = db.DirectoryAccounts.FirstOrDefault(x => x.DirectoryId == userDir.DirectoryId);
 
                     string accountid = portalConfig.ADUser;
-                    string foredt = portalConfig.ADPwdDecrypted;
+                    string adPassword = portalConfig.ADPwdDecrypted;
                     string netbios = portalConfig.NetBiosName;
 
 
                     if (portalConfig.Forest)
                     {
                         accountid = directoryAccount.Account;
-                        foredt = directoryAccount.PasswordDecrypted;
+                        adPassword = directoryAccount.PasswordDecrypted;
                         netbios = directoryAccount.NetBios;
                     }
 
@@ -1045,7 +1045,7 @@ public class ActiveDirectoryService : IActiveDirectoryService
                         {
                             try
                             {
-                                var context = new PrincipalContext(ContextType.Domain, netbios, accountid, foredt);
+                                var context = new PrincipalContext(ContextType.Domain, netbios, accountid, adPassword);
                                 var userPrincipal = UserPrincipal.FindByIdentity(context, work.Username);
 
                                 if (userPrincipal == null)
@@ -1143,12 +1143,12 @@ public class ActiveDirectoryService : IActiveDirectoryService
             workspace.RebootTime = new TimeSpan(03, 00, 00);
         }
         // The Users row is matched by email alone; the first match is updated.
-        var u2u = db.Users.FirstOrDefault(x => x.Email == adUser.EmailAddress);
-        if (u2u != null)
+        var portalUser = db.Users.FirstOrDefault(x => x.Email == adUser.EmailAddress);
+        if (portalUser != null)
         {
-            u2u.FirstName = adUser.GivenName;
-            u2u.LastName = adUser.Surname;
-            u2u.samAccountName = adUser.Username;
+            portalUser.FirstName = adUser.GivenName;
+            portalUser.LastName = adUser.Surname;
+            portalUser.samAccountName = adUser.Username;
 
 
         }

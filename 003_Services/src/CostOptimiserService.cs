@@ -326,9 +326,9 @@ namespace Services
             using WsmContext db = _contextFactory.CreateDbContext();
             try
             {
-                var latestFetchedDate = await db.Hours.OrderByDescending(x => x.DateFetched).FirstOrDefaultAsync();
+                var latestHours = await db.Hours.OrderByDescending(x => x.DateFetched).FirstOrDefaultAsync();
 
-                var highlightCostDate = latestFetchedDate.DateFetched.AddMonths(-1);
+                var highlightCostDate = latestHours.DateFetched.AddMonths(-1);
                 // Only year and month come from highlightCostDate. AddMonths may clamp its day,
                 // for example the 31st to the 30th, but that does not affect this.
                 var ldom = new DateTime(highlightCostDate.Year, highlightCostDate.Month, DateTime.DaysInMonth(highlightCostDate.Year, highlightCostDate.Month));

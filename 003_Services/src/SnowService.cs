@@ -206,11 +206,11 @@ public class SnowService : ISnowService
                 // A failed request returns AWS's message and stores nothing.
                 if (createWorkspacesResponse.FailedRequests.Count >= 1)
                 {
-                    var aaa = createWorkspacesResponse.FailedRequests.FirstOrDefault();
-                    result.Message = aaa.ErrorMessage;
-                    _loggingService.CreateErrorLog("Create WorkSpace failed for " + samaccount + ": " + aaa.ErrorMessage, "SnowService", "SnowCreate", LoggingSeverity.Error);
-                    _amazonCoreService.WriteToFile("AS7930 Creating WorkSpace Failed for " + samaccount + " " + aaa.ErrorMessage + " " + DateTime.Now.ToString());
-                    result.Message = aaa.ErrorMessage;
+                    var failedRequest = createWorkspacesResponse.FailedRequests.FirstOrDefault();
+                    result.Message = failedRequest.ErrorMessage;
+                    _loggingService.CreateErrorLog("Create WorkSpace failed for " + samaccount + ": " + failedRequest.ErrorMessage, "SnowService", "SnowCreate", LoggingSeverity.Error);
+                    _amazonCoreService.WriteToFile("AS7930 Creating WorkSpace Failed for " + samaccount + " " + failedRequest.ErrorMessage + " " + DateTime.Now.ToString());
+                    result.Message = failedRequest.ErrorMessage;
                     return result;
                 }
 
@@ -295,11 +295,11 @@ public class SnowService : ISnowService
                 }
                 else
                 {
-                    var bbb = createWorkspacesResponse.PendingRequests.FirstOrDefault();
-                    result.Message = bbb.ErrorMessage;
-                    _loggingService.CreateErrorLog("SNOW Create WorkSpace - State was not PENDING for " + samaccount + ": " + bbb.ErrorMessage, "SnowService", "SnowCreate", LoggingSeverity.Error);
-                    _amazonCoreService.WriteToFile("SNOW WorkSpace State was not PENDING, No Task Created " + samaccount + " " + bbb.ErrorMessage + " " + DateTime.Now.ToString());
-                    result.Message = bbb.ErrorMessage;
+                    var pendingRequest = createWorkspacesResponse.PendingRequests.FirstOrDefault();
+                    result.Message = pendingRequest.ErrorMessage;
+                    _loggingService.CreateErrorLog("SNOW Create WorkSpace - State was not PENDING for " + samaccount + ": " + pendingRequest.ErrorMessage, "SnowService", "SnowCreate", LoggingSeverity.Error);
+                    _amazonCoreService.WriteToFile("SNOW WorkSpace State was not PENDING, No Task Created " + samaccount + " " + pendingRequest.ErrorMessage + " " + DateTime.Now.ToString());
+                    result.Message = pendingRequest.ErrorMessage;
                     return result;
                 }
 

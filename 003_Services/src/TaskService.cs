@@ -207,10 +207,10 @@ namespace Services
             // get the appstream jobs. The disabled path builds its per-account ids to remove from
             // the same sets.
             var awsAccounts = await db.AWSAccounts.Where(x => x.WorkSpaces == true && x.ADIntegrated == true).ToListAsync();
-            var awsAccountsAppStream = await db.AWSAccounts.Where(x => x.WorkSpaces == true).ToListAsync();
-            var awsAccountsAppStream2 = await db.AWSAccounts.Where(x => x.AppStream == true).ToListAsync();
+            var workSpacesAccounts = await db.AWSAccounts.Where(x => x.WorkSpaces == true).ToListAsync();
+            var appStreamAccounts = await db.AWSAccounts.Where(x => x.AppStream == true).ToListAsync();
 
-            var cpron = config.ServiceUpdateFrequency < 60 ? "*/" + (config.ServiceUpdateFrequency + 3) + " * * * *" : "0 * * * *";
+            var updateCron = config.ServiceUpdateFrequency < 60 ? "*/" + (config.ServiceUpdateFrequency + 3) + " * * * *" : "0 * * * *";
 
 
             // Creates the default settings row the first time, so cs is never null below. It is
@@ -266,14 +266,14 @@ namespace Services
                 foreach (var account in awsAccounts)
                     _jobManager.RemoveIfExists("check-passwords-" + account.AccountId);
 
-                foreach (var account in awsAccountsAppStream)
+                foreach (var account in workSpacesAccounts)
                 {
                     _jobManager.RemoveIfExists("update-" + account.AccountId);
                     _jobManager.RemoveIfExists("autoreboot-" + account.AccountId);
                 }
 
 
-                foreach (var account in awsAccountsAppStream2)
+                foreach (var account in appStreamAccounts)
                 {
                     _jobManager.RemoveIfExists("appstreamupdate-" + account.AccountId);
                     _jobManager.RemoveIfExists("appstreamupdateusage-" + account.AccountId);
@@ -638,13 +638,13 @@ namespace Services
 
             if (config.WorkSpaces)
             {
-                foreach (var account in awsAccountsAppStream)
+                foreach (var account in workSpacesAccounts)
                 {
                     var job = "update-" + account.AccountId;
                     _jobManager.AddOrUpdate(
                        job, "aws-api",
                        () => _schedulerService.UpdateWorkSpaces(account.AccountId),
-                       cpron,
+                       updateCron,
                        new RecurringJobOptions
                        {
                            TimeZone = TimeZoneInfo.Local
@@ -656,8 +656,8 @@ namespace Services
                     // WorkSpaces accounts, neither branch runs.
                     if (config.Reboot)
                     {
-                        var escheduleautoreboot = "autoreboot-" + account.AccountId;
-                        _jobManager.RemoveIfExists(escheduleautoreboot);
+                        var autoRebootJobId = "autoreboot-" + account.AccountId;
+                        _jobManager.RemoveIfExists(autoRebootJobId);
                         _jobManager.AddOrUpdate(
                             "scheduleAutoReboot", "aws-api",
                             () => _schedulerService.RebootAllWorkSpaces(),
@@ -786,7 +786,7 @@ namespace Services
 
             if (config.AppStream)
             {
-                foreach (var account in awsAccountsAppStream2)
+                foreach (var account in appStreamAccounts)
                 {
                     _jobManager.AddOrUpdate(
                        "appstreamupdate-" + account.AccountId,

@@ -257,8 +257,8 @@ namespace Services.AmazonWsm
                     // any region has stored a row dated two days back, all later regions and
                     // accounts skip both reports, in this run and in any other run on the same
                     // day.
-                    var latestSessionDate = await db.Sessions.OrderByDescending(x => x.DateReceived).FirstOrDefaultAsync();
-                    if (latestSessionDate != null && latestSessionDate.DateReceived.Date == previousday.Date)
+                    var latestSession = await db.Sessions.OrderByDescending(x => x.DateReceived).FirstOrDefaultAsync();
+                    if (latestSession != null && latestSession.DateReceived.Date == previousday.Date)
                     {
                         checkdone = true;
                     }

@@ -86,11 +86,11 @@ namespace Services.AmazonWsm
                     
                     // Step 600 marks a scheduled auto-delete task, and only uncompleted ones are
                     // checked here.
-                    var tasks607 = await db.PortalTasks
+                    var pendingAutoDeleteTasks = await db.PortalTasks
                         .Where(x => x.Step == 600 && !x.Completed)
                         .ToListAsync();
 
-                    foreach (var currentTask in tasks607)
+                    foreach (var currentTask in pendingAutoDeleteTasks)
                     {
                         // These are reset for every task, because a profile override below changes
                         // them and would otherwise carry over to the next task.

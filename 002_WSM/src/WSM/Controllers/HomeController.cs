@@ -350,8 +350,8 @@ public class HomeController : WsmController
         try
         {
             var workspace = _workspacesService.GetWorkspaceByWorkSpId(id);
-            var removeTask = _amazonServiceFactory.AmazonWorkspaceLifecycleService.RebootWorkspace(workspace.DirectoryWorkspaceId);
-            removeTask.GetAwaiter().GetResult();
+            var rebootTask = _amazonServiceFactory.AmazonWorkspaceLifecycleService.RebootWorkspace(workspace.DirectoryWorkspaceId);
+            rebootTask.GetAwaiter().GetResult();
             _loggingService.CreateLog("User Reboot WorkSpace",
                                         "User Reboot WorkSpace (" + id + ")",
                                         id,
@@ -377,8 +377,8 @@ public class HomeController : WsmController
         try
         {
             var ws = _workspacesService.GetWorkspaceByWorkSpId(id);
-            var removeTask = _amazonServiceFactory.AmazonWorkspaceLifecycleService.RestoreWorkspace(ws.DirectoryWorkspaceId);
-            removeTask.GetAwaiter().GetResult();
+            var restoreTask = _amazonServiceFactory.AmazonWorkspaceLifecycleService.RestoreWorkspace(ws.DirectoryWorkspaceId);
+            restoreTask.GetAwaiter().GetResult();
             _loggingService.CreateLog("User Restore WorkSpace",
                                         "User Restore WorkSpace (" + id + ")",
                                         id,
@@ -404,8 +404,8 @@ public class HomeController : WsmController
         try
         {
             var ws = _workspacesService.GetWorkspaceByWorkSpId(id);
-            var removeTask = _amazonServiceFactory.AmazonWorkspaceLifecycleService.RebuildWorkspace(ws.DirectoryWorkspaceId);
-            removeTask.GetAwaiter().GetResult();
+            var rebuildTask = _amazonServiceFactory.AmazonWorkspaceLifecycleService.RebuildWorkspace(ws.DirectoryWorkspaceId);
+            rebuildTask.GetAwaiter().GetResult();
             _loggingService.CreateLog("User ReBuild WorkSpace",
                                         "User ReBuild WorkSpace (" + id + ")",
                                         id,

@@ -697,8 +697,8 @@ public class UsersController : WsmController
                 
                 if (isIntegrated)
                 {
-                    var dup = netbios + "\\" + model.UserName;
-                    var userExists = UserPrincipal.FindByIdentity(ctx, dup);
+                    var qualifiedUserName = netbios + "\\" + model.UserName;
+                    var userExists = UserPrincipal.FindByIdentity(ctx, qualifiedUserName);
                     if (userExists != null)
                     {
                         ModelState.AddModelError(string.Empty, "Username Already In Use");
