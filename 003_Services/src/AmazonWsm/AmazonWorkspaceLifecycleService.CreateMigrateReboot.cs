@@ -150,7 +150,7 @@ namespace Services.AmazonWsm
             {
                 wsId = response.PendingRequests.FirstOrDefault().WorkspaceId;
 
-                _loggingService.CreateLog("Create WorkSpace", $"WorkSpace created for user ({samaccount}): {wsId} from bundle {bundleid}", wsId, samaccount, createdBy, 0, "UsersController", "CreateWorkspaceFromBundle");
+                _loggingService.CreateLog("Create WorkSpace", $"WorkSpace created for user ({samaccount}): {wsId} from bundle {bundleid}", wsId, samaccount, createdBy, LoggingSeverity.Trace, "UsersController", "CreateWorkspaceFromBundle");
 
             }
 
@@ -347,7 +347,7 @@ namespace Services.AmazonWsm
                     }
 
                     // This log entry is written whatever the status code.
-                    _loggingService.CreateLog("Bulk Process", "Migrate WorkSpace", dirworkspace.WorkSpId, dirworkspace.Username, username, 0, "AmazonWorkspaceLifecycleService", "MigrateWorkSpace");
+                    _loggingService.CreateLog("Bulk Process", "Migrate WorkSpace", dirworkspace.WorkSpId, dirworkspace.Username, username, LoggingSeverity.Trace, "AmazonWorkspaceLifecycleService", "MigrateWorkSpace");
 
                     // Returns the status code name, for example "OK".
                     return response.HttpStatusCode.ToString();
@@ -524,14 +524,13 @@ namespace Services.AmazonWsm
                                             BackgroundJob.Schedule(() => RebootWorkspace(id), TimeSpan.FromMinutes(15));
                                             _amazonCoreService.WriteToFile("Starting Stopped WorkSpace to reboot " + ws.WorkSpId + " " + DateTime.Now.ToString());
 
-                                            var userName1 = username;
-                                            if (string.IsNullOrEmpty(userName1))
+                                            if (string.IsNullOrEmpty(username))
                                             {
-                                                _loggingService.CreateLog("Bulk Process", "Starting stopped WorkSpace to reboot", ws.WorkSpId, ws.Username, "System", 0, "AmazonWorkspaceLifecycleService", "RebootWorkSpace");
+                                                _loggingService.CreateLog("Bulk Process", "Starting stopped WorkSpace to reboot", ws.WorkSpId, ws.Username, "System", LoggingSeverity.Trace, "AmazonWorkspaceLifecycleService", "RebootWorkSpace");
                                             }
                                             else
                                             {
-                                                _loggingService.CreateLog("Bulk Process", "Starting stopped WorkSpace to reboot", ws.WorkSpId, ws.Username, userName1, 0, "AmazonWorkspaceLifecycleService", "RebootWorkSpace");
+                                                _loggingService.CreateLog("Bulk Process", "Starting stopped WorkSpace to reboot", ws.WorkSpId, ws.Username, username, LoggingSeverity.Trace, "AmazonWorkspaceLifecycleService", "RebootWorkSpace");
                                             }
                                         }
                                         else if (state == "STARTING")
@@ -548,15 +547,14 @@ namespace Services.AmazonWsm
                                             // delayed reboot, not another start.
                                             BackgroundJob.Schedule(() => RebootWorkspace(id), TimeSpan.FromMinutes(15));
                                             _amazonCoreService.WriteToFile("Starting WorkSpace scheduled to reboot " + ws.WorkSpId + " " + DateTime.Now.ToString());
-                                            var userName1 = username;
 
-                                            if (string.IsNullOrEmpty(userName1))
+                                            if (string.IsNullOrEmpty(username))
                                             {
-                                                _loggingService.CreateLog("Bulk Process", "Starting WorkSpace scheduled to reboot", ws.WorkSpId, ws.Username, "System", 0, "AmazonWorkspaceLifecycleService", "RebootWorkSpace");
+                                                _loggingService.CreateLog("Bulk Process", "Starting WorkSpace scheduled to reboot", ws.WorkSpId, ws.Username, "System", LoggingSeverity.Trace, "AmazonWorkspaceLifecycleService", "RebootWorkSpace");
                                             }
                                             else
                                             {
-                                                _loggingService.CreateLog("Bulk Process", "Starting WorkSpace scheduled to reboot", ws.WorkSpId, ws.Username, userName1, 0, "AmazonWorkspaceLifecycleService", "RebootWorkSpace");
+                                                _loggingService.CreateLog("Bulk Process", "Starting WorkSpace scheduled to reboot", ws.WorkSpId, ws.Username, username, LoggingSeverity.Trace, "AmazonWorkspaceLifecycleService", "RebootWorkSpace");
                                             }
                                         }
                                         else if (state == "STOPPING")
@@ -574,14 +572,13 @@ namespace Services.AmazonWsm
                                             BackgroundJob.Schedule(() => StartWorkspaceForReboot(id), TimeSpan.FromMinutes(10));
                                             BackgroundJob.Schedule(() => RebootWorkspace(id), TimeSpan.FromMinutes(20));
                                             _amazonCoreService.WriteToFile("Stopping WorkSpace scheduled to restart then reboot " + ws.WorkSpId + " " + DateTime.Now.ToString());
-                                            var userName1 = username;
-                                            if (string.IsNullOrEmpty(userName1))
+                                            if (string.IsNullOrEmpty(username))
                                             {
-                                                _loggingService.CreateLog("Bulk Process", "Stopping WorkSpace scheduled to restart then reboot", ws.WorkSpId, ws.Username, "System", 0, "AmazonWorkspaceLifecycleService", "RebootWorkSpace");
+                                                _loggingService.CreateLog("Bulk Process", "Stopping WorkSpace scheduled to restart then reboot", ws.WorkSpId, ws.Username, "System", LoggingSeverity.Trace, "AmazonWorkspaceLifecycleService", "RebootWorkSpace");
                                             }
                                             else
                                             {
-                                                _loggingService.CreateLog("Bulk Process", "Stopping WorkSpace scheduled to restart then reboot", ws.WorkSpId, ws.Username, userName1, 0, "AmazonWorkspaceLifecycleService", "RebootWorkSpace");
+                                                _loggingService.CreateLog("Bulk Process", "Stopping WorkSpace scheduled to restart then reboot", ws.WorkSpId, ws.Username, username, LoggingSeverity.Trace, "AmazonWorkspaceLifecycleService", "RebootWorkSpace");
                                             }
                                         }
                                         else if (state == "REBOOTING")
@@ -616,11 +613,11 @@ namespace Services.AmazonWsm
 
                                 if (string.IsNullOrEmpty(userName))
                                 {
-                                    _loggingService.CreateLog("Auto Reboot", "Reboot WorkSpace", ws.WorkSpId, ws.Username, "System", 0, "AmazonWorkspaceLifecycleService", "RebootWorkSpace");
+                                    _loggingService.CreateLog("Auto Reboot", "Reboot WorkSpace", ws.WorkSpId, ws.Username, "System", LoggingSeverity.Trace, "AmazonWorkspaceLifecycleService", "RebootWorkSpace");
                                 }
                                 else
                                 {
-                                    _loggingService.CreateLog("Auto Reboot", "Reboot WorkSpace", ws.WorkSpId, ws.Username, userName, 0, "AmazonWorkspaceLifecycleService", "RebootWorkSpace");
+                                    _loggingService.CreateLog("Auto Reboot", "Reboot WorkSpace", ws.WorkSpId, ws.Username, userName, LoggingSeverity.Trace, "AmazonWorkspaceLifecycleService", "RebootWorkSpace");
                                 }
 
                                 // ws is tracked by this context, so SaveChangesAsync persists the
