@@ -126,14 +126,14 @@ namespace Models.Migrations
                     Id = table.Column<long>(type: "bigint", nullable: false)
                         .Annotation("SqlServer:Identity", "1, 1"),
                     WorkspaceId = table.Column<Guid>(type: "uniqueidentifier", nullable: false),
-                    BundleId = table.Column<string>(type: "nvarchar(max)", nullable: false),
-                    ComputeTypeName = table.Column<string>(type: "nvarchar(max)", nullable: false),
+                    BundleId = table.Column<string>(type: "nvarchar(450)", nullable: false),
+                    ComputeTypeName = table.Column<string>(type: "nvarchar(450)", nullable: false),
                     PeriodWindow = table.Column<int>(type: "int", nullable: false),
                     PeriodStart = table.Column<DateTime>(type: "datetime2", nullable: false),
                     PeriodEnd = table.Column<DateTime>(type: "datetime2", nullable: false),
                     ActiveHours = table.Column<TimeSpan>(type: "time", nullable: false),
                     HourOfWeek = table.Column<int>(type: "int", nullable: false),
-                    Metric = table.Column<string>(type: "nvarchar(max)", nullable: false),
+                    Metric = table.Column<string>(type: "nvarchar(100)", maxLength: 100, nullable: false),
                     Value = table.Column<double>(type: "float", nullable: false),
                     OverTime = table.Column<string>(type: "nvarchar(max)", nullable: false),
                     ComputedAt = table.Column<DateTime>(type: "datetime2", nullable: false)
@@ -204,6 +204,10 @@ namespace Models.Migrations
                 CREATE OR ALTER VIEW vwLatest_HourlySessionAggregates AS
                 WITH RankedComputeTypeMetrics AS (
                     SELECT
+                        WorkspaceId,
+                        BundleId,
+                        ComputeTypeName,
+                        HourOfWeek,
                         Metric,
                         Value,
                         OverTime,
@@ -216,9 +220,13 @@ namespace Models.Migrations
                 ),
                 RankedAggregates AS (
                     SELECT
+                        WorkspaceId,
+                        BundleId,
+                        ComputeTypeName,
+                        HourOfWeek,
                         AvgActiveCount,
-                        SingleSessionUtilized,
-                        MultiSessionUtilized,
+                        AvgSingleSessionUtilized AS SingleSessionUtilized,
+                        AvgMultiSessionUtilized AS MultiSessionUtilized,
                         ComputedAt,
                         ROW_NUMBER() OVER (
                             PARTITION BY WorkspaceId, BundleId, ComputeTypeName, HourOfWeek
@@ -235,7 +243,11 @@ namespace Models.Migrations
                     ra.SingleSessionUtilized,
                     ra.MultiSessionUtilized
                 FROM RankedComputeTypeMetrics rm
-                LEFT JOIN RankedAggregates ra ON 1=0
+                LEFT JOIN RankedAggregates ra ON TRY_CONVERT(uniqueidentifier, ra.WorkspaceId) = rm.WorkspaceId
+                    AND ra.BundleId = rm.BundleId
+                    AND ra.ComputeTypeName = rm.ComputeTypeName
+                    AND ra.HourOfWeek = rm.HourOfWeek
+                    AND ra.RowNum = 1
                 WHERE rm.RowNum = 1;
             ");
 
@@ -339,10 +351,14 @@ SELECT
   rm.OverTime,
   rm.ComputedAt,
   ra.AvgActiveCount,
-  ra.SingleSessionUtilized,
-  ra.MultiSessionUtilized
+  ra.AvgSingleSessionUtilized AS SingleSessionUtilized,
+  ra.AvgMultiSessionUtilized AS MultiSessionUtilized
 FROM RankedComputeTypeMetrics rm
-LEFT JOIN RankedAggregates ra ON 1=0
+LEFT JOIN RankedAggregates ra ON TRY_CONVERT(uniqueidentifier, ra.WorkspaceId) = rm.WorkspaceId
+  AND ra.BundleId = rm.BundleId
+  AND ra.ComputeTypeName = rm.ComputeTypeName
+  AND ra.HourOfWeek = rm.HourOfWeek
+  AND ra.RowNum = 1
 WHERE rm.RowNum = 1;
             ");
         }
