@@ -7,8 +7,6 @@ using Models.Context;
 namespace Models.Migrations
 {
     /// <inheritdoc />
-    [DbContext(typeof(WsmContext))]
-    [Migration("20251103111621_Added RegCode Alias To Workspace")]
     public partial class AddedRegCodeAliasToWorkspace : Migration
     {
         /// <inheritdoc />

@@ -27,6 +27,12 @@ namespace WSM.Tests.Migrations
             var migrations = MigrationTypes();
             Assert.NotEmpty(migrations);
 
+            // A class without [Migration] is never applied.
+            var unnamed = typeof(WsmContext).Assembly.GetTypes()
+                .Where(t => typeof(Migration).IsAssignableFrom(t) && !t.IsAbstract && t.GetCustomAttribute<MigrationAttribute>() == null)
+                .Select(t => t.Name).ToList();
+            Assert.True(unnamed.Count == 0, "Migrations without [Migration]: " + string.Join(", ", unnamed));
+
             var duplicates = migrations.GroupBy(m => m.Id).Where(g => g.Count() > 1).Select(g => g.Key).ToList();
             Assert.True(duplicates.Count == 0, "Duplicate migration ids: " + string.Join(", ", duplicates));
 
