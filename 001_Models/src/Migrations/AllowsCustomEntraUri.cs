@@ -6,8 +6,6 @@ using Microsoft.EntityFrameworkCore.Migrations;
 
 namespace Models.Migrations
 {
-    [DbContext(typeof(Models.Context.WsmContext))]
-    [Migration("20251219000023_AllowsCustomEntraUri")]
     public partial class AllowsCustomEntraUri : Migration
     {
         protected override void Up(MigrationBuilder migrationBuilder)
