@@ -6,8 +6,6 @@ using Models.Context;
 namespace Models.Migrations {
 
     /// <inheritdoc />
-    [DbContext(typeof(WsmContext))]
-    [Migration("20260119140342_AutoAddNewWorkSpacesToRebootSchedule")]
     public partial class AutoAddNewWorkSpacesToRebootSchedule : Migration {
         protected override void Up(MigrationBuilder migrationBuilder) {
             // Nullable, so existing schedule rows need no default value and start as NULL.
