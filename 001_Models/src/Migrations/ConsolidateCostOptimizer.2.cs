@@ -7,8 +7,6 @@ using Models.Context;
 namespace Models.Migrations
 {
     /// <inheritdoc />
-    [DbContext(typeof(WsmContext))]
-    [Migration("20260501092558_ConsolidateCostOptimizer")]
     public partial class ConsolidateCostOptimizer : Migration
     {
     }
