@@ -23,19 +23,22 @@ public partial class DeDupeErrorLogs : Migration {
 			name: "FirstSeenUtc",
 			table: "WsmLogs",
 			type: "datetime2",
-			nullable: false);
+			nullable: false,
+			defaultValue: new DateTime(1, 1, 1, 0, 0, 0, 0, DateTimeKind.Unspecified));
 
 		migrationBuilder.AddColumn<DateTime>(
 			name: "LastSeenUtc",
 			table: "WsmLogs",
 			type: "datetime2",
-			nullable: false);
+			nullable: false,
+			defaultValue: new DateTime(1, 1, 1, 0, 0, 0, 0, DateTimeKind.Unspecified));
 
 		migrationBuilder.AddColumn<int>(
 			name: "RepeatCount",
 			table: "WsmLogs",
 			type: "int",
-			nullable: false);
+			nullable: false,
+			defaultValue: 0);
 	}
 
 	/// <inheritdoc />

@@ -83,6 +83,8 @@ namespace WSM.Tests.Migrations
 
             var script = string.Join("\n", commands.Select(c => c.CommandText));
             Assert.Contains("CREATE TABLE [AspNetUsers]", script);
+            // Required columns added to a table that holds rows need a default.
+            Assert.Contains("ALTER TABLE [WsmLogs] ADD [RepeatCount] int NOT NULL DEFAULT 0;", script);
         }
 
         [Fact]
