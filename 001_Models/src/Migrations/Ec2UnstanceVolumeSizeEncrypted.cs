@@ -6,8 +6,6 @@ using Models.Context;
 
 namespace Models.Migrations
 {
-    [DbContext(typeof(WsmContext))]
-    [Migration("20260330145304_Ec2UnstanceVolumeSizeEncrypted")]
     public partial class Ec2UnstanceVolumeSizeEncrypted : Migration
     {
         protected override void Up(MigrationBuilder migrationBuilder)
