@@ -9,8 +9,6 @@ using Models.Context;
 
 namespace Models.Migrations
 {
-    [DbContext(typeof(WsmContext))]
-    [Migration("20260603081805_LinkEc2InstanceToSchedule")]
     public partial class LinkEc2InstanceToSchedule : Migration
     {
         /// <inheritdoc />
