@@ -6,8 +6,6 @@ using Models.Context;
 namespace Models.Migrations
 {
     /// <inheritdoc />
-    [DbContext(typeof(WsmContext))]
-    [Migration("20260928090322_MigrateHistoryToEnum")]
     public partial class MigrateHistoryToEnum : Migration
     {
         /// <inheritdoc />
