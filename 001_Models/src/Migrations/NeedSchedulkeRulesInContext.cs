@@ -7,8 +7,6 @@ using Models.Context;
 namespace Models.Migrations
 {
     /// <inheritdoc />
-    [DbContext(typeof(WsmContext))]
-    [Migration("20260115145349_NeedSchedulkeRulesInContext")]
     public partial class NeedSchedulkeRulesInContext : Migration
     {
         /// <inheritdoc />
