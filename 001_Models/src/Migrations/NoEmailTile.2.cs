@@ -5,8 +5,6 @@ using Microsoft.EntityFrameworkCore.Migrations;
 using Models.Context;
 
 /// <inheritdoc />
-[DbContext(typeof(WsmContext))]
-[Migration("20260401101748_NoEmailTile")]
 public partial class NoEmailTile : Migration {
 
 	/// <inheritdoc />
