@@ -7,8 +7,6 @@ using Models.Context;
 namespace Models.Migrations
 {
     /// <inheritdoc />
-    [DbContext(typeof(WsmContext))]
-    [Migration("20260303095633_WorkSpaceEncryptionInfo")]
     public partial class WorkSpaceEncryptionInfo : Migration
     {
         /// <inheritdoc />
