@@ -79,9 +79,9 @@ namespace Models.Migrations
                     FROM inserted
                 """);
 
-            // A day row is kept only if process rows for the same run and date already exist and
+            // If process rows for the same run and date already exist, a day row is kept only if
             // their FocusSeconds add up to exactly its TotalSeconds. A day with no process rows
-            // gives a NULL sum, so it is rejected.
+            // gives a NULL sum, so it is accepted and its process rows are checked on insert.
             migrationBuilder.Sql("""
                 CREATE TRIGGER TR_ApplicationUsageRunDay_DelayInsert
                 ON ApplicationUsageRunDay
@@ -110,8 +110,8 @@ namespace Models.Migrations
                         ON usp.AgentRunId = iusd.AgentRunId
                         AND usp.UsageDate = iusd.UsageDate
                         WHERE
-                            usp.ActTotalSeconds IS NULL
-                            OR iusd.TotalSeconds <> usp.ActTotalSeconds
+                            usp.ActTotalSeconds IS NOT NULL
+                            AND iusd.TotalSeconds <> usp.ActTotalSeconds
                     );
                     IF(@missingCnt > 0)
                     BEGIN
