@@ -9,8 +9,6 @@ using Models.Context;
 namespace Models.Migrations
 {
     /// <inheritdoc />
-    [DbContext(typeof(WsmContext))]
-    [Migration("20250408124526_added-cloudwatch-metrics-table")]
     public partial class addedcloudwatchmetricstable : Migration
     {
         /// <inheritdoc />
