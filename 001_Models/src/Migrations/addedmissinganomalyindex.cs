@@ -4,8 +4,6 @@ using Microsoft.EntityFrameworkCore.Migrations;
 namespace Models.Migrations
 {
     /// <inheritdoc />
-    [Microsoft.EntityFrameworkCore.Infrastructure.DbContext(typeof(Models.Context.WsmContext))]
-    [Microsoft.EntityFrameworkCore.Migrations.Migration("20260225152815_added-missing-anomaly-index")]
     public partial class addedmissinganomalyindex : Migration
     {
         protected override void Up(MigrationBuilder migrationBuilder)
