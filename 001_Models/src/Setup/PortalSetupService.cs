@@ -418,7 +418,7 @@ namespace Models.Setup
                 using var connection = new LdapConnection(new LdapDirectoryIdentifier(fqdn, useSsl ? 636 : 389))
                 {
                     Credential = credentials,
-                    AuthType = AuthType.Basic,
+                    AuthType = useSsl ? AuthType.Basic : AuthType.Negotiate,
                     SessionOptions = { SecureSocketLayer = useSsl },
                     Timeout = TimeSpan.FromSeconds(10)
                 };
