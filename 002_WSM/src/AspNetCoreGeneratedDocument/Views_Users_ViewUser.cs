@@ -35,7 +35,7 @@ namespace AspNetCoreGeneratedDocument
             WriteAttributeValue("", 625, "ViewUser(\'", 625, 10, true);
 #nullable restore
 #line 13 "Views/Users/ViewUser.cshtml"
-WriteAttributeValue("", 635, Model.Domain, 635, 15, false);
+WriteAttributeValue("", 635, JsString(Model.Domain), 635, 15, false);
 
 #line default
 #line hidden
@@ -47,7 +47,7 @@ WriteAttributeValue("", 635, Model.Domain, 635, 15, false);
             WriteAttributeValue("", 650, "\\\\", 650, 2, true);
 #nullable restore
 #line 13 "Views/Users/ViewUser.cshtml"
-WriteAttributeValue("", 652, Model.Username, 652, 17, false);
+WriteAttributeValue("", 652, JsString(Model.Username), 652, 17, false);
 
 #line default
 #line hidden
@@ -61,7 +61,7 @@ WriteAttributeValue("", 652, Model.Username, 652, 17, false);
             WriteAttributeValue("", 858, "CreateWorkSpace(\'", 858, 17, true);
 #nullable restore
 #line 16 "Views/Users/ViewUser.cshtml"
-WriteAttributeValue("", 875, Model.Domain, 875, 15, false);
+WriteAttributeValue("", 875, JsString(Model.Domain), 875, 15, false);
 
 #line default
 #line hidden
@@ -69,7 +69,7 @@ WriteAttributeValue("", 875, Model.Domain, 875, 15, false);
             WriteAttributeValue("", 890, "\\\\", 890, 2, true);
 #nullable restore
 #line 16 "Views/Users/ViewUser.cshtml"
-WriteAttributeValue("", 892, Model.Username, 892, 17, false);
+WriteAttributeValue("", 892, JsString(Model.Username), 892, 17, false);
 
 #line default
 #line hidden
@@ -140,7 +140,7 @@ WriteAttributeValue("", 892, Model.Username, 892, 17, false);
             WriteAttributeValue("", 2744, "CopyWorkSpace(\'", 2744, 15, true);
 #nullable restore
 #line 43 "Views/Users/ViewUser.cshtml"
-WriteAttributeValue("", 2759, Model.Domain, 2759, 13, false);
+WriteAttributeValue("", 2759, JsString(Model.Domain), 2759, 13, false);
 
 #line default
 #line hidden
@@ -148,7 +148,7 @@ WriteAttributeValue("", 2759, Model.Domain, 2759, 13, false);
             WriteAttributeValue("", 2772, "\\\\", 2772, 2, true);
 #nullable restore
 #line 43 "Views/Users/ViewUser.cshtml"
-WriteAttributeValue("", 2774, Model.Username, 2774, 15, false);
+WriteAttributeValue("", 2774, JsString(Model.Username), 2774, 15, false);
 
 #line default
 #line hidden
@@ -177,7 +177,7 @@ WriteAttributeValue("", 2816, workspace.DirectoryId, 2816, 22, false);
             WriteAttributeValue(" ", 2840, "\'", 2841, 2, true);
 #nullable restore
 #line 43 "Views/Users/ViewUser.cshtml"
-WriteAttributeValue("", 2842, workspace.Account, 2842, 18, false);
+WriteAttributeValue("", 2842, JsString(workspace.Account), 2842, 18, false);
 
 #line default
 #line hidden
@@ -220,7 +220,7 @@ WriteAttributeValue("", 3548, workspace.WorkSpId, 3548, 19, false);
             WriteAttributeValue(" ", 3569, "\'", 3570, 2, true);
 #nullable restore
 #line 49 "Views/Users/ViewUser.cshtml"
-WriteAttributeValue("", 3571, Model.Domain, 3571, 13, false);
+WriteAttributeValue("", 3571, JsString(Model.Domain), 3571, 13, false);
 
 #line default
 #line hidden
@@ -228,7 +228,7 @@ WriteAttributeValue("", 3571, Model.Domain, 3571, 13, false);
             WriteAttributeValue("", 3584, "\\\\", 3584, 2, true);
 #nullable restore
 #line 49 "Views/Users/ViewUser.cshtml"
-WriteAttributeValue("", 3586, Model.Username, 3586, 15, false);
+WriteAttributeValue("", 3586, JsString(Model.Username), 3586, 15, false);
 
 #line default
 #line hidden
@@ -249,7 +249,7 @@ WriteAttributeValue("", 3615, workspace.DirectoryId, 3615, 22, false);
             WriteAttributeValue(" ", 3639, "\'", 3640, 2, true);
 #nullable restore
 #line 49 "Views/Users/ViewUser.cshtml"
-WriteAttributeValue("", 3641, workspace.Account, 3641, 18, false);
+WriteAttributeValue("", 3641, JsString(workspace.Account), 3641, 18, false);
 
 #line default
 #line hidden
@@ -280,7 +280,7 @@ WriteAttributeValue("", 4216, workspace.WorkSpId, 4216, 19, false);
             WriteAttributeValue(" ", 4237, "\'", 4238, 2, true);
 #nullable restore
 #line 55 "Views/Users/ViewUser.cshtml"
-WriteAttributeValue("", 4239, Model.Domain, 4239, 13, false);
+WriteAttributeValue("", 4239, JsString(Model.Domain), 4239, 13, false);
 
 #line default
 #line hidden
@@ -288,7 +288,7 @@ WriteAttributeValue("", 4239, Model.Domain, 4239, 13, false);
             WriteAttributeValue("", 4252, "\\\\", 4252, 2, true);
 #nullable restore
 #line 55 "Views/Users/ViewUser.cshtml"
-WriteAttributeValue("", 4254, Model.Username, 4254, 15, false);
+WriteAttributeValue("", 4254, JsString(Model.Username), 4254, 15, false);
 
 #line default
 #line hidden
@@ -307,7 +307,7 @@ WriteAttributeValue("", 4284, workspace.DirectoryId, 4284, 22, false);
             WriteAttributeValue(" ", 4308, "\'", 4309, 2, true);
 #nullable restore
 #line 55 "Views/Users/ViewUser.cshtml"
-WriteAttributeValue("", 4310, workspace.Account, 4310, 18, false);
+WriteAttributeValue("", 4310, JsString(workspace.Account), 4310, 18, false);
 
 #line default
 #line hidden
@@ -338,7 +338,7 @@ WriteAttributeValue("", 4889, workspace.WorkSpId, 4889, 19, false);
             WriteAttributeValue(" ", 4910, "\'", 4911, 2, true);
 #nullable restore
 #line 61 "Views/Users/ViewUser.cshtml"
-WriteAttributeValue("", 4912, Model.Domain, 4912, 13, false);
+WriteAttributeValue("", 4912, JsString(Model.Domain), 4912, 13, false);
 
 #line default
 #line hidden
@@ -346,7 +346,7 @@ WriteAttributeValue("", 4912, Model.Domain, 4912, 13, false);
             WriteAttributeValue("", 4925, "\\\\", 4925, 2, true);
 #nullable restore
 #line 61 "Views/Users/ViewUser.cshtml"
-WriteAttributeValue("", 4927, Model.Username, 4927, 15, false);
+WriteAttributeValue("", 4927, JsString(Model.Username), 4927, 15, false);
 
 #line default
 #line hidden
@@ -365,7 +365,7 @@ WriteAttributeValue("", 4957, workspace.DirectoryId, 4957, 22, false);
             WriteAttributeValue(" ", 4981, "\'", 4982, 2, true);
 #nullable restore
 #line 61 "Views/Users/ViewUser.cshtml"
-WriteAttributeValue("", 4983, workspace.Account, 4983, 18, false);
+WriteAttributeValue("", 4983, JsString(workspace.Account), 4983, 18, false);
 
 #line default
 #line hidden
@@ -401,7 +401,7 @@ WriteAttributeValue("", 5731, workspace.WorkSpId, 5731, 19, false);
             WriteAttributeValue(" ", 5752, "\'", 5753, 2, true);
 #nullable restore
 #line 67 "Views/Users/ViewUser.cshtml"
-WriteAttributeValue("", 5754, Model.Domain, 5754, 13, false);
+WriteAttributeValue("", 5754, JsString(Model.Domain), 5754, 13, false);
 
 #line default
 #line hidden
@@ -409,7 +409,7 @@ WriteAttributeValue("", 5754, Model.Domain, 5754, 13, false);
             WriteAttributeValue("", 5767, "\\\\", 5767, 2, true);
 #nullable restore
 #line 67 "Views/Users/ViewUser.cshtml"
-WriteAttributeValue("", 5769, Model.Username, 5769, 15, false);
+WriteAttributeValue("", 5769, JsString(Model.Username), 5769, 15, false);
 
 #line default
 #line hidden
@@ -428,7 +428,7 @@ WriteAttributeValue("", 5796, workspace.DirectoryId, 5796, 22, false);
             WriteAttributeValue(" ", 5820, "\'", 5821, 2, true);
 #nullable restore
 #line 67 "Views/Users/ViewUser.cshtml"
-WriteAttributeValue("", 5822, workspace.Account, 5822, 18, false);
+WriteAttributeValue("", 5822, JsString(workspace.Account), 5822, 18, false);
 
 #line default
 #line hidden
@@ -465,7 +465,7 @@ WriteAttributeValue("", 6635, workspace.WorkSpId, 6635, 19, false);
             WriteAttributeValue(" ", 6656, "\'", 6657, 2, true);
 #nullable restore
 #line 74 "Views/Users/ViewUser.cshtml"
-WriteAttributeValue("", 6658, Model.Domain, 6658, 13, false);
+WriteAttributeValue("", 6658, JsString(Model.Domain), 6658, 13, false);
 
 #line default
 #line hidden
@@ -473,7 +473,7 @@ WriteAttributeValue("", 6658, Model.Domain, 6658, 13, false);
             WriteAttributeValue("", 6671, "\\\\", 6671, 2, true);
 #nullable restore
 #line 74 "Views/Users/ViewUser.cshtml"
-WriteAttributeValue("", 6673, Model.Username, 6673, 15, false);
+WriteAttributeValue("", 6673, JsString(Model.Username), 6673, 15, false);
 
 #line default
 #line hidden
@@ -492,7 +492,7 @@ WriteAttributeValue("", 6701, workspace.DirectoryId, 6701, 22, false);
             WriteAttributeValue(" ", 6725, "\'", 6726, 2, true);
 #nullable restore
 #line 74 "Views/Users/ViewUser.cshtml"
-WriteAttributeValue("", 6727, workspace.Account, 6727, 18, false);
+WriteAttributeValue("", 6727, JsString(workspace.Account), 6727, 18, false);
 
 #line default
 #line hidden
@@ -521,6 +521,10 @@ WriteAttributeValue("", 6727, workspace.Account, 6727, 18, false);
             WriteLiteral("                        </tbody>\r\n                    </table>\r\n                </div>\r\n            </div>\r\n        </div>\r\n        <div class=\"modal-footer\">\r\n            <button type=\"button\" class=\"btn btn-light\" data-bs-dismiss=\"modal\">Close</button>\r\n        </div>\r\n    </div>\r\n</div>");
         }
         #pragma warning restore 1998
+        private static string JsString(object value)
+        {
+            return global::System.Text.Encodings.Web.JavaScriptEncoder.Default.Encode(global::System.Convert.ToString(value) ?? string.Empty);
+        }
         /// <summary>
         /// Injected properties are assigned by the page activator before ExecuteAsync runs. The
         /// default! initializers only satisfy nullability and are never read as null during
