@@ -870,8 +870,8 @@ WriteAttributeValue(" ", 12154, actionIcon, 12155, 10, false);
                     data: {
                         labels: labels,
                         datasets: series.map((item, index) => ({
-                            label: item.label,
-                            data: item.data,
+                            label: item.Label,
+                            data: item.Data,
                             borderColor: palette[index % palette.length],
                             backgroundColor: palette[index % palette.length],
                             borderWidth: 2,
