@@ -147,6 +147,16 @@ public class ApiTests : IClassFixture<ApiFactory>
         Assert.Equal("\"Invalid API key\"", await Terminate(Guid.NewGuid().ToString()));
         Assert.Equal("\"Workspace could not be found\"", await Terminate(_factory.ApiKey.ToString()));
     }
+
+    [Fact]
+    public async Task SnowCreateForADirectoryThePortalDoesNotHoldIsRefused()
+    {
+        var response = await _client.PostAsJsonAsync("/api/Snow/CreateWorkSpace",
+            new { ApiKey = _factory.ApiKey.ToString(), Samaccount = "apiuser", Directoryid = "d-unknown001", Bundleid = "wsb-std00001" });
+
+        Assert.Equal(HttpStatusCode.BadRequest, response.StatusCode);
+        Assert.Contains("Error Provisioning WorkSpaces", await response.Content.ReadAsStringAsync());
+    }
 }
 
 /// <summary>

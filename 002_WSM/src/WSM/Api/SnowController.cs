@@ -66,8 +66,13 @@ public class SnowController : ControllerBase
                 // The create call receives the request tags exactly as sent, with no conversion.
                 SnowCreateResultDto result = await _snowService.SnowCreate(model.Samaccount, model.Directoryid, model.Bundleid, model.Mode, model.EncryptRootVolume, model.EncryptUserVolume, model.ApiKey, model.Tags);
                 
-                // The reply is an empty 200, whatever the create call returned.
-                return Ok();
+                // Only a created WorkSpace carries its id; any other result becomes a 400 carrying it.
+                if (string.IsNullOrEmpty(result?.ResourceId))
+                {
+                    return BadRequest(result);
+                }
+
+                return Ok(result);
             }
             catch (Exception ex)
             {
