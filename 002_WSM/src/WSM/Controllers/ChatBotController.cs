@@ -146,7 +146,7 @@ namespace WSM.Controllers
                 if (dialogue.QuestionType == "Computer" && !string.IsNullOrWhiteSpace(response.ComputerName))
                 {
                     //Fetch the last 1 day of summary data
-                    if ((dialogue.Response.Length) < 25)
+                    if ((dialogue.Response?.Length ?? 0) < 25)
                     {
                         // The window is the 24 hours ending now in UTC.
                         var endTime = DateTime.UtcNow;
@@ -342,7 +342,7 @@ namespace WSM.Controllers
             // catches: FROM [dbo].[Regions], FROM dbo.Regions, FROM Regions, also JOIN variants
             var matches = System.Text.RegularExpressions.Regex.Matches(
                 s,
-                @"\b(?:FROM|JOIN)\s+(?:\[\w+\]\.)?(?:\[\w+\]\.)?\[?(?<t>[A-Za-z_][A-Za-z0-9_]*)\]?",
+                @"\b(?:FROM|JOIN)\s+(?:\[?\w+\]?\.)?(?:\[?\w+\]?\.)?\[?(?<t>[A-Za-z_][A-Za-z0-9_]*)\]?",
                 System.Text.RegularExpressions.RegexOptions.IgnoreCase);
 
             // Every FROM or JOIN match is checked, and the first name not in the allow-list stops
