@@ -35,6 +35,10 @@ namespace WSM.Controllers
             var model = new PermissionResponse();
             var allPermissions = await GetPermissions(roleId.ToString());
             var role = await _roleManager.FindByIdAsync(roleId.ToString());
+            if (role == null)
+            {
+                return NotFound();
+            }
 
             model.RoleId = roleId;
 
