@@ -300,6 +300,7 @@ public class ReportController : WsmController
 	}
 
 	[HttpPost]
+	[Authorize(Policy = "Permissions.Configuration.Logging")]
 	public async Task<IActionResult> ErrorLogJson(AuditLogDataRequest request)
 	{
 		var result = await _auditService.GetFilteredOrderedErrorLogList(request);
@@ -625,7 +626,7 @@ public class ReportController : WsmController
 		return View(model);
 	}
 
-	[Authorize(Policy = "Permissions.Navigation.Reports")]
+	[Authorize(Policy = "Permissions.Configuration.Logging")]
 	public async Task<IActionResult> DownloadLogs(LogDataRequest request)
 	{
 		var appVersion = Models.Helpers.AppInfo.Version;
@@ -650,6 +651,7 @@ public class ReportController : WsmController
 	}
 
 	[HttpPost]
+	[Authorize(Policy = "Permissions.Configuration.Logging")]
 	public async Task<IActionResult> LogsJson(LogDataRequest request)
 	{
 		var logs = await _auditService.GetFilteredOrderedLogList(request);
