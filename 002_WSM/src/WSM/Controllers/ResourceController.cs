@@ -107,6 +107,7 @@ namespace WSM.Controllers
         }
 
         [HttpPost]
+        [Authorize(Policy = "Permissions.Resources.Regions")]
         public async Task<IActionResult> ChangeRegion(ChangeRegionViewModel model)
         {
             if (ModelState.IsValid)
