@@ -1,4 +1,5 @@
 using System.Globalization;
+using System.Net;
 using System.Security.Claims;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
@@ -7,6 +8,7 @@ using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.Controllers;
 using Microsoft.AspNetCore.Mvc.ModelBinding;
 using Microsoft.AspNetCore.Mvc.Routing;
+using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.AspNetCore.Mvc.ViewFeatures;
 using Microsoft.AspNetCore.Routing;
 using Microsoft.EntityFrameworkCore;
@@ -70,6 +72,18 @@ public class UsersRolesViewTests : IClassFixture<UsersRolesViewFactory>
 
     private Task<string> Render<T>(string action, Func<T, Task<IActionResult>> call) where T : Controller =>
         ViewRendering.RenderAsync<T>(_factory.Services, action, call);
+
+    /// <summary>What a GET on the url answers through the program, as a link or an image sends it; the configuration is there first, or the program sends every request to its setup.</summary>
+    private async Task<HttpStatusCode> Get(string url)
+    {
+        await using (var db = await Db())
+        {
+            if (!await db.PortalConfiguration.AnyAsync())
+                db.PortalConfiguration.Add(new PortalConfiguration { Id = Guid.NewGuid(), ADUser = "svc", ADPwd = "x", FQDN = "corp.views9b.example", NetBiosName = "CORP", Region = Region, PreferredDomain = "corp.views9b.example" });
+            await db.SaveChangesAsync();
+        }
+        return (await _factory.CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false }).GetAsync(url)).StatusCode;
+    }
 
     private async Task<(WsmUser User, WsmRole Role)> UserAndRole(string name)
     {
@@ -210,13 +224,17 @@ public class UsersRolesViewTests : IClassFixture<UsersRolesViewFactory>
         Assert.Contains("rolepages9bAuditors", index);
         Assert.Contains("GG-Rolepages9b", index);
         Assert.Contains($"/Permission?roleId={role.Id}", index);
+        // Remove and RemoveGroup post a form with its token; a GET, as a link or an image sends, reaches neither.
+        Assert.Matches($"<form method=\"post\" class=\"d-inline\" action=\"/Role/Remove\\?roleId={role.Id}\"><button[^>]*>Remove</button><input name=\"__RequestVerificationToken\"", index);
+        Assert.Equal(HttpStatusCode.MethodNotAllowed, await Get($"/Role/Remove?roleId={role.Id}"));
 
         var create = await Render<RoleController>("Create", c => Task.FromResult(c.Create()));
         Assert.Contains("name=\"Role.Name\"", create);
 
         var groups = await Render<RoleController>("AdGroups", c => c.AdGroups());
         Assert.Contains("GG-Rolepages9b", groups);
-        Assert.Contains($"/Role/RemoveGroup/{groupId}", groups);
+        Assert.Matches($"<form method=\"post\" class=\"d-inline\" action=\"/Role/RemoveGroup/{groupId}\"><button[^>]*>Remove</button><input name=\"__RequestVerificationToken\"", groups);
+        Assert.Equal(HttpStatusCode.MethodNotAllowed, await Get($"/Role/RemoveGroup/{groupId}"));
 
         var createGroup = await Render<RoleController>("CreateAdGroup", c => Task.FromResult(c.CreateAdGroup()));
         Assert.Contains("name=\"ActiveDirectoryGroup.GroupName\"", createGroup);

@@ -48,6 +48,8 @@ public class RoleController : Controller
         return RedirectToAction("Index");
     }
 
+    [HttpPost]
+    [ValidateAntiForgeryToken]
     public async Task<IActionResult> Remove(string roleId)
     {
         var role = await _roleManager.FindByIdAsync(roleId);
@@ -87,6 +89,8 @@ public class RoleController : Controller
         return RedirectToAction("AdGroups");
     }
 
+    [HttpPost]
+    [ValidateAntiForgeryToken]
     public async Task<IActionResult> RemoveGroup(int id)
     {
         await _userRoleService.RemoveAdGroup(id);
