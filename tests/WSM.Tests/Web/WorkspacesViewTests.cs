@@ -281,6 +281,9 @@ public class WorkspacesViewTests : IClassFixture<WorkspacesViewFactory>
         var rebuild = await Render<ScheduleController>("Rebuild", c => c.Rebuild());
         Assert.Contains("Bundle-" + _run, rebuild);
         Assert.Contains("name=\"RebuildTime\"", rebuild);
+        // Removing the scheduled rebuilds posts a form with its token; a GET, as a link or an image sends, does not reach it.
+        Assert.Matches("<form method=\"post\" class=\"mb-3\" action=\"/Schedule/RemoveScheduledRebuild\"><button[^>]*>Remove Scheduled Rebuilds</button><input name=\"__RequestVerificationToken\"", rebuild);
+        Assert.Equal(HttpStatusCode.MethodNotAllowed, (await _factory.CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false }).GetAsync("/Schedule/RemoveScheduledRebuild")).StatusCode);
         Assert.Contains("Bundle-" + _run, await Render<ScheduleController>("Start", c => c.Start()));
         Assert.Contains("have been scheduled", await Render<ScheduleController>("RebuildQueued", c => c.RebuildQueued()));
         Assert.Contains("have been scheduled", await Render<ScheduleController>("StartQueued", c => c.StartQueued()));

@@ -105,6 +105,8 @@ public class ScheduleController : WsmController
     {
         return View("StartComplete");
     }
+    [HttpPost]
+    [ValidateAntiForgeryToken]
     [Authorize(Policy = Permissions.Configuration.ScheduleRebuild)]
     public IActionResult RemoveScheduledRebuild()
     {
