@@ -137,7 +137,7 @@ namespace WSM.Controllers
                 }
             }catch
             {
-                model.PortalConfigured = true;
+                model.PortalConfigured = false;
             }
 
             return PartialView(model);
