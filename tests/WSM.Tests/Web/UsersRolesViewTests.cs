@@ -185,6 +185,9 @@ public class UsersRolesViewTests : IClassFixture<UsersRolesViewFactory>
         Assert.Contains("userpages9b@portal.example", index);
         Assert.Contains("userpages9bAuditors", index);
         Assert.Contains($"/User/Details/{user.Id}", index);
+        // RemoveUser posts a form with its token; a GET, as a link or an image sends, does not reach it.
+        Assert.Matches($"<form method=\"post\" class=\"d-inline\" action=\"/User/RemoveUser/{user.Id}\"><button[^>]*>Remove</button><input name=\"__RequestVerificationToken\"", index);
+        Assert.Equal(HttpStatusCode.MethodNotAllowed, await Get($"/User/RemoveUser/{user.Id}"));
 
         var details = await Render<UserController>("Details", c => c.Details(user.Id.ToString()));
         Assert.Contains("userpages9bLee", details);
@@ -284,7 +287,9 @@ public class UsersRolesViewTests : IClassFixture<UsersRolesViewFactory>
             Assert.True(await db.UserRoles.AnyAsync(x => x.UserId == user.Id && x.RoleId == role.Id));
         }
         var details = await Render<UserController>("Details", c => c.Details(user.Id.ToString()));
-        Assert.Contains($"roleId={role.Name}", details);
+        // RemoveRoleFromUser posts a form with its token; a GET, as a link or an image sends, does not reach it.
+        Assert.Matches($"<form method=\"post\" class=\"d-inline\" action=\"/User/RemoveRoleFromUser\\?userId={user.Id}&amp;roleId={role.Name}\"><button[^>]*>Remove</button><input name=\"__RequestVerificationToken\"", details);
+        Assert.Equal(HttpStatusCode.MethodNotAllowed, await Get($"/User/RemoveRoleFromUser?userId={user.Id}&roleId={role.Name}"));
 
         await Controller<RoleController>(scope).Create(new CreateViewModel { Role = new WsmRole { Name = "Posts9bCreated" } });
         await Controller<RoleManagerController>(scope).AddRole(" Posts9bAdded ");

@@ -117,6 +117,8 @@ public class UserController : Controller
         return RedirectToAction(nameof(Details), new { id = userId });
     }
 
+    [HttpPost]
+    [ValidateAntiForgeryToken]
     [Authorize(Policy = "Permissions.Navigation.Security")]
     public async Task<IActionResult> RemoveRoleFromUser(string userId, string roleId)
     {
@@ -154,6 +156,9 @@ public class UserController : Controller
         return RedirectToAction("Details", "User", new { id = userId });
     }
 
+    [HttpPost]
+    [ValidateAntiForgeryToken]
+    [Authorize(Policy = "Permissions.Navigation.Security")]
     public async Task<IActionResult> RemoveUser(string id)
     {
         WsmUser? user = await _userManager.FindByIdAsync(id);
