@@ -395,6 +395,7 @@ public class UsersController : WsmController
                             {
                                 var failed = workspaces.FailedRequests.FirstOrDefault();
                                 reason = failed!.ErrorMessage;
+                                throw new Exception("User Created But WorkSpace Creation Failed: " + reason);
                             }
                             else
                             {
