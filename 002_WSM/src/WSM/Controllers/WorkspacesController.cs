@@ -1789,7 +1789,7 @@ public class WorkspacesController : WsmController
         {
             { (int)BulkAction.Stop, new BulkWorkspaceAction("Permissions.WorkSpace.StopStart") },
             { (int)BulkAction.Start, new BulkWorkspaceAction("Permissions.WorkSpace.StopStart") },
-            { (int)BulkAction.ToggleAutoStop, new BulkWorkspaceAction("Permissions.WorkSpace.StopStart") },
+            { (int)BulkAction.ToggleAutoStop, new BulkWorkspaceAction("Permissions.WorkSpace.ChangeMode") },
             { (int)BulkAction.ToggleAlwaysOn, new BulkWorkspaceAction("Permissions.WorkSpace.ChangeMode") },
             { (int)BulkAction.Restart, new BulkWorkspaceAction("Permissions.WorkSpace.Restart") },
             { (int)BulkAction.Rebuild, new BulkWorkspaceAction("Permissions.WorkSpace.Rebuild") },
