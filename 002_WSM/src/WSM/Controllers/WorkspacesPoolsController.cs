@@ -18,8 +18,7 @@ namespace WSM.Controllers;
 using Microsoft.AspNetCore.Authorization;
 
 /// <summary>
-/// This policy and the configuration filter apply to every action in the controller, including the
-/// data generation actions.
+/// This policy and the configuration filter apply to every action in the controller.
 /// </summary>
 [Authorize(Policy = "Permissions.Navigation.WorkspacesPools")]
 [ServiceFilter(typeof(ConfigurationCheckFilter))]
@@ -184,6 +183,7 @@ public class WorkspacesPoolsController : WsmController
         return PartialView(model);
     }
 
+    [NonAction]
     public async Task GenerateSessionData()
     {
         var generator = new PoolSessionGenerator();
@@ -195,6 +195,7 @@ public class WorkspacesPoolsController : WsmController
         await _workspacesPooledService.AddPoolSessions(data);
     }
 
+    [NonAction]
     public async Task CreatePeakSessions(int day)
     {
         await _workspacesPooledService.CreatePeakSessionCount("wspool-1q9bhn5au", day);
