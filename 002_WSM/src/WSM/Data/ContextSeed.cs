@@ -43,7 +43,13 @@ namespace WSM.Data
                 var user = await userManager.FindByEmailAsync(defaultUser.Email);
                 if (user == null)
                 {
-                    var identityResult = await userManager.CreateAsync(defaultUser, "ChangeMe-Placeholder1!");
+                    // The initial password comes from the environment, else it is the built-in one.
+                    var password = Environment.GetEnvironmentVariable("WSMCORE_SUPERADMIN_PASSWORD");
+                    if (string.IsNullOrWhiteSpace(password))
+                    {
+                        password = "ChangeMe-Placeholder1!";
+                    }
+                    var identityResult = await userManager.CreateAsync(defaultUser, password);
                     await userManager.AddToRoleAsync(defaultUser, "SuperAdmin");
                 }
             }
