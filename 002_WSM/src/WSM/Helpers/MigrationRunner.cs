@@ -34,8 +34,9 @@ public class MigrationRunner
         using var process = new Process { StartInfo = startInfo };
         process.Start();
 
+        var errorTask = process.StandardError.ReadToEndAsync();
         string output = await process.StandardOutput.ReadToEndAsync();
-        string error = await process.StandardError.ReadToEndAsync();
+        string error = await errorTask;
 
         await process.WaitForExitAsync();
 
