@@ -117,7 +117,7 @@ namespace WSM.Helpers
             var sessions = new List<WorkspacePoolSessionInfo>();
 
             // The same IDs are used every day, so index i stands for the same user on each day.
-            var userIds = GenerateUniqueUserIds(1000, prefix);
+            var userIds = GenerateUniqueUserIds(Math.Max(1000, (int)Math.Ceiling(userCount * weekMultiplier.Values.Max()) + 5), prefix);
 
             // Generate data for past days
 
