@@ -143,7 +143,7 @@ namespace WSM.Helpers
             var first = dayActivities[0];
 
             bool isSuspiciousResume =
-                first.Activity.StartsWith("Activity Resumed", StringComparison.OrdinalIgnoreCase);
+                first.Activity?.StartsWith("Activity Resumed", StringComparison.OrdinalIgnoreCase) == true;
 
             if (!isSuspiciousResume)
             {
