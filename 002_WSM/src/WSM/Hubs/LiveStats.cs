@@ -274,6 +274,12 @@ public class LiveStats : Hub
     /// </summary>
     public async Task BroadcastAgentStats(Models.Dto.LiveAgentStats stats)
     {
+        var configuredKey = _configuration["LiveAgentCommands:SharedKey"];
+        var suppliedKey = Context.GetHttpContext()?.Request.Headers["X-WSM-Live-Command-Key"].ToString() ?? "";
+        if (!string.IsNullOrWhiteSpace(configuredKey) && !ProcessCommandAccess.ValidAgentKey(configuredKey, suppliedKey))
+        {
+            throw new HubException("The agent is not authorised to publish stats.");
+        }
         var live = await _applications.Live(Context.ConnectionAborted);
         var session = FleetLiveRouting.FindSession(live.Sessions, stats, DateTime.UtcNow);
         if (session == null)
