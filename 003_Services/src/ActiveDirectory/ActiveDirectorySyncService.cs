@@ -37,6 +37,8 @@ namespace Services.ActiveDirectory
             using (var connection = new LdapConnection(new LdapDirectoryIdentifier(_domain), _credentials, AuthType.Negotiate))
             {
                 connection.Credential = _credentials;
+                // The paging control needs LDAP v3; the Linux client library starts at v2.
+                connection.SessionOptions.ProtocolVersion = 3;
                 connection.Bind();
 
                 // Search request
@@ -49,6 +51,11 @@ namespace Services.ActiveDirectory
                     null
                 );
 
+                var pageControl = new PageResultRequestControl();
+                searchRequest.Controls.Add(pageControl);
+
+                do
+                {
                 // Perform search
                 var response = (SearchResponse)connection.SendRequest(searchRequest);
 
@@ -59,8 +66,8 @@ namespace Services.ActiveDirectory
                 {
                     // Extract fields
                     var _ObjectGUID = new Guid((byte[])entry.Attributes["objectGUID"][0]).ToString();
-                    var firstName = entry.Attributes["givenName"][0].ToString();
-                    var lastName = entry.Attributes["sn"][0].ToString();
+                    var firstName = entry.Attributes.Contains("givenName") ? entry.Attributes["givenName"][0].ToString() : string.Empty;
+                    var lastName = entry.Attributes.Contains("sn") ? entry.Attributes["sn"][0].ToString() : string.Empty;
                     var username = entry.Attributes["sAMAccountName"][0].ToString();
                     var email = entry.Attributes["mail"][0].ToString();
 
@@ -75,6 +82,17 @@ namespace Services.ActiveDirectory
 
                     results.Add(_userRecord);
                 }
+
+                pageControl.Cookie = null;
+                foreach (DirectoryControl control in response.Controls)
+                {
+                    if (control is PageResultResponseControl pageResponse)
+                    {
+                        pageControl.Cookie = pageResponse.Cookie;
+                        break;
+                    }
+                }
+                } while (pageControl.Cookie.Length > 0);
             }
 
             return results;

@@ -70,7 +70,8 @@ public class LdapTests
         // As SyncService builds it from a directory account.
         var users = new ActiveDirectorySyncService(Server, Base, null, new NetworkCredential(BindDn, Password)).SyncDirectory();
 
-        Assert.Equal(new[] { "annlee", "bobkent" }, users.Select(x => x.UserName).Order());
+        Assert.Equal(new[] { "annlee", "bobkent", "helpdesk" }, users.Select(x => x.UserName).Order());
+        Assert.Equal("", users.Single(x => x.UserName == "helpdesk").FirstName);
         var ann = users.Single(x => x.UserName == "annlee");
         Assert.Equal(("e6832631-e6a1-4bf0-b4f9-fd5be3de3550", "Ann", "Lee", "ann.lee@corp.example"), (ann.Guid, ann.FirstName, ann.LastName, ann.Email));
     }
