@@ -26,6 +26,11 @@ namespace Services.ActiveDirectory
                     return true; // Success
                 }
             }
+            catch (LdapException e) when (e.ErrorCode == 49)
+            {
+                // 49: invalid credentials.
+                return false;
+            }
             catch (Exception)
             {
                 throw;
