@@ -502,7 +502,7 @@ public class ActiveDirectoryService : IActiveDirectoryService
         // LDAPS is used unless DisableLDAPs is true; null settings also give LDAPS.
         var useLdaps = !(settings?.DisableLDAPs ?? false);
         var ldapPort = useLdaps ? 636 : 389;
-        var ldapScheme = useLdaps ? "LDAPS" : "LDAP";
+        var ldapScheme = "LDAP";
         var domainFqdn = directoryAccount.Domain;
         var defaultOu = directoryAccount.DefaultOu;
         var ldapBasePath = string.IsNullOrWhiteSpace(defaultOu)
@@ -1317,9 +1317,10 @@ public class ActiveDirectoryService : IActiveDirectoryService
 
             // The bind user is given as "NETBIOS\account".
             using (var directoryEntry = new DirectoryEntry(
-                $"{strTgt}://{rootDn}",
+                strTgt == "LDAPS" ? $"LDAP://{rootDn}:636" : $"LDAP://{rootDn}",
                 $"{tmpNetBIOS}\\{tmpDirectoryAccount}",
-                tmpDirectoryAccountPassword))
+                tmpDirectoryAccountPassword,
+                strTgt == "LDAPS" ? AuthenticationTypes.Secure | AuthenticationTypes.SecureSocketsLayer : AuthenticationTypes.Secure))
             using (var searcher = new DirectorySearcher(directoryEntry)
             {
                 Filter = $"(&(objectClass=computer)(sAMAccountName={EscapeLdapFilterValue(sAMAccountName)}))",
