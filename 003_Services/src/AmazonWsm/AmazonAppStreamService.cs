@@ -161,7 +161,7 @@ namespace Services.AmazonWsm
             {
                 try
                 {
-                    builder.Append(app.AppName);
+                    builder.Append(app.Id);
                     builder.Append(",");
                     builder.Append(app.AppName);
                     builder.Append(",");
