@@ -77,7 +77,7 @@ public class AmazonClientFactory : IAmazonClientFactory
     }
 
     /// <summary>
-    /// This never returns null. On failure it logs and returns the fallback client built below.
+    /// This never returns null. On failure it logs and rethrows the exception to the caller.
     /// </summary>
     public async Task<IAmazonDirectoryService> CreateDirectoryServiceClient(string account, string region)
     {
@@ -87,8 +87,8 @@ public class AmazonClientFactory : IAmazonClientFactory
             RegionEndpoint = RegionEndpoint.GetBySystemName(region),
             ThrottleRetries = true
         };
-        // This client is built from the config alone, before the account lookup. It is only
-        // returned if the lookup or wrapping fails.
+        // This client is built from the config alone, before the account lookup. It is not
+        // returned when the lookup or wrapping fails, since the catch rethrows.
         var client = new AmazonDirectoryServiceClient(config);
 
         AWSCredentials? credentials;
@@ -111,9 +111,10 @@ public class AmazonClientFactory : IAmazonClientFactory
         {
             // Log the error
             _amazonCoreService.WriteToFile($"AS1469 Getting Directory Service client for account {account} {e.Message} {DateTime.Now}");
+            throw;
         }
 
-        // This line is reached only after the catch has logged a failure. The client here uses the
+        // The catch rethrows after logging, so this line is not reached. The client here uses the
         // SDK's default credential resolution and has no retry proxy around it.
         return client;
     }
