@@ -56,7 +56,7 @@ public class AmazonCoreService : IAmazonCoreService
         {
             // An assigned field wins. Otherwise the value comes from configuration on every read.
             if (!string.IsNullOrEmpty(_defaultBucket)) return _defaultBucket;
-            return _configuration.GetSection("AppSettings:AWSDefaultBucket").ToString();
+            return _configuration.GetSection("AppSettings:AWSDefaultBucket").Value;
         }
     }
 
@@ -465,7 +465,11 @@ public class AmazonCoreService : IAmazonCoreService
         {
             // The attribute is a Windows file time. FromFileTime converts it to local time. A
             // value of 0 yields null.
-            var expirationTime = (Int64)entry.Properties["msDS-UserPasswordExpiryTimeComputed"].Value;
+            var rawValue = entry.Properties["msDS-UserPasswordExpiryTimeComputed"].Value;
+            var expirationTime = rawValue is Int64 longValue
+                ? longValue
+                : ((Int64)(int)rawValue.GetType().InvokeMember("HighPart", BindingFlags.GetProperty, null, rawValue, null) << 32)
+                  | (uint)(int)rawValue.GetType().InvokeMember("LowPart", BindingFlags.GetProperty, null, rawValue, null);
             if (expirationTime != 0) return DateTime.FromFileTime(expirationTime);
         }
 
