@@ -1176,6 +1176,8 @@ namespace Services.AmazonWsm
         {
             using var db = _contextFactory.CreateDbContext();
             var schedule = await db.Ec2Schedules.FirstOrDefaultAsync(x=> x.InstanceId == instanceId);
+            if (schedule == null)
+                return;
             schedule.WeekdayStop = weekdayStop;
             await db.SaveChangesAsync();
             Ec2ScheduleRegistrar.Apply(schedule);
