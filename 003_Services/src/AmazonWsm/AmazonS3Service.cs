@@ -41,8 +41,8 @@ namespace Services.AmazonWsm
             };
             AmazonS3Client client = new AmazonS3Client(clientConfig);
 
-            // If the lookup or role assumption throws, the error is written to file and the
-            // default-credential client is returned.
+            // If the lookup or role assumption throws, the error is written to file and
+            // rethrown.
             try
             {
                 using (var db = _contextFactory.CreateDbContext())
@@ -60,6 +60,7 @@ namespace Services.AmazonWsm
             catch (Exception ex)
             {
                 _amazonCoreService.WriteToFile("AS1222 Getting S3 client for account " + account + " " + ex.Message + " " + DateTime.Now.ToString());
+                throw;
             }
             return client;
         }
