@@ -418,13 +418,6 @@ public class AmazonSupportService : IAmazonSupportService
                     Region = ws.Region,
                     NewMode = ws.RunningMode
                 };
-                if (record.InitialMode != db.DorlafenHours.OrderByDescending(x => x.Date).FirstOrDefault(x =>
-                        x.AccountId == account && x.WorkspaceID == workspace && x.Date.Year == year &&
-                        x.Date.Month == month)?.Mode)
-                    record.ChangeReported = db.DorlafenHours.OrderByDescending(x => x.Date).FirstOrDefault(x =>
-                            x.AccountId == account && x.WorkspaceID == workspace && x.Date.Year == year &&
-                            x.Date.Month == month)
-                        .Mode;
                 switch (ws.ComputeTypeName)
                 {
                     case "VALUE":
@@ -482,6 +475,14 @@ public class AmazonSupportService : IAmazonSupportService
                         record.InitialMode = ws.RunningMode;
                     }
                 }
+
+                if (record.InitialMode != db.DorlafenHours.OrderByDescending(x => x.Date).FirstOrDefault(x =>
+                        x.AccountId == account && x.WorkspaceID == workspace && x.Date.Year == year &&
+                        x.Date.Month == month)?.Mode)
+                    record.ChangeReported = db.DorlafenHours.OrderByDescending(x => x.Date).FirstOrDefault(x =>
+                            x.AccountId == account && x.WorkspaceID == workspace && x.Date.Year == year &&
+                            x.Date.Month == month)
+                        ?.Mode;
 
                 try
                 {
