@@ -336,6 +336,7 @@ public class AmazonWorkspaceDetailsService : IAmazonWorkspaceDetailsService
                         LoggingSeverity.Critical, ex);
                     _amazonCoreService.WriteToFile(
                         $"AWS API Not accepting requests AmazonServices 2954 {ex.Message} {DateTime.Now}");
+                    return response;
                 }
             }
 
@@ -362,8 +363,13 @@ public class AmazonWorkspaceDetailsService : IAmazonWorkspaceDetailsService
                         db.SaveChanges();
                     }
                 }
-                catch
+                catch (Exception ex)
                 {
+                    db.Entry(image).State = EntityState.Unchanged;
+                    _loggingService.CreateErrorLog($"Error removing image: {ex.Message}",
+                        nameof(AmazonWorkspaceDetailsService),
+                        nameof(GetImagesFromAccount),
+                        LoggingSeverity.Critical, ex);
                 }
 
                 //Make sure ALL Available Images are in the Local Database
