@@ -66,7 +66,7 @@ namespace Services.AmazonWsm
                 bool imageIsAvailable = false;
                 var client = await _amazonClientFactory.CreateWorkSpacesClient(account, region);
                 var workspaceImageRequest = new DescribeWorkspaceImagesRequest { ImageIds = new List<string> { imageId } };
-                // Any state other than AVAILABLE keeps polling, and the shown loop sets no limit
+                // Any state other than AVAILABLE or ERROR keeps polling, and the shown loop sets no limit
                 // on attempts, so the task can run as long as the image stays pending.
                 while (!imageIsAvailable)
                 {
@@ -78,6 +78,10 @@ namespace Services.AmazonWsm
                         throw new KeyNotFoundException("Image ID not found");
                     }
                     var newImage = workspaceImageResponse.Images.FirstOrDefault();
+                    if (newImage.State == WorkspaceImageState.ERROR)
+                    {
+                        throw new InvalidOperationException("Image entered the error state");
+                    }
                     if (newImage.State == WorkspaceImageState.AVAILABLE)
                     {
                         await _communicationService.SendSimpleCommunication($"WorkSpace image ({newImage.ImageId} - {newImage.Name}) has finished creation and is now available.", "WorkSpace image creation complete", configuration.FromEmail, email);
