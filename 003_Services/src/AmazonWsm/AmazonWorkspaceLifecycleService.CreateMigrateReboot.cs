@@ -401,9 +401,9 @@ namespace Services.AmazonWsm
                             var response = await client.RebootWorkspacesAsync(request);
                             foreach (var wus in workSpaces)
                             {
-                                // A workspace counts as rebooted only when FailedRequests is
-                                // non-null and does not list it.
-                                var failedResponse = response.FailedRequests == null || response.FailedRequests.Any(x => x.WorkspaceId == wus.WorkspaceId);
+                                // A workspace counts as rebooted only when FailedRequests does
+                                // not list it.
+                                var failedResponse = response.FailedRequests != null && response.FailedRequests.Any(x => x.WorkspaceId == wus.WorkspaceId);
                                 if (!failedResponse)
                                 {
                                     _reportService.LogCreation(wus.WorkspaceId, "Batch Request", WorkspaceHistoryAction.Reboot);
@@ -418,7 +418,7 @@ namespace Services.AmazonWsm
                             }
 
                             // Log failures
-                            foreach (var failed in response.FailedRequests)
+                            foreach (var failed in response.FailedRequests ?? Enumerable.Empty<FailedWorkspaceChangeRequest>())
                             {
                                 _amazonCoreService.WriteToFile("AS5540 WorkSpace Failed to reboot " + failed.WorkspaceId + " " + failed.ErrorMessage + " " + DateTime.Now.ToString());
                             }
@@ -595,6 +595,8 @@ namespace Services.AmazonWsm
                                     catch { };
                                     return "WorkSpace will be started and a reboot queued";
                                 }
+                                _amazonCoreService.WriteToFile("WorkSpace Failed to reboot " + ws.WorkSpId + " " + failedReason.ErrorMessage + " " + DateTime.Now.ToString());
+                                return failedReason.ErrorCode + " " + failedReason.ErrorMessage;
                             }
 
                             try

@@ -141,6 +141,17 @@ public class AwsStandInTests(AwsStandInFixture f)
     }
 
     [Fact]
+    public async Task Reboot_OfAWorkspaceAwsDoesNotKnowReportsTheErrorAndLeavesTheRow()
+    {
+        Reset(Ws("ws-known0001", "AVAILABLE"));
+        var row = AddRow("ws-gone00001");
+
+        Assert.StartsWith("ResourceNotFound.Workspace", await f.Lifecycle.RebootWorkspace(row));
+        Assert.Null(Row(row).LastReboot);
+        Assert.Equal(12, Row(row).Uptime);
+    }
+
+    [Fact]
     public async Task ListingADirectory_FollowsNextTokenAcrossPagesAndKeepsToTheDirectory()
     {
         var mine = Enumerable.Range(1, 27).Select(i => Ws($"ws-page{i:0000}", "AVAILABLE"));
