@@ -111,6 +111,20 @@ namespace Services.AmazonWsm
                                 continue;
                             }
                             
+                            // A profile overrides the days only when both its values are set; a
+                            // profile with just one of them is ignored.
+                            if (workSpace.ApProfileId != null)
+                            {
+                                var provision = await db.AutoProvision.FirstOrDefaultAsync(x => x.Id == (int)workSpace.ApProfileId);
+
+                                if (provision != null && provision.AutoDeleteDays != null && provision.AutoDeleteSafetyDays != null)
+                                {
+                                    //AutoDelete profile setting overwrite the portal configuration
+                                    autoDeleteDays = (int)provision.AutoDeleteDays;
+                                    autoDeleteSafetyDays = (int)provision.AutoDeleteSafetyDays;
+                                }
+                            }
+
                             // If AutoDelete is enabled, re-check that task falls on or after the enablement date plus the configured number
                             // of grace days. This prevents old tasks queued before enablement from being processed later.
                             if (configuration.AutoDelete && autoDeleteEnabledDate.HasValue)
@@ -120,8 +134,8 @@ namespace Services.AmazonWsm
                                 var earliestTerminationDate = graceStartDate.AddDays((double)autoDeleteDays);
                                 var minimumTaskActionDate = earliestTerminationDate.AddDays((double)autoDeleteSafetyDays);
 
-                                // This check uses the portal day values or the 28/7 defaults,
-                                // because the profile override is applied further down. With
+                                // This check uses the profile day values when set, else the
+                                // portal values or the 28/7 defaults. With
                                 // enablement on 1 March, 28 days and 7 safety days, every task is
                                 // dropped before 29 March, and so is any task whose action date
                                 // falls before 5 April.
@@ -137,20 +151,6 @@ namespace Services.AmazonWsm
                                 }
                             }
 
-
-                            // A profile overrides the days only when both its values are set; a
-                            // profile with just one of them is ignored.
-                            if (workSpace.ApProfileId != null)
-                            {
-                                var provision = await db.AutoProvision.FirstOrDefaultAsync(x => x.Id == (int)workSpace.ApProfileId);
-
-                                if (provision != null && provision.AutoDeleteDays != null && provision.AutoDeleteSafetyDays != null)
-                                {
-                                    //AutoDelete profile setting overwrite the portal configuration
-                                    autoDeleteDays = (int)provision.AutoDeleteDays;
-                                    autoDeleteSafetyDays = (int)provision.AutoDeleteSafetyDays;
-                                }
-                            }
 
                             //if there is not a last connection date then the user has never logged in
                             var daysUnused = 0;
@@ -170,9 +170,9 @@ namespace Services.AmazonWsm
                             }
 
                             // Any daysUnused below the threshold cancels the task. A missing last
-                            // connection leaves daysUnused at 0, so the task is also removed here
-                            // whenever autoDeleteDays is positive.
-                            if (daysUnused < autoDeleteDays) //user has logged into workspace since delete task created so remove 600 task
+                            // connection leaves daysUnused at 0, so the task is removed here only
+                            // when non-connected workspaces are excluded.
+                            if (daysUnused < autoDeleteDays && (workSpace.LastConnect != null || configuration.AutoDeleteExcludeNotConnected)) //user has logged into workspace since delete task created so remove 600 task
                             {
                                 var tasks = db.PortalTasks.Where(x => x.Id == currentTask.Id).ToList();
                                 if (tasks != null && tasks.Count > 0) { db.PortalTasks.RemoveRange(tasks); db.SaveChanges(); }
@@ -199,7 +199,11 @@ namespace Services.AmazonWsm
                                     }
                                 };
                                 _amazonCoreService.PopulateEmailTemplateVariables(emailTemplate, workSpace);
-                                await _communicationService.SendTemplatedCommunication(emailTemplate);
+                                if (await _communicationService.SendTemplatedCommunication(emailTemplate))
+                                {
+                                    currentTask.EmailSent = true;
+                                    await db.SaveChangesAsync();
+                                }
                             }
                         }
                         catch (Exception ex)
