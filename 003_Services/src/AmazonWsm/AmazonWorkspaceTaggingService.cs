@@ -286,11 +286,9 @@ public class AmazonWorkspaceTaggingService : IAmazonWorkspaceTaggingService
                         await _amazonClientFactory.CreateResourceGroupTaggingClient(account.AccountId,
                             region.SystemName);
 
-                    // Created only when a map-migrated code is configured.
+                    // Used for the Skip_Convert and map-migrated writes.
                     var workSpacesClient =
-                        string.IsNullOrWhiteSpace(sharedMapMigratedValue)
-                            ? null
-                            : await _amazonClientFactory.CreateWorkSpacesClient(account.AccountId, region.SystemName);
+                        await _amazonClientFactory.CreateWorkSpacesClient(account.AccountId, region.SystemName);
 
                     var workSpaces = db.DirectoryWorkspaces
                         .AsNoTracking()
@@ -540,6 +538,7 @@ public class AmazonWorkspaceTaggingService : IAmazonWorkspaceTaggingService
                 }
                 catch (Exception e)
                 {
+                    db.ChangeTracker.Clear();
                     _loggingService.CreateErrorLog($"Tag sync failed for account {account.AccountId} " +
                                                    $"region {region.SystemName}",
                         "AmazonWorkspaceTaggingService",
