@@ -134,6 +134,7 @@ namespace Services.AmazonWsm
             // Despite their names, seconds and carriedSeconds hold counts of 5-minute points, not
             // seconds.
             decimal carriedSeconds = 0; /* carried seconds from last session */
+            int idleCount = 0; /* idle points seen before the current session started */
             int currentHours = 0;
             int dataPointCount = sessionPoints.Count;
 
@@ -146,6 +147,7 @@ namespace Services.AmazonWsm
                         if (!sessionActive)
                         {
                             sessionActive = true;
+                            idleCount = zeroUserCount;
                             zeroUserCount = 0;
                             startPoint = currentPoint;
                             // endPoint is one past the current point, so a session seen on a
@@ -184,14 +186,14 @@ namespace Services.AmazonWsm
                         {
                             //AutoStop
 
-                            if (zeroUserCount >= (autoStopminutes / 5))
+                            if (idleCount >= (autoStopminutes / 5))
                             {
 
                                 //end of session ,disconnected and auto stop time expired
                                 totalHours.Add(currentHours + (autoStopminutes / 60));
                                 carriedSeconds = seconds;
                             }
-                            else if (zeroUserCount < (autoStopminutes / 5))
+                            else if (idleCount < (autoStopminutes / 5))
                             {
                                 // LastOrDefault gives 0 both for an empty list and when the
                                 // previous entry rounded to 0 hours.
@@ -456,10 +458,11 @@ namespace Services.AmazonWsm
                     }
                 }
             }
-            catch (Exception exception)
+            catch (Exception exception) when (!(exception is AmazonS3Exception s3Ex && s3Ex.Message.Contains("does not exist")))
             {
-                // Any failure fetching or reading the object is logged here, and the rows parsed
-                // so far are returned instead of the error being rethrown.
+                // Any failure fetching or reading the object, other than a missing object, is
+                // logged here, and the rows parsed so far are returned instead of the error being
+                // rethrown.
                 _loggingService.CreateErrorLog("Error Processing Cost Optimizer File " + directory, "AmazonCostOptimizerService", "ProcessCostOptimizerFile", LoggingSeverity.Error, exception);
             }
             return hoursList;

@@ -170,6 +170,16 @@ public class ServiceHelperRulesTests
     }
 
     [Fact]
+    public async Task CostOptimizer_CountsASecondSessionAfterTheAutoStopGap()
+    {
+        // Five-minute points: three connected, twenty idle (past a 60-minute auto stop), three connected, one idle.
+        var points = new[] { 1, 1, 1 }.Concat(Enumerable.Repeat(0, 20)).Concat(new[] { 1, 1, 1, 0 })
+            .Select((x, i) => new Amazon.CloudWatch.Model.Datapoint { Maximum = x, Timestamp = DateTime.Today.AddMinutes(5 * i) }).ToList();
+
+        Assert.Equal(new List<int> { 2, 2 }, await new global::Services.AmazonWsm.AmazonCostOptimizerService(null, null).GetUserSessions(null, points, "ws", "AUTO_STOP", 60));
+    }
+
+    [Fact]
     public void KeywordIntentEngine_ReadsScopeFocusTimeAndFiltersFromTheQuestion()
     {
         var engine = new KeywordIntentEngine(new IntentKeywordConfig
