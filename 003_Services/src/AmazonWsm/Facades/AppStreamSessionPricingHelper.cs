@@ -107,7 +107,8 @@ public class AppStreamSessionPricingHelper
             .Where(p => p.Region == session.Region
                         && p.TermType == "OnDemand"
                         && p.Unit == "Users"
-                        && p.UsageType.Contains(needle))
+                        && p.UsageType.Contains(needle)
+                        && (isMultiSession || !p.UsageType.Contains("Win-User-Multi-Session")))
                         .OrderByDescending(p => p.EffectiveDate)
             .FirstOrDefaultAsync();
         }
