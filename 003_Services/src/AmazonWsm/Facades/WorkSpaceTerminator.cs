@@ -144,7 +144,7 @@ namespace Services.AmazonWsm.Facades
 
                                 if (string.IsNullOrEmpty(computerOu))
                                 {
-                                    computerOu = directoryAccount.DefaultOu;
+                                    computerOu = directoryAccount?.DefaultOu;
                                 }
 
                                 // establish domain context
@@ -152,6 +152,11 @@ namespace Services.AmazonWsm.Facades
 
                                 try
                                 {
+                                    if (_config.Forest && directoryAccount == null)
+                                    {
+                                        throw new InvalidOperationException("No account details in directory (" + _workspace.DirectoryId + ")");
+                                    }
+
                                     // With Forest set, credentials come from the directory's own
                                     // DirectoryAccounts row. Otherwise the portal-wide FQDN and AD
                                     // account are used.
@@ -339,7 +344,7 @@ namespace Services.AmazonWsm.Facades
 
                             if (adAware.ADIntegrated)
                             {
-                                var directoryAccount = await _db.DirectoryAccounts.Where(x => x.DirectoryId == _workspace.DirectoryId).FirstOrDefaultAsync();
+                                var directoryAccount = await _db.DirectoryAccounts.Where(x => x.DirectoryId == secondaryWs.DirectoryId).FirstOrDefaultAsync();
 
                                 if (directoryAccount == null)
                                 {
@@ -349,7 +354,7 @@ namespace Services.AmazonWsm.Facades
 
                                 if (string.IsNullOrEmpty(computerOu))
                                 {
-                                    computerOu = directoryAccount.DefaultOu;
+                                    computerOu = directoryAccount?.DefaultOu;
                                 }
 
                                 // establish domain context
