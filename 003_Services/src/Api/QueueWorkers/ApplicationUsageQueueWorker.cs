@@ -31,10 +31,20 @@ namespace Services.Api.QueueWorkers
         {
             await using var db = await _contextFactory.CreateDbContextAsync(cancellationToken);
 
-            // Snapshots are saved one by one, each with its own context. An exception stops the
-            // rest of the batch, and the base class counts the whole batch as failed.
+            // Snapshots are saved one by one, each with its own context. A snapshot that fails
+            // validation is skipped; any other exception stops the rest of the batch, and the base
+            // class counts the whole batch as failed.
             foreach (var snapshot in batch)
             {
+                try
+                {
+                    ValidateSnapshot(snapshot);
+                }
+                catch (ArgumentException)
+                {
+                    continue;
+                }
+
                 await SaveAsync(snapshot, cancellationToken);
             }
         }
