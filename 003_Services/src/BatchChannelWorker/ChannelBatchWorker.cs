@@ -121,7 +121,16 @@ namespace Services.BatchChannelWorker
                         if (completedTask == flushDelayTask)
                             break;
 
-                        var hasMoreData = await waitForMoreDataTask;
+                        bool hasMoreData;
+                        try
+                        {
+                            hasMoreData = await waitForMoreDataTask;
+                        }
+                        catch (OperationCanceledException)
+                        {
+                            // Shutdown while collecting. The partial batch is flushed below.
+                            break;
+                        }
                         // False means the channel was completed and no more items will arrive.
                         if (!hasMoreData)
                             break;
@@ -131,7 +140,9 @@ namespace Services.BatchChannelWorker
                     flushCts.Cancel();
 
                     // Flush errors are caught inside, so a failed batch does not end the loop.
-                    await FlushSafelyAsync(batch, stoppingToken);
+                    await FlushSafelyAsync(
+                        batch,
+                        stoppingToken.IsCancellationRequested ? CancellationToken.None : stoppingToken);
                 }
             }
             catch (Exception ex)
