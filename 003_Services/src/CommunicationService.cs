@@ -46,7 +46,7 @@ public class CommunicationService : ICommunicationService
 
                         try
                         {
-                            communication.To.Remove(communication.To.First());
+                            communication.To.Clear();
                             communication.To.Add(new MailAddress(email));
                             await client.SendMailAsync(communication);
                             _loggingService.CreateLog("SendTemplatedCommunication", "SendTemplatedCommunication", "", email, "System", LoggingSeverity.Info, "CommunicationService", "SendTemplatedCommunication");
@@ -73,7 +73,15 @@ public class CommunicationService : ICommunicationService
         var configuration = await _configurationService.GetConfiguration();
         var client = GetSmtpClient(configuration);
 
-        var communication = await BuildReminder(request, configuration, reminder);
+        MailMessage communication;
+        try
+        {
+            communication = await BuildReminder(request, configuration, reminder);
+        }
+        catch (Exception)
+        {
+            return false;
+        }
 
         if (communication == null)
         {
@@ -216,7 +224,7 @@ public class CommunicationService : ICommunicationService
         catch (Exception ex)
         {
             _loggingService.CreateErrorLog("Error building reminder", "CommunicationService", "BuildReminder", LoggingSeverity.Error, ex);
-            return null;
+            throw;
         }
     }
 

@@ -235,6 +235,22 @@ public sealed class SmtpTests(SmtpTests.Host host) : IClassFixture<SmtpTests.Hos
     }
 
     [Fact]
+    public async Task TemplatedSendStillMailsTheAdditionalAddressAfterAMalformedOne()
+    {
+        var (to, second) = (NewAddress(), NewAddress());
+        await using (var db = await Configure())
+        {
+            db.EmailTemplates.Add(new EmailTemplate { TemplateName = "AdditionalCopy", Subject = "Copy", Email = "<p>copy</p>" });
+            await db.SaveChangesAsync();
+        }
+
+        Assert.True(await Service<ICommunicationService>().SendTemplatedCommunication(new TemplatedCommunicationRequest
+            { TemplateName = "AdditionalCopy", ToAddress = to, AdditionalEmails = new() { "not an address", second } }));
+
+        Assert.Single(Mail(second));
+    }
+
+    [Fact]
     public async Task TemplatedSendWithAWrongPasswordReturnsFalseAndLogsTheError()
     {
         var to = NewAddress();
