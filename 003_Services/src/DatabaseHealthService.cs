@@ -101,10 +101,18 @@ namespace Services
             {
                 var issues = new List<string>();
                 var status = "Healthy";
-                // This runs before the connection test and outside its try, so an exception here
-                // propagates out of GetHealthAsync instead of producing an Unhealthy report. An
+                // This runs before the connection test. An exception here is logged and leaves the
+                // identifier empty, so the connection test still produces its report. An
                 // empty result skips the RDS checks at the end.
-                var rdsInstanceIdentifier = await GetRdsInstanceIdentifierAsync(db, ct);
+                var rdsInstanceIdentifier = string.Empty;
+                try
+                {
+                    rdsInstanceIdentifier = await GetRdsInstanceIdentifierAsync(db, ct);
+                }
+                catch (Exception ex)
+                {
+                    _loggingService.CreateErrorLog("Error Database Health", nameof(DatabaseHealthService), nameof(GetHealthAsync), LoggingSeverity.Error, ex);
+                }
 
                 // 1) Connection test
                 bool canConnect;
