@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Text.RegularExpressions;
 using Models.IntentEngine;
@@ -16,7 +17,12 @@ namespace Services.IntentEngine
         private static readonly HashSet<string> UsernameStopwords = new(StringComparer.OrdinalIgnoreCase)
         {
             "workspace",
-            "workspaces"
+            "workspaces",
+            "the",
+            "last",
+            "this",
+            "my",
+            "all"
         };
 
         private readonly IntentKeywordConfig _config;
@@ -117,7 +123,8 @@ namespace Services.IntentEngine
             if (forMatch.Success)
             {
                 var candidate = forMatch.Groups[1].Value;
-                identifiers.Add(candidate);
+                if (!UsernameStopwords.Contains(candidate))
+                    identifiers.Add(candidate);
             }
 
             return identifiers;
@@ -199,7 +206,7 @@ namespace Services.IntentEngine
             // For "score above 0.8" the minimum score is 0.8. Only the number after the comparison
             // word is used.
             var scoreMatch = Regex.Match(q, @"score\s+(above|over|greater than)\s+([0-9]*\.?[0-9]+)");
-            if (scoreMatch.Success && double.TryParse(scoreMatch.Groups[2].Value, out double minScore))
+            if (scoreMatch.Success && double.TryParse(scoreMatch.Groups[2].Value, NumberStyles.Float, CultureInfo.InvariantCulture, out double minScore))
                 filter.MinScore = minScore;
         }
 

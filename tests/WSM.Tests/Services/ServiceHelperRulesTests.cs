@@ -199,6 +199,13 @@ public class ServiceHelperRulesTests
             (byUser.ScopeType, byUser.Usernames.Single(), byUser.Focus, byUser.TimeRange.Relative));
         Assert.Equal(("chrome.exe", 50.0, 10), (byUser.ProcessFilter.ProcessNameContains, byUser.ProcessFilter.MinCpuPercent, byUser.ProcessFilter.MaxResultsPerWorkspace));
 
+        Assert.Equal(TargetScopeType.AllAccessible, engine.BuildIntent("anomalies for workspaces").ScopeType);
+        Assert.Equal(TargetScopeType.AllAccessible, engine.BuildIntent("anomalies for the last week").ScopeType);
+        var culture = System.Globalization.CultureInfo.CurrentCulture;
+        System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+        try { Assert.Equal(0.8, engine.BuildIntent("anomalies with score above 0.8").AnomalyFilter.MinScore); }
+        finally { System.Globalization.CultureInfo.CurrentCulture = culture; }
+
         var plain = engine.BuildIntent("What happened?");
         Assert.Equal((TargetScopeType.AllAccessible, DataFocus.Both, "last_7_days", 10), (plain.ScopeType, plain.Focus, plain.TimeRange.Relative, plain.AnomalyFilter.MaxResultsPerWorkspace));
     }
