@@ -109,13 +109,13 @@ public class PostProvisioningProfileService : IPostProvisioningProfileService
 
         // SortOrder is 1-based and follows the order of the request, e.g. [C, A] gives C=1 and
         // A=2.
-        for (var i = 0; i < req.PackageIds.Count; i++)
+        for (var i = 0; i < requestedPackageIds.Count; i++)
         {
             profile.ProfilePackages.Add(new PostProvisioningProfilePackage
             {
                 Id = Guid.NewGuid(),
                 ProfileId = profile.Id,
-                PackageId = req.PackageIds[i],
+                PackageId = requestedPackageIds[i],
                 SortOrder = i + 1,
                 CreatedUtc = utcNow
             });
