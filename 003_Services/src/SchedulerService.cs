@@ -489,6 +489,7 @@ namespace Services
                     if (configuration.ServiceUpdateFrequency == null)
                     {
                         configuration.ServiceUpdateFrequency = duration;
+                        db.SaveChanges();
                     }
                     if (duration > configuration.ServiceUpdateFrequency)
                     {
