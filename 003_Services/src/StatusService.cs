@@ -266,6 +266,12 @@ namespace Services
                                 // First finds a match because HasDirectoryAccount was set from
                                 // this same list with the same id.
                                 var da = directoryAccounts.First(x => x.DirectoryId == directory.DirectoryId);
+                                if (da.ADIntegrated == false)
+                                {
+                                    directory.ValidAd = null;
+                                    directory.Error = "Active Directory sync disabled";
+                                    continue;
+                                }
                                 try
                                 {
                                     await TestCredentialsAsync(da.Domain, da.Account, da.PasswordDecrypted);
