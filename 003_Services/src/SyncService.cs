@@ -25,17 +25,17 @@ namespace Services
                 var accounts = db.DirectoryAccounts.Where(x => x.ADIntegrated).ToList();
                 foreach (var account in accounts)
                 {
-                    // A failure for one account is discarded so the remaining accounts are still
-                    // synced, and nothing records it.
+                    // A failure for one account is logged so the remaining accounts are still
+                    // synced.
                     try
                     {
                         var cred = new NetworkCredential(account.Account, account.PasswordDecrypted);
                         var service = new ActiveDirectorySyncService(account.Domain, account.DefaultOu, account.SyncCookie, cred);
                         service.SyncDirectory();
                     }
-                    catch
+                    catch (System.Exception ex)
                     {
-
+                        new LoggingService(_contextFactory).CreateErrorLog("Directory sync failed for domain " + account.Domain, nameof(SyncService), nameof(SyncDirectoryUsers), LoggingSeverity.Error, ex);
                     }
                 }
             }
