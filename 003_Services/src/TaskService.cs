@@ -129,7 +129,7 @@ namespace Services
         {
             using var db = _contextFactory.CreateDbContext();
 
-            var tasks = await db.PortalTasks.Where(x => x.workspaceid == workSpaceId && x.Step == 600).ToListAsync();
+            var tasks = await db.PortalTasks.Where(x => x.workspaceid == workSpaceId && x.Step == step).ToListAsync();
 
             return tasks;
         }
@@ -179,7 +179,7 @@ namespace Services
             _jobManager.AddOrUpdate(
                   "system-tasks",
                   () => _schedulerService.UpdateLicenseUsage(),
-                  "* */4 * * *",
+                  "0 */4 * * *",
                   new RecurringJobOptions
                   {
                       TimeZone = TimeZoneInfo.Local
@@ -263,6 +263,17 @@ namespace Services
                 _jobManager.RemoveIfExists("workspaces-start-schedule-processor");
                 _jobManager.RemoveIfExists("send-diagnostics");
                 _jobManager.RemoveIfExists("sync-ec2");
+                _jobManager.RemoveIfExists("reset-ec2-schedules");
+                _jobManager.RemoveIfExists("update-pricing");
+                _jobManager.RemoveIfExists("update-appstream-sessions");
+                _jobManager.RemoveIfExists("send-reminder-emails");
+                _jobManager.RemoveIfExists("sync-app-groups");
+                _jobManager.RemoveIfExists("Anomoly_Detection_LatencyFetch");
+                _jobManager.RemoveIfExists("Anomoly_Detection_AggregationV2");
+                _jobManager.RemoveIfExists("Anomoly_Detection_Baseline");
+                _jobManager.RemoveIfExists("Anomoly_Detection_Aggregation_Cohort");
+                _jobManager.RemoveIfExists("Anomoly_Detection_Aggregation_Detect");
+                _jobManager.RemoveIfExists("Anomoly_Alert_Cleanup");
                 foreach (var account in awsAccounts)
                     _jobManager.RemoveIfExists("check-passwords-" + account.AccountId);
 
@@ -834,7 +845,9 @@ namespace Services
                 {
                     _jobManager.RemoveIfExists("dynamicAppFiles");
                 }
-
+            }
+            else
+            {
                 _jobManager.RemoveIfExists("dynamicAppFiles");
             }
 

@@ -83,6 +83,15 @@ public class StartupTests : IClassFixture<WsmFactory>
         }
 
         Assert.Equal("Succeeded", state);
+
+        // The licence usage job runs once every four hours; turning scheduling off removes the AWS jobs.
+        Assert.Equal("0 */4 * * *", connection.GetRecurringJobs().Single(x => x.Id == "system-tasks").Cron);
+        Assert.Contains("update-pricing", connection.GetRecurringJobs().Select(x => x.Id));
+        using (var scope = factory.Services.CreateScope())
+        {
+            await scope.ServiceProvider.GetRequiredService<global::Services.ITaskService>().UpdateHangFireScheduling(true);
+        }
+        Assert.DoesNotContain("update-pricing", connection.GetRecurringJobs().Select(x => x.Id));
     }
 
     private sealed class JobsFactory : WsmFactory
