@@ -49,7 +49,11 @@ public class UnifiedLoginService : IUnifiedLoginService
                     LastName = adUser.LastName,
                     Email = adUser.Email
                 };
-                await _userManager.CreateAsync(appUser);
+                var createResult = await _userManager.CreateAsync(appUser);
+                if (!createResult.Succeeded)
+                {
+                    return SignInResult.Failed;
+                }
             }
 
             // There is no local password check here because the directory call above already
