@@ -266,7 +266,8 @@ public class UserRoleService(IDbContextFactory<WsmContext> contextFactory)
                  
                  foreach (var user in matchedUsers)
                  {
-                     var alreadyAssigned = await db.UserRoles
+                     var alreadyAssigned = db.UserRoles.Local.Any(r => r.UserId == user.Id && r.RoleId == roleId)
+                                           || await db.UserRoles
                                                    .AnyAsync(r => r.UserId == user.Id && r.RoleId == roleId);
 
                      // A role the user already holds, whether granted by hand or through another
@@ -491,9 +492,13 @@ public class UserRoleService(IDbContextFactory<WsmContext> contextFactory)
          
          foreach (var adGroup in adGroups)
          {
-             // No credential is set on this connection, unlike the other directory lookups in this
-             // class.
-             using var connection = new LdapConnection(server);
+             // The configured service account is set on this connection, like the other directory
+             // lookups in this class.
+             using var connection = new LdapConnection(server)
+             {
+                 Credential = new NetworkCredential(serviceAccount, servicePassword, server),
+                 AuthType = AuthType.Negotiate
+             };
                     
              var guidBytes = adGroup.ObjectGuid.ToByteArray();
              
