@@ -321,14 +321,14 @@ public class UserService : IUserService
             );
         }
 
-        if (!string.IsNullOrEmpty(request.Filter.Username))
+        if (!string.IsNullOrEmpty(request?.Filter?.Username))
         {
             matches = matches.Where(x => x.Username == request.Filter.Username);
         }
 
         // "Username" sorts by user, ascending only when SortDir is "asc" and descending otherwise.
         // Any other non-empty Sort gives newest first.
-        if (!string.IsNullOrEmpty(request.Filter.Sort))
+        if (!string.IsNullOrEmpty(request?.Filter?.Sort))
         {
             matches = request.Filter.Sort == "Username"
                 ? request.Filter.SortDir == "asc"
