@@ -394,7 +394,8 @@ namespace Services
                     pTimeout = 60;
                 }
 
-                var schedule = db.WorkSpacesStartSchedules.AsNoTracking().FirstOrDefault(x => x.AccountId == accountId && x.DirectoryId == directoryId && x.Region == region);
+                var schedule = db.WorkSpacesStartSchedules.AsNoTracking().FirstOrDefault(x => x.AccountId == accountId && x.DirectoryId == directoryId && x.Region == region)
+                    ?? new WorkSpacesStartSchedule { AccountId = accountId, DirectoryId = directoryId, Region = region };
 
                 // The schedule is loaded with AsNoTracking, so this override is never saved. It
                 // only carries the portal default into BatchUpdateAutoStopTimeout. Integer
@@ -422,7 +423,14 @@ namespace Services
 
             // The timeout is raised on every eligible desktop before any start call, so each
             // desktop already has the longer timeout when it starts.
-            await BatchUpdateAutoStopTimeout(schedule, eligibleWorkSpaces.ToList());
+            try
+            {
+                await BatchUpdateAutoStopTimeout(schedule, eligibleWorkSpaces.ToList());
+            }
+            catch (Exception ex)
+            {
+                _loggingService.CreateErrorLog(ex.Message, nameof(WorkSpacesStartService), nameof(ExecuteSchedule), LoggingSeverity.Error, ex);
+            }
             //loop through eligible workspaces in batches for starting
             foreach (var batch in eligibleWorkSpaces.Chunk(25))
             {
