@@ -51,7 +51,7 @@ public sealed class WorkSpaceAdvisorService : IWorkSpaceAdvisorService
         // Issues are ordered most severe first, with ties broken by category, so the worst
         // problems lead the report.
         var issues = _rules
-            .SelectMany(rule => rule.Evaluate(metrics, cpuContributors, new WorkSpaceAdvisorOptions()))
+            .SelectMany(rule => rule.Evaluate(metrics, cpuContributors, _options))
             .OrderByDescending(x => x.Severity)
             .ThenBy(x => x.Category)
             .ToList();
