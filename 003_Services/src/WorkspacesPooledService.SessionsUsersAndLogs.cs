@@ -266,8 +266,8 @@ public partial class WorkspacesPooledService : IWorkspacesPooledService
         var customSettings = await db.CustomSettings.FirstOrDefaultAsync();
         // Alerts are built only when at least one volume threshold is set. Otherwise the container
         // has an empty pool list.
-        if (customSettings.PoolsVolumeWarningThreshold.HasValue ||
-            customSettings.PoolsVolumeDangerThreshold.HasValue)
+        if (customSettings != null && (customSettings.PoolsVolumeWarningThreshold.HasValue ||
+            customSettings.PoolsVolumeDangerThreshold.HasValue))
         {
             var pools = await db.WorkspacePools.ToListAsync();
 
