@@ -196,9 +196,9 @@ namespace Services
 
 						session_usage.UserStorageHours = totalUserStorageTb;
 						session_usage.RootStorageHours = totalRootStorageTb;
-						// Each counted unit is priced at ten times the home-drive rate for user
-						// storage and eighty times the root-volume rate for root storage.
-						session_usage.StorageCost = Math.Round((decimal)((totalUserStorageTb * priceData.PricePerHomeDrive10Gb * 10) + (totalRootStorageTb * priceData.PricePerRootVolume80Gb * 80)), 4);
+						// Each counted unit is priced at one tenth of the home-drive rate for user
+						// storage and one eightieth of the root-volume rate for root storage.
+						session_usage.StorageCost = Math.Round((decimal)((totalUserStorageTb * priceData.PricePerHomeDrive10Gb / 10) + (totalRootStorageTb * priceData.PricePerRootVolume80Gb / 80)), 4);
 
 						return session_usage;
 					})
