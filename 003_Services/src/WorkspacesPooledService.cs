@@ -43,8 +43,11 @@ public partial class WorkspacesPooledService : IWorkspacesPooledService
             {
                 var workspaceClient = await _amazonClientFactory.CreateWorkSpacesClient(account.AccountId, region.SystemName);
                 var poolRequest = new DescribeWorkspacesPoolsRequest();
+                do
+                {
                 var poolResponse = await workspaceClient.DescribeWorkspacesPoolsAsync(poolRequest);
-                // With no pools returned, this pair is skipped without saving.
+                poolRequest.NextToken = poolResponse.NextToken;
+                // A page with no pools returned is skipped.
                 if (poolResponse.WorkspacesPools is null or { Count: 0 })
                     continue;
                 var test = poolResponse.WorkspacesPools
@@ -127,6 +130,7 @@ public partial class WorkspacesPooledService : IWorkspacesPooledService
                                        };
                     db.WorkspacePoolHistory.Add(historyEntry);
                 }
+                } while (!string.IsNullOrEmpty(poolRequest.NextToken));
 
                 // Saving happens once per account and region pair, after all of its pools are
                 // handled.
@@ -435,9 +439,10 @@ public partial class WorkspacesPooledService : IWorkspacesPooledService
                         } while (!string.IsNullOrEmpty(poolSessionRequest.NextToken));
                     }
 
-                    // The pool token is advanced only after all of that page's pools are read.
-                    poolRequest.NextToken = poolResponse.NextToken;
                 }
+
+                // The pool token is advanced only after all of that page's pools are read.
+                poolRequest.NextToken = poolResponse.NextToken;
             } while (!string.IsNullOrEmpty(poolRequest.NextToken));
         }
 
@@ -480,11 +485,11 @@ public partial class WorkspacesPooledService : IWorkspacesPooledService
         var dbPools = await db.WorkspacePools.ToListAsync();
         foreach (var poolSession in poolSessions)
         {
-            // Only sessions not already stored are inserted. Existing rows keep their stored state
+            // Only sessions not already stored, whose pool has a row, are inserted. Existing rows keep their stored state
             // and times until the close-out step above.
             var agg = await db.WorkspacesPoolSessions.FirstOrDefaultAsync(x => x.SessionId == poolSession.SessionId);
             var pool = dbPools.FirstOrDefault(x => x.PoolId == poolSession.PoolId);
-            if (agg is null)
+            if (agg is null && pool is not null)
             {
                 var item = new WorkspacePoolSessionInfo
                            {
