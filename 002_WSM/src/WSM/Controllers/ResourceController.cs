@@ -175,6 +175,7 @@ namespace WSM.Controllers
         }
 
         [HttpPost]
+        [Authorize(Policy = "Permissions.Resources.Bundles")]
         public async Task<IActionResult> EditBundle(string bundleId, string imageId, bool byol)
         {
             var bundle = await _resourcesService.GetBundleByBundleId(bundleId);
@@ -207,6 +208,7 @@ namespace WSM.Controllers
         }  
         
         [HttpPost]
+        [Authorize(Policy = "Permissions.Resources.Directories")]
         public async Task<IActionResult> EditDirectoryAlias(EditDirectoryAliasViewModel model)
         {
             //Change directory alias
@@ -334,6 +336,7 @@ namespace WSM.Controllers
             return PartialView(viewModel);
         }
 
+        [Authorize(Policy = "Permissions.Resources.Images")]
         public async Task<IActionResult> CreateUpdatedWorkspaceImage(string id)
         {
             try
@@ -348,6 +351,7 @@ namespace WSM.Controllers
             return RedirectToAction(nameof(Images));
         }
 
+        [Authorize(Policy = "Permissions.Resources.Images")]
         public async Task<IActionResult> CopyImage(CopyImageViewModel model)
         {
             //check there are no spaced
@@ -449,6 +453,7 @@ namespace WSM.Controllers
         }
 
         [HttpPost]
+        [Authorize(Policy = "Permissions.Resources.EmailTemplates")]
         public async Task<IActionResult> EditEmailTemplate(EmailTemplatesViewModel model)
         {
             try
