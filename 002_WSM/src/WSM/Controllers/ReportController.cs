@@ -638,12 +638,14 @@ public class ReportController : WsmController
 		return File(csvStream, "text/csv", fileName);
 	}
 
+	[Authorize(Policy = "Permissions.Configuration.Logging")]
 	public async Task<IActionResult> EventLogUsersDropdown(LogDataRequest request)
 	{
 		var users = await _auditService.GetIniatedByUsers(request);
 		return PartialView(users);
 	}
 	
+	[Authorize(Policy = "Permissions.Configuration.Logging")]
 	public async Task<IActionResult> EventLogEventTypesDropdown(LogDataRequest request)
 	{
 		var eventTypes = await _auditService.GetEventTypes(request);
@@ -658,7 +660,7 @@ public class ReportController : WsmController
 		return Ok(logs);
 	}
 
-	[Authorize(Policy = "Permissions.Navigation.Reports")]
+	[Authorize(Policy = "Permissions.Configuration.Logging")]
 	public async Task<string> GetLog(int id)
 	{
 		var log = await _auditService.GetLog(id);
