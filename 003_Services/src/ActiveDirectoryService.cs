@@ -419,9 +419,10 @@ public class ActiveDirectoryService : IActiveDirectoryService
         catch (Exception ex)
         {
             // On any failure, including an unknown account ID or a failed role assumption, the
-            // ambient-credential client built above is returned.
+            // error is logged and rethrown.
             _amazonCoreService.WriteToFile("AS1192 Getting KMS Client for account " + account + " " + ex.Message + " " + System.DateTime.Now.ToString());
             _loggingService.CreateErrorLog(ex.Message, "AmazonActiveDirectoryService", "GetKMSClient", LoggingSeverity.Error, ex, LogSource.Portal);
+            throw;
         }
         return client;
     }
@@ -433,9 +434,9 @@ public class ActiveDirectoryService : IActiveDirectoryService
     {
         var keys = new List<AliasListEntry>();
 
-        var client = await GetKMSClient(account, region);
         try
         {
+            var client = await GetKMSClient(account, region);
             var resp = await client.ListAliasesAsync(new ListAliasesRequest());
             keys = resp.Aliases.ToList();
 
