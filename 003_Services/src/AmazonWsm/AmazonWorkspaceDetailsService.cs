@@ -417,6 +417,7 @@ public class AmazonWorkspaceDetailsService : IAmazonWorkspaceDetailsService
                     }
                     catch (Exception ex)
                     {
+                        db.ChangeTracker.Clear();
                         _loggingService.CreateErrorLog($"Error getting images from account: {ex.Message}",
                             nameof(AmazonWorkspaceDetailsService),
                             nameof(GetImagesFromAccount),
