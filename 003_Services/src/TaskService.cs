@@ -268,6 +268,7 @@ namespace Services
                 _jobManager.RemoveIfExists("update-appstream-sessions");
                 _jobManager.RemoveIfExists("send-reminder-emails");
                 _jobManager.RemoveIfExists("sync-app-groups");
+                _jobManager.RemoveIfExists("seed-region-locations");
                 _jobManager.RemoveIfExists("Anomoly_Detection_LatencyFetch");
                 _jobManager.RemoveIfExists("Anomoly_Detection_AggregationV2");
                 _jobManager.RemoveIfExists("Anomoly_Detection_Baseline");
