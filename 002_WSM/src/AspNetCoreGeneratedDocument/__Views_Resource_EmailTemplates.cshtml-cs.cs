@@ -257,19 +257,21 @@ WriteAttributeValue("", 2973,    item.Id, 2973, 8, false);
 #line default
 #line hidden
 #nullable disable
-            WriteLiteral("</td>\r\n                                    <td align=\"right\"><a class=\"btn btn-icon btn-sm btn-danger\"");
-            BeginWriteAttribute("href", " href=\"", 3169, "\"", 3239, 1);
+            WriteLiteral("</td>\r\n                                    <td align=\"right\"><form method=\"post\" class=\"d-inline\"");
+            BeginWriteAttribute("action", " action=\"", 3169, "\"", 3239, 1);
 #nullable restore
 #line (88,111)-(88,182) "C:\DevSource\web-session-manager\WebSessionManager\Views\Resource\EmailTemplates.cshtml"
-// Delete is a plain link to DeleteReminder with the reminder Id in the route. confirm() returning
-// false cancels the navigation, so nothing is requested unless the user agrees.
+// Delete is a form posting to DeleteReminder, with the reminder Id in the route and the antiforgery token.
+// confirm() returning false cancels the submission, so nothing is requested unless the user agrees.
 WriteAttributeValue("", 3176, Url.Action(@"DeleteReminder", "Resource", new { id = item.Id}), 3176, 63, false);
 
 #line default
 #line hidden
 #nullable disable
             EndWriteAttribute();
-            WriteLiteral(" onclick=\"return confirm(\'Are you sure you wish to delete this reminder?\');\"><i class=\"fa-duotone fa-trash\"></i></a></td>\r\n                                </tr>\r\n");
+            WriteLiteral("><button type=\"submit\" class=\"btn btn-icon btn-sm btn-danger\" onclick=\"return confirm(\'Are you sure you wish to delete this reminder?\');\"><i class=\"fa-duotone fa-trash\"></i></button>");
+            Write(Html.AntiForgeryToken());
+            WriteLiteral("</form></td>\r\n                                </tr>\r\n");
 #nullable restore
 #line (90,33)-(90,37) "C:\DevSource\web-session-manager\WebSessionManager\Views\Resource\EmailTemplates.cshtml"
                             }

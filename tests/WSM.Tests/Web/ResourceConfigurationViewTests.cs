@@ -1,3 +1,4 @@
+using System.Net;
 using System.Security.Claims;
 using AwsStandIn;
 using Microsoft.AspNetCore.Hosting;
@@ -6,6 +7,7 @@ using Microsoft.AspNetCore.Identity;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.Routing;
 using Microsoft.AspNetCore.Mvc.Rendering;
+using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Models;
@@ -92,6 +94,10 @@ public class ResourceConfigurationViewTests : IClassFixture<ResourceConfiguratio
     private Task<string> Configuration(string action, Func<ConfigurationController, Task<IActionResult>> call) =>
         ViewRendering.RenderAsync<ConfigurationController>(_factory.Services, action, c => call(c));
 
+    /// <summary>What a GET on the url answers through the program, as a link or an image sends it.</summary>
+    private async Task<HttpStatusCode> Get(string url) =>
+        (await _factory.CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false }).GetAsync(url)).StatusCode;
+
     [Fact]
     public async Task ResourcePagesRenderTheirRows()
     {
@@ -106,7 +112,7 @@ public class ResourceConfigurationViewTests : IClassFixture<ResourceConfiguratio
             region = new global::Models.Region { SystemName = "ap-views-9", RegionName = "Views Region Nine", DrRegionName = "ap-views-8" };
             bundle = new Bundle { BundleId = "wsb-views9c", Name = "Views Bundle", AccountId = Account, Region = Region, ComputeType = "POWER", Description = "Views bundle", Owner = "444455556666", ImageId = "wsi-views9c", Byol = true };
             image = new Image { ImageId = "wsi-views9c", Name = "Views Image", Account = Account, Region = Region, Description = "Golden image nine", OperatingSystem = "WINDOWS", State = "AVAILABLE", UpdateAvailable = true };
-            template = new EmailTemplate { TemplateName = "Welcome", Subject = "Welcome to views nine", Email = "<p>Hello {{givenName}}</p>" };
+            template = new EmailTemplate { TemplateName = "Welcome", Subject = "Welcome to views nine", Email = "<p>Hello {{givenName}}</p>", AutomatedReminder = true };
             unused = await db.EmailTemplates.FirstOrDefaultAsync(x => x.TemplateName == "UnusedReminder")
                      ?? new EmailTemplate { TemplateName = "UnusedReminder", Subject = "Unused views nine", Email = "<p>Unused</p>", DisableEmail = true };
             db.AddRange(region, bundle, image, template);
@@ -124,7 +130,9 @@ public class ResourceConfigurationViewTests : IClassFixture<ResourceConfiguratio
         Assert.Contains("Views Region Nine", regions);
         Assert.Contains("ap-views-9", regions);
         Assert.Contains($"/Resource/ChangeRegion/{region.Id}", regions);
-        Assert.Contains($"/Resource/DeleteRegion/{region.Id}", regions);
+        // DeleteRegion, and DeleteReminder below, post a form with its token; a GET, as a link or an image sends, reaches neither.
+        Assert.Matches($"<form method=\"post\" class=\"d-inline\" action=\"/Resource/DeleteRegion/{region.Id}\"><button[^>]*>Delete</button><input name=\"__RequestVerificationToken\"", regions);
+        Assert.Equal(HttpStatusCode.MethodNotAllowed, await Get($"/Resource/DeleteRegion/{region.Id}"));
         var change = await Resource("ChangeRegion", c => c.ChangeRegion(region.Id));
         Assert.Contains("Views Region Nine", change);
         Assert.Contains("name=\"Region.AppStreamAvailable\"", change);
@@ -164,6 +172,10 @@ public class ResourceConfigurationViewTests : IClassFixture<ResourceConfiguratio
         Assert.Contains("<option value=\"ap-views-9\">", viewImage);
         var copy = await Resource("CopyImage", c => c.CopyImage(new CopyImageViewModel { CopyImage = new Image { ImageId = "wsi-views9c", Name = "has space" }, DestinationRegion = "ap-views-9" }));
         Assert.Contains("must not contain spaces", copy);
+
+        var templates = await Resource("EmailTemplates", c => c.EmailTemplates());
+        Assert.Matches($"<form method=\"post\" class=\"d-inline\" action=\"/Resource/DeleteReminder/{reminder.Id}\"><button[^>]*><i[^>]*></i></button><input name=\"__RequestVerificationToken\"", templates);
+        Assert.Equal(HttpStatusCode.MethodNotAllowed, await Get($"/Resource/DeleteReminder/{reminder.Id}"));
 
         var editTemplate = await Resource("EditEmailTemplate", c => c.EditEmailTemplate(template.Id));
         Assert.Contains("value=\"Welcome to views nine\"", editTemplate);
@@ -211,6 +223,11 @@ public class ResourceConfigurationViewTests : IClassFixture<ResourceConfiguratio
         Assert.Contains("CostCentreNine", fixedTags);
         Assert.Contains("CC-9001", fixedTags);
         Assert.Contains($"/Configuration/AddTagValue/{tag.Id}", fixedTags);
+        // The removals below post a form with its token; a GET, as a link or an image sends, reaches none.
+        Assert.Matches($"<form method=\"post\" class=\"d-inline\" action=\"/Configuration/RemoveTagName/{tag.Id}\"><button[^>]*>Remove</button><input name=\"__RequestVerificationToken\"", fixedTags);
+        Assert.Matches($"<form method=\"post\" class=\"d-inline\" action=\"/Configuration/RemoveTagValue/\\d+\\?currentTagId={tag.Id}\"><button[^>]*>Remove</button><input name=\"__RequestVerificationToken\"", fixedTags);
+        Assert.Equal(HttpStatusCode.MethodNotAllowed, await Get($"/Configuration/RemoveTagName/{tag.Id}"));
+        Assert.Equal(HttpStatusCode.MethodNotAllowed, await Get($"/Configuration/RemoveTagValue/1?currentTagId={tag.Id}"));
         Assert.Contains("name=\"Name\"", await Configuration("AddTagName", c => c.AddTagName()));
         Assert.Contains($"name=\"TagNameId\" value=\"{tag.Id}\"", await Configuration("AddTagValue", c => c.AddTagValue(tag.Id)));
         Assert.Contains("<option value=\"CC-9001\">CC-9001</option>", await Configuration("GetTagValue", c => c.GetTagValue(tag.Id)));
@@ -218,6 +235,8 @@ public class ResourceConfigurationViewTests : IClassFixture<ResourceConfiguratio
         var autoProvision = await Configuration("AutoProvision", c => c.AutoProvision());
         Assert.Contains("WS-Views-Group", autoProvision);
         Assert.Contains($"/Configuration/EditProfile/{profile.Id}", autoProvision);
+        Assert.Matches($"<form method=\"post\" class=\"d-inline\" action=\"/Configuration/DeleteProfile/{profile.Id}\"><button[^>]*>Delete</button><input name=\"__RequestVerificationToken\"", autoProvision);
+        Assert.Equal(HttpStatusCode.MethodNotAllowed, await Get($"/Configuration/DeleteProfile/{profile.Id}"));
         var editProfile = await Configuration("EditProfile", c => c.EditProfile(profile.Id));
         Assert.Contains("value=\"WS-Views-Group\"", editProfile);
         Assert.Contains("<option selected=\"selected\" value=\"wsb-cfg9c\">Config Bundle</option>", editProfile);
@@ -228,6 +247,8 @@ public class ResourceConfigurationViewTests : IClassFixture<ResourceConfiguratio
         var passwords = await Configuration("DomainPasswordPolicy", c => c.DomainPasswordPolicy(policy.Id, null));
         Assert.Contains("views.example", passwords);
         Assert.Contains("value=\"Password expiry nine\"", passwords);
+        Assert.Matches($"<form method=\"post\" class=\"d-inline\" action=\"/Configuration/RemoveDomainPasswordPolicy/{policy.Id}\"><button[^>]*>Remove</button><input name=\"__RequestVerificationToken\"", passwords);
+        Assert.Equal(HttpStatusCode.MethodNotAllowed, await Get($"/Configuration/RemoveDomainPasswordPolicy/{policy.Id}"));
 
         var editAccount = await Configuration("EditAccount", c => c.EditAccount(account.Id));
         Assert.Contains("value=\"views-account\"", editAccount);

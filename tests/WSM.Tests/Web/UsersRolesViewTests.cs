@@ -188,6 +188,9 @@ public class UsersRolesViewTests : IClassFixture<UsersRolesViewFactory>
         // RemoveUser posts a form with its token; a GET, as a link or an image sends, does not reach it.
         Assert.Matches($"<form method=\"post\" class=\"d-inline\" action=\"/User/RemoveUser/{user.Id}\"><button[^>]*>Remove</button><input name=\"__RequestVerificationToken\"", index);
         Assert.Equal(HttpStatusCode.MethodNotAllowed, await Get($"/User/RemoveUser/{user.Id}"));
+        // Inviting posts the form's fields with its token; a GET sends no mail.
+        Assert.Matches("(?s)method=\"post\"[^>]*action=\"/User/InviteUser\">((?!</form>).)*name=\"__RequestVerificationToken\"", index);
+        Assert.Equal(HttpStatusCode.MethodNotAllowed, await Get("/User/InviteUser?emailAddress=invited9b@portal.example"));
 
         var details = await Render<UserController>("Details", c => c.Details(user.Id.ToString()));
         Assert.Contains("userpages9bLee", details);

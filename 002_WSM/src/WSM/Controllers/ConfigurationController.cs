@@ -381,6 +381,8 @@ public class ConfigurationController : WsmController
         }
     }
 
+    [HttpPost]
+    [ValidateAntiForgeryToken]
     [Authorize( Policy = "Permissions.Configuration.ApProfiles" )]
     public async Task<IActionResult> DeleteProfile( int id )
     {
@@ -476,7 +478,9 @@ public class ConfigurationController : WsmController
         }
     }
 
-    // Get
+    // Post
+    [HttpPost]
+    [ValidateAntiForgeryToken]
     [Authorize( Policy = "Permissions.Configuration.CustomPassword" )]
     public async Task<IActionResult> RemoveDomainPasswordPolicy( int id )
     {
@@ -693,6 +697,8 @@ public class ConfigurationController : WsmController
     }
 
     // Delete
+    [HttpPost]
+    [ValidateAntiForgeryToken]
     [Authorize( Policy = "Permissions.Configuration.Settings" )]
     public async Task<IActionResult> RemoveTagName( int id )
     {
@@ -701,6 +707,8 @@ public class ConfigurationController : WsmController
     }
 
     // Delete
+    [HttpPost]
+    [ValidateAntiForgeryToken]
     [Authorize( Policy = "Permissions.Configuration.Settings" )]
     public async Task<IActionResult> RemoveTagValue( int id, int currentTagId )
     {

@@ -133,6 +133,8 @@ namespace WSM.Controllers
             return Json(new { success = false, Errors = ModelStateErrors() });
         }
 
+        [HttpPost]
+        [ValidateAntiForgeryToken]
         [Authorize(Policy = "Permissions.Resources.Regions")]
         public async Task<IActionResult> DeleteRegion(int id)
         {
@@ -524,6 +526,8 @@ namespace WSM.Controllers
 
             return PartialView("EditEmailTemplate", viewModel);
         }
+        [HttpPost]
+        [ValidateAntiForgeryToken]
         [Authorize(Policy = "Permissions.Resources.EmailTemplates")]
         public async Task<IActionResult> DeleteReminder(int id)
         {

@@ -167,6 +167,8 @@ public class UserController : Controller
         return RedirectToAction(nameof(Index));
     }
 
+    [HttpPost]
+    [ValidateAntiForgeryToken]
     public async Task InviteUser(string emailAddress)
     {
         PortalConfiguration config = await _configurationService.GetConfiguration();
