@@ -228,6 +228,7 @@ public class ResourceConfigurationViewTests : IClassFixture<ResourceConfiguratio
         Assert.Matches($"<form method=\"post\" class=\"d-inline\" action=\"/Configuration/RemoveTagValue/\\d+\\?currentTagId={tag.Id}\"><button[^>]*>Remove</button><input name=\"__RequestVerificationToken\"", fixedTags);
         Assert.Equal(HttpStatusCode.MethodNotAllowed, await Get($"/Configuration/RemoveTagName/{tag.Id}"));
         Assert.Equal(HttpStatusCode.MethodNotAllowed, await Get($"/Configuration/RemoveTagValue/1?currentTagId={tag.Id}"));
+        Assert.Equal(HttpStatusCode.MethodNotAllowed, await Get("/Configuration/RemoveAccount/1"));
         Assert.Contains("name=\"Name\"", await Configuration("AddTagName", c => c.AddTagName()));
         Assert.Contains($"name=\"TagNameId\" value=\"{tag.Id}\"", await Configuration("AddTagValue", c => c.AddTagValue(tag.Id)));
         Assert.Contains("<option value=\"CC-9001\">CC-9001</option>", await Configuration("GetTagValue", c => c.GetTagValue(tag.Id)));

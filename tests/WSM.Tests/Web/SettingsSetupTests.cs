@@ -247,7 +247,10 @@ public class SettingsPageTests : IClassFixture<SettingsPageFactory>
             Assert.Contains($"data-modal=\"/Configuration/EditAccount/{account.Id}\"", page);
 
         var remove = Regex.Match(page, $"removeSettingsItem\\(this, '(/Configuration/RemoveDomain/{domains[0].Id})'\\)").Groups[1].Value;
-        Assert.Equal(HttpStatusCode.OK, (await client.PostAsync(remove, null)).StatusCode);
+        // The page's script posts the page's token; without it the removal is refused.
+        var token = Regex.Match(page, "name=\"__RequestVerificationToken\" type=\"hidden\" value=\"([^\"]+)\"").Groups[1].Value;
+        Assert.Equal(HttpStatusCode.BadRequest, (await client.PostAsync(remove, null)).StatusCode);
+        Assert.Equal(HttpStatusCode.OK, (await client.PostAsync(remove, new FormUrlEncodedContent(new Dictionary<string, string> { ["__RequestVerificationToken"] = token }))).StatusCode);
         await using var check = await Db();
         Assert.Equal(["two25.example"], await check.DirectoryAccounts.Where(x => x.Domain.EndsWith("25.example")).Select(x => x.Domain).ToListAsync());
     }

@@ -676,6 +676,8 @@ public class ConfigurationController : WsmController
     }
 
     // Delete
+    [HttpPost]
+    [ValidateAntiForgeryToken]
     [Authorize( Policy = "Permissions.Configuration.Settings" )]
     public async Task RemoveAccount( int id )
     {
@@ -683,6 +685,8 @@ public class ConfigurationController : WsmController
     }
 
     // Delete
+    [HttpPost]
+    [ValidateAntiForgeryToken]
     [Authorize( Policy = "Permissions.Configuration.Settings" )]
     public async Task RemoveDomain( int id )
     {
@@ -1927,6 +1931,8 @@ public class ConfigurationController : WsmController
     }
 
     // Delete
+    [HttpPost]
+    [ValidateAntiForgeryToken]
     [Authorize( Policy = "Permissions.Configuration.Settings" )]
     public async Task RemoveSchedule( int id )
     {
@@ -1935,6 +1941,8 @@ public class ConfigurationController : WsmController
     }
 
     // Delete
+    [HttpPost]
+    [ValidateAntiForgeryToken]
     [Authorize( Policy = "Permissions.Configuration.Settings" )]
     public async Task RemoveInstanceType( int id )
     {
