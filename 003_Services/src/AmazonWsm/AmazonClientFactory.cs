@@ -87,9 +87,6 @@ public class AmazonClientFactory : IAmazonClientFactory
             RegionEndpoint = RegionEndpoint.GetBySystemName(region),
             ThrottleRetries = true
         };
-        // This client is built from the config alone, before the account lookup. It is not
-        // returned when the lookup or wrapping fails, since the catch rethrows.
-        var client = new AmazonDirectoryServiceClient(config);
 
         AWSCredentials? credentials;
         try
@@ -113,10 +110,6 @@ public class AmazonClientFactory : IAmazonClientFactory
             _amazonCoreService.WriteToFile($"AS1469 Getting Directory Service client for account {account} {e.Message} {DateTime.Now}");
             throw;
         }
-
-        // The catch rethrows after logging, so this line is not reached. The client here uses the
-        // SDK's default credential resolution and has no retry proxy around it.
-        return client;
     }
 
     /// <summary>
