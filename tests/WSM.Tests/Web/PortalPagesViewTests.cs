@@ -115,7 +115,14 @@ public class PortalPagesViewTests : IClassFixture<PortalPagesViewFactory>
         // The program's built-in SuperAdmin does not count: the step asks for the customer's own.
         Assert.Contains("action=\"/Setup/CreateAdminAccount\"", await ViewRendering.RenderAsync<SetupController>(services, "Authentication", c => c.Authentication()));
 
+        // While setup runs anyone may ask for the recycle (IIS is not here, so it fails); once the
+        // portal is configured, the anonymous request is refused.
+        var anonymous = _factory.CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false });
+        Assert.Equal(HttpStatusCode.InternalServerError, (await anonymous.GetAsync("/Setup/Restart")).StatusCode);
         await EnsureConfigured();
+        var refused = await anonymous.GetAsync("/Setup/Restart");
+        Assert.Equal(HttpStatusCode.Redirect, refused.StatusCode);
+        Assert.Contains("AccessDenied", refused.Headers.Location!.ToString());
         Assert.Contains("The portal is configured.", await ViewRendering.RenderAsync<SetupController>(services, "CheckConfiguration", c => c.CheckConfiguration()));
         Assert.Contains("configuration has been created", await ViewRendering.RenderAsync<SetupController>(services, "Configuration", c => c.Configuration()));
     }
@@ -151,10 +158,14 @@ public class PortalPagesViewTests : IClassFixture<PortalPagesViewFactory>
         await using (var db = await Db())
         {
             if (!await db.DirectoryWorkspaces.AnyAsync(x => x.WorkSpId == "ws-home0001"))
-                db.DirectoryWorkspaces.Add(new DirectoryWorkspace
+                db.DirectoryWorkspaces.AddRange(new DirectoryWorkspace
                 {
                     WorkSpId = "ws-home0001", Account = Account, Region = Region, DirectoryId = "d-home", Email = "tester@portal.example",
                     Username = "CORP\\tester", ComputerName = "HOME-PC1", State = "AVAILABLE", Updatetime = DateTime.Now
+                }, new DirectoryWorkspace
+                {
+                    WorkSpId = "ws-home0002", Account = Account, Region = Region, DirectoryId = "d-home", Email = "other@portal.example",
+                    Username = "CORP\\other", ComputerName = "HOME-PC2", State = "AVAILABLE", Updatetime = DateTime.Now, Reboothour = 2
                 });
             await db.SaveChangesAsync();
         }
@@ -175,11 +186,20 @@ public class PortalPagesViewTests : IClassFixture<PortalPagesViewFactory>
         using (var scope = services.CreateScope())
         {
             var home = ActivatorUtilities.CreateInstance<HomeController>(scope.ServiceProvider);
+            home.ControllerContext = new ControllerContext(new ActionContext(new DefaultHttpContext { RequestServices = scope.ServiceProvider },
+                new Microsoft.AspNetCore.Routing.RouteData(), new Microsoft.AspNetCore.Mvc.Controllers.ControllerActionDescriptor()));
+            SignedIn(home, user);
             var result = await home.ChangeRebootHour("ws-home0001", 5);
             Assert.True(((AjaxResult<bool>)((JsonResult)result).Value!).Data);
+            // Another user's WorkSpace is neither changed nor acted on.
+            Assert.False(((AjaxResult<bool>)((JsonResult)await home.ChangeRebootHour("ws-home0002", 7)).Value!).Data);
+            Assert.Equal("Error", ((RedirectToActionResult)home.RebuildWorkspace("ws-home0002")).ActionName);
         }
         await using (var db = await Db())
+        {
             Assert.Equal(5, (await db.DirectoryWorkspaces.SingleAsync(x => x.WorkSpId == "ws-home0001")).Reboothour);
+            Assert.Equal(2, (await db.DirectoryWorkspaces.SingleAsync(x => x.WorkSpId == "ws-home0002")).Reboothour);
+        }
 
         Assert.Contains("Self Service Disabled", await ViewRendering.RenderAsync<HomeController>(services, "SelfServiceDisabled", c => Task.FromResult(c.SelfServiceDisabled())));
         Assert.Contains("<h3>Privacy</h3>", await ViewRendering.RenderAsync<HomeController>(services, "Privacy", c => Task.FromResult(c.Privacy())));
@@ -258,10 +278,23 @@ public class PortalPagesViewTests : IClassFixture<PortalPagesViewFactory>
                 Ec2Tags = [new Ec2InstanceTag { Key = "username", Value = "tester@portal.example" }] });
             db.Ec2Instances.Add(new Ec2Instance { InstanceId = "i-0home18none", ComputerName = "EC2-18N", State = "running",
                 Ec2Tags = [new Ec2InstanceTag { Key = "username", Value = "tester@portal.example" }] });
+            db.Ec2Instances.Add(new Ec2Instance { InstanceId = "i-0home18else", ComputerName = "EC2-18E", State = "running",
+                Ec2Tags = [new Ec2InstanceTag { Key = "username", Value = "other@portal.example" }] });
+            db.Stats.Add(new Stat { InstanceId = "i-0home18none", Updatetime = DateTime.Now, RootTotal = 200, RootAvailable = 50, UserTotal = 400, UserAvailable = 300 });
             await db.SaveChangesAsync();
         }
 
         var index = await ViewRendering.RenderAsync<HomeController>(_factory.Services, "Index", c => SignedIn(c, Guid.NewGuid()).Index());
+        using (var scope = _factory.Services.CreateScope())
+        {
+            var home = ActivatorUtilities.CreateInstance<HomeController>(scope.ServiceProvider);
+            home.ControllerContext = new ControllerContext { HttpContext = new DefaultHttpContext { RequestServices = scope.ServiceProvider } };
+            var model = (WSM.ViewModels.Home.IndexViewModel)((ViewResult)await SignedIn(home, Guid.NewGuid()).Index()).Model!;
+            var mine = model.MyEc2WorkSpaces.Single(x => x.Instance.InstanceId == "i-0home18none");
+            Assert.Equal(((decimal?)25m, (decimal?)75m), (mine.FreeC, mine.FreeD));
+            // Another user's instance keeps its schedule.
+            Assert.IsType<ForbidResult>(await home.UpdateWeekdayStopTime("i-0home18else", new TimeSpan(17, 0, 0)));
+        }
 
         Assert.Contains("i-0home18none", index);
         Assert.Single(Regex.Matches(index, "action=\"/Home/UpdateWeekdayStopTime\""));

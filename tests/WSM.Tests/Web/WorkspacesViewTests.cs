@@ -219,8 +219,13 @@ public class WorkspacesViewTests : IClassFixture<WorkspacesViewFactory>
         // Hangfire's storage is set up when first resolved; the test host runs no job server.
         _factory.Services.GetRequiredService<JobStorage>();
 
+        // Without the stop/start permission the boot move is refused, as the other actions are.
+        Assert.Contains("\"message\":\"Bad Request\"", await Render<WorkspacesController>("ModifyWorkspace",
+            c => c.ModifyWorkspace(new ModifyWorkspaceViewModel { Id = ws.WorkSpId, Action = "BOOTMOVE", SamAccount = ws.Username })));
+        await using (var db = await Db.CreateDbContextAsync())
+            Assert.NotEqual("BootMove", (await db.DirectoryWorkspaces.FindAsync(ws.DirectoryWorkspaceId))!.ConnectionState);
         var answer = await Render<WorkspacesController>("ModifyWorkspace",
-            c => c.ModifyWorkspace(new ModifyWorkspaceViewModel { Id = ws.WorkSpId, Action = "BOOTMOVE", SamAccount = ws.Username }));
+            c => c.ModifyWorkspace(new ModifyWorkspaceViewModel { Id = ws.WorkSpId, Action = "BOOTMOVE", SamAccount = ws.Username }), "SuperAdmin");
         // A GET, as a link or an image sends, does not reach it.
         var client = _factory.CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false });
         Assert.Equal(HttpStatusCode.MethodNotAllowed, (await client.GetAsync($"/Workspaces/ModifyWorkspace?id={ws.WorkSpId}&action=STOP")).StatusCode);

@@ -149,7 +149,7 @@ public class HomeController : WsmController
                     dashItem.AP = statline.ProcessorInUse;
                     dashItem.AM = statline.MemoryInUse;
                     dashItem.FreeC = Math.Round((100 / (decimal)statline.RootTotal) * (decimal)statline.RootAvailable, 2);
-                    if (dashItem.FreeD != null)
+                    if (statline.UserTotal != 0)
                     {
                         dashItem.FreeD = Math.Round((100 / (decimal)statline.UserTotal) * (decimal)statline.UserAvailable, 2);
                     }
@@ -266,12 +266,31 @@ public class HomeController : WsmController
         return aggStats.OrderBy(a => a.Timestamp).ToList();
     }
 
+    /// <summary>
+    /// The WorkSpace with this id when Index would show it to the signed-in user (by e-mail, else
+    /// by login), else null.
+    /// </summary>
+    private async Task<DirectoryWorkspace> GetOwnWorkspace(string id)
+    {
+        var name = User.Identity?.Name ?? string.Empty;
+        var email = name.Contains("@") ? name : _activeDirectoryService.GetEmailFromAdUsername(name);
+        var login = name.Contains("@")
+            ? (await _configurationService.GetConfiguration())?.NetBiosName + @"\" + User.Claims.FirstOrDefault(c => c.Type == "samAccountName")?.Value
+            : name;
+        return (await _workspacesService.GetWorkspacesByEmail(email)).FirstOrDefault(x => x.WorkSpId == id)
+               ?? (await _workspacesService.GetWorkspacesByLogin(login)).FirstOrDefault(x => x.WorkSpId == id);
+    }
+
+    /// <summary>Whether the instance is one of the EC2 desktops Index shows the signed-in user.</summary>
+    private async Task<bool> IsOwnInstance(string instanceId) =>
+        (await _amazonServiceFactory.AmazonEc2Service.GetEc2ForUser(User.Identity?.Name, false)).Any(i => i.InstanceId == instanceId);
+
     [HttpPost]
     public async Task<IActionResult> ChangeRebootHour(string workSpaceId,int rebootHour)
     {
         try
         {
-            var workspace = _workspacesService.GetWorkspaceByWorkSpId(workSpaceId);
+            var workspace = await GetOwnWorkspace(workSpaceId);
             workspace.Reboothour = rebootHour;
             await _workspacesService.UpdateWorkspace(workspace);
 
@@ -322,7 +341,7 @@ public class HomeController : WsmController
     {
         try
         {
-            var workspace = _workspacesService.GetWorkspaceByWorkSpId(id);
+            var workspace = await GetOwnWorkspace(id);
             await _amazonServiceFactory.AmazonWorkspaceLifecycleService.StopWorkspace(workspace.DirectoryWorkspaceId);
             _loggingService.CreateLog("User Stop WorkSpace",
                                         "User Stop WorkSpace (" + id + ")",
@@ -349,7 +368,7 @@ public class HomeController : WsmController
     {
         try
         {
-            var workspace = _workspacesService.GetWorkspaceByWorkSpId(id);
+            var workspace = GetOwnWorkspace(id).GetAwaiter().GetResult();
             var rebootTask = _amazonServiceFactory.AmazonWorkspaceLifecycleService.RebootWorkspace(workspace.DirectoryWorkspaceId);
             rebootTask.GetAwaiter().GetResult();
             _loggingService.CreateLog("User Reboot WorkSpace",
@@ -376,7 +395,7 @@ public class HomeController : WsmController
     {
         try
         {
-            var ws = _workspacesService.GetWorkspaceByWorkSpId(id);
+            var ws = GetOwnWorkspace(id).GetAwaiter().GetResult();
             var restoreTask = _amazonServiceFactory.AmazonWorkspaceLifecycleService.RestoreWorkspace(ws.DirectoryWorkspaceId);
             restoreTask.GetAwaiter().GetResult();
             _loggingService.CreateLog("User Restore WorkSpace",
@@ -403,7 +422,7 @@ public class HomeController : WsmController
     {
         try
         {
-            var ws = _workspacesService.GetWorkspaceByWorkSpId(id);
+            var ws = GetOwnWorkspace(id).GetAwaiter().GetResult();
             var rebuildTask = _amazonServiceFactory.AmazonWorkspaceLifecycleService.RebuildWorkspace(ws.DirectoryWorkspaceId);
             rebuildTask.GetAwaiter().GetResult();
             _loggingService.CreateLog("User ReBuild WorkSpace",
@@ -428,6 +447,7 @@ public class HomeController : WsmController
     [ValidateAntiForgeryToken]
     public async Task<IActionResult> StartInstance(string instanceId)
     {
+        if (!await IsOwnInstance(instanceId)) return Forbid();
         await _amazonServiceFactory.AmazonEc2Service.StartEc2Instance(instanceId, User?.Identity?.Name ?? "System");
         return RedirectToAction("Index", "Home");
     }
@@ -436,6 +456,7 @@ public class HomeController : WsmController
     [ValidateAntiForgeryToken]
     public async Task<IActionResult> StopInstance(string instanceId)
     {
+        if (!await IsOwnInstance(instanceId)) return Forbid();
         await _amazonServiceFactory.AmazonEc2Service.StopEc2Instance(instanceId, User?.Identity?.Name ?? "System", false, true);
         return RedirectToAction("Index", "Home");
     }
@@ -444,6 +465,7 @@ public class HomeController : WsmController
     [ValidateAntiForgeryToken]
     public async Task<IActionResult> RebootInstance(string instanceId)
     {
+        if (!await IsOwnInstance(instanceId)) return Forbid();
         await _amazonServiceFactory.AmazonEc2Service.RebootEc2Instance(instanceId, User?.Identity?.Name ?? "System");
         return RedirectToAction("Index", "Home");
     }
@@ -482,6 +504,7 @@ public class HomeController : WsmController
     [ValidateAntiForgeryToken]
     public async Task<IActionResult> UpdateWeekdayStopTime(string instanceId, TimeSpan weekdayStop)
     {
+        if (!await IsOwnInstance(instanceId)) return Forbid();
         await _amazonServiceFactory.AmazonEc2Service.EditEc2StopTime(instanceId, weekdayStop, User.Identity.Name);
        return RedirectToAction("Index", "Home");
     }

@@ -360,8 +360,10 @@ namespace WSM.Controllers
             return PartialView("Authentication", model);
         }
 
-        public IActionResult Restart()
+        public async Task<IActionResult> Restart()
         {
+            // Anonymous only while setup runs: once a portal configuration can be read, it is refused.
+            try { if (await _configurationService.GetConfiguration() != null) return Forbid(); } catch { }
             string appPoolName = "PortalCore";
             try
             {

@@ -873,6 +873,11 @@ public class WorkspacesController : WsmController
                         break;
                     }
                 case "BOOTMOVE":
+                    // A boot move stops and starts the WorkSpace, so it needs the stop/start permission.
+                    if (!(await _authorizationService.AuthorizeAsync(User, "Permissions.WorkSpace.StopStart")).Succeeded)
+                    {
+                        break;
+                    }
                     result = await _amazonServiceFactory.AmazonWorkspaceLifecycleService.BootMoveWorkspace(workspace.DirectoryWorkspaceId, model.SamAccount);
                     break;
             }
