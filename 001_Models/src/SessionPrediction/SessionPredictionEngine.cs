@@ -14,7 +14,7 @@ namespace Models.SessionPrediction
             List<int> weeklyAverages = GetWeeklyAverages();
             int[] dailyAverages = GetDailyAverages();
 
-            int lastWeekAverage = weeklyAverages.Last();
+            int lastWeekAverage = weeklyAverages.DefaultIfEmpty(1).Last();
 
             List<SessionCount> prediction = [];
             DateTime nextStart = DateTime.Today.AddDays((8 - (int)DateTime.Today.DayOfWeek) % 7);
@@ -22,7 +22,7 @@ namespace Models.SessionPrediction
 
             for (int i = 0; i < 7; i++)
             {
-                int predicted = (int)(dailyAverages[i] * lastWeekAverage / weeklyAverages.Average() * trendFactor);
+                int predicted = (int)(dailyAverages[i] * lastWeekAverage / weeklyAverages.DefaultIfEmpty(1).Average() * trendFactor);
                 prediction.Add(new SessionCount { Date = nextStart.AddDays(i), Count = predicted });
             }
 
@@ -51,7 +51,7 @@ namespace Models.SessionPrediction
                 List<int> daySessions = [.. last30Days
                     .Where(s => ((int)s.Date.DayOfWeek == 0 ? 6 : (int)s.Date.DayOfWeek - 1) == day)
                     .Select(s => s.Count)];
-                result[day] = (int)daySessions.Average();
+                result[day] = (int)daySessions.DefaultIfEmpty().Average();
             }
 
             return result;

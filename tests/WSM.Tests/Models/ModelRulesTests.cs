@@ -76,6 +76,11 @@ public class ModelRulesTests
         Assert.Equal(7, prediction.Count);
         Assert.Equal(DayOfWeek.Monday, prediction[0].Date.DayOfWeek);
         Assert.Equal(new[] { 10, 10, 10, 10, 10, 2, 2 }, prediction.Select(x => x.Count));
+
+        // Five days of history, no full week: each weekday seen keeps its count, the others get none.
+        var few = Enumerable.Range(1, 5).Select(i => new SessionCount { Date = DateTime.Today.AddDays(-i), Count = 6 }).ToList();
+        Assert.All(new SessionPredictionEngine(few).PredictNextWeek(),
+            p => Assert.Equal(few.Any(d => d.Date.DayOfWeek == p.Date.DayOfWeek) ? 6 : 0, p.Count));
     }
 
     [Fact]
