@@ -292,6 +292,20 @@ public class UserRoleService(IDbContextFactory<WsmContext> contextFactory)
                      // is no longer among the group's members. The e-mail match ignores case.
                      if (user == null || !adMemberEmails.Contains(user.Email!, StringComparer.OrdinalIgnoreCase)) 
                      {
+                         // Another group that maps this role and still holds the user keeps it:
+                         // the assignment moves to that group instead.
+                         ActiveDirectoryGroup? keptBy = null;
+                         foreach (var other in allAdGroups.Where(g => g.Id != adGroup.Id && g.RoleMappings.Any(m => m.WsmRoleId == roleId)))
+                         {
+                             if (user != null && keptBy == null && (await GetAdGroupMembers(other.ObjectGuid)).Contains(user.Email!, StringComparer.OrdinalIgnoreCase))
+                                 keptBy = other;
+                         }
+                         if (keptBy != null)
+                         {
+                             assignment.ActiveDirectoryGroupId = keptBy.Id;
+                             continue;
+                         }
+
                          var userRole = await db.UserRoles
                                                 .FirstOrDefaultAsync(r => r.UserId == assignment.UserId && r.RoleId == roleId);
 

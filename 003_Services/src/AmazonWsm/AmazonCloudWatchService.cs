@@ -857,10 +857,10 @@ namespace Services.AmazonWsm
             StartQueryRequest request = new StartQueryRequest()
             {
                 Limit = 20,
-                StartTime = DateTimeOffset.Now.AddDays(-7).ToUnixTimeMilliseconds(),
+                StartTime = DateTimeOffset.Now.AddDays(-7).ToUnixTimeSeconds(),
                 LogGroupName = logGroup,
                 QueryString = queryString,
-                EndTime = DateTimeOffset.Now.ToUnixTimeMilliseconds(),
+                EndTime = DateTimeOffset.Now.ToUnixTimeSeconds(),
             };
 
             var response = await client.StartQueryAsync(request);

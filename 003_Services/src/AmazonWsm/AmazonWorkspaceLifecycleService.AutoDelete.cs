@@ -192,10 +192,10 @@ namespace Services.AmazonWsm
                                         {
                                             try
                                             {
-                                                // Termination runs before the task is removed. If it
-                                                // throws, the removal is skipped and the task stays
-                                                // for the next run.
-                                                await TerminateWorkspace(taskToDeleteWorkSpace.WorkSpaceDirectoryId.Value, "AutoDelete");
+                                                // Termination runs before the task is removed. One that
+                                                // does not answer "OK" skips the removal and the
+                                                // "terminated" entries below.
+                                                if (await TerminateWorkspace(taskToDeleteWorkSpace.WorkSpaceDirectoryId.Value, "AutoDelete") != "OK") continue;
                                                 var task = await context.PortalTasks.FindAsync(taskToDeleteWorkSpace.Id);
                                                 if (task != null)
                                                 {
@@ -225,7 +225,7 @@ namespace Services.AmazonWsm
                                     {
                                         if (settings.AutoDeleteSimulate)
                                         {
-                                            _amazonCoreService.WriteToFile("Simulate AutoDelete WorkSpace " + taskToDeleteWorkSpace.workspaceid + " Last connected to on " + workSpace.LastConnect.Value.ToLongDateString() + " was Terminated after Safety Period  " + System.DateTime.Now.ToString());
+                                            _amazonCoreService.WriteToFile("Simulate AutoDelete WorkSpace " + taskToDeleteWorkSpace.workspaceid + " Last connected to on " + workSpace.LastConnect?.ToLongDateString() + " was Terminated after Safety Period  " + System.DateTime.Now.ToString());
                                         }
                                         else
                                         {
@@ -233,8 +233,9 @@ namespace Services.AmazonWsm
                                             {
                                                 // The "Scheduler" reason here separates this path
                                                 // from the "AutoDelete" reason used for WorkSpaces
-                                                // with a known old connection.
-                                                await TerminateWorkspace(taskToDeleteWorkSpace.WorkSpaceDirectoryId.Value, "Scheduler");
+                                                // with a known old connection. A failed termination
+                                                // skips the entries below, as above.
+                                                if (await TerminateWorkspace(taskToDeleteWorkSpace.WorkSpaceDirectoryId.Value, "Scheduler") != "OK") continue;
                                                 var task = await context.PortalTasks.FindAsync(taskToDeleteWorkSpace.Id);
                                                 if (task != null)
                                                 {

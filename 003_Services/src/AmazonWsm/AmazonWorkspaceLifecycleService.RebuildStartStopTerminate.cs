@@ -698,11 +698,12 @@ public partial class AmazonWorkspaceLifecycleService : IAmazonWorkspaceLifecycle
                 }
 
                 var result = await terminator.TerminatePrimary();
-                // This log entry is written whatever string TerminatePrimary returns, and that
-                // string is passed back to the caller unchanged.
-                _loggingService.CreateLog("WorkSpace Terminated", "WorkSpace terminated (" + workspace.WorkSpId + ")",
-                    workspace.WorkSpId, workspace.Username, username, LoggingSeverity.Info,
-                    "AmazonWorkspaceLifecycleService", "TerminateWorkspace");
+                // This log entry is written only when TerminatePrimary answers "OK"; its string is
+                // passed back to the caller unchanged.
+                if (result == "OK")
+                    _loggingService.CreateLog("WorkSpace Terminated", "WorkSpace terminated (" + workspace.WorkSpId + ")",
+                        workspace.WorkSpId, workspace.Username, username, LoggingSeverity.Info,
+                        "AmazonWorkspaceLifecycleService", "TerminateWorkspace");
                 return result;
             }
         }

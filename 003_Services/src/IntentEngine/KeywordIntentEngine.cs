@@ -272,9 +272,6 @@ namespace Services.IntentEngine
                 intent.ProcessFilter.MaxResultsPerWorkspace = 10;
             }
 
-            if (intent.Focus == DataFocus.AnomaliesOnly)
-                intent.Focus = DataFocus.Both;
-
             if (intent.ScopeType == TargetScopeType.AllAccessible)
                 intent.ScopeType = TargetScopeType.AllAccessible;
         }

@@ -152,6 +152,40 @@ public class AwsStandInTests(AwsStandInFixture f)
     }
 
     [Fact]
+    public async Task AutoDelete_SimulatesANeverConnectedWorkspaceAndLogsOnlyTerminationsThatSucceed()
+    {
+        Reset(Ws("ws-adel0002", "AVAILABLE"));
+        using (var db = f.CreateDbContext())
+        {
+            var config = db.PortalConfiguration.Single();
+            (config.AutoDelete, config.AutoDeleteDays, config.AutoDeleteSafetyDays, config.AutoDeleteEnabledDate) = (true, 1, 1, DateTime.Today.AddDays(-100));
+            db.CustomSettings.Single().AutoDeleteSimulate = true;
+            // Last used long ago, in an account the portal does not hold, so its termination fails.
+            var old = new DirectoryWorkspace { WorkSpId = "ws-adel0001", Account = "999999999999", Region = Region, DirectoryId = Dir, Username = "old-user", LastConnect = DateTime.Today.AddDays(-60) };
+            var neverUsed = new DirectoryWorkspace { WorkSpId = "ws-adel0002", Account = Account, Region = Region, DirectoryId = Dir, Username = "ws-adel0002-user", CreateDate = DateTime.Today.AddDays(-60) };
+            db.DirectoryWorkspaces.AddRange(old, neverUsed);
+            db.SaveChanges();
+            foreach (var ws in new[] { old, neverUsed })
+                db.PortalTasks.Add(new PortalTask { Step = 600, ActionDateTime = DateTime.Today.AddDays(-1), WorkSpaceDirectoryId = ws.DirectoryWorkspaceId, workspaceid = ws.WorkSpId });
+            db.SaveChanges();
+        }
+
+        await f.Lifecycle.AutoDeleteWorkSpaces();
+        using (var db = f.CreateDbContext())
+        {
+            Assert.DoesNotContain(db.WsmLogs, x => x.Message.Contains("(ws-adel0002) during AutoDelete"));
+            db.CustomSettings.Single().AutoDeleteSimulate = false;
+            db.SaveChanges();
+        }
+        await f.Lifecycle.AutoDeleteWorkSpaces();
+
+        using var check = f.CreateDbContext();
+        var terminated = check.WsmLogs.Where(x => x.EventName == "WorkSpace Terminated").Select(x => x.WorkSpace).ToList();
+        Assert.DoesNotContain("ws-adel0001", terminated);
+        Assert.Contains("ws-adel0002", terminated);
+    }
+
+    [Fact]
     public async Task ListingADirectory_FollowsNextTokenAcrossPagesAndKeepsToTheDirectory()
     {
         var mine = Enumerable.Range(1, 27).Select(i => Ws($"ws-page{i:0000}", "AVAILABLE"));

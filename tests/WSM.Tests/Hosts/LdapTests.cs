@@ -62,6 +62,19 @@ public class LdapTests
         await using var check = factory.CreateDbContext();
         Assert.Equal(new[] { ann.Id }, await check.UserRoles.Where(x => x.RoleId == role.Id).Select(x => x.UserId).ToListAsync());
         Assert.Equal("WSM Admins", (await check.AdGroups.SingleAsync()).GroupName);
+
+        // Ann's role is now recorded through "WSM Users", which she is not in, and that group maps it too:
+        // WSM Admins still holds her, so she keeps the role and its record moves there.
+        var users = await roles.AddAdGroup(new ActiveDirectoryGroup { GroupName = "WSM Users", ObjectGuid = (await roles.GetGroupObjectGuid("WSM Users")).Value });
+        await roles.AddRoleMapping(new ActiveDirectoryGroupRoleMapping { ActiveDirectoryGroupId = users.Id, WsmRoleId = role.Id });
+        (await check.AdAssignRoles.SingleAsync()).ActiveDirectoryGroupId = users.Id;
+        await check.SaveChangesAsync();
+
+        await roles.SyncUserAdGroups();
+
+        await using var after = factory.CreateDbContext();
+        Assert.Contains(ann.Id, await after.UserRoles.Where(x => x.RoleId == role.Id).Select(x => x.UserId).ToListAsync());
+        Assert.Equal(group.Id, (await after.AdAssignRoles.SingleAsync(x => x.UserId == ann.Id)).ActiveDirectoryGroupId);
     }
 
     [Fact]

@@ -53,6 +53,9 @@ public class ServiceHelperRulesTests
         Assert.Null(AmazonPricingHelper.UsageTypeLookup("eu-west-2", "PERFORMANCE", 80, 60));
         Assert.Equal("USE2-AW-HW-5", AmazonPricingHelper.UsageTypeLookup("us-east-2", "VALUE", 80, 10).AlwaysOnMonthlyCode);
         Assert.Equal("EUW2-AW-HW-10", AmazonPricingHelper.UsageTypeLookup("eu-west-2", "POWERPRO", 175, 100).AlwaysOnMonthlyCode);
+        // Each row's auto-stop codes belong to its own bundle family.
+        Assert.Equal("EU-AW-HW-5-AutoStop-User", AmazonPricingHelper.UsageTypeLookup("eu-west-1", "VALUE", 80, 10).AutoStopInitialCode);
+        Assert.Equal("EU-AW-HW-1-AutoStop-Usage", AmazonPricingHelper.UsageTypeLookup("eu-west-1", "STANDARD", 80, 10).AutoStopHourlyCode);
     }
 
     [Fact]
@@ -200,6 +203,7 @@ public class ServiceHelperRulesTests
         Assert.Equal(("chrome.exe", 50.0, 10), (byUser.ProcessFilter.ProcessNameContains, byUser.ProcessFilter.MinCpuPercent, byUser.ProcessFilter.MaxResultsPerWorkspace));
 
         Assert.Equal(TargetScopeType.AllAccessible, engine.BuildIntent("anomalies for workspaces").ScopeType);
+        Assert.Equal(DataFocus.AnomaliesOnly, engine.BuildIntent("open anomalies this month").Focus);
         Assert.Equal(TargetScopeType.AllAccessible, engine.BuildIntent("anomalies for the last week").ScopeType);
         var culture = System.Globalization.CultureInfo.CurrentCulture;
         System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("de-DE");

@@ -112,6 +112,11 @@ public class ChatAndClientOverviewTests : IClassFixture<ChatAndClientOverviewFac
         Assert.Contains(">2</a>", page);
         Assert.DoesNotContain("5.20.0", page);
         Assert.DoesNotContain("5.10.0", page);
+
+        // A WorkSpace's own log events cover the last week.
+        var cloudWatch = _factory.Services.GetRequiredService<global::Services.AmazonWsm.IAmazonServiceFactory>().AmazonCloudWatchService;
+        Assert.Equal(new[] { "5.20.0", "5.22.1" }, (await cloudWatch.GetWorkspaceLogEvents("ws-20a00002", Account, Region, LogGroup)).Select(x => x.detail.clientVersion).Order());
+        Assert.Empty(await cloudWatch.GetWorkspaceLogEvents("ws-20a00003", Account, Region, LogGroup));
     }
 
     [Fact]

@@ -25,11 +25,11 @@ namespace Services.AmazonWsm.Facades
         {
             List<UsageTypeMapping> usageLookup = new()
             {
-                new UsageTypeMapping{AlwaysOnMonthlyCode = "EU-AW-HW-5", AutoStopInitialCode = "EU-AW-HW-6-AutoStop-User", AutoStopHourlyCode = "EU-AW-HW-5-AutoStop-Usage", Region = "eu-west-1", Bundle = "VALUE", Root = 80, User = 10},
+                new UsageTypeMapping{AlwaysOnMonthlyCode = "EU-AW-HW-5", AutoStopInitialCode = "EU-AW-HW-5-AutoStop-User", AutoStopHourlyCode = "EU-AW-HW-5-AutoStop-Usage", Region = "eu-west-1", Bundle = "VALUE", Root = 80, User = 10},
                 new UsageTypeMapping{AlwaysOnMonthlyCode = "EU-AW-HW-5-1", AutoStopInitialCode = "EU-AW-HW-5-1-AutoStop-User", AutoStopHourlyCode = "EU-AW-HW-5-AutoStop-Usage", Region = "eu-west-1", Bundle = "VALUE", Root = 80, User = 50},
                 new UsageTypeMapping{AlwaysOnMonthlyCode = "EU-AW-HW-5-2", AutoStopInitialCode = "EU-AW-HW-5-2-AutoStop-User", AutoStopHourlyCode = "EU-AW-HW-5-AutoStop-Usage", Region = "eu-west-1", Bundle = "VALUE", Root = 80, User = 100},
                 new UsageTypeMapping{AlwaysOnMonthlyCode = "EU-AW-HW-5-3", AutoStopInitialCode = "EU-AW-HW-5-3-AutoStop-User", AutoStopHourlyCode = "EU-AW-HW-5-AutoStop-Usage", Region = "eu-west-1", Bundle = "VALUE", Root = 175, User = 100},
-                new UsageTypeMapping{AlwaysOnMonthlyCode = "EU-AW-HW-1-0", AutoStopInitialCode = "EU-AW-HW-1-0-AutoStop-User", AutoStopHourlyCode = "EU-AW-HW-5-AutoStop-Usage", Region = "eu-west-1", Bundle = "STANDARD", Root = 80, User = 10},
+                new UsageTypeMapping{AlwaysOnMonthlyCode = "EU-AW-HW-1-0", AutoStopInitialCode = "EU-AW-HW-1-0-AutoStop-User", AutoStopHourlyCode = "EU-AW-HW-1-AutoStop-Usage", Region = "eu-west-1", Bundle = "STANDARD", Root = 80, User = 10},
                 new UsageTypeMapping{AlwaysOnMonthlyCode = "EU-AW-HW-1", AutoStopInitialCode = "EU-AW-HW-1-AutoStop-User", AutoStopHourlyCode = "EU-AW-HW-1-AutoStop-Usage", Region = "eu-west-1", Bundle = "STANDARD", Root = 80, User = 50},
                 new UsageTypeMapping{AlwaysOnMonthlyCode = "EU-AW-HW-1-2", AutoStopInitialCode = "EU-AW-HW-1-2-AutoStop-User", AutoStopHourlyCode = "EU-AW-HW-1-AutoStop-Usage", Region = "eu-west-1", Bundle = "STANDARD", Root = 80, User = 100},
                 new UsageTypeMapping{AlwaysOnMonthlyCode = "EU-AW-HW-1-3", AutoStopInitialCode = "EU-AW-HW-1-3-AutoStop-User", AutoStopHourlyCode = "EU-AW-HW-1-AutoStop-Usage", Region = "eu-west-1", Bundle = "STANDARD", Root = 175, User = 100},
