@@ -297,8 +297,11 @@ public class UserRoleService(IDbContextFactory<WsmContext> contextFactory)
                          ActiveDirectoryGroup? keptBy = null;
                          foreach (var other in allAdGroups.Where(g => g.Id != adGroup.Id && g.RoleMappings.Any(m => m.WsmRoleId == roleId)))
                          {
-                             if (user != null && keptBy == null && (await GetAdGroupMembers(other.ObjectGuid)).Contains(user.Email!, StringComparer.OrdinalIgnoreCase))
+                             if (user != null && (await GetAdGroupMembers(other.ObjectGuid)).Contains(user.Email!, StringComparer.OrdinalIgnoreCase))
+                             {
                                  keptBy = other;
+                                 break;
+                             }
                          }
                          if (keptBy != null)
                          {

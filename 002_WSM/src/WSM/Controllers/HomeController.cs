@@ -278,7 +278,7 @@ public class HomeController : WsmController
             ? (await _configurationService.GetConfiguration())?.NetBiosName + @"\" + User.Claims.FirstOrDefault(c => c.Type == "samAccountName")?.Value
             : name;
         return (await _workspacesService.GetWorkspacesByEmail(email)).FirstOrDefault(x => x.WorkSpId == id)
-               ?? (await _workspacesService.GetWorkspacesByLogin(login)).FirstOrDefault(x => x.WorkSpId == id);
+               ?? _workspacesService.GetWorkspaceByWorkSpIdAndUsername(id, login);
     }
 
     /// <summary>Whether the instance is one of the EC2 desktops Index shows the signed-in user.</summary>
