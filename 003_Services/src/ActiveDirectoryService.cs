@@ -478,7 +478,7 @@ public class ActiveDirectoryService : IActiveDirectoryService
                     {
                         if (!string.IsNullOrEmpty(user.EmailAddress))
                         {
-                            if (user.EmailAddress.Contains(email))
+                            if (string.Equals(user.EmailAddress, email, StringComparison.OrdinalIgnoreCase))
                             {
                                 return user.SamAccountName;
                             }
@@ -487,7 +487,7 @@ public class ActiveDirectoryService : IActiveDirectoryService
                 }
             }
         }
-        // Null when no user's email contains the given text.
+        // Null when no user has the given email.
         return null;
     }
 

@@ -242,8 +242,8 @@ namespace Services
 
                 // Every existing row missing from the discovered set is deleted, overrides
                 // included. GetWorkspaceIdentitiesAsync returns an empty list when the portal
-                // Reboot flag is set or when it throws, and in those cases every schedule row of
-                // the directory is removed here.
+                // Reboot flag is set, and then every schedule row of the directory is removed
+                // here. A failed lookup throws, and the catch below skips the sync.
                 var stale = existing.Where(x => !discoveredSet.Contains(x.WorkspaceId)).ToList();
                 if (stale.Count > 0)
                 {
@@ -392,7 +392,7 @@ namespace Services
                 await RecomputeNextRunsForDirectoryAsync(
                     accountId,
                     directoryId,
-                    onlyNonOverrides: true,
+                    onlyNonOverrides: false,
                     cancellationToken,
                     keepRunsAhead: true);
             }
@@ -620,6 +620,7 @@ namespace Services
             catch (Exception ex)
             {
                 _amazonCoreService.WriteToFile("WSR177 GetWorkspaceIdsAsync failed to complete " + ex.Message + DateTime.Now);
+                throw;
             }
             return discovered;
         }

@@ -353,8 +353,9 @@ namespace Services.AmazonWsm
 
                                         // Auto-stop and the task happen only after the warning
                                         // email was sent. On a failed send nothing is stored, and
-                                        // the workspace qualifies again on the next run.
-                                        if (await _communicationService.SendTemplatedCommunication(emailTemplate))
+                                        // the workspace qualifies again on the next run. Simulation
+                                        // sends no email.
+                                        if (customSettings.AutoDeleteSimulate || await _communicationService.SendTemplatedCommunication(emailTemplate))
                                         {
                                             if (configuration.AutoDeleteAutoStop)
                                             {
@@ -362,7 +363,7 @@ namespace Services.AmazonWsm
                                             }
 
                                             // Simulation stores no task, so the existing-task
-                                            // check never matches. The same workspace is emailed
+                                            // check never matches. The same workspace is reported
                                             // again on every run while it still qualifies.
                                             if (customSettings.AutoDeleteSimulate)
                                             {

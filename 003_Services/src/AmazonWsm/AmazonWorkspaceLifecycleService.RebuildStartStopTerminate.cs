@@ -656,14 +656,6 @@ public partial class AmazonWorkspaceLifecycleService : IAmazonWorkspaceLifecycle
                     return "WorkSpace Not Found";
                 }
 
-                //remove any existing workspace tasks
-                var tasks = await db.PortalTasks.Where(x => x.WorkSpaceDirectoryId == id).ToListAsync();
-                if (tasks.Count > 0)
-                {
-                    db.PortalTasks.RemoveRange(tasks);
-                    await db.SaveChangesAsync();
-                }
-
                 // When the daily check is on, a live lookup by username decides and the stored
                 // LitigationHold flag is ignored. When it is off, only the stored flag is used.
                 // With EnableLitigationHold off, no hold check runs at all.
@@ -685,6 +677,14 @@ public partial class AmazonWorkspaceLifecycleService : IAmazonWorkspaceLifecycle
                         workspace.WorkSpId, workspace.Username, username, LoggingSeverity.Info,
                         "AmazonWorkspaceLifecycleService", "TerminateWorkspace");
                     return "Litigation Hold prevented terminations";
+                }
+
+                //remove any existing workspace tasks
+                var tasks = await db.PortalTasks.Where(x => x.WorkSpaceDirectoryId == id).ToListAsync();
+                if (tasks.Count > 0)
+                {
+                    db.PortalTasks.RemoveRange(tasks);
+                    await db.SaveChangesAsync();
                 }
 
                 // The standby is terminated before the primary. This happens only when

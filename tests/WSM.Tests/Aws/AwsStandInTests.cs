@@ -135,9 +135,26 @@ public class AwsStandInTests(AwsStandInFixture f)
         Assert.NotNull(Row(row).LastReboot);
 
         StandInState.TransitionDelay = TimeSpan.Zero;
+        // A stored litigation hold refuses the termination and keeps the WorkSpace's scheduled tasks.
+        using (var db = f.CreateDbContext())
+        {
+            db.CustomSettings.Single().EnableLitigationHold = true;
+            db.DirectoryWorkspaces.Find(row).LitigationHold = true;
+            db.PortalTasks.Add(new PortalTask { Step = 600, WorkSpaceDirectoryId = row, workspaceid = id });
+            db.SaveChanges();
+        }
+        Assert.Equal("Litigation Hold prevented terminations", await f.Lifecycle.TerminateWorkspace(row, "tester"));
+        using (var db = f.CreateDbContext())
+        {
+            Assert.True(db.PortalTasks.Any(x => x.WorkSpaceDirectoryId == row));
+            db.CustomSettings.Single().EnableLitigationHold = false;
+            db.SaveChanges();
+        }
         Assert.Equal("OK", await f.Lifecycle.TerminateWorkspace(row, "tester"));
         Assert.Null(await StateOf(id));
         Assert.Null(Row(row));
+        using (var db = f.CreateDbContext())
+            Assert.False(db.PortalTasks.Any(x => x.WorkSpaceDirectoryId == row));
     }
 
     [Fact]
@@ -152,7 +169,7 @@ public class AwsStandInTests(AwsStandInFixture f)
     }
 
     [Fact]
-    public async Task AutoDelete_SimulatesANeverConnectedWorkspaceAndLogsOnlyTerminationsThatSucceed()
+    public async Task AutoDelete_SimulatesWithoutMailOrTerminationAndLogsOnlyTerminationsThatSucceed()
     {
         Reset(Ws("ws-adel0002", "AVAILABLE"));
         using (var db = f.CreateDbContext())
@@ -163,7 +180,9 @@ public class AwsStandInTests(AwsStandInFixture f)
             // Last used long ago, in an account the portal does not hold, so its termination fails.
             var old = new DirectoryWorkspace { WorkSpId = "ws-adel0001", Account = "999999999999", Region = Region, DirectoryId = Dir, Username = "old-user", LastConnect = DateTime.Today.AddDays(-60) };
             var neverUsed = new DirectoryWorkspace { WorkSpId = "ws-adel0002", Account = Account, Region = Region, DirectoryId = Dir, Username = "ws-adel0002-user", CreateDate = DateTime.Today.AddDays(-60) };
-            db.DirectoryWorkspaces.AddRange(old, neverUsed);
+            // Idle long enough to be warned; the fixture has no mail service, so a send would fail the step.
+            var idle = new DirectoryWorkspace { WorkSpId = "ws-adel0003", Account = Account, Region = Region, DirectoryId = Dir, Username = "idle-user", Email = "idle@corp.test", LastConnect = DateTime.Today.AddDays(-60) };
+            db.DirectoryWorkspaces.AddRange(old, neverUsed, idle);
             db.SaveChanges();
             foreach (var ws in new[] { old, neverUsed })
                 db.PortalTasks.Add(new PortalTask { Step = 600, ActionDateTime = DateTime.Today.AddDays(-1), WorkSpaceDirectoryId = ws.DirectoryWorkspaceId, workspaceid = ws.WorkSpId });
@@ -174,6 +193,8 @@ public class AwsStandInTests(AwsStandInFixture f)
         using (var db = f.CreateDbContext())
         {
             Assert.DoesNotContain(db.WsmLogs, x => x.Message.Contains("(ws-adel0002) during AutoDelete"));
+            Assert.Contains(db.WsmLogs, x => x.WorkSpace == "ws-adel0003" && x.Message.StartsWith("AutoDelete for simulated termination"));
+            Assert.DoesNotContain(db.PortalTasks, x => x.workspaceid == "ws-adel0003");
             db.CustomSettings.Single().AutoDeleteSimulate = false;
             db.SaveChanges();
         }
@@ -267,7 +288,7 @@ public class AwsStandInTests(AwsStandInFixture f)
     {
         // A directory of its own, so the resync finds no other test's desktops.
         const string dir = "d-9c67000029";
-        Reset(string.Join(",", Ws("ws-sched0001", "AVAILABLE", "AUTO_STOP", dir), Ws("ws-sched0002", "AVAILABLE", "AUTO_STOP", dir)));
+        Reset(string.Join(",", new[] { "ws-sched0001", "ws-sched0002", "ws-sched0003" }.Select(id => Ws(id, "AVAILABLE", "AUTO_STOP", dir))));
         var now = DateTime.UtcNow;
         var due = new DateTime(now.Year, now.Month, now.Day, now.Hour, now.Minute, 0).AddMinutes(3);
         DirectoryWorkspace Desktop(string id, string mode) => new()
@@ -280,6 +301,8 @@ public class AwsStandInTests(AwsStandInFixture f)
             OverrideEnabled = rule != null, IanaTimeZone = "UTC", NextRunUtc = due, Rule = rule
         };
         var desktops = new[] { Desktop("ws-sched0001", "AUTO_STOP"), Desktop("ws-sched0002", "AUTO_STOP") };
+        // An override whose run was missed (the scanner was down) and is now a day in the past.
+        var missed = Desktop("ws-sched0003", "AUTO_STOP");
         await using (var db = f.CreateDbContext())
         {
             // SQL Server reads the scan's unquoted UPDATE whatever its case; this view lets PostgreSQL do the same.
@@ -297,13 +320,17 @@ public class AwsStandInTests(AwsStandInFixture f)
             // An override with its own daily rule, and a member that follows the directory's.
             db.WorkspaceSchedules.Add(Schedule("ws-sched0001", new ScheduleRule { Type = ScheduleType.Daily, TimeOfDay = due.TimeOfDay }));
             db.WorkspaceSchedules.Add(Schedule("ws-sched0002", null));
-            db.DirectoryWorkspaces.AddRange(desktops);
+            var late = Schedule("ws-sched0003", new ScheduleRule { Type = ScheduleType.Daily, TimeOfDay = due.TimeOfDay });
+            late.NextRunUtc = due.AddDays(-1);
+            db.WorkspaceSchedules.Add(late);
+            db.DirectoryWorkspaces.AddRange(desktops.Append(missed));
             await db.SaveChangesAsync();
         }
         var service = new WorkspacesRebootService(f, f.Core, null, null, f.Lifecycle, f.Logging, f.Clients, null);
 
         await service.ScanAndEnqueueDirectoryAsync(Account, dir);
         Assert.All(desktops, d => Assert.NotNull(Row(d.DirectoryWorkspaceId).LastReboot));
+        Assert.Null(Row(missed.DirectoryWorkspaceId).LastReboot);
         await using (var db = f.CreateDbContext())
         {
             await db.DirectoryWorkspaces.Where(x => x.DirectoryId == dir).ExecuteUpdateAsync(x => x.SetProperty(w => w.LastReboot, (DateTime?)null));
@@ -313,9 +340,18 @@ public class AwsStandInTests(AwsStandInFixture f)
         await service.ScanAndEnqueueDirectoryAsync(Account, dir);
 
         Assert.All(desktops, d => Assert.Null(Row(d.DirectoryWorkspaceId).LastReboot));
+        // The resync brought the missed override back to its next slot, where it is rebooted again.
+        Assert.NotNull(Row(missed.DirectoryWorkspaceId).LastReboot);
         await using var check = f.CreateDbContext();
         Assert.True(check.DirectorySchedules.Single().LastWorkspaceSyncUtc > now.AddHours(-1));
         Assert.All(check.WorkspaceSchedules, ws => Assert.Equal(due.AddDays(1), ws.NextRunUtc));
-        Assert.Equal(2, check.WorkspaceSchedules.Count());
+        Assert.Equal(3, check.WorkspaceSchedules.Count());
+
+        // A lookup that fails (here no portal configuration) leaves the schedule rows alone.
+        var config = check.PortalConfiguration.AsNoTracking().Single();
+        await check.PortalConfiguration.ExecuteDeleteAsync();
+        try { await service.SyncDirectoryWorkspacesAsync(Account, dir, Region); }
+        finally { check.PortalConfiguration.Add(config); await check.SaveChangesAsync(); }
+        Assert.Equal(3, check.WorkspaceSchedules.Count());
     }
 }
