@@ -180,11 +180,12 @@ public class AwsStandInTests(AwsStandInFixture f)
             // Last used long ago, in an account the portal does not hold, so its termination fails.
             var old = new DirectoryWorkspace { WorkSpId = "ws-adel0001", Account = "999999999999", Region = Region, DirectoryId = Dir, Username = "old-user", LastConnect = DateTime.Today.AddDays(-60) };
             var neverUsed = new DirectoryWorkspace { WorkSpId = "ws-adel0002", Account = Account, Region = Region, DirectoryId = Dir, Username = "ws-adel0002-user", CreateDate = DateTime.Today.AddDays(-60) };
+            var neverUsedElsewhere = new DirectoryWorkspace { WorkSpId = "ws-adel0004", Account = "999999999999", Region = Region, DirectoryId = Dir, Username = "never-user", CreateDate = DateTime.Today.AddDays(-60) };
             // Idle long enough to be warned; the fixture has no mail service, so a send would fail the step.
             var idle = new DirectoryWorkspace { WorkSpId = "ws-adel0003", Account = Account, Region = Region, DirectoryId = Dir, Username = "idle-user", Email = "idle@corp.test", LastConnect = DateTime.Today.AddDays(-60) };
-            db.DirectoryWorkspaces.AddRange(old, neverUsed, idle);
+            db.DirectoryWorkspaces.AddRange(old, neverUsed, neverUsedElsewhere, idle);
             db.SaveChanges();
-            foreach (var ws in new[] { old, neverUsed })
+            foreach (var ws in new[] { old, neverUsed, neverUsedElsewhere })
                 db.PortalTasks.Add(new PortalTask { Step = 600, ActionDateTime = DateTime.Today.AddDays(-1), WorkSpaceDirectoryId = ws.DirectoryWorkspaceId, workspaceid = ws.WorkSpId });
             db.SaveChanges();
         }
@@ -203,6 +204,7 @@ public class AwsStandInTests(AwsStandInFixture f)
         using var check = f.CreateDbContext();
         var terminated = check.WsmLogs.Where(x => x.EventName == "WorkSpace Terminated").Select(x => x.WorkSpace).ToList();
         Assert.DoesNotContain("ws-adel0001", terminated);
+        Assert.DoesNotContain("ws-adel0004", terminated);
         Assert.Contains("ws-adel0002", terminated);
     }
 
